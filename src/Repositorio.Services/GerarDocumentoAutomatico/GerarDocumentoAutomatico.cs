@@ -1,0 +1,324 @@
+using Repositorio.DAL.Contexto;
+using Repositorio.DAL.Funcoes;
+using Repositorio.DAL.Repositorios;
+using Repositorio.Entidades;
+using Repositorio.Entidades.Funcoes;
+using Repositorio.Entidades.Repositorios;
+using Repositorio.Entidades.Repositorios.Geral;
+using Repositorio.Entidades.Repositorios.Sistema;
+using Repositorio.Services.Email;
+using Repositorio.Services.Maintenance;
+using Repositorio.Services.Maintenance.Enums;
+using Repositorio.Services.Nfe.NfeRecepcao.BLL;
+using Repositorio.Services.WS.PEF;
+using Repositorio.Util;
+using Servicos.WSNfs.NfsConsultaCadastroFiscal;
+using System;
+using System.Diagnostics;
+using System.Linq;
+using DrateVio.Tools.Helpers.Extensions;
+using Repositorio.Entidades.Repositorios.AtendimentoVistorias;
+using Repositorio.Entidades.Virtual;
+using Repositorio.Entidades.Procedures;
+using Repositorio.Entidades.Consolizacoes;
+using Repositorio.Entidades.Funcoes.NFS;
+using DrateVio.Virtual.OpenAccess;
+using System.Net.Http;
+using DrateVio.Helpers.DrateVio;
+using System.Net.Mail;
+using Repositorio.Services.WS.AverbacaoIntercab.V2;
+using Repositorio.Services.WS.AverbacaoIntercab.V1;
+using Repositorio.Services.WS.AverbacaoAlianzSantander.V1;
+using Repositorio.Services.EnvioWhatsApp;
+using Repositorio.Entidades.Repositorios.Sistema.Derrbc;
+using Repositorio.DAL.Repositorios.Derrbc;
+using System.Windows;
+using static Repositorio.DAL.Repositorios.seguradoraapoliceRepositorio;
+using Repositorio.Services.AverbarCertificado;
+
+namespace Repositorio.Services.GerarDocumentoAutomatico
+{
+    public partial class GerarDocumentoAutomatico
+    {
+        private void GerarManifestoApartirColeta(gerardocumentoautomatico gerardocaut, Transacao pTransacao, LogIncluir plog)
+        {
+            try
+            {
+                using (var gerManU = new fnc_gerar_manifesto_apartir_coletaFuncao(pTransacao.getContext()))
+                {
+                    fnc_gerar_manifesto_apartir_coleta retornoU = gerManU.ExecuteProc(
+                        "fnc_gerar_manifesto_apartir_coleta", new string[11]
+                        {
+                            gerardocaut.grupo.ToString(),
+                            gerardocaut.empresa.ToString(),
+                            gerardocaut.filial.ToString(),
+                            gerardocaut.unidade.ToString(),
+                            gerardocaut.agrupador != 1 ? gerardocaut.diferenciadornumero.ToString() : "0",
+                            gerardocaut.agrupador != 1 ? gerardocaut.serie.ToString() : "0",
+                            gerardocaut.agrupador != 1 ?  gerardocaut.numero.ToString() : "0",
+                            gerardocaut.filial.ToString(),
+                            gerardocaut.unidade.ToString(),
+                            gerardocaut.usuariocodigoemissor.ToString(),
+                            gerardocaut.sequencia.ToString()
+                        }
+                    ).FirstOrDefault();
+
+                    if (retornoU.erro)
+                    {
+                        string ex = string.Format("Retorno método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                            gerardocaut.grupo,
+                            gerardocaut.empresa,
+                            gerardocaut.filial,
+                            gerardocaut.unidade,
+                            gerardocaut.diferenciadornumero,
+                            gerardocaut.serie,
+                            gerardocaut.numero,
+                            gerardocaut.filial,
+                            gerardocaut.unidade,
+                            gerardocaut.usuariocodigoemissor,
+                            gerardocaut.sequencia
+                            ) + Environment.NewLine + retornoU.mensagem;
+                        
+                        //Logistica
+                        //cte
+                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, retornoU.exceptioncontext, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
+                            gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, gerardocaut.sequencia);
+                        
+                        //documento automático
+                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial,
+                            gerardocaut.unidade, gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null);
+                    }
+                    else
+                    {
+                        #region MSG ADVERTÊNCIA 
+
+                        if (!string.IsNullOrEmpty(retornoU.mensagemadvertencia))
+                        {
+                            string ex = string.Format("Retorno mensagem de advertência manifesto método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                                gerardocaut.grupo,
+                                gerardocaut.empresa,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.diferenciadornumero,
+                                gerardocaut.serie,
+                                gerardocaut.numero,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.usuariocodigoemissor,
+                                gerardocaut.sequencia
+                                ) + Environment.NewLine + retornoU.mensagemadvertencia;
+
+                            //Logistica
+                            //manifesto
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                        
+                            //documento automático
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Advertencia, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                        }
+
+                        #endregion
+
+                        #region MSG ERRO 
+
+                        if (!string.IsNullOrEmpty(retornoU.mensagemerro))
+                        {
+                            string ex = string.Format("Retorno mensagem de erro manifesto método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                                gerardocaut.grupo,
+                                gerardocaut.empresa,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.diferenciadornumero,
+                                gerardocaut.serie,
+                                gerardocaut.numero,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.usuariocodigoemissor,
+                                gerardocaut.sequencia
+                                ) + Environment.NewLine + retornoU.mensagemerro;
+
+                            //Logistica
+                            //manifesto
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                        
+                            //documento automático
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                        }
+
+                        #endregion
+
+                        #region MSG ADVERTÊNCIA AFRETAMENTO
+
+                        if (!string.IsNullOrEmpty(retornoU.mensagemadvertenciaafretamento))
+                        {
+                            string ex = string.Format("Retorno mensagem de advertência afretamento método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                                gerardocaut.grupo,
+                                gerardocaut.empresa,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.diferenciadornumero,
+                                gerardocaut.serie,
+                                gerardocaut.numero,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.usuariocodigoemissor,
+                                gerardocaut.sequencia
+                                ) + Environment.NewLine + retornoU.mensagemadvertenciaafretamento;
+
+                            //Logistica
+                            //manifesto
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                        
+                            //documento automático
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Advertencia, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                        }
+
+                        #endregion
+
+                        #region MSG ERRO AFRETAMENTO
+
+                        if (!string.IsNullOrEmpty(retornoU.mensagemerroafretamento))
+                        {
+                            string ex = string.Format("Retorno mensagem de erro afretamento método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                                gerardocaut.grupo,
+                                gerardocaut.empresa,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.diferenciadornumero,
+                                gerardocaut.serie,
+                                gerardocaut.numero,
+                                gerardocaut.filial,
+                                gerardocaut.unidade,
+                                gerardocaut.usuariocodigoemissor,
+                                gerardocaut.sequencia
+                                ) + Environment.NewLine + retornoU.mensagemerroafretamento;
+
+                            //Logistica
+                            //manifesto
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                        
+                            //documento automático
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                        }
+
+                        #endregion
+
+                        #region Busca Valor ValePedagio
+
+                        if (retornoU.buscarpedagioadministradora) //pode ter gerado o manifesto mas as vezes não encontrou a administradora para fazer a busca do valor do pedágio, ainda assim manda buscar
+                        {
+                            try
+                            {
+                                using (var manifestoR = new manifestoRepositorio(pTransacao.getContext()))
+                                {
+                                    manifesto m = manifestoR.Find(retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                                    if (m != null)
+                                    {
+                                        using (var afretamentoR = new afretamentoRepositorio(pTransacao.getContext()))
+                                        {
+                                            afretamento a = afretamentoR.Find(m.grupo, m.empresa, m.filialafretamento, m.unidadeafretamento, m.diferenciadornumeroafretamento, m.numeroafretamento);
+                                            if (a != null)
+                                            {
+                                                using (var client = new PEF())
+                                                {
+                                                    client.Url = cUrlWebService + "DrateVio/EDIWS/PEF.asmx";
+                                                    var retornoValePedagio = client.BuscarValorValePedagio
+                                                        (m.grupo, m.empresa, m.filial, m.unidade, retornoU.categoriaveiculoadministradora, (int)m.trajeto, 2, "2", (int)m.codigoadministradorapef);
+
+                                                    if (retornoValePedagio.CodigoMensagemAdministradora == "0")
+                                                    {
+                                                        a.valorvalepedagio = Convert.ToDecimal(retornoValePedagio.PedagioValor);
+                                                        afretamentoR.Atualizar(a, new string[] { "valorvalepedagio" });
+                                                        afretamentoR.SaveAll();
+                                                    }
+                                                    else
+                                                    {
+                                                        var mensagem = string.Format("Ocorreu um erro ao buscar o valor do vale pedágio, sequencia geração automatica: {0}, código administradora: {1}, mensagem: {2}.", gerardocaut.sequencia, retornoValePedagio.CodigoMensagemAdministradora, retornoValePedagio.MensagemCompleta);
+                                                        
+                                                        //manifesto
+                                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
+                                                        //documento automático
+                                                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero);
+                                                    }
+                                                }
+                                            }
+                                            else
+                                            {
+                                                var msg = string.Format("Não foi possível encontrar o afretamento do manifesto ao buscar o valor do vale pedágio.");
+
+                                                //manifesto
+                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", msg, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
+                                                //documento automático
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", msg, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero);
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        var mensagem = string.Format("Não foi possível encontrar o manifesto ao buscar o valor do vale pedágio. sequencia geração automatico: {0}.", gerardocaut.sequencia);
+                                        
+                                        //Logistica
+                                        //cte
+                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
+                                            gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, gerardocaut.sequencia);
+
+                                        //documento automático
+                                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial,
+                                            gerardocaut.unidade, gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null);
+                                    }
+                                }
+                            }
+                            catch (Exception ex) //não deu pau o processo de emissão
+                            {
+                                //Logistica
+                                //cte
+                                plog.GravarLog(enuTipoLog.Erro, this.ToString() + ".GerarManifestoApartirColeta", null, null, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
+                                    gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, null, ex, this.EventoWindowsLog, this.EventoWindowsFonte);
+
+                                //documento automático
+                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro,
+                                    ParametroSistema.CodigoServico,
+                                    gerardocaut.sequencia,
+                                    enuRotinaEmissaoAutomatica.GerarManifesto,
+                                    this.ToString() + ".GerarManifestoApartirColeta",
+                                    ex, gerardocaut.usuariocodigoemissor,
+                                    gerardocaut.tipodocumento,
+                                    gerardocaut.grupo,
+                                    gerardocaut.empresa,
+                                    gerardocaut.filial,
+                                    gerardocaut.unidade,
+                                    gerardocaut.diferenciadornumero,
+                                    gerardocaut.serie,
+                                    gerardocaut.numero);
+                            }
+                        }
+
+                        #endregion
+                    }
+                }
+            }
+            catch (Exception exManifesto)
+            {
+                //Logistica
+                //cte
+                plog.GravarLog(enuTipoLog.Erro, this.ToString() + ".GerarManifestoApartirColeta", null, null, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
+                    gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, gerardocaut.sequencia, exManifesto, this.EventoWindowsLog, this.EventoWindowsFonte);
+
+                //documento automático
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro,
+                    ParametroSistema.CodigoServico,
+                    gerardocaut.sequencia,
+                    enuRotinaEmissaoAutomatica.GerarManifesto,
+                    this.ToString() + ".GerarManifestoApartirColeta",
+                    exManifesto, gerardocaut.usuariocodigoemissor,
+                    gerardocaut.tipodocumento,
+                    gerardocaut.grupo,
+                    gerardocaut.empresa,
+                    gerardocaut.filial,
+                    gerardocaut.unidade,
+                    gerardocaut.diferenciadornumero,
+                    gerardocaut.serie,
+                    gerardocaut.numero);
+            }
+        }
+    }
+}
