@@ -1,0 +1,120 @@
+using System;
+using System.Configuration;
+using Npgsql;
+
+namespace Repositorio.DAL.Contexto
+{
+    /// <summary>Callback de log dos comandos do banco (LogIncluir.GravaLog).</summary>
+    public delegate void ProcedureLog(string pRotina, string pComando, Exception pException);
+
+    /// <summary>Contexto do banco: uma conexão Npgsql e a transação aberta nela.</summary>
+    public class Contexto : IDisposable
+    {
+        public NpgsqlConnection Conexao { get; private set; }
+        public NpgsqlTransaction TransacaoAberta { get; internal set; }
+        public ProcedureLog ProcedureLog { get; set; }
+
+        public Contexto(ProcedureLog pProcedureLog = null)
+        {
+            ProcedureLog = pProcedureLog;
+            Conexao = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
+            Conexao.Open();
+        }
+
+        public NpgsqlCommand Comando(string pSql)
+        {
+            return new NpgsqlCommand(pSql, Conexao, TransacaoAberta);
+        }
+
+        /// <summary>Executa o comando; um erro é registrado no log do contexto e relançado.</summary>
+        public T Executar<T>(string pSql, Func<NpgsqlCommand, T> pAcao, params NpgsqlParameter[] pParametros)
+        {
+            try
+            {
+                using (var cmd = Comando(pSql))
+                {
+                    cmd.Parameters.AddRange(pParametros);
+                    return pAcao(cmd);
+                }
+            }
+            catch (Exception ex)
+            {
+                if (ProcedureLog != null)
+                {
+                    ProcedureLog("Contexto.Executar", pSql, ex);
+                }
+                throw;
+            }
+        }
+
+        public int ExecutarComando(string pSql, params NpgsqlParameter[] pParametros)
+        {
+            return Executar(pSql, c => c.ExecuteNonQuery(), pParametros);
+        }
+
+        public void Dispose()
+        {
+            if (TransacaoAberta != null)
+            {
+                TransacaoAberta.Rollback();
+                TransacaoAberta = null;
+            }
+            Conexao.Dispose();
+        }
+    }
+
+    public class Transacao : IDisposable
+    {
+        private readonly Contexto oContexto;
+
+        public Transacao() : this(null)
+        {
+        }
+
+        public Transacao(ProcedureLog pProcedureLog)
+        {
+            oContexto = new Contexto(pProcedureLog);
+        }
+
+        public Contexto getContext()
+        {
+            return oContexto;
+        }
+
+        public void SetProcedureLog(ProcedureLog pProcedureLog)
+        {
+            oContexto.ProcedureLog = pProcedureLog;
+        }
+
+        public void Begin()
+        {
+            if (oContexto.TransacaoAberta == null)
+            {
+                oContexto.TransacaoAberta = oContexto.Conexao.BeginTransaction();
+            }
+        }
+
+        public void Commit()
+        {
+            if (oContexto.TransacaoAberta != null)
+            {
+                oContexto.TransacaoAberta.Commit();
+                oContexto.TransacaoAberta = null;
+            }
+        }
+
+        public void Rollback()
+        {
+            if (oContexto.TransacaoAberta != null)
+            {
+                oContexto.TransacaoAberta.Rollback();
+                oContexto.TransacaoAberta = null;
+            }
+        }
+
+        public void Dispose()
+        {
+            oContexto.Dispose();
+        }
+    }
+}
