@@ -22,6 +22,12 @@ namespace Repositorio.Services
                 return 2;
             }
 
+            var campoNonStop = servico.GetType().GetField("bNonStop");
+            if (campoNonStop != null)
+            {
+                campoNonStop.SetValue(servico, true);
+            }
+
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; oParar.Set(); };
             AguardarSinaisUnix();
 
@@ -33,7 +39,6 @@ namespace Repositorio.Services
             }
             while (!oParar.WaitOne(TimeSpan.FromSeconds(intervalo)));
 
-            var campoNonStop = servico.GetType().GetField("bNonStop");
             if (campoNonStop != null)
             {
                 campoNonStop.SetValue(servico, false);

@@ -44,10 +44,15 @@ namespace Repositorio.Services.Maintenance
             }
         }
 
-        public void GravarLog(enuTipoLog pTipoLog, string pRotina,
+        /// <summary>
+        /// Forma geral: posições 3 e 4 são a descrição e o complemento; 5 a 16 (pAdicional1..12) os dados do documento
+        /// (tipodocumento, grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, ...), depois a exceção e o log de eventos.
+        /// Os argumentos nomeados das outras formas gravam o seu nome e valor em parametros.
+        /// </summary>
+        public void GravarLog(enuTipoLog pTipoLog, string pRotina, object pDescricao = null, object pComplemento = null,
             object pAdicional1 = null, object pAdicional2 = null, object pAdicional3 = null, object pAdicional4 = null, object pAdicional5 = null,
             object pAdicional6 = null, object pAdicional7 = null, object pAdicional8 = null, object pAdicional9 = null, object pAdicional10 = null,
-            object pAdicional11 = null, object pAdicional12 = null, object pAdicional13 = null, object pAdicional14 = null,
+            object pAdicional11 = null, object pAdicional12 = null,
             Exception pAdicionalException = null, string pAdicionalEventoWindowsLog = null, string pAdicionalEventoWindowsFonte = null,
             string pMensagem = null, string pParametros = null, long? pCodAgendamentoDelecaoRegistro = null, Exception pException = null,
             string tipo = null, Exception erro = null, int? tipodocumento = null, int? grupo = null, int? empresa = null, int? filial = null,
@@ -59,19 +64,24 @@ namespace Repositorio.Services.Maintenance
         {
             var valores = new List<KeyValuePair<string, object>>();
             Action<string, object> incluir = (nome, valor) => { if (valor != null) valores.Add(new KeyValuePair<string, object>(nome, valor)); };
-            incluir("pAdicional2", pAdicional2); incluir("pAdicional3", pAdicional3); incluir("pAdicional4", pAdicional4);
-            incluir("pAdicional5", pAdicional5); incluir("pAdicional6", pAdicional6); incluir("pAdicional7", pAdicional7);
-            incluir("pAdicional8", pAdicional8); incluir("pAdicional9", pAdicional9); incluir("pAdicional10", pAdicional10);
-            incluir("pAdicional11", pAdicional11); incluir("pAdicional12", pAdicional12); incluir("pAdicional13", pAdicional13);
-            incluir("pAdicional14", pAdicional14);
+            incluir("pComplemento", pComplemento);
+            object[] adicionais = { pAdicional1, pAdicional2, pAdicional3, pAdicional4, pAdicional5, pAdicional6, pAdicional7, pAdicional8, pAdicional9, pAdicional10, pAdicional11, pAdicional12 };
+            for (int i = 0; i < adicionais.Length; i++)
+            {
+                incluir("pAdicional" + (i + 1), adicionais[i]);
+            }
             incluir("pParametros", pParametros); incluir("pCodAgendamentoDelecaoRegistro", pCodAgendamentoDelecaoRegistro);
             incluir("tipo", tipo); incluir("tipodocumento", tipodocumento ?? Iint_tipodocumento); incluir("grupo", grupo ?? Iint_grupo);
             incluir("empresa", empresa ?? Iint_empresa); incluir("filial", filial ?? Iint_filial); incluir("unidade", unidade ?? Iint_unidade);
             incluir("diferenciadornumero", diferenciadornumero ?? Iint_diferenciadornumero); incluir("serie", serie ?? Iint_serie);
             incluir("numero", numero ?? Ilng_numero); incluir("sequencia", Ilng_sequencia); incluir("chave", Bkey); incluir("info", Bnvarchar_info);
 
-            Exception excecao = pAdicionalException ?? pException ?? erro ?? e ?? (pAdicional1 as Exception);
-            string mensagem = pMensagem ?? (pAdicional1 == null ? null : pAdicional1 is Exception ? ((Exception)pAdicional1).Message : Convert.ToString(pAdicional1, CultureInfo.InvariantCulture));
+            Exception excecao = pAdicionalException ?? pException ?? erro ?? e ?? (pDescricao as Exception);
+            string mensagem = pDescricao == null ? pMensagem : pDescricao is Exception ? ((Exception)pDescricao).Message : Convert.ToString(pDescricao, CultureInfo.InvariantCulture);
+            if (pDescricao != null && pMensagem != null)
+            {
+                incluir("pMensagem", pMensagem);
+            }
             Gravar(pTipoLog, pRotina, mensagem, String.Join("; ", valores.Select(v => v.Key + "=" + Convert.ToString(v.Value, CultureInfo.InvariantCulture))), excecao);
 
             string eventoLog = pAdicionalEventoWindowsLog ?? eventoWindowsLog ?? EventoWindowsLog;

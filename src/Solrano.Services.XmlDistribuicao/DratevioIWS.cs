@@ -10,14 +10,8 @@ using System.Threading.Tasks;
 using Repositorio.DAL;
 using Repositorio.Entidades;
 using DrateVio.Tools.Helpers;
-using Repositorio.Services.RegrasNegocio;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
-using DrateVio.Helpers;
-using CDTe;
-using CCe;
-using Repositorio.Services.DFeExterno.Danfe;
-using DrateVio.Models;
 
 namespace Repositorio.Services.PelvivioXmlDistribuicao
 {

@@ -3,10 +3,8 @@ using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Funcoes;
 using Repositorio.DAL.Repositorios;
 using Repositorio.Entidades;
-using Repositorio.Entidades.Enumeradores;
 using Repositorio.Entidades.Funcoes;
 using Repositorio.Entidades.Repositorios;
-using Repositorio.Services.Helpers;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
 using Repositorio.Util;
@@ -16,7 +14,6 @@ using System.Data;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using static Repositorio.Services.Maintenance.Enums.EnumPelvivioRobo;
 using System.Xml.Xsl;
 
 namespace Repositorio.Services.GerarDocumentoAutomatico

@@ -4,42 +4,67 @@ using Repositorio.DAL.Repositorios;
 using Repositorio.Entidades;
 using Repositorio.Entidades.Funcoes;
 using Repositorio.Entidades.Repositorios;
-using Repositorio.Entidades.Repositorios.Geral;
-using Repositorio.Entidades.Repositorios.Sistema;
-using Repositorio.Services.Email;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
-using Repositorio.Services.Nfe.NfeRecepcao.BLL;
 using Repositorio.Services.WS.PEF;
 using Repositorio.Util;
-using Servicos.WSNfs.NfsConsultaCadastroFiscal;
 using System;
 using System.Diagnostics;
 using System.Linq;
-using DrateVio.Tools.Helpers.Extensions;
-using Repositorio.Entidades.Repositorios.AtendimentoVistorias;
-using Repositorio.Entidades.Virtual;
-using Repositorio.Entidades.Procedures;
-using Repositorio.Entidades.Consolizacoes;
-using Repositorio.Entidades.Funcoes.NFS;
-using DrateVio.Virtual.OpenAccess;
 using System.Net.Http;
-using DrateVio.Helpers.DrateVio;
 using System.Net.Mail;
-using Repositorio.Services.WS.AverbacaoIntercab.V2;
-using Repositorio.Services.WS.AverbacaoIntercab.V1;
-using Repositorio.Services.WS.AverbacaoAlianzSantander.V1;
-using Repositorio.Services.EnvioWhatsApp;
-using Repositorio.Entidades.Repositorios.Sistema.Derrbc;
-using Repositorio.DAL.Repositorios.Derrbc;
 using System.Windows;
-using static Repositorio.DAL.Repositorios.seguradoraapoliceRepositorio;
-using Repositorio.Services.AverbarCertificado;
 
 namespace Repositorio.Services.GerarDocumentoAutomatico
 {
     public partial class GerarDocumentoAutomatico
     {
+        private string EventoWindowsLog = "Pelvivio_Doc";
+        private string EventoWindowsFonte = "ServicoGerarDocumentoAutomatico";
+
+        private System.Collections.Generic.List<ControleEmissao> ControleExecucaoThread = new System.Collections.Generic.List<ControleEmissao>();
+
+        private string cUrlWebService;
+
+        public bool bNonStop = true;
+
+        public Maintenance.Pelvivio_Doc ParametroSistema;
+        private DateTime dtHoraCarregamentoParametro;
+
+        private class ControleEmissao
+        {
+            public string processo { get; set; }
+            public string controle { get; set; }
+            public DateTime dtexecucao { get; set; }
+            public System.Threading.Thread thrd { get; set; }
+        }
+
+        public void ExecutarProcedimento()
+        {
+            throw new NotImplementedException("issue 9");
+        }
+
+        private TimeSpan BuscaTempoPadrao(int TempoMinuto)
+        {
+            TimeSpan result = new TimeSpan();
+
+            try
+            {
+                result = new TimeSpan(0, TempoMinuto, 0);
+            }
+            catch (Exception ex)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
+            }
+
+            return result;
+        }
+
+        private void ProcessarNFWMS(int pGrupo, int pEmpresa, Transacao pTransacao, LogIncluir plog)
+        {
+            throw new NotImplementedException("issue 9");
+        }
+
         private void GerarManifestoApartirColeta(gerardocumentoautomatico gerardocaut, Transacao pTransacao, LogIncluir plog)
         {
             try

@@ -1257,6 +1257,11 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             }
         }
 
+        private void trocarNumeroNotaFiscalSaida(notafiscalsaida pNotafiscalsaida, Transacao pTransacao, LogIncluir plog)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
         private void RemoveThreadListaNotaFiscalSaida(LogIncluir plog)
         {
             try

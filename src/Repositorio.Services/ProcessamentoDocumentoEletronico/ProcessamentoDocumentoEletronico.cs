@@ -21,6 +21,59 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 {
     public partial class ProcessamentoDocumentoEletronico
     {
+        private string EventoWindowsLog = "Pelvivio_E";
+        private string EventoWindowsFonte = "ServicoDocumentoEletronico";
+
+        private List<ControleEmissao> ControleExecucaoThread = new List<ControleEmissao>();
+        private List<ControleEmissao> ControleExecucaoThreadAverbacao = new List<ControleEmissao>();
+        private List<ControleEmissao> ControleExecucaoThreadValePedagio = new List<ControleEmissao>();
+
+        private string cUrlWebService;
+
+        public bool bNonStop = true;
+
+        public Maintenance.Pelvivio_E ParametroSistema;
+        private DateTime dtHoraCarregamentoParametro;
+
+        private class ControleEmissao
+        {
+            public string processo { get; set; }
+            public string controle { get; set; }
+            public DateTime dtexecucao { get; set; }
+            public Thread thrd { get; set; }
+        }
+
+        private class RetornoProcedimento
+        {
+            public bool erro { get; set; }
+            public string mensagem { get; set; }
+        }
+
+        public void ExecutarProcedimento()
+        {
+            throw new NotImplementedException("issue 8");
+        }
+
+        private void PreencherAverbacao(int pGrupo, int pEmpresa, int pFilialDocumento, List<long> pSequencias)
+        {
+            throw new NotImplementedException("issue 8");
+        }
+
+        private bool DesativaControle(ControleEmissao pControle)
+        {
+            throw new NotImplementedException("issue 8");
+        }
+
+        private void RemoveThreadListaAverbacao(LogIncluir plog)
+        {
+            throw new NotImplementedException("issue 8");
+        }
+
+        private void RegistraQtdDeTentativas(bool pErro, Transacao pTransacao, LogIncluir plog, documentoeletronicolote pDocumentoEletronicoLote, documentoeletronicolote_documento pDocumentoEletronicoLoteDocumento = null)
+        {
+            throw new NotImplementedException("issue 8");
+        }
+
         private void ExecutarProcedimentoAverbacao()
         {
 

@@ -4,7 +4,6 @@ using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
 using System.Linq;
 using System.Timers;
 using System.Net.Http;
@@ -13,16 +12,10 @@ using System.Xml.Serialization;
 using Repositorio.Entidades.Repositorios;
 using Repositorio.DAL.Repositorios;
 using Repositorio.DAL.Repositorios.Base;
-using Repositorio.DAL.Aplicacao;
-using Aplicacao = DrateVio.Virtual.OpenAccess.VirtualWS.Aplicacao;
 using ValePedagio = Services.WS.ValePedagio;
 using System.Windows.Forms.VisualStyles;
 using System.Windows.Forms;
-using DrateVio.Virtual.OpenAccess.VirtualWS.Aplicacao;
-using AceiteTransportador = Repositorio.Services.WS.AceiteTransportador;
 using Repositorio.Services.WS.Drateviovirtual2;
-using Repositorio.Services.ProcessamentoDocumentoAutomatico;
-using static Repositorio.Services.ProcessamentoDocumentoAutomatico.ProcessamentoDocumentoAutomatico;
 
 namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 {

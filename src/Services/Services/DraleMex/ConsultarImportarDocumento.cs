@@ -27,6 +27,14 @@ namespace Repositorio.Services.DraleMexService
         private static string EventoWindowsLog = "Pelvivio_E";
         private static string EventoWindowsFonte = "ServiceIDEE";
 
+        private class ControleEmissao
+        {
+            public string processo { get; set; }
+            public string controle { get; set; }
+            public DateTime dtexecucao { get; set; }
+            public Thread thrd { get; set; }
+        }
+
         public void ExecutarProcedimento()
         {
             try

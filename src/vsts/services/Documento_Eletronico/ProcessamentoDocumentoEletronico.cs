@@ -6,18 +6,12 @@ using System.Diagnostics;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios;
 using Repositorio.Entidades.Repositorios;
-using Repositorio.Entidades.Virtual;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
-using Repositorio.DAL.Repositorios.Sql;
-using Repositorio.Entidades.Virtual.Sql;
-using Repositorio.Entidades.Virtual.Sql.Base;
 using Repositorio.Util;
 using Repositorio.Services.WS.PEF;
 using Repositorio.DAL.Funcoes;
-using Repositorio.DAL.Sequencia;
 using System.Xml.Serialization;
-using Repositorio.Properties;
 using System.Linq.Expressions;
 
 namespace Repositorio.Services.ProcessamentoDocumentoEletronico

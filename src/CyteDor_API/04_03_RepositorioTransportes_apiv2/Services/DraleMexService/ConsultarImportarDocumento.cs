@@ -10,29 +10,15 @@ using System.Xml.Serialization;
 using Repositorio.DAL.Repositorios;
 using Repositorio.Entidades.Repositorios;
 using Repositorio.DAL.Contexto;
-using Repositorio.DAL.Views;
-using Repositorio.Entidades.Enums;
-using Repositorio.Entidades.Tools.Util;
 using Repositorio.Util;
-using Repositorio.Entidades.Repositorios.Captions;
-using Repositorio.Entidades.Parser;
-using Repositorio.Entidades.Attributes.Attributes;
 using Repositorio.Entidades.Funcoes;
 using Repositorio.DAL.Funcoes;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
 
-using Repositorio.Entidades.DraleMexService.UploadNFe;
-using Repositorio.Entidades.DraleMexService.UploadCTe;
-using Repositorio.Entidades.DraleMexService.ConsultarStatusProtocoloNFe;
-using Repositorio.Entidades.DraleMexService.ConsultarStatusProtocoloCTe;
-using Repositorio.Entidades.DraleMexService.UploadProtocoloNFe;
-using Repositorio.Entidades.DraleMexService.UploadProtocoloCTe;
-using Repositorio.Entidades.DraleMexService.UploadRecibo;
 //VBLog
 using Repositorio.Entidades.DraleMexService.VBLOG;
 //Sefaz
-using Repositorio.Entidades.DraleMexService.SEFAZ;
 
 namespace Repositorio.Services.DraleMexService
 {

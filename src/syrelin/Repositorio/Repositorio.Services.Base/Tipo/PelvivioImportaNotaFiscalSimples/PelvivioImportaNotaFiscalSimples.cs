@@ -11,7 +11,6 @@ using Repositorio.Services.Maintenance.Enums;
 using Repositorio.Util;
 using System.IO;
 using static DrateVio.Tools.Helpers.ConvertEx;
-using static DrateVio.Helpers.PgsqlEx;
 using Repositorio.Services.PelvivioImportEdi;
 using ediprogramacaoRepositorio = Repositorio.DAL.Repositorios.ediprogramacaoRepositorio;
 

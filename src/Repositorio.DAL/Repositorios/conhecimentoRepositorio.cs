@@ -1,0 +1,32 @@
+using System;
+using System.Collections.Generic;
+using Repositorio.DAL.Contexto;
+using Repositorio.DAL.Repositorios.Base;
+using Repositorio.Entidades.Repositorios;
+using Ctx = Repositorio.DAL.Contexto.Contexto;
+
+namespace Repositorio.DAL.Repositorios
+{
+    public class conhecimentoRepositorio : RepositorioBase<conhecimento>
+    {
+        public conhecimentoRepositorio(Ctx pContexto) : base(pContexto)
+        {
+        }
+
+        public conhecimentoRepositorio(ProcedureLog pProcedureLog) : base(pProcedureLog)
+        {
+        }
+
+        /// <summary>Conhecimentos incluídos com o tipo de inclusão informado, a partir da data, que aguardam a troca do número provisório pelo definitivo.</summary>
+        public IEnumerable<conhecimento> BuscarCTePorTipoInclusaoTrocarNumero(int pTipoInclusao, DateTime pDtInicio)
+        {
+            throw new NotImplementedException("issue 5");
+        }
+
+        /// <summary>Conhecimento de subcontratação ligado à chave de acesso do CT-e do contratante.</summary>
+        public conhecimento BuscarCTeSubContratacao(string pChaveAcessoCTe)
+        {
+            throw new NotImplementedException("issue 7");
+        }
+    }
+}

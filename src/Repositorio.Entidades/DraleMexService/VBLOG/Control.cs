@@ -1,0 +1,8 @@
+namespace Repositorio.Entidades.DraleMexService.VBLOG
+{
+    public class Control
+    {
+        public int tpRet { get; set; }
+        public string NSU { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Repositorio.Entidades.DraleMexService.VBLOG
+{
+    public class ControlNFe
+    {
+        public int tpRet { get; set; }
+        public string chaveNFe { get; set; }
+    }
+}

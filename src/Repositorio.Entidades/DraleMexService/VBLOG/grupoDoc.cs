@@ -1,0 +1,9 @@
+using System.Xml;
+
+namespace Repositorio.Entidades.DraleMexService.VBLOG
+{
+    public class grupoDoc
+    {
+        public XmlDocument xXMLCTe { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Repositorio.Entidades.Funcoes
+{
+    public class fnc_busca_faturas_documentos
+    {
+    }
+}

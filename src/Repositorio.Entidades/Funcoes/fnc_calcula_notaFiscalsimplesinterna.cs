@@ -1,0 +1,6 @@
+namespace Repositorio.Entidades.Funcoes
+{
+    public class fnc_calcula_notaFiscalsimplesinterna
+    {
+    }
+}

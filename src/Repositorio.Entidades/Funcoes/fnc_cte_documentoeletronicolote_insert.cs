@@ -1,0 +1,6 @@
+namespace Repositorio.Entidades.Funcoes
+{
+    public class fnc_cte_documentoeletronicolote_insert
+    {
+    }
+}

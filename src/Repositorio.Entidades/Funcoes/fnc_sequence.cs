@@ -1,0 +1,7 @@
+namespace Repositorio.Entidades.Funcoes
+{
+    public class fnc_sequence
+    {
+        public long sequencia { get; set; }
+    }
+}

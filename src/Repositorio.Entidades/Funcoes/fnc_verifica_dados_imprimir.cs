@@ -1,0 +1,7 @@
+namespace Repositorio.Entidades.Funcoes
+{
+    public class fnc_verifica_dados_imprimir
+    {
+        public string mensagem { get; set; }
+    }
+}

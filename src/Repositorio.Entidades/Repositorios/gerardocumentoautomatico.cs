@@ -1,0 +1,23 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace Repositorio.Entidades.Repositorios
+{
+    /// <summary>Pedido de geração automática de documento.</summary>
+    public class gerardocumentoautomatico
+    {
+        [Key, Column(Order = 1)]
+        public long sequencia { get; set; }
+
+        public int tipodocumento { get; set; }
+        public int grupo { get; set; }
+        public int empresa { get; set; }
+        public int filial { get; set; }
+        public int unidade { get; set; }
+        public int? diferenciadornumero { get; set; }
+        public int? serie { get; set; }
+        public int? numero { get; set; }
+        public int? agrupador { get; set; }
+        public int usuariocodigoemissor { get; set; }
+    }
+}
