@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Setup, build, tests and start of the Repositorio services.
-#   bash run.sh test         install what is missing, start PostgreSQL and the local servers, build, run the tests
+#   bash run.sh test [xunit options]   install what is missing, start PostgreSQL and the local servers, build, run the tests
+#                            (e.g. -class Repositorio.Services.Tests.DadosTests to run one class)
 #   bash run.sh start NAME   the same setup, then run service NAME in the foreground (Ctrl+C stops it)
 # Everything this script starts is stopped by it, by process id, when it ends.
 set -euo pipefail
@@ -40,6 +41,7 @@ pg_bin() {
 install_missing() {
     local need=()
     command -v mono >/dev/null 2>&1 || need+=(mono-complete)
+    command -v curl >/dev/null 2>&1 || need+=(curl)
     [ -n "$(pg_bin)" ] || need+=(postgresql-15)
     /usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null || need+=(python3-pyftpdlib)
     if [ ${#need[@]} -gt 0 ]; then
@@ -83,6 +85,20 @@ build() {
     set_ports src/bin/$CONF/net48/Repositorio.Services.exe.config
 }
 
+start_stubs() {
+    mkdir -p "$WORK/stubdados"
+    dotnet build stubs/Stubs.csproj -c $CONF -nologo -v q -clp:ErrorsOnly >/dev/null
+    mono stubs/bin/$CONF/net48/Stubs.exe "$STUBPORT" "Host=127.0.0.1;Port=$PGPORT;Database=repositorio;Username=postgres" "$WORK/stubdados" >"$WORK/stubs.log" 2>&1 &
+    PIDS+=($!)
+    local i
+    for i in $(seq 50); do
+        curl -s -o /dev/null "http://127.0.0.1:$STUBPORT/" && break
+        sleep 0.2
+    done
+    export STUB_DADOS=$WORK/stubdados
+    log "stand-in servers on 127.0.0.1:$STUBPORT (log $WORK/stubs.log)"
+}
+
 start_ftp() {
     mkdir -p "$WORK/ftp"
     /usr/bin/python3 -m pyftpdlib -i 127.0.0.1 -p "$FTPPORT" -w -d "$WORK/ftp" >"$WORK/ftp.log" 2>&1 &
@@ -94,6 +110,7 @@ setup() {
     install_missing
     start_postgres
     build
+    start_stubs
     start_ftp
     export MONO_EVENTLOG_TYPE=local:$WORK/eventlog PGPORT STUBPORT
 }
@@ -106,7 +123,7 @@ case "$MODE" in
         set_ports "$out/Repositorio.Services.Tests.dll.config"
         nuget=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
         log "running the tests"
-        mono "$nuget/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$out/Repositorio.Services.Tests.dll" -parallel none -noshadow
+        mono "$nuget/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" "$out/Repositorio.Services.Tests.dll" -parallel none -noshadow "${@:2}"
         ;;
     start)
         [ -n "$NAME" ] || { echo "usage: bash run.sh start NAME" >&2; exit 2; }
