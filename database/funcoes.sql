@@ -22,3 +22,14 @@ BEGIN
     RETURNING c.ultimasequencia;
 END;
 $$ LANGUAGE plpgsql;
+
+-- issue 8: DocumentoEletronico
+-- Mensagem de retorno da administradora de PEF seguida da explicação do código (pef_mensagemauxiliar), quando houver.
+CREATE OR REPLACE FUNCTION fnc_pef_mensagemauxiliar(padministradorapef integer, pcodigomensagem varchar, pmensagem text)
+RETURNS TABLE (mensagem text) AS $$
+BEGIN
+    RETURN QUERY
+    SELECT concat_ws(E'\n', pmensagem, (SELECT a.mensagemauxiliar FROM pef_mensagemauxiliar a
+                                        WHERE a.administradorapef = padministradorapef AND a.codigomensagem = pcodigomensagem));
+END;
+$$ LANGUAGE plpgsql;

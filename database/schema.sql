@@ -190,7 +190,7 @@ CREATE TABLE conhecimento (
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 
--- Lote de documentos eletrônicos enviado à SEFAZ pelo EDIWS.
+-- Lote de documentos eletrônicos enviado à SEFAZ pelo EDIWS; situacao 1 = a enviar, 2 = enviado (recibo), 3 = processado.
 CREATE TABLE documentoeletronicolote (
     grupo integer NOT NULL,
     empresa integer NOT NULL,
@@ -202,10 +202,11 @@ CREATE TABLE documentoeletronicolote (
     situacao integer NOT NULL,
     numeroreciboentrega bigint,
     usuario integer,
+    qtdtentativatransmissao integer NOT NULL DEFAULT 0,
     PRIMARY KEY (grupo, empresa, uf, tipodocumento, numerolote)
 );
 
--- Documento de um lote de documentos eletrônicos e a resposta da SEFAZ para ele.
+-- Documento de um lote de documentos eletrônicos e a resposta da SEFAZ para ele; situacao 1 = a enviar, 2 = enviado, 3 = autorizado.
 CREATE TABLE documentoeletronicolote_documento (
     grupo integer NOT NULL,
     empresa integer NOT NULL,
@@ -221,6 +222,7 @@ CREATE TABLE documentoeletronicolote_documento (
     seriedocumento integer,
     numerosequenciadocumento bigint,
     cnpjcpfcodigoemissordocumento varchar(20),
+    qtdtentativatransmissao integer NOT NULL DEFAULT 0,
     PRIMARY KEY (grupo, empresa, uf, tipodocumento, numerolote, chaveacesso)
 );
 
@@ -362,10 +364,12 @@ CREATE TABLE gerardocumentoautomatico_valepedagio (
     PRIMARY KEY (sequencia, grupo, empresa, filial, unidade, diferenciadorsequencia, sequenciadocumento)
 );
 
--- Gerenciamento de risco de uma viagem.
+-- Gerenciamento de risco de uma viagem; cancelarautomaticamente 1 = a cancelar, 2 = cancelado, 3 = erro.
 CREATE TABLE gerenciamentorisco (
     sequencia bigint NOT NULL,
     dtcancelamento timestamp,
+    cancelarautomaticamente integer NOT NULL DEFAULT 0,
+    justificativacancelamento varchar(255),
     grupodocumentoorigem integer,
     empresadocumentoorigem integer,
     filialdocumentoorigem integer,
@@ -545,13 +549,24 @@ CREATE TABLE notafiscalsimples_item (
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadorsequencia, sequencia, sequenciaitem)
 );
 
--- Pagamento eletrônico de frete (PEF), tipodocumento 133.
+-- Pagamento eletrônico de frete (PEF), tipodocumento 133; cancelarautomaticamente 1 = a cancelar, 2 = cancelado, 3 = erro.
 CREATE TABLE pagamentoeletronicofrete (
     grupo integer NOT NULL,
     empresa integer NOT NULL,
     sequencia integer NOT NULL,
     administradorapef integer NOT NULL,
+    cancelarautomaticamente integer NOT NULL DEFAULT 0,
+    justificativacancelamento varchar(255),
+    dtcancelamento timestamp,
     PRIMARY KEY (grupo, empresa, sequencia)
+);
+
+-- Explicação de um código de mensagem da administradora de PEF (fnc_pef_mensagemauxiliar).
+CREATE TABLE pef_mensagemauxiliar (
+    administradorapef integer NOT NULL,
+    codigomensagem varchar(20) NOT NULL,
+    mensagemauxiliar text NOT NULL,
+    PRIMARY KEY (administradorapef, codigomensagem)
 );
 
 -- Centro de custo habilitado para uma conta reduzida do plano de contas.

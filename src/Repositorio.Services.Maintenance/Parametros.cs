@@ -117,6 +117,15 @@ namespace Repositorio.Services.Maintenance
         public int TempoPadraoAverbacao { get; set; } = 1;
         public bool DownloadXMLChaveAcesso { get; set; }
         public int TempoPadraoDownloadXML { get; set; } = 1;
+        public bool processarLote { get; set; }
+        public bool processarRetornoEnvioLote { get; set; }
+        public bool SincronizarLoteDocumento { get; set; }
+        public bool processarValePedagio { get; set; }
+        public bool processarCancelamentoPEF { get; set; }
+        public bool processarCancelamentoGerenciamentoRisco { get; set; }
+        public int TempoPadraoProcessamento { get; set; } = 1;
+        /// <summary>1 = minutos, senão segundos.</summary>
+        public int TipoIntervaloProcessamento { get; set; } = 1;
 
         public Pelvivio_E(string pEventoWindowsLog, string pEventoWindowsFonte, Contexto pContexto)
             : base(enuCodigoServico.Pelvivio_E, pEventoWindowsLog, pEventoWindowsFonte, pContexto)

@@ -26,5 +26,6 @@ namespace Repositorio.Entidades.Repositorios
         public int situacao { get; set; }
         public long? numeroreciboentrega { get; set; }
         public int? usuario { get; set; }
+        public int qtdtentativatransmissao { get; set; }
     }
 }

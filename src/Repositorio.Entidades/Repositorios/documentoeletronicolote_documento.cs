@@ -32,5 +32,6 @@ namespace Repositorio.Entidades.Repositorios
         public int? seriedocumento { get; set; }
         public long? numerosequenciadocumento { get; set; }
         public string cnpjcpfcodigoemissordocumento { get; set; }
+        public int qtdtentativatransmissao { get; set; }
     }
 }

@@ -11,6 +11,8 @@ namespace Repositorio.Entidades.Repositorios
         public long sequencia { get; set; }
 
         public DateTime? dtcancelamento { get; set; }
+        public int cancelarautomaticamente { get; set; }
+        public string justificativacancelamento { get; set; }
         public int? grupodocumentoorigem { get; set; }
         public int? empresadocumentoorigem { get; set; }
         public int? filialdocumentoorigem { get; set; }

@@ -16,5 +16,7 @@ namespace Repositorio.Entidades.Repositorios
         public int sequencia { get; set; }
 
         public int administradorapef { get; set; }
+        public int cancelarautomaticamente { get; set; }
+        public string justificativacancelamento { get; set; }
     }
 }

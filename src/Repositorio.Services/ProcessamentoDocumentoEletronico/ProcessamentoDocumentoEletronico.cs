@@ -49,9 +49,276 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             public string mensagem { get; set; }
         }
 
+        private const int QtdMaximaTentativas = 3;
+
         public void ExecutarProcedimento()
         {
-            throw new NotImplementedException("issue 8");
+            try
+            {
+                using (Transacao transacao = new Transacao())
+                {
+                    LogIncluir plog = null;
+                    try
+                    {
+                        plog = new LogIncluir(enuCodigoServico.Pelvivio_E, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                        transacao.SetProcedureLog(plog.GravaLog);
+
+                        if (ParametroSistema == null)
+                        {
+                            ParametroSistema = new Maintenance.Pelvivio_E(EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                            dtHoraCarregamentoParametro = DateTime.Now;
+                        }
+                        else if ((DateTime.Now - dtHoraCarregamentoParametro) >= new TimeSpan(0, ParametroSistema.TempoPadraoParametrosRecarregar, 0))
+                        {
+                            ParametroSistema.CarregarParametros(transacao.getContext());
+                            dtHoraCarregamentoParametro = DateTime.Now;
+                        }
+
+                        //Atualizar a última execução do serviço windows na tabela gerenciamentoservico
+                        new Repositorio.DAL.Funcoes.fnc_gerenciamentoservico_atualizarultimaexecucaoFuncao(transacao.getContext()).Executar(ParametroSistema.CodigoServico, null);
+
+                        cUrlWebService = ParametroSistema.EDIWS_RaizUrl;
+                        if (!cUrlWebService.EndsWith("/"))
+                        {
+                            cUrlWebService += "/";
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimento_ErroCarregarParametros", ex, true, EventoWindowsLog, EventoWindowsFonte);
+                    }
+
+                    //Verifica Threads Executados e libera tudo que não estiver em execução
+                    RemoveThreadLista(plog);
+
+                    if (ParametroSistema.processarLote || ParametroSistema.processarRetornoEnvioLote)
+                    {
+                        IniciarThread("LoteDocumentoEletronico", () => ThreadProcessamento(ExecutarProcedimentoLote, () => ParametroSistema.processarLote || ParametroSistema.processarRetornoEnvioLote), plog);
+                    }
+
+                    if (ParametroSistema.SincronizarLoteDocumento)
+                    {
+                        IniciarThread("SincronizarLoteDocumento", () => ThreadProcessamento(ExecutarProcedimentoSincronizarLoteDocumento, () => ParametroSistema.SincronizarLoteDocumento), plog);
+                    }
+
+                    if (ParametroSistema.processarAverbacaoCTe || ParametroSistema.processarAverbacaoNFS || ParametroSistema.processarAverbacaoMDFe || ParametroSistema.processarAverbacaoColeta || ParametroSistema.processarAverbacaoRecibo)
+                    {
+                        IniciarThread("Averbacao", ExecutarProcedimentoAverbacao, plog);
+                    }
+
+                    if (ParametroSistema.DownloadXMLChaveAcesso)
+                    {
+                        IniciarThread("DownloadXML", ThreadDownloadXML, plog);
+                    }
+
+                    if (ParametroSistema.processarValePedagio)
+                    {
+                        IniciarThread("ValePedagio", () => ThreadProcessamento(ExecutarProcedimentoValePedagio, () => ParametroSistema.processarValePedagio), plog);
+                    }
+
+                    if (ParametroSistema.processarCancelamentoPEF)
+                    {
+                        IniciarThread("CancelamentoPEF", () => ThreadProcessamento(ExecutarProcedimentoCancelamentoPEF, () => ParametroSistema.processarCancelamentoPEF), plog);
+                    }
+
+                    if (ParametroSistema.processarCancelamentoGerenciamentoRisco)
+                    {
+                        IniciarThread("CancelamentoGerenciamentoRisco", () => ThreadProcessamento(ExecutarProcedimentoCancelamentoGerenciamentoRisco, () => ParametroSistema.processarCancelamentoGerenciamentoRisco), plog);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
+            }
+        }
+
+        private void IniciarThread(string pProcesso, ThreadStart pRotina, LogIncluir plog)
+        {
+            if (ControleExecucaoThread.Where(x => x.processo == pProcesso && x.controle == pProcesso).FirstOrDefault() == null)
+            {
+                var controle = new ControleEmissao();
+                controle.processo = pProcesso;
+                controle.controle = pProcesso;
+                controle.dtexecucao = DateTime.Now;
+                controle.thrd = new Thread(pRotina);
+                controle.thrd.Start();
+                ControleExecucaoThread.Add(controle);
+                plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", controle.processo, controle.controle, null, null, null, null, null, null, null, null, "ADICIONADO");
+            }
+        }
+
+        /// <summary>Laço de uma rotina (como ThreadDownloadXML): executa, e enquanto o parâmetro a habilitar espera o intervalo e repete.</summary>
+        private void ThreadProcessamento(Action<Transacao, LogIncluir> pRotina, Func<bool> pHabilitado)
+        {
+            try
+            {
+                while (bNonStop)
+                {
+                    using (Transacao trans = new Transacao())
+                    {
+                        LogIncluir log = new LogIncluir(enuCodigoServico.Pelvivio_E, EventoWindowsLog, EventoWindowsFonte, trans.getContext());
+                        trans.SetProcedureLog(log.GravaLog);
+
+                        pRotina(trans, log);
+                    }
+
+                    if (!pHabilitado())
+                        break;
+                    else if (bNonStop)
+                        Thread.Sleep(BuscaTempoPadrao(ParametroSistema.TempoPadraoProcessamento, ParametroSistema.TipoIntervaloProcessamento));
+                }
+            }
+            catch (Exception ex)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
+            }
+        }
+
+        private empresa_configuracao BuscarEmpresaConfiguracao(int pGrupo, int pEmpresa, string pRotina, Transacao pTransacao, LogIncluir plog)
+        {
+            var empresaConfiguracao = new empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pGrupo, pEmpresa);
+            if (empresaConfiguracao == null)
+            {
+                string mensagem = string.Format("Grupo: {0}, Empresa: {1} não possui configuração definida.", pGrupo, pEmpresa);
+                plog.GravarLog(enuTipoLog.Error, ToString() + "." + pRotina, mensagem, null, null, pGrupo, pEmpresa, null, null, null, null, null, null, null);
+            }
+            return empresaConfiguracao;
+        }
+
+        /// <summary>Lotes a enviar (situação 1; MDF-e só sem anterior em aberto) e lotes enviados aguardando o retorno (situação 2), até o limite de tentativas.</summary>
+        private void ExecutarProcedimentoLote(Transacao pTransacao, LogIncluir plog)
+        {
+            List<documentoeletronicolote> lstLote;
+            using (documentoeletronicoloteRepositorio repLote = new documentoeletronicoloteRepositorio(pTransacao.getContext()))
+            {
+                lstLote = repLote.Get(x => x.qtdtentativatransmissao < QtdMaximaTentativas
+                                        && ((ParametroSistema.processarLote && x.situacao == 1) || (ParametroSistema.processarRetornoEnvioLote && x.situacao == 2)))
+                                 .OrderBy(x => x.numerolote).ToList();
+            }
+
+            foreach (documentoeletronicolote docEleLote in lstLote)
+            {
+                try
+                {
+                    if (docEleLote.situacao == 1)
+                    {
+                        if (docEleLote.tipodocumento == (int)enumTipoDocumento.MDFe && !EncerrarMDFeAnteriorEmAberto(docEleLote, pTransacao, plog))
+                        {
+                            continue;
+                        }
+                        processarLote(docEleLote, pTransacao, plog);
+                    }
+                    else
+                    {
+                        var empresaConfiguracao = BuscarEmpresaConfiguracao(docEleLote.grupo, docEleLote.empresa, "ExecutarProcedimentoLote", pTransacao, plog);
+                        if (empresaConfiguracao != null)
+                        {
+                            processarRetornoEnvioLote(docEleLote, empresaConfiguracao, pTransacao, plog);
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoLote", null, null, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, null, docEleLote.tipodocumento, docEleLote.numerolote, docEleLote.uf, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
+                }
+            }
+        }
+
+        /// <summary>Documentos de lote enviados que ainda aguardam a situação final (situação 2), até o limite de tentativas.</summary>
+        private void ExecutarProcedimentoSincronizarLoteDocumento(Transacao pTransacao, LogIncluir plog)
+        {
+            List<documentoeletronicolote_documento> lstDocumento;
+            using (documentoeletronicolote_documentoRepositorio repDocumento = new documentoeletronicolote_documentoRepositorio(pTransacao.getContext()))
+            {
+                lstDocumento = repDocumento.Get(x => x.situacao == 2 && x.qtdtentativatransmissao < QtdMaximaTentativas).ToList();
+            }
+
+            foreach (var item in lstDocumento.GroupBy(x => new { x.grupo, x.empresa }))
+            {
+                var empresaConfiguracao = BuscarEmpresaConfiguracao(item.Key.grupo, item.Key.empresa, "ExecutarProcedimentoSincronizarLoteDocumento", pTransacao, plog);
+                if (empresaConfiguracao != null)
+                {
+                    foreach (documentoeletronicolote_documento docEleLoteDoc in item)
+                    {
+                        SincronizarLoteDocumento(docEleLoteDoc, empresaConfiguracao, pTransacao, plog);
+                    }
+                }
+            }
+        }
+
+        /// <summary>Vales-pedágio pendentes (situação 1): uma thread por grupo.empresa.filial.</summary>
+        private void ExecutarProcedimentoValePedagio(Transacao pTransacao, LogIncluir plog)
+        {
+            //verifica threads em execução
+            RemoveThreadListaValePedagio(plog);
+
+            List<gerardocumentoautomatico_valepedagio> lstValePedagio;
+            using (gerardocumentoautomatico_valepedagioRepositorio repValePedagio = new gerardocumentoautomatico_valepedagioRepositorio(pTransacao.getContext()))
+            {
+                lstValePedagio = repValePedagio.Get(x => x.situacao == 1 && x.tentativatransmitir < QtdMaximaTentativas).OrderBy(x => x.sequencia).ToList();
+            }
+
+            foreach (var item in lstValePedagio.GroupBy(x => new { x.grupo, x.empresa, x.filial }))
+            {
+                string cGefu = String.Format("{0}.{1}.{2}", item.Key.grupo, item.Key.empresa, item.Key.filial);
+                if (ControleExecucaoThreadValePedagio.Where(x => x.controle == cGefu).FirstOrDefault() == null)
+                {
+                    var lstItem = item.ToList();
+                    var controle = new ControleEmissao();
+                    controle.processo = "ValePedagio";
+                    controle.controle = cGefu;
+                    controle.dtexecucao = DateTime.Now;
+                    controle.thrd = new Thread(delegate ()
+                    {
+                        using (Transacao transacao = new Transacao())
+                        {
+                            var logIncluir = new LogIncluir(enuCodigoServico.Pelvivio_E, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                            transacao.SetProcedureLog(logIncluir.GravaLog);
+                            ProcessarValePedagio(item.Key.grupo, item.Key.empresa, item.Key.filial, lstItem, transacao, logIncluir);
+                        }
+                    });
+                    controle.thrd.Start();
+                    ControleExecucaoThreadValePedagio.Add(controle);
+                    plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadValePedagio", controle.processo, controle.controle, null, null, null, null, null, null, null, null, "ADICIONADO");
+                }
+            }
+        }
+
+        /// <summary>PEF marcados para cancelar (cancelarautomaticamente 1): cancelado 2, erro 3.</summary>
+        private void ExecutarProcedimentoCancelamentoPEF(Transacao pTransacao, LogIncluir plog)
+        {
+            using (pagamentoeletronicofreteRepositorio repPEF = new pagamentoeletronicofreteRepositorio(pTransacao.getContext()))
+            {
+                foreach (pagamentoeletronicofrete pef in repPEF.Get(x => x.cancelarautomaticamente == 1).ToList())
+                {
+                    var empresaConfiguracao = BuscarEmpresaConfiguracao(pef.grupo, pef.empresa, "ExecutarProcedimentoCancelamentoPEF", pTransacao, plog);
+                    bool erro = empresaConfiguracao == null
+                        || processarCancelamentoPEF(empresaConfiguracao, pef.grupo, pef.empresa, pef.sequencia, pef.administradorapef, pef.justificativacancelamento, pTransacao, plog).erro;
+
+                    pef.cancelarautomaticamente = erro ? 3 : 2;
+                    repPEF.Atualizar(pef, "cancelarautomaticamente");
+                    repPEF.SaveAll();
+                }
+            }
+        }
+
+        /// <summary>Gerenciamentos de risco marcados para cancelar (cancelarautomaticamente 1): cancelado 2, erro 3.</summary>
+        private void ExecutarProcedimentoCancelamentoGerenciamentoRisco(Transacao pTransacao, LogIncluir plog)
+        {
+            using (gerenciamentoriscoRepositorio repGR = new gerenciamentoriscoRepositorio(pTransacao.getContext()))
+            {
+                foreach (gerenciamentorisco gr in repGR.Get(x => x.cancelarautomaticamente == 1).ToList())
+                {
+                    var empresaConfiguracao = BuscarEmpresaConfiguracao(gr.grupodocumentoorigem ?? 0, gr.empresadocumentoorigem ?? 0, "ExecutarProcedimentoCancelamentoGerenciamentoRisco", pTransacao, plog);
+                    bool erro = empresaConfiguracao == null
+                        || processarCancelamentoGerenciamentoRisco(empresaConfiguracao, gr.sequencia, gr.justificativacancelamento, pTransacao, plog).erro;
+
+                    gr.cancelarautomaticamente = erro ? 3 : 2;
+                    repGR.Atualizar(gr, "cancelarautomaticamente");
+                    repGR.SaveAll();
+                }
+            }
         }
 
         private void PreencherAverbacao(int pGrupo, int pEmpresa, int pFilialDocumento, List<long> pSequencias)
@@ -59,19 +326,90 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             throw new NotImplementedException("issue 8");
         }
 
+        /// <summary>Predicado da lista de averbação: um controle cuja thread ainda executa impede que outra seja iniciada.</summary>
         private bool DesativaControle(ControleEmissao pControle)
         {
-            throw new NotImplementedException("issue 8");
+            return pControle.thrd != null && pControle.thrd.IsAlive;
         }
 
         private void RemoveThreadListaAverbacao(LogIncluir plog)
         {
-            throw new NotImplementedException("issue 8");
+            try
+            {
+                foreach (ControleEmissao ctl in ControleExecucaoThreadAverbacao.ToList())
+                {
+                    if (ctl.thrd.IsAlive == false)
+                    {
+                        if (plog != null)
+                        {
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadAverbacao", ctl.processo, ctl.controle, null, null, null, null, null, null, null, null, "REMOVIDO");
+                        }
+                        ControleExecucaoThreadAverbacao.Remove(ctl);
+                    }
+                    else if (!bNonStop)
+                    {
+                        ctl.thrd.Join();
+                        ControleExecucaoThreadAverbacao.Remove(ctl);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (plog != null)
+                {
+                    plog.GravarLog(enuTipoLog.Error, "ControleExecucaoThreadAverbacao", null, null, null, null, null, null, null, null, null, null, null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
+                }
+            }
         }
 
+        /// <summary>
+        /// Conta as tentativas com erro do lote ou do documento (qtdtentativatransmissao); um processamento sem erro zera a contagem.
+        /// Ao chegar ao limite (3, como nas averbações e nos vales-pedágio) o lote ou documento não é mais processado.
+        /// </summary>
         private void RegistraQtdDeTentativas(bool pErro, Transacao pTransacao, LogIncluir plog, documentoeletronicolote pDocumentoEletronicoLote, documentoeletronicolote_documento pDocumentoEletronicoLoteDocumento = null)
         {
-            throw new NotImplementedException("issue 8");
+            try
+            {
+                if (pDocumentoEletronicoLote != null)
+                {
+                    using (documentoeletronicoloteRepositorio repLote = new documentoeletronicoloteRepositorio(pTransacao.getContext()))
+                    {
+                        var lote = repLote.Find(pDocumentoEletronicoLote.grupo, pDocumentoEletronicoLote.empresa, pDocumentoEletronicoLote.uf, pDocumentoEletronicoLote.tipodocumento, pDocumentoEletronicoLote.numerolote);
+                        if (lote != null && (pErro || lote.qtdtentativatransmissao != 0))
+                        {
+                            lote.qtdtentativatransmissao = pErro ? lote.qtdtentativatransmissao + 1 : 0;
+                            repLote.Atualizar(lote, "qtdtentativatransmissao");
+                            repLote.SaveAll();
+                            if (lote.qtdtentativatransmissao >= QtdMaximaTentativas)
+                            {
+                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".RegistraQtdDeTentativas", string.Format("Lote {0} atingiu o limite de {1} tentativas e não será mais processado.", lote.numerolote, QtdMaximaTentativas), null, 158, lote.grupo, lote.empresa, lote.filial, lote.unidade, null, lote.tipodocumento, lote.numerolote, lote.uf, null);
+                            }
+                        }
+                    }
+                }
+
+                if (pDocumentoEletronicoLoteDocumento != null)
+                {
+                    using (documentoeletronicolote_documentoRepositorio repDocumento = new documentoeletronicolote_documentoRepositorio(pTransacao.getContext()))
+                    {
+                        var documento = repDocumento.Find(pDocumentoEletronicoLoteDocumento.grupo, pDocumentoEletronicoLoteDocumento.empresa, pDocumentoEletronicoLoteDocumento.uf, pDocumentoEletronicoLoteDocumento.tipodocumento, pDocumentoEletronicoLoteDocumento.numerolote, pDocumentoEletronicoLoteDocumento.chaveacesso);
+                        if (documento != null && (pErro || documento.qtdtentativatransmissao != 0))
+                        {
+                            documento.qtdtentativatransmissao = pErro ? documento.qtdtentativatransmissao + 1 : 0;
+                            repDocumento.Atualizar(documento, "qtdtentativatransmissao");
+                            repDocumento.SaveAll();
+                            if (documento.qtdtentativatransmissao >= QtdMaximaTentativas)
+                            {
+                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".RegistraQtdDeTentativas", string.Format("Documento {0} atingiu o limite de {1} tentativas e não será mais processado.", documento.chaveacesso, QtdMaximaTentativas), null, documento.tipodocumento, documento.grupo, documento.empresa, documento.filialdocumento, documento.unidadedocumento, documento.diferenciadornumerodocumento, documento.seriedocumento, documento.numerosequenciadocumento, documento.cnpjcpfcodigoemissordocumento);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".RegistraQtdDeTentativas", null, null, null, null, null, null, null, null, null, null, null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
+            }
         }
 
         private void ExecutarProcedimentoAverbacao()
