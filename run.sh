@@ -112,7 +112,8 @@ setup() {
     build
     start_stubs
     start_ftp
-    export MONO_EVENTLOG_TYPE=local:$WORK/eventlog PGPORT STUBPORT
+    # the services write the Windows event log as files in eventlog/ (Mono), kept after the run
+    export MONO_EVENTLOG_TYPE=local:$ROOT/eventlog PGPORT STUBPORT
 }
 
 case "$MODE" in
