@@ -102,6 +102,17 @@ CREATE TABLE agendamentodelecaoregistro (
     PRIMARY KEY (sequencia)
 );
 
+-- Condições extras de um agendamento de limpeza: "campo operador valor", unidas por AND
+-- (fnc_agendamentodelecaoregistro_montarcondicao).
+CREATE TABLE agendamentodelecaoregistro_condicao (
+    sequencia bigint NOT NULL,
+    item integer NOT NULL,
+    campo varchar(100) NOT NULL,
+    operador varchar(20) NOT NULL,
+    valor text NOT NULL,
+    PRIMARY KEY (sequencia, item)
+);
+
 -- Arquivo a sincronizar com o armazenamento do DratevioIWS.
 CREATE TABLE armazenamentosincronizacao (
     id bigint NOT NULL,

@@ -187,6 +187,7 @@ namespace Repositorio.Services.PelvivioCleanService
                     {
                         sMsg = string.Format("Ocorre um erro ao montar a condição para o agendamento de sequencia {0}, retorno: {1}.", pAgendamento.sequencia, condicao.mensagem);
                         plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarDeletarRegistro", sMsg, pCodAgendamentoDelecaoRegistro: pAgendamento.sequencia);
+                        semregistroexcluido = true;
                     }
                     else
                     {

@@ -1,5 +1,5 @@
-using System;
 using System.Linq;
+using Repositorio.DAL.Contexto;
 using Repositorio.Entidades.Funcoes;
 using Ctx = Repositorio.DAL.Contexto.Contexto;
 
@@ -14,22 +14,25 @@ namespace Repositorio.DAL.Funcoes
 
         public fnc_delecaodinamica_registro Executar(string pNomeTabela, string pCampoDataFiltro, int pQtdDiaPermanece, int pQtdDelecaoRegistro, string pCondicao, bool pExecutar)
         {
-            return Chamar("fnc_delecaodinamica_registro", pNomeTabela, pCampoDataFiltro, pQtdDiaPermanece, pQtdDelecaoRegistro, pCondicao, pExecutar).FirstOrDefault();
+            // o chamador já dobra as aspas da condição: ela entra no literal como veio
+            return ExecuteProc("fnc_delecaodinamica_registro", Mapeador.Literal(pNomeTabela), Mapeador.Literal(pCampoDataFiltro), Mapeador.Literal(pQtdDiaPermanece),
+                Mapeador.Literal(pQtdDelecaoRegistro), pCondicao == null ? "NULL" : "'" + pCondicao + "'", Mapeador.Literal(pExecutar)).FirstOrDefault();
         }
 
+        // VACUUM não roda dentro de um bloco de transação: vai na conexão do contexto, onde o chamador não abre transação
         public void ExecutarVacuumANALYZE(string pNomeTabela)
         {
-            throw new NotImplementedException("issue 4");
+            oContexto.ExecutarComando("VACUUM ANALYZE " + pNomeTabela);
         }
 
         public void ExecutarVacuumFULL(string pNomeTabela)
         {
-            throw new NotImplementedException("issue 4");
+            oContexto.ExecutarComando("VACUUM FULL " + pNomeTabela);
         }
 
         public void ExecutarREINDEX(string pNomeTabela)
         {
-            throw new NotImplementedException("issue 4");
+            oContexto.ExecutarComando("REINDEX TABLE " + pNomeTabela);
         }
     }
 }
