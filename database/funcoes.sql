@@ -22,3 +22,224 @@ BEGIN
     RETURNING c.ultimasequencia;
 END;
 $$ LANGUAGE plpgsql;
+
+-- issue 9: GerarDocumentoAutomatico
+
+-- Gera o manifesto (tipodocumento 23) na filial/unidade do manifesto a partir da coleta informada ou, com
+-- diferenciadornumero/serie/numero 0 (pedido agrupador), das coletas ligadas ao pedido psequencia; série, diferenciador
+-- e número como os parâmetros da unidade para o manifesto e fnc_sequence. Com pagamento eletrônico de frete na coleta
+-- gera também o afretamento (do proprietário do veículo) e pede a busca do valor do vale pedágio pela administradora.
+-- Marca as coletas com o manifesto e o pedido (gerardocumentoautomatico) como gerado (2) ou com erro (3), com a mensagem.
+-- Um erro não grava nada e volta em erro/mensagem (e exceptioncontext, se não for uma recusa da própria função).
+CREATE OR REPLACE FUNCTION fnc_gerar_manifesto_apartir_coleta(pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumero integer, pfilialmanifesto integer, punidademanifesto integer,
+    pusuario integer, psequencia bigint)
+RETURNS TABLE (erro boolean, mensagem text, exceptioncontext text, mensagemadvertencia text, mensagemerro text,
+    mensagemadvertenciaafretamento text, mensagemerroafretamento text, buscarpedagioadministradora boolean,
+    categoriaveiculoadministradora integer, grupo integer, empresa integer, filial integer, unidade integer,
+    diferenciadornumero integer, serie integer, numero integer) AS $$
+DECLARE
+    vcoleta coleta%ROWTYPE;
+    vveiculo veiculo%ROWTYPE;
+    vparametro unidade_parametro%ROWTYPE;
+    vnumeroafretamento integer;
+    vcodigoadministradora integer;
+BEGIN
+    erro := false;
+    buscarpedagioadministradora := false;
+    categoriaveiculoadministradora := 0;
+    grupo := pgrupo;
+    empresa := pempresa;
+    filial := pfilialmanifesto;
+    unidade := punidademanifesto;
+    BEGIN
+        SELECT c.* INTO vcoleta FROM coleta c
+         WHERE c.grupo = pgrupo AND c.empresa = pempresa AND c.filial = pfilial AND c.unidade = punidade AND c.numeromanifesto IS NULL
+           AND ((coalesce(pnumero, 0) <> 0 AND c.diferenciadornumero = pdiferenciadornumero AND c.serie = pserie AND c.numero = pnumero)
+             OR (coalesce(pnumero, 0) = 0 AND c.sequenciagerardocumentoautomatico = psequencia))
+         ORDER BY c.numero LIMIT 1;
+        IF NOT FOUND THEN
+            RAISE EXCEPTION 'Coleta %/%/%/%/%/%/% (pedido %) não encontrada ou já manifestada.', pgrupo, pempresa, pfilial, punidade,
+                pdiferenciadornumero, pserie, pnumero, psequencia USING ERRCODE = 'GD001';
+        END IF;
+
+        SELECT v.* INTO vveiculo FROM veiculo v WHERE v.placa = vcoleta.veiculo;
+        IF NOT FOUND THEN
+            RAISE EXCEPTION 'Veículo "%" da coleta % não cadastrado.', coalesce(vcoleta.veiculo, ''), vcoleta.numero USING ERRCODE = 'GD001';
+        END IF;
+
+        SELECT u.* INTO vparametro FROM unidade_parametro u
+         WHERE u.grupo = pgrupo AND u.empresa = pempresa AND u.filial = pfilialmanifesto AND u.unidade = punidademanifesto AND u.tipodocumento = 23;
+        IF NOT FOUND THEN
+            RAISE EXCEPTION 'Grupo - %, Empresa - %, Filial - %, Unidade - % não possui parâmetros do manifesto.', pgrupo, pempresa,
+                pfilialmanifesto, punidademanifesto USING ERRCODE = 'GD001';
+        END IF;
+
+        diferenciadornumero := vparametro.diferenciadornumeropadrao;
+        serie := CASE WHEN vparametro.utilizarseriedistinta = 1 THEN vparametro.seriepadrao ELSE vcoleta.serie END;
+        numero := (SELECT s.sequencia FROM fnc_sequence('manifesto', pgrupo, pempresa, pfilialmanifesto) s);
+
+        IF coalesce(vcoleta.pagamentoeletronicofrete, 0) <> 0 THEN
+            IF vveiculo.proprietario IS NULL THEN
+                mensagemerroafretamento := format('Veículo %s sem proprietário: afretamento não gerado.', vveiculo.placa);
+            ELSE
+                vnumeroafretamento := (SELECT s.sequencia FROM fnc_sequence('afretamento', pgrupo, pempresa, pfilialmanifesto) s);
+                INSERT INTO afretamento (grupo, empresa, filial, unidade, diferenciadornumero, numero, codigousuario, usuarioemissor)
+                VALUES (pgrupo, pempresa, pfilialmanifesto, punidademanifesto, diferenciadornumero, vnumeroafretamento, pusuario, pusuario);
+
+                SELECT p.administradorapef INTO vcodigoadministradora FROM pagamentoeletronicofrete p
+                 WHERE p.grupo = pgrupo AND p.empresa = pempresa AND p.sequencia = vcoleta.administradorapef;
+                IF vcodigoadministradora IS NULL THEN
+                    mensagemadvertenciaafretamento := format('Administradora do pagamento eletrônico de frete %s não encontrada.', coalesce(vcoleta.administradorapef::text, ''));
+                END IF;
+                buscarpedagioadministradora := true;
+                categoriaveiculoadministradora := coalesce(vveiculo.tipoveiculo, 0);
+            END IF;
+        END IF;
+
+        INSERT INTO manifesto (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, codigousuario, cnpjcpfcodigoveiculo,
+            pagamentoeletronicofrete, administradorapef, codigoadministradorapef, trajeto,
+            filialafretamento, unidadeafretamento, diferenciadornumeroafretamento, numeroafretamento)
+        VALUES (pgrupo, pempresa, pfilialmanifesto, punidademanifesto, diferenciadornumero, serie, numero, pusuario, vveiculo.proprietario,
+            vcoleta.pagamentoeletronicofrete, vcoleta.administradorapef, vcodigoadministradora, vcoleta.trajeto,
+            CASE WHEN vnumeroafretamento IS NOT NULL THEN pfilialmanifesto END, CASE WHEN vnumeroafretamento IS NOT NULL THEN punidademanifesto END,
+            CASE WHEN vnumeroafretamento IS NOT NULL THEN diferenciadornumero END, vnumeroafretamento);
+
+        UPDATE coleta c SET filialmanifesto = pfilialmanifesto, unidademanifesto = punidademanifesto,
+               diferenciadornumeromanifesto = fnc_gerar_manifesto_apartir_coleta.diferenciadornumero,
+               seriemanifesto = fnc_gerar_manifesto_apartir_coleta.serie, numeromanifesto = fnc_gerar_manifesto_apartir_coleta.numero
+         WHERE c.grupo = pgrupo AND c.empresa = pempresa AND c.filial = pfilial AND c.unidade = punidade AND c.numeromanifesto IS NULL
+           AND ((coalesce(pnumero, 0) <> 0 AND c.diferenciadornumero = pdiferenciadornumero AND c.serie = pserie AND c.numero = pnumero)
+             OR (coalesce(pnumero, 0) = 0 AND c.sequenciagerardocumentoautomatico = psequencia));
+
+        mensagem := format('Manifesto %s/%s/%s/%s/%s/%s/%s gerado da coleta.', pgrupo, pempresa, pfilialmanifesto, punidademanifesto, diferenciadornumero, serie, numero);
+    EXCEPTION
+        WHEN SQLSTATE 'GD001' THEN
+            erro := true;
+            mensagem := SQLERRM;
+        WHEN OTHERS THEN
+            erro := true;
+            mensagem := SQLERRM;
+            GET STACKED DIAGNOSTICS exceptioncontext = PG_EXCEPTION_CONTEXT;
+    END;
+
+    IF erro THEN
+        diferenciadornumero := 0; serie := 0; numero := 0;
+        mensagemadvertencia := NULL; mensagemerro := NULL; mensagemadvertenciaafretamento := NULL; mensagemerroafretamento := NULL;
+        buscarpedagioadministradora := false;
+    END IF;
+
+    UPDATE gerardocumentoautomatico g SET situacao = CASE WHEN erro THEN 3 ELSE 2 END,
+           mensagem = concat_ws(E'\n', fnc_gerar_manifesto_apartir_coleta.mensagem, mensagemerroafretamento, mensagemadvertenciaafretamento)
+     WHERE g.sequencia = psequencia;
+
+    RETURN NEXT;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Grupo, empresa e filial de quem guardou o XML da chave de acesso (o destinatário, em xmldocumentoeletronico) e a unidade
+-- de importação da nota fiscal de entrada dos parâmetros da manifestação do destinatário (1 sem parâmetro).
+CREATE OR REPLACE FUNCTION fnc_chaveacesso_buscargefu(pchaveacesso varchar)
+RETURNS TABLE (erro boolean, mensagem text, grupo integer, empresa integer, filial integer, unidade integer) AS $$
+BEGIN
+    SELECT x.grupo, x.empresa, x.filial INTO grupo, empresa, filial FROM xmldocumentoeletronico x
+     WHERE x.chaveacesso = pchaveacesso ORDER BY x.sequencia DESC LIMIT 1;
+    IF NOT FOUND THEN
+        erro := true;
+        mensagem := format('Chave de acesso %s não encontrada: grupo, empresa, filial e unidade não determinados.', pchaveacesso);
+        RETURN NEXT;
+        RETURN;
+    END IF;
+    SELECT p.unidadeimportacaonotafiscalentrada INTO unidade FROM manifestacaodestinatario_parametro p
+     WHERE p.grupo = fnc_chaveacesso_buscargefu.grupo AND p.empresa = fnc_chaveacesso_buscargefu.empresa AND p.filial = fnc_chaveacesso_buscargefu.filial;
+    unidade := coalesce(unidade, 1);
+    erro := false;
+    RETURN NEXT;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Ação BUSCAR: gera a nota fiscal de entrada (tipodocumento 1) na grupo/empresa/filial/unidade a partir do XML da NF-e guardado
+-- em xmldocumentoeletronico (série, número, emitente e emissão do XML). Já gerada: erro com a série/número dela. Outro erro:
+-- nada gravado, erro/mensagem/exceptioncontext. psequencia (do item de quem chama) só entra na mensagem.
+CREATE OR REPLACE FUNCTION fnc_dratevioi_notafiscalentrada_buscarxml(pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pchaveacesso varchar, pcodigousuario integer, pacao varchar, psequencia bigint)
+RETURNS TABLE (erro boolean, mensagem text, exceptioncontext text, grupo integer, empresa integer, serie integer, numero integer,
+    cnpjcpfcodigo varchar, dtemissao timestamp) AS $$
+DECLARE
+    vxml xml;
+    vns text[] := ARRAY[ARRAY['n', 'http://www.portalfiscal.inf.br/nfe']];
+BEGIN
+    erro := false;
+    grupo := pgrupo;
+    empresa := pempresa;
+    BEGIN
+        IF pacao IS DISTINCT FROM 'BUSCAR' THEN
+            RAISE EXCEPTION 'Ação % não tratada.', pacao USING ERRCODE = 'GD001';
+        END IF;
+
+        SELECT n.serie, n.numero, n.cnpjcpfcodigoemissor, n.dtemissao INTO serie, numero, cnpjcpfcodigo, dtemissao
+          FROM notafiscalentrada n WHERE n.grupo = pgrupo AND n.empresa = pempresa AND n.chaveacesso = pchaveacesso LIMIT 1;
+        IF FOUND THEN
+            RAISE EXCEPTION 'Nota fiscal de entrada %/% de % da chave de acesso % já gerada.', serie, numero, cnpjcpfcodigo, pchaveacesso USING ERRCODE = 'GD001';
+        END IF;
+
+        SELECT x.conteudoxml::xml INTO vxml FROM xmldocumentoeletronico x
+         WHERE x.chaveacesso = pchaveacesso AND x.conteudoxml IS NOT NULL ORDER BY x.sequencia DESC LIMIT 1;
+        IF vxml IS NULL THEN
+            RAISE EXCEPTION 'XML da chave de acesso % não encontrado.', pchaveacesso USING ERRCODE = 'GD001';
+        END IF;
+
+        serie := ((xpath('//n:infNFe/n:ide/n:serie/text()', vxml, vns))[1])::text::integer;
+        numero := ((xpath('//n:infNFe/n:ide/n:nNF/text()', vxml, vns))[1])::text::integer;
+        cnpjcpfcodigo := coalesce(((xpath('//n:infNFe/n:emit/n:CNPJ/text()', vxml, vns))[1])::text, ((xpath('//n:infNFe/n:emit/n:CPF/text()', vxml, vns))[1])::text);
+        dtemissao := left(coalesce(((xpath('//n:infNFe/n:ide/n:dhEmi/text()', vxml, vns))[1])::text, ((xpath('//n:infNFe/n:ide/n:dEmi/text()', vxml, vns))[1])::text), 19)::timestamp;
+
+        INSERT INTO notafiscalentrada (grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero, chaveacesso, dtemissao, codigousuario)
+        VALUES (pgrupo, pempresa, pfilial, punidade, cnpjcpfcodigo, 0, serie, numero, pchaveacesso, dtemissao, pcodigousuario);
+
+        mensagem := format('Nota fiscal de entrada %s/%s de %s gerada da chave de acesso %s (item %s).', serie, numero, cnpjcpfcodigo, pchaveacesso, psequencia);
+    EXCEPTION
+        WHEN SQLSTATE 'GD001' THEN
+            erro := true;
+            mensagem := SQLERRM;
+        WHEN OTHERS THEN
+            erro := true;
+            mensagem := SQLERRM;
+            GET STACKED DIAGNOSTICS exceptioncontext = PG_EXCEPTION_CONTEXT;
+            serie := NULL; numero := NULL; cnpjcpfcodigo := NULL; dtemissao := NULL;
+    END;
+    RETURN NEXT;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Exclui a nota fiscal de entrada da chave de acesso do item da fila e marca o item como excluído (situacaoexcluir 3).
+CREATE OR REPLACE FUNCTION fnc_xmlemissaonotafiscalentrada_processar_exclusao(pcodigousuario integer, psequencia bigint)
+RETURNS TABLE (erro boolean, mensagem text) AS $$
+DECLARE
+    vchaveacesso varchar;
+    vnota text;
+BEGIN
+    SELECT x.chaveacesso INTO vchaveacesso FROM xmlemissaonotafiscalentrada x WHERE x.sequencia = psequencia;
+    IF NOT FOUND THEN
+        erro := true;
+        mensagem := format('Item %s da fila de notas fiscais de entrada não encontrado.', psequencia);
+        RETURN NEXT;
+        RETURN;
+    END IF;
+
+    DELETE FROM notafiscalentrada n WHERE n.chaveacesso = vchaveacesso
+    RETURNING format('%s/%s de %s', n.serie, n.numero, n.cnpjcpfcodigoemissor) INTO vnota;
+    IF vnota IS NULL THEN
+        erro := true;
+        mensagem := format('Nota fiscal de entrada da chave de acesso %s não encontrada para exclusão.', vchaveacesso);
+        RETURN NEXT;
+        RETURN;
+    END IF;
+
+    erro := false;
+    mensagem := format('Nota fiscal de entrada %s da chave de acesso %s excluída pelo usuário %s.', vnota, vchaveacesso, pcodigousuario);
+    UPDATE xmlemissaonotafiscalentrada x SET situacaoexcluir = 3, mensagem = fnc_xmlemissaonotafiscalentrada_processar_exclusao.mensagem
+     WHERE x.sequencia = psequencia;
+    RETURN NEXT;
+END;
+$$ LANGUAGE plpgsql;

@@ -169,6 +169,29 @@ CREATE TABLE cadastro_vinculo_parametrotipodocumento (
     PRIMARY KEY (grupo, empresa, cnpjcpfcodigo, tipovinculo, tipodocumento)
 );
 
+-- Coleta, tipodocumento 29: veiculo (placa), trajeto e pagamento eletrônico de frete (administradorapef = pagamentoeletronicofrete.sequencia)
+-- levados ao manifesto; o manifesto gerado fica em *manifesto; sequenciagerardocumentoautomatico = pedido agrupador.
+CREATE TABLE coleta (
+    grupo integer NOT NULL,
+    empresa integer NOT NULL,
+    filial integer NOT NULL,
+    unidade integer NOT NULL,
+    diferenciadornumero integer NOT NULL,
+    serie integer NOT NULL,
+    numero integer NOT NULL,
+    veiculo varchar(10),
+    trajeto integer,
+    pagamentoeletronicofrete integer,
+    administradorapef integer,
+    sequenciagerardocumentoautomatico bigint,
+    filialmanifesto integer,
+    unidademanifesto integer,
+    diferenciadornumeromanifesto integer,
+    seriemanifesto integer,
+    numeromanifesto integer,
+    PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
+);
+
 -- Conhecimento de transporte (CT-e), tipodocumento 6.
 CREATE TABLE conhecimento (
     grupo integer NOT NULL,
@@ -345,6 +368,10 @@ CREATE TABLE gerardocumentoautomatico (
     numero integer,
     agrupador integer,
     usuariocodigoemissor integer NOT NULL,
+    rotina integer,
+    situacao integer NOT NULL DEFAULT 1,
+    mensagem text,
+    dtinc timestamp NOT NULL DEFAULT now(),
     PRIMARY KEY (sequencia)
 );
 
@@ -408,6 +435,7 @@ CREATE TABLE manifestacaodestinatario (
     sequencia bigint NOT NULL,
     unidade integer,
     chaveacesso varchar(44),
+    dtinc timestamp NOT NULL DEFAULT now(),
     PRIMARY KEY (grupo, empresa, filial, sequencia)
 );
 
@@ -487,6 +515,9 @@ CREATE TABLE notafiscalentrada (
     diferenciadornumero integer NOT NULL,
     serie integer NOT NULL,
     numero integer NOT NULL,
+    chaveacesso varchar(44),
+    dtemissao timestamp,
+    codigousuario integer,
     PRIMARY KEY (grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero)
 );
 

@@ -132,6 +132,11 @@ namespace Repositorio.Services.Maintenance
         public bool HabilitarFilaNotaFiscalEntrada { get; set; }
         public int TempoPadraoProcessamentoFilaNFEntrada { get; set; } = 1;
         public int TempoPadraoProcessamentoWms { get; set; } = 1;
+        public bool HabilitarGerarManifestoColeta { get; set; }
+        public int TempoPadraoProcessamentoManifestoColeta { get; set; } = 1;
+        public bool HabilitarNotaFiscalEntrada { get; set; }
+        public int TempoPadraoProcessamentoNFEntrada { get; set; } = 1;
+        public bool HabilitarNFWMS { get; set; }
 
         public Pelvivio_Doc(string pEventoWindowsLog, string pEventoWindowsFonte, Contexto pContexto)
             : base(enuCodigoServico.Pelvivio_Doc, pEventoWindowsLog, pEventoWindowsFonte, pContexto)

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 
@@ -19,5 +20,10 @@ namespace Repositorio.Entidades.Repositorios
         public int? numero { get; set; }
         public int? agrupador { get; set; }
         public int usuariocodigoemissor { get; set; }
+        /// <summary>Rotina pedida (enuRotinaEmissaoAutomatica).</summary>
+        public int? rotina { get; set; }
+        /// <summary>1 = pendente, 2 = gerado, 3 = erro (gravada pela função da rotina).</summary>
+        public int situacao { get; set; }
+        public DateTime dtinc { get; set; }
     }
 }

@@ -41,7 +41,210 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
         public void ExecutarProcedimento()
         {
-            throw new NotImplementedException("issue 9");
+            LogIncluir plog = null;
+            try
+            {
+                using (var transacao = new Transacao())
+                {
+                    try
+                    {
+                        plog = new LogIncluir(enuCodigoServico.Pelvivio_Doc, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                        transacao.SetProcedureLog(plog.GravaLog);
+
+                        if (ParametroSistema == null)
+                        {
+                            ParametroSistema = new Maintenance.Pelvivio_Doc(EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                            dtHoraCarregamentoParametro = DateTime.Now;
+                        }
+                        else
+                        {
+                            if ((DateTime.Now - dtHoraCarregamentoParametro) >= new TimeSpan(0, ParametroSistema.TempoPadraoParametrosRecarregar, 0))
+                            {
+                                ParametroSistema.CarregarParametros(transacao.getContext());
+                                dtHoraCarregamentoParametro = DateTime.Now;
+                            }
+                        }
+
+                        new fnc_gerenciamentoservico_atualizarultimaexecucaoFuncao(transacao.getContext()).Executar(ParametroSistema.CodigoServico, null);
+
+                        cUrlWebService = ParametroSistema.EDIWS_RaizUrl;
+                        if (cUrlWebService.Substring(cUrlWebService.Length - 1, 1) != "/")
+                        {
+                            cUrlWebService += "/";
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimento_ErroCarregarParametros", ex, true, EventoWindowsLog, EventoWindowsFonte);
+                    }
+
+                    //Verifica Threads Executados e libera tudo que não estiver em execução
+                    this.RemoveThreadLista(plog);
+
+                    if (ParametroSistema.HabilitarGerarManifestoColeta)
+                    {
+                        IniciarThread("ManifestoColeta", "ManifestoColeta", () => ThreadGerarManifestoApartirColeta(), plog);
+                    }
+
+                    if (ParametroSistema.HabilitarNotaFiscalEntrada)
+                    {
+                        using (var rParametro = new manifestacaodestinatario_parametroRepositorio(transacao.getContext()))
+                        {
+                            foreach (var ge in rParametro.GetAll().Select(x => new { x.grupo, x.empresa }).Distinct().ToList())
+                            {
+                                IniciarThread("NotaFiscalEntrada", String.Format("{0}.{1}", ge.grupo, ge.empresa), () => ThreadNotaFiscalEntrada(ge.grupo, ge.empresa), plog);
+                            }
+                        }
+                    }
+
+                    if (ParametroSistema.HabilitarFilaNotaFiscalEntrada)
+                    {
+                        IniciarThread("FilaNotaFiscalEntrada", "FilaNotaFiscalEntrada", () => ThreadNotaFiscalEntradaFilaEmissao(), plog);
+                    }
+
+                    if (ParametroSistema.HabilitarNFWMS)
+                    {
+                        using (var rFilial = new filialRepositorio(transacao.getContext()))
+                        {
+                            foreach (var ge in rFilial.Get(x => x.ativoinativo == 1).Select(x => new { x.grupo, x.empresa }).Distinct().ToList())
+                            {
+                                IniciarThread("NFWMS", String.Format("{0}.{1}", ge.grupo, ge.empresa), () => ThreadNFWMS(ge.grupo, ge.empresa), plog);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
+            }
+        }
+
+        private void IniciarThread(string pProcesso, string pControle, System.Threading.ThreadStart pRotina, LogIncluir plog)
+        {
+            if (ControleExecucaoThread.Where(x => x.processo == pProcesso && x.controle == pControle).FirstOrDefault() == null)
+            {
+                var ThreadList = new ControleEmissao()
+                {
+                    processo = pProcesso,
+                    controle = pControle,
+                    dtexecucao = DateTime.Now,
+                    thrd = new System.Threading.Thread(pRotina)
+                };
+                ThreadList.thrd.Start();
+                this.ControleExecucaoThread.Add(ThreadList);
+                plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+            }
+        }
+
+        public void RemoveThreadLista(LogIncluir plog)
+        {
+            try
+            {
+                foreach (var iModel in ControleExecucaoThread.ToList())
+                {
+                    if (!iModel.thrd.IsAlive)
+                    {
+                        if (plog != null) { plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", iModel.processo, iModel.controle, tipo: "REMOVIDO"); }
+                        this.ControleExecucaoThread.Remove(iModel);
+                        continue;
+                    }
+
+                    if (!bNonStop)
+                    {
+                        if (iModel.thrd.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
+                        {
+                            iModel.thrd.Abort();
+                        }
+                        else
+                        {
+                            iModel.thrd.Join();
+                        }
+                        this.ControleExecucaoThread.Remove(iModel);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (plog != null) { plog.GravarLog(enuTipoLog.Error, "ControleExecucaoThread", erro: ex, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte); }
+            }
+        }
+
+        private void ThreadGerarManifestoApartirColeta()
+        {
+            try
+            {
+                while (bNonStop)
+                {
+                    using (var t = new Transacao())
+                    {
+                        LogIncluir plog = new LogIncluir(enuCodigoServico.Pelvivio_Doc, EventoWindowsLog, EventoWindowsFonte, t.getContext());
+                        t.SetProcedureLog(plog.GravaLog);
+
+                        ProcessarGerarManifestoApartirColeta(t, plog);
+                    }
+
+                    if (!ParametroSistema.HabilitarGerarManifestoColeta)
+                        break;
+
+                    if (bNonStop)
+                        System.Threading.Thread.Sleep(BuscaTempoPadrao(ParametroSistema.TempoPadraoProcessamentoManifestoColeta));
+                }
+            }
+            catch (Exception erro)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, erro);
+            }
+        }
+
+        /// <summary>Pedidos pendentes (situacao 1) da rotina GerarManifesto, incluídos desde DiaAnteriorGerarDocumento, em ordem.</summary>
+        public void ProcessarGerarManifestoApartirColeta(Transacao pTransacao, LogIncluir plog)
+        {
+            try
+            {
+                using (var rGerarDocAut = new gerardocumentoautomaticoRepositorio(pTransacao.getContext()))
+                {
+                    DateTime dtInclusaoFiltro = DateTime.Now.AddDays(-(ParametroSistema.DiaAnteriorGerarDocumento));
+
+                    var lst = rGerarDocAut.Get(x => x.rotina == (int)enuRotinaEmissaoAutomatica.GerarManifesto && x.situacao == 1 && x.dtinc >= dtInclusaoFiltro).OrderBy(x => x.sequencia).ToList();
+
+                    foreach (gerardocumentoautomatico gerardocaut in lst)
+                    {
+                        GerarManifestoApartirColeta(gerardocaut, pTransacao, plog);
+                    }
+                }
+            }
+            catch (Exception err)
+            {
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ProcessarGerarManifestoApartirColeta", err, true, EventoWindowsLog, EventoWindowsFonte);
+            }
+        }
+
+        private void ThreadNotaFiscalEntrada(int pGrupo, int pEmpresa)
+        {
+            try
+            {
+                while (bNonStop)
+                {
+                    using (var t = new Transacao())
+                    {
+                        LogIncluir plog = new LogIncluir(enuCodigoServico.Pelvivio_Doc, EventoWindowsLog, EventoWindowsFonte, t.getContext());
+                        t.SetProcedureLog(plog.GravaLog);
+
+                        ProcessarNotaFiscalEntrada(pGrupo, pEmpresa, t, plog);
+                    }
+
+                    if (!ParametroSistema.HabilitarNotaFiscalEntrada)
+                        break;
+
+                    if (bNonStop)
+                        System.Threading.Thread.Sleep(BuscaTempoPadrao(ParametroSistema.TempoPadraoProcessamentoNFEntrada));
+                }
+            }
+            catch (Exception erro)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, erro);
+            }
         }
 
         private TimeSpan BuscaTempoPadrao(int TempoMinuto)
@@ -62,6 +265,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
         private void ProcessarNFWMS(int pGrupo, int pEmpresa, Transacao pTransacao, LogIncluir plog)
         {
+            //o primeiro commit só traz o nome, a thread por grupo/empresa e TempoPadraoProcessamentoWms: nenhuma tabela nem função diz o que processar
             throw new NotImplementedException("issue 9");
         }
 
