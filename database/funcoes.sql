@@ -83,6 +83,9 @@ BEGIN
     RETURN QUERY SELECT true, vtotal::text, vtotal;
 EXCEPTION WHEN OTHERS THEN
     RETURN QUERY SELECT false, SQLERRM, 0::bigint;
+END;
+$$ LANGUAGE plpgsql;
+
 -- issue 9: GerarDocumentoAutomatico
 
 -- Gera o manifesto (tipodocumento 23) na filial/unidade do manifesto a partir da coleta informada ou, com
