@@ -1,7 +1,5 @@
 using System;
-using System.Configuration;
 using System.Diagnostics;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -14,23 +12,9 @@ namespace Repositorio.Services.Tests
         private static readonly string[] Rotinas = { "processarLote", "processarRetornoEnvioLote", "SincronizarLoteDocumento", "processarAverbacaoCTe", "processarAverbacaoNFS",
             "processarAverbacaoMDFe", "processarAverbacaoColeta", "processarAverbacaoRecibo", "DownloadXMLChaveAcesso", "processarValePedagio", "processarCancelamentoPEF", "processarCancelamentoGerenciamentoRisco" };
 
-        /// <summary>
-        /// Sob o Mono, num AppDomain que não é o principal (o do xunit), a primeira chamada SOAP inicia o System.Web, que troca o sistema de
-        /// configuração e o ConnDB do .config dos testes deixa de ser achado. Inicia-se o System.Web antes e devolve-se o sistema de configuração.
-        /// </summary>
-        static DocumentoEletronicoTests()
-        {
-            var campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.Static | BindingFlags.NonPublic);
-            object original = campo == null ? null : campo.GetValue(null);
-            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a").TypeHandle);
-            if (original != null)
-            {
-                campo.SetValue(null, original);
-            }
-        }
-
         public DocumentoEletronicoTests()
         {
+            ConfiguracaoMono.Garantir();
             foreach (string tabela in new[] { "documentoeletronicolote", "documentoeletronicolote_documento", "empresa_configuracao", "dratevioi_empresa_configuracao", "xmldownload",
                 "xmldocumentoeletronico", "gerardocumentoautomatico_valepedagio", "valepedagio", "pagamentoeletronicofrete", "manifestoeletronico", "unidade_parametro", "averbacaoseguro" })
             {
