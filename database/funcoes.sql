@@ -22,3 +22,321 @@ BEGIN
     RETURNING c.ultimasequencia;
 END;
 $$ LANGUAGE plpgsql;
+
+-- issue 5: ProcessarNumeracao
+-- Um número acima de 1000000 é provisório; a troca dá ao documento o próximo número definitivo da unidade (o maior
+-- número até 1000000 do mesmo diferenciador e série, mais um). Tabela de cada tipodocumento: 6 conhecimento,
+-- 10 notafiscalservico, 12 notafiscalsaida (chave com o CNPJ do emissor), 23 manifesto, 24 afretamento (sem série).
+
+-- Tabela dos documentos do tipo.
+CREATE OR REPLACE FUNCTION fnc_documento_tabela(ptipodocumento integer)
+RETURNS text AS $$
+DECLARE
+    vtabela text := CASE ptipodocumento WHEN 6 THEN 'conhecimento' WHEN 10 THEN 'notafiscalservico' WHEN 12 THEN 'notafiscalsaida'
+        WHEN 23 THEN 'manifesto' WHEN 24 THEN 'afretamento' END;
+BEGIN
+    IF vtabela IS NULL THEN
+        RAISE EXCEPTION 'Tipo de documento % não tem numeração.', ptipodocumento;
+    END IF;
+    RETURN vtabela;
+END;
+$$ LANGUAGE plpgsql IMMUTABLE;
+
+-- Filtro dos documentos do tipo na unidade: $1 grupo, $2 empresa, $3 filial, $4 unidade, $5 diferenciador, $6 série, $7 CNPJ do emissor.
+CREATE OR REPLACE FUNCTION fnc_documento_chave(ptipodocumento integer)
+RETURNS text AS $$
+BEGIN
+    RETURN 'grupo = $1 AND empresa = $2 AND filial = $3 AND unidade = $4 AND diferenciadornumero = $5'
+        || CASE WHEN ptipodocumento = 24 THEN '' ELSE ' AND serie = $6' END
+        || CASE WHEN ptipodocumento = 12 THEN ' AND cnpjcpfcodigoemissor = $7' ELSE '' END;
+END;
+$$ LANGUAGE plpgsql IMMUTABLE;
+
+-- Dados da tela de impressão: diferenciador padrão da unidade, CNPJ do emissor (o informado ou o da filial), a faixa dos
+-- números provisórios a imprimir e o próximo número definitivo; mensagem quando não há o que imprimir.
+CREATE OR REPLACE FUNCTION fnc_busca_dados_imprimir(ptipodocumento integer, pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumero integer, pcnpjcpfcodigo varchar, pdtemissao timestamp, poperacao varchar,
+    pnumerocontroleformulario integer, pcodigousuario integer)
+RETURNS TABLE (mensagem text, diferenciadornumeropadrao_unidade_parametro integer, cnpjcpfcodigoempresafilial varchar, numeroinicialaserimpresso_tela integer,
+    numerofinalaserimpresso_tela integer, numeroinicial_tela integer, numerocontroleformulario_tela integer) AS $$
+DECLARE
+    vparametro unidade_parametro%ROWTYPE;
+    vcnpj varchar;
+    vinicial integer;
+    vfinal integer;
+    vproximo integer;
+BEGIN
+    SELECT * INTO vparametro FROM unidade_parametro u
+    WHERE u.grupo = pgrupo AND u.empresa = pempresa AND u.filial = pfilial AND u.unidade = punidade AND u.tipodocumento = ptipodocumento;
+    IF NOT FOUND THEN
+        RETURN QUERY SELECT format('Unidade %s.%s.%s.%s não possui parâmetros do tipo de documento %s.', pgrupo, pempresa, pfilial, punidade, ptipodocumento), NULL::integer, NULL::varchar, NULL::integer, NULL::integer, 0, NULL::integer;
+        RETURN;
+    END IF;
+    vcnpj := coalesce(pcnpjcpfcodigo, (SELECT f.cnpj FROM filial f WHERE f.grupo = pgrupo AND f.empresa = pempresa AND f.codigo = pfilial));
+
+    EXECUTE format('SELECT min(numero), max(numero) FROM %I WHERE %s AND numero > 1000000', fnc_documento_tabela(ptipodocumento), fnc_documento_chave(ptipodocumento))
+        INTO vinicial, vfinal USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, vcnpj;
+    IF vinicial IS NULL THEN
+        RETURN QUERY SELECT 'Não há documento com número provisório para imprimir.'::text, NULL::integer, NULL::varchar, NULL::integer, NULL::integer, 0, NULL::integer;
+        RETURN;
+    END IF;
+
+    EXECUTE format('SELECT coalesce(max(numero), 0) + 1 FROM %I WHERE %s AND numero <= 1000000', fnc_documento_tabela(ptipodocumento), fnc_documento_chave(ptipodocumento))
+        INTO vproximo USING pgrupo, pempresa, pfilial, punidade, vparametro.diferenciadornumeropadrao, pserie, vcnpj;
+
+    RETURN QUERY SELECT NULL::text, vparametro.diferenciadornumeropadrao, vcnpj, vinicial, vfinal, vproximo, NULL::integer;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Verifica a impressão da faixa: há documentos provisórios nela e os números definitivos que receberão estão livres.
+CREATE OR REPLACE FUNCTION fnc_verifica_dados_imprimir(ptipodocumento integer, pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumero integer, pcnpjcpfcodigo varchar, pdtemissao timestamp, pcodigousuario integer,
+    pnumeroinicialaserimpresso integer, pnumerofinalaserimpresso integer, poperacao varchar, pnumerocontroleformulario integer,
+    pnumeroinicial integer, pfiltrarsituacao integer)
+RETURNS TABLE (mensagem text) AS $$
+DECLARE
+    vtabela text := fnc_documento_tabela(ptipodocumento);
+    vchave text := fnc_documento_chave(ptipodocumento);
+    vquantidade integer;
+    vusados integer;
+BEGIN
+    EXECUTE format('SELECT count(*) FROM %I WHERE %s AND numero > 1000000 AND numero BETWEEN $8 AND $9', vtabela, vchave) INTO vquantidade
+        USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pcnpjcpfcodigo, pnumeroinicialaserimpresso, pnumerofinalaserimpresso;
+    IF vquantidade = 0 THEN
+        RETURN QUERY SELECT 'Não há documento com número provisório na faixa a imprimir.'::text;
+        RETURN;
+    END IF;
+    IF pnumeroinicial < 1 OR pnumeroinicial + vquantidade - 1 > 1000000 THEN
+        RETURN QUERY SELECT format('Número inicial %s fora da numeração definitiva.', pnumeroinicial);
+        RETURN;
+    END IF;
+    EXECUTE format('SELECT count(*) FROM %I WHERE %s AND numero BETWEEN $8 AND $9', vtabela, vchave) INTO vusados
+        USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pcnpjcpfcodigo, pnumeroinicial, pnumeroinicial + vquantidade - 1;
+    IF vusados > 0 THEN
+        RETURN QUERY SELECT format('Números definitivos de %s a %s já utilizados na unidade.', pnumeroinicial, pnumeroinicial + vquantidade - 1);
+        RETURN;
+    END IF;
+    RETURN QUERY SELECT NULL::text;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Números definitivos que os conhecimentos provisórios da faixa receberão, na ordem; erro se um deles já é de outro conhecimento.
+CREATE OR REPLACE FUNCTION fnc_conhecimento_busca_numero(pgrupo integer, pempresa integer, pfilial integer, punidade integer, pdiferenciadornumero integer,
+    pserie integer, pcodigousuario integer, pnumeroinicial integer, pnumeroinicialaserimpresso integer, pnumerofinalaserimpresso integer)
+RETURNS TABLE (numeroprovisorio integer, numerodefinitivo integer) AS $$
+DECLARE
+    vlinha record;
+BEGIN
+    FOR vlinha IN
+        SELECT c.numero, (pnumeroinicial + row_number() OVER (ORDER BY c.numero) - 1)::integer AS definitivo FROM conhecimento c
+        WHERE c.grupo = pgrupo AND c.empresa = pempresa AND c.filial = pfilial AND c.unidade = punidade AND c.diferenciadornumero = pdiferenciadornumero
+          AND c.serie = pserie AND c.numero > 1000000 AND c.numero BETWEEN pnumeroinicialaserimpresso AND pnumerofinalaserimpresso
+        ORDER BY c.numero
+    LOOP
+        IF EXISTS (SELECT 1 FROM conhecimento c WHERE c.grupo = pgrupo AND c.empresa = pempresa AND c.filial = pfilial AND c.unidade = punidade
+                   AND c.diferenciadornumero = pdiferenciadornumero AND c.serie = pserie AND c.numero = vlinha.definitivo) THEN
+            RAISE EXCEPTION 'O número % do conhecimento já está em uso na unidade %.%.%.%.', vlinha.definitivo, pgrupo, pempresa, pfilial, punidade;
+        END IF;
+        numeroprovisorio := vlinha.numero;
+        numerodefinitivo := vlinha.definitivo;
+        RETURN NEXT;
+    END LOOP;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Inclui o documento eletrônico no lote a transmitir (situacao 1) da unidade que ainda tem lugar (quantidade de documentos do
+-- lote da unidade_parametro, normal ou de contingência), ou num lote novo; a chave de acesso segue o leiaute da SEFAZ
+-- (cUF da UF da filial, AAMM, CNPJ do emissor, modelo 57 CT-e / 55 NF-e / 58 MDF-e ou o próprio tipo, série, número,
+-- tipo de emissão 1 ou a modalidade de contingência, código numérico e dígito módulo 11).
+CREATE OR REPLACE FUNCTION fnc_cte_documentoeletronicolote_insert(ptipodocumento integer, pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumero integer, pcnpjcpfcodigoemissor varchar, pcodigousuario integer)
+RETURNS TABLE (uf varchar, numerolote bigint, chaveacesso varchar) AS $$
+#variable_conflict use_column
+DECLARE
+    vcodigosuf text := 'RO11AC12AM13RR14PA15AP16TO17MA21PI22CE23RN24PB25PE26AL27SE28BA29MG31ES32RJ33SP35PR41SC42RS43MS50MT51GO52DF53';
+    vparametro unidade_parametro%ROWTYPE;
+    vfilial filial%ROWTYPE;
+    vchave text;
+    vsoma integer := 0;
+    vpeso integer := 2;
+    vlote bigint;
+    vquantidade integer;
+BEGIN
+    SELECT * INTO vparametro FROM unidade_parametro u
+    WHERE u.grupo = pgrupo AND u.empresa = pempresa AND u.filial = pfilial AND u.unidade = punidade AND u.tipodocumento = ptipodocumento;
+    SELECT * INTO vfilial FROM filial f WHERE f.grupo = pgrupo AND f.empresa = pempresa AND f.codigo = pfilial;
+    IF vfilial.uf IS NULL OR position(upper(vfilial.uf) IN vcodigosuf) = 0 THEN
+        RAISE EXCEPTION 'Filial %.%.% sem UF válida: o documento eletrônico não pode ir para o lote.', pgrupo, pempresa, pfilial;
+    END IF;
+
+    vchave := substr(vcodigosuf, position(upper(vfilial.uf) IN vcodigosuf) + 2, 2) || to_char(now(), 'YYMM')
+        || right(lpad(regexp_replace(coalesce(pcnpjcpfcodigoemissor, vfilial.cnpj, ''), '\D', '', 'g'), 14, '0'), 14)
+        || CASE ptipodocumento WHEN 6 THEN '57' WHEN 12 THEN '55' WHEN 142 THEN '58' ELSE lpad(ptipodocumento::text, 2, '0') END
+        || lpad(coalesce(pserie, 0)::text, 3, '0') || lpad(pnumero::text, 9, '0')
+        || CASE WHEN vparametro.contingenciadocumentoeletronico = 1 THEN coalesce(vparametro.modalidadecontingencia, 2) ELSE 1 END::text
+        || lpad(floor(random() * 100000000)::bigint::text, 8, '0');
+    FOR i IN REVERSE 43..1 LOOP
+        vsoma := vsoma + substr(vchave, i, 1)::integer * vpeso;
+        vpeso := CASE WHEN vpeso = 9 THEN 2 ELSE vpeso + 1 END;
+    END LOOP;
+    vchave := vchave || CASE WHEN vsoma % 11 < 2 THEN 0 ELSE 11 - vsoma % 11 END::text;
+
+    vquantidade := CASE WHEN vparametro.contingenciadocumentoeletronico = 1 THEN coalesce(vparametro.quantidadedocumentosloteemissaocontingencia, 1)
+        ELSE coalesce(vparametro.quantidadedocumentosloteemissaonormal, 1) END;
+    SELECT l.numerolote INTO vlote FROM documentoeletronicolote l
+    WHERE l.grupo = pgrupo AND l.empresa = pempresa AND l.uf = vfilial.uf AND l.tipodocumento = ptipodocumento AND l.filial = pfilial AND l.unidade = punidade
+      AND l.situacao = 1
+      AND (SELECT count(*) FROM documentoeletronicolote_documento d WHERE d.grupo = l.grupo AND d.empresa = l.empresa AND d.uf = l.uf
+           AND d.tipodocumento = l.tipodocumento AND d.numerolote = l.numerolote) < vquantidade
+    ORDER BY l.numerolote LIMIT 1;
+    IF vlote IS NULL THEN
+        SELECT s.sequencia INTO vlote FROM fnc_sequence('documentoeletronicolote', pgrupo, pempresa, 0) s;
+        INSERT INTO documentoeletronicolote (grupo, empresa, uf, tipodocumento, numerolote, filial, unidade, situacao, usuario)
+        VALUES (pgrupo, pempresa, vfilial.uf, ptipodocumento, vlote, pfilial, punidade, 1, pcodigousuario);
+    END IF;
+
+    INSERT INTO documentoeletronicolote_documento (grupo, empresa, uf, tipodocumento, numerolote, chaveacesso, situacao, filialdocumento, unidadedocumento,
+        diferenciadornumerodocumento, seriedocumento, numerosequenciadocumento, cnpjcpfcodigoemissordocumento)
+    VALUES (pgrupo, pempresa, vfilial.uf, ptipodocumento, vlote, vchave, 1, pfilial, punidade, pdiferenciadornumero, pserie, pnumero, pcnpjcpfcodigoemissor);
+
+    RETURN QUERY SELECT vfilial.uf, vlote, vchave::varchar;
+END;
+$$ LANGUAGE plpgsql;
+
+-- A troca: os documentos provisórios da faixa recebem, na ordem, os números definitivos a partir do número inicial; a averbação
+-- do documento (e, no afretamento, o manifesto que o aponta) seguem o número novo; o documento eletrônico vai para o lote.
+-- Devolve o primeiro e o último número dado, ou 0 e 0 quando nada pôde ser trocado (número definitivo fora da faixa ou já usado).
+CREATE OR REPLACE FUNCTION fnc_troca_numeros_documentos_na_impressao(ptipodocumento integer, pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumero integer, pcnpjcpfcodigo varchar, pdtemissao timestamp, pnumeroinicialaserimpresso integer,
+    pnumerofinalaserimpresso integer, pcodigousuario integer, pnumeroinicial integer, pfiltrarsituacao integer)
+RETURNS TABLE (numeroinicialaserretornado integer, numerofinalaserretornado integer) AS $$
+DECLARE
+    vtabela text := fnc_documento_tabela(ptipodocumento);
+    vchave text := fnc_documento_chave(ptipodocumento);
+    vparametro unidade_parametro%ROWTYPE;
+    vnumero integer;
+    vnovo integer := pnumeroinicial;
+    vprimeiro integer := 0;
+    vultimo integer := 0;
+    vusado integer;
+    vchaveacesso varchar;
+BEGIN
+    SELECT * INTO vparametro FROM unidade_parametro u
+    WHERE u.grupo = pgrupo AND u.empresa = pempresa AND u.filial = pfilial AND u.unidade = punidade AND u.tipodocumento = ptipodocumento;
+
+    FOR vnumero IN EXECUTE format('SELECT numero FROM %I WHERE %s AND numero > 1000000 AND numero BETWEEN $8 AND $9 ORDER BY numero', vtabela, vchave)
+        USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pcnpjcpfcodigo, pnumeroinicialaserimpresso, pnumerofinalaserimpresso
+    LOOP
+        EXECUTE format('SELECT count(*) FROM %I WHERE %s AND numero = $8', vtabela, vchave) INTO vusado
+            USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pcnpjcpfcodigo, vnovo;
+        IF vnovo IS NULL OR vnovo < 1 OR vnovo > 1000000 OR vusado > 0 THEN
+            RETURN QUERY SELECT 0, 0;
+            RETURN;
+        END IF;
+        EXECUTE format('UPDATE %I SET numero = $8 WHERE %s AND numero = $9', vtabela, vchave)
+            USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pcnpjcpfcodigo, vnovo, vnumero;
+
+        UPDATE averbacaoseguro a SET numerodocumento = vnovo
+        WHERE a.grupo = pgrupo AND a.empresa = pempresa AND a.tipodocumento = ptipodocumento AND a.filialdocumento = pfilial AND a.unidadedocumento = punidade
+          AND a.diferenciadornumerodocumento = pdiferenciadornumero AND a.seriedocumento IS NOT DISTINCT FROM pserie AND a.numerodocumento = vnumero;
+        IF ptipodocumento = 24 THEN
+            UPDATE manifesto m SET numeroafretamento = vnovo
+            WHERE m.grupo = pgrupo AND m.empresa = pempresa AND m.filialafretamento = pfilial AND m.unidadeafretamento = punidade
+              AND m.diferenciadornumeroafretamento = pdiferenciadornumero AND m.numeroafretamento = vnumero;
+        END IF;
+
+        IF vparametro.emitirdocumentoeletronico = 1 THEN
+            SELECT l.chaveacesso INTO vchaveacesso
+            FROM fnc_cte_documentoeletronicolote_insert(ptipodocumento, pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, vnovo, pcnpjcpfcodigo, pcodigousuario) l;
+            IF ptipodocumento = 6 THEN
+                UPDATE conhecimento c SET chaveacessocte = vchaveacesso
+                WHERE c.grupo = pgrupo AND c.empresa = pempresa AND c.filial = pfilial AND c.unidade = punidade AND c.diferenciadornumero = pdiferenciadornumero
+                  AND c.serie = pserie AND c.numero = vnovo;
+            END IF;
+        END IF;
+
+        IF vprimeiro = 0 THEN
+            vprimeiro := vnovo;
+        END IF;
+        vultimo := vnovo;
+        vnovo := vnovo + 1;
+    END LOOP;
+
+    RETURN QUERY SELECT vprimeiro, vultimo;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Faturas (não canceladas) do documento impresso; só o conhecimento (6) e a nota fiscal de serviço (10) apontam a sua fatura.
+CREATE OR REPLACE FUNCTION fnc_busca_faturas_documentos(pgrupo integer, pempresa integer, pfilial integer, punidade integer, pdiferenciadornumero integer,
+    pserie integer, pnumero integer, ptipodocumento integer, pcnpjcpfcodigo varchar, pdtemissao timestamp)
+RETURNS TABLE (grupo integer, empresa integer, filial integer, unidade integer, sequencia integer, composicao integer) AS $$
+BEGIN
+    RETURN QUERY EXECUTE format('SELECT f.grupo, f.empresa, f.filial, f.unidade, f.sequencia, f.composicao FROM fatura f WHERE f.dtcancelamento IS NULL'
+        || ' AND (f.grupo, f.empresa, f.filial, f.unidade, f.sequencia) IN (SELECT grupo, empresa, filialfatura, unidadefatura, sequenciafatura FROM %I WHERE %s AND numero = $8)',
+        CASE WHEN ptipodocumento IN (6, 10) THEN fnc_documento_tabela(ptipodocumento) END, fnc_documento_chave(ptipodocumento))
+        USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pcnpjcpfcodigo, pnumero;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Rateio do documento emitido automaticamente: devolve os documentos cujo número provisório deve ser trocado (o próprio
+-- conhecimento ou nota fiscal de serviço), ou o erro que impede a troca e se a transação deve ser desfeita.
+-- tipolog como o log do documento automático: 1 sucesso, 2 erro, 3 advertência.
+CREATE OR REPLACE FUNCTION fnc_cte_automatico_ratear(ptipodocumento integer, pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumero integer, pcodigousuario integer)
+RETURNS TABLE (erro boolean, efetuarrollback boolean, mensagem text, tipolog integer, tipodocumento integer, grupo integer, empresa integer, filial integer,
+    unidade integer, diferenciadornumero integer, serie integer, numero integer) AS $$
+DECLARE
+    vexiste integer := 0;
+    verro boolean := true;
+    vrollback boolean := true;
+    vmensagem text;
+    vtipolog integer := 3;
+BEGIN
+    IF ptipodocumento IN (6, 10) THEN
+        EXECUTE format('SELECT count(*) FROM %I WHERE %s AND numero = $8', fnc_documento_tabela(ptipodocumento), fnc_documento_chave(ptipodocumento)) INTO vexiste
+            USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, NULL::varchar, pnumero;
+    END IF;
+
+    IF vexiste = 0 THEN
+        vmensagem := 'Documento não encontrado para o rateio.';
+        vtipolog := 2;
+    ELSIF ptipodocumento = 6 AND EXISTS (SELECT 1 FROM conhecimento c WHERE c.grupo = pgrupo AND c.empresa = pempresa AND c.filial = pfilial AND c.unidade = punidade
+            AND c.diferenciadornumero = pdiferenciadornumero AND c.serie = pserie AND c.numero = pnumero AND c.dtcancelamento IS NOT NULL) THEN
+        vmensagem := 'Conhecimento cancelado: o rateio não pode trocar o seu número.';
+    ELSIF pnumero <= 1000000 THEN
+        vmensagem := 'Documento já possui número definitivo.';
+        vrollback := false;
+    ELSE
+        vmensagem := 'Documento rateado para a troca do número provisório pelo definitivo.';
+        verro := false;
+        vrollback := false;
+        vtipolog := 1;
+    END IF;
+
+    RETURN QUERY SELECT verro, vrollback, vmensagem, vtipolog, ptipodocumento, pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, pnumero;
+END;
+$$ LANGUAGE plpgsql;
+
+-- Inclui a averbação de seguro (a averbar, situacao 1) de cada documento da faixa de números que ainda não tem a do evento.
+CREATE OR REPLACE FUNCTION fnc_averbacaoseguro_incluir(pevento integer, ptipodocumento integer, pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadornumero integer, pserie integer, pnumeroinicial integer, pnumerofinal integer, pcodigousuario integer, ptipoinclusao integer)
+RETURNS TABLE (sequencia bigint) AS $$
+DECLARE
+    vnumero integer;
+    vsequencia bigint;
+BEGIN
+    FOR vnumero IN EXECUTE format('SELECT numero FROM %I WHERE %s AND numero BETWEEN $8 AND $9 ORDER BY numero', fnc_documento_tabela(ptipodocumento), fnc_documento_chave(ptipodocumento))
+        USING pgrupo, pempresa, pfilial, punidade, pdiferenciadornumero, pserie, NULL::varchar, pnumeroinicial, pnumerofinal
+    LOOP
+        CONTINUE WHEN EXISTS (SELECT 1 FROM averbacaoseguro a WHERE a.grupo = pgrupo AND a.empresa = pempresa AND a.evento = pevento AND a.tipodocumento = ptipodocumento
+            AND a.filialdocumento = pfilial AND a.unidadedocumento = punidade AND a.diferenciadornumerodocumento = pdiferenciadornumero
+            AND a.seriedocumento IS NOT DISTINCT FROM pserie AND a.numerodocumento = vnumero);
+        SELECT s.sequencia INTO vsequencia FROM fnc_sequence('averbacaoseguro', pgrupo, pempresa, 0) s;
+        INSERT INTO averbacaoseguro (grupo, empresa, sequencia, tipodocumento, evento, situacao, qtdtentativatransmissao, dtinc, filialdocumento, unidadedocumento,
+            diferenciadornumerodocumento, seriedocumento, numerodocumento, filialaverbacao, unidadeaverbacao)
+        VALUES (pgrupo, pempresa, vsequencia, ptipodocumento, pevento, 1, 0, now(), pfilial, punidade, pdiferenciadornumero, pserie, vnumero, pfilial, punidade);
+        sequencia := vsequencia;
+        RETURN NEXT;
+    END LOOP;
+END;
+$$ LANGUAGE plpgsql;

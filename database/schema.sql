@@ -126,6 +126,7 @@ CREATE TABLE averbacaoseguro (
     numerodocumento integer NOT NULL,
     filialaverbacao integer,
     unidadeaverbacao integer,
+    protocolo varchar(50),
     PRIMARY KEY (grupo, empresa, sequencia)
 );
 
@@ -187,6 +188,10 @@ CREATE TABLE conhecimento (
     codigousuario integer,
     usuarioemissor integer,
     dtcancelamento timestamp,
+    dtinc timestamp NOT NULL DEFAULT now(),
+    filialfatura integer,
+    unidadefatura integer,
+    sequenciafatura integer,
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 
@@ -328,6 +333,7 @@ CREATE TABLE filial (
     empresa integer NOT NULL,
     codigo integer NOT NULL,
     cnpj varchar(14),
+    uf varchar(2),
     ativoinativo integer NOT NULL,
     PRIMARY KEY (grupo, empresa, codigo)
 );
@@ -440,6 +446,8 @@ CREATE TABLE manifesto (
     unidadeafretamento integer,
     diferenciadornumeroafretamento integer,
     numeroafretamento integer,
+    tipoinclusao integer,
+    dtinc timestamp NOT NULL DEFAULT now(),
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 
@@ -501,6 +509,9 @@ CREATE TABLE notafiscalsaida (
     serie integer NOT NULL,
     numero integer NOT NULL,
     cnpjcpfcodigo varchar(20),
+    codigousuario integer,
+    tipoinclusao integer,
+    dtinc timestamp NOT NULL DEFAULT now(),
     PRIMARY KEY (grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero)
 );
 
@@ -516,6 +527,11 @@ CREATE TABLE notafiscalservico (
     emissaoeletronica integer NOT NULL,
     codigousuario integer,
     usuarioemissor integer,
+    tipoinclusao integer,
+    dtinc timestamp NOT NULL DEFAULT now(),
+    filialfatura integer,
+    unidadefatura integer,
+    sequenciafatura integer,
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 

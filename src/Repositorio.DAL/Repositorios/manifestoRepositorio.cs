@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -20,13 +21,15 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Manifestos incluídos com o tipo de inclusão informado, a partir da data, que aguardam a troca do número provisório pelo definitivo.</summary>
         public IEnumerable<manifesto> BuscarManifestoTipoInclusaoTrocarNumero(int pTipoInclusao, DateTime pDtInicio)
         {
-            throw new NotImplementedException("issue 5");
+            return Consultar("SELECT * FROM manifesto WHERE tipoinclusao = @tipoinclusao AND numero > 1000000 AND dtinc >= @dtinicio ORDER BY grupo, empresa, filial, unidade, numero",
+                new NpgsqlParameter("tipoinclusao", pTipoInclusao), new NpgsqlParameter("dtinicio", pDtInicio));
         }
 
         /// <summary>Bloqueia, para a troca de número, os manifestos provisórios (número acima de um milhão) da unidade.</summary>
         public void BloquerManifestoMaiorUmMilhao(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
-            throw new NotImplementedException("issue 5");
+            Consultar("SELECT * FROM manifesto WHERE grupo = @grupo AND empresa = @empresa AND filial = @filial AND unidade = @unidade AND numero > 1000000 FOR UPDATE",
+                new NpgsqlParameter("grupo", pGrupo), new NpgsqlParameter("empresa", pEmpresa), new NpgsqlParameter("filial", pFilial), new NpgsqlParameter("unidade", pUnidade));
         }
 
         /// <summary>Motorista do último manifesto do veículo até a data informada.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -20,7 +21,8 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Notas fiscais de saída incluídas com o tipo de inclusão informado, a partir da data, que aguardam a troca do número provisório pelo definitivo.</summary>
         public IEnumerable<notafiscalsaida> BuscarNFePorTipoInclusaoTrocarNumero(int pTipoInclusao, DateTime pDtInicio)
         {
-            throw new NotImplementedException("issue 5");
+            return Consultar("SELECT * FROM notafiscalsaida WHERE tipoinclusao = @tipoinclusao AND numero > 1000000 AND dtinc >= @dtinicio ORDER BY grupo, empresa, filial, unidade, numero",
+                new NpgsqlParameter("tipoinclusao", pTipoInclusao), new NpgsqlParameter("dtinicio", pDtInicio));
         }
     }
 }

@@ -881,6 +881,11 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                     return;
                 }
 
+                if (!verificaPefTacEquiparado(pManifesto, pTransacao, plog))
+                {
+                    return;
+                }
+
                 try
                 {
                     pTransacao.Begin();
@@ -1259,7 +1264,65 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
 
         private void trocarNumeroNotaFiscalSaida(notafiscalsaida pNotafiscalsaida, Transacao pTransacao, LogIncluir plog)
         {
-            throw new NotImplementedException("issue 5");
+            string mensagem = "";
+
+            var fn_verifica_dados = new Repositorio.DAL.Funcoes.fnc_verifica_dados_imprimirFuncao(pTransacao.getContext());
+            try
+            {
+                var configImpressao = BuscarConfiguracaoImpressao(pTransacao, 12, pNotafiscalsaida.grupo, pNotafiscalsaida.empresa, pNotafiscalsaida.filial, pNotafiscalsaida.unidade, pNotafiscalsaida.diferenciadornumero, pNotafiscalsaida.serie, pNotafiscalsaida.numero, pNotafiscalsaida.cnpjcpfcodigoemissor, null, pNotafiscalsaida.codigousuario.Value);
+                if (!String.IsNullOrEmpty(configImpressao.Mensagem))
+                {
+                    mensagem = configImpressao.Mensagem;
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    return;
+                }
+                var periamento = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
+                    , "12", pNotafiscalsaida.grupo.ToString(), pNotafiscalsaida.empresa.ToString(), pNotafiscalsaida.filial.ToString()
+                    , pNotafiscalsaida.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
+                    , configImpressao.SerieaserUtilizada.ToString(), pNotafiscalsaida.numero.ToString()
+                    , String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL", pNotafiscalsaida.codigousuario.ToString()
+                    , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), "'I'"
+                    , configImpressao.NumeroControleFormulario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
+                if (!String.IsNullOrEmpty(periamento.mensagem))
+                {
+                    mensagem = periamento.mensagem;
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    return;
+                }
+
+                try
+                {
+                    pTransacao.Begin();
+                    var bSomenteEmitir = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
+                    var retorno = bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "12", pNotafiscalsaida.grupo.ToString(), pNotafiscalsaida.empresa.ToString()
+                        , pNotafiscalsaida.filial.ToString(), pNotafiscalsaida.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString(), configImpressao.SerieaserUtilizada.ToString(), pNotafiscalsaida.numero.ToString(), String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL"
+                        , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), pNotafiscalsaida.codigousuario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
+
+                    if (retorno.numeroinicialaserretornado == 0 || retorno.numerofinalaserretornado == 0)
+                    {
+                        pTransacao.Rollback();
+                        mensagem = String.Format("Não foi possível imprimir o documento, (tipodocumento, Grupo, Empresa, Filial, Unidade, DiferenciadorNumero, Serie, Numero) = ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}).", 12, pNotafiscalsaida.grupo, pNotafiscalsaida.empresa, pNotafiscalsaida.filial, pNotafiscalsaida.unidade, pNotafiscalsaida.diferenciadornumero, pNotafiscalsaida.serie, pNotafiscalsaida.numero);
+                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                        plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                        return;
+                    }
+
+                    pTransacao.Commit();
+                }
+                catch (Exception exc_)
+                {
+                    pTransacao.Rollback();
+                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
+                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pTransacao: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                }
+            }
+            catch (Exception exc_)
+            {
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pTransacao: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+            }
         }
 
         private void RemoveThreadListaNotaFiscalSaida(LogIncluir plog)
