@@ -6,23 +6,30 @@ using System.Runtime.CompilerServices;
 namespace Repositorio.Services.Tests
 {
     /// <summary>
-    /// Sob o Mono, o primeiro uso do System.Web (os proxies SOAP leem a seção webServices) roda o construtor estático do
-    /// HttpRuntime, que troca o sistema de configuração do AppDomain pelo da web; no AppDomain do xunit (que não é o padrão,
-    /// como o do processo do serviço) esse não acha o .config dos testes e ConnectionStrings["ConnDB"] some. Rodar esse
-    /// construtor uma vez aqui e repor o sistema de configuração do cliente mantém o .config dos testes.
+    /// Sob o Mono, no AppDomain de teste do xunit, o primeiro proxy SOAP (SoapHttpClientProtocol) roda o construtor estático
+    /// de System.Web.HttpRuntime, que troca o sistema de configuração pelo da web: o App.config dos testes (ConnDB) some para
+    /// os testes e para o serviço. Garantir() faz essa troca acontecer agora e devolve o sistema de configuração original.
+    /// Fora do AppDomain de teste (o início do serviço) a troca não acontece.
     /// </summary>
     public static class ConfiguracaoMono
     {
-        static ConfiguracaoMono()
-        {
-            RuntimeHelpers.RunClassConstructor(Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a").TypeHandle);
-            object cliente = Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true);
-            typeof(ConfigurationManager).GetMethod("ChangeConfigurationSystem", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new[] { cliente });
-        }
+        private static bool bGarantido;
 
-        /// <summary>Chamado por quem roda código com proxies SOAP antes de ler a configuração.</summary>
-        public static void ManterConfiguracao()
+        public static void Garantir()
         {
+            lock (typeof(ConfiguracaoMono))
+            {
+                FieldInfo campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+                Type httpRuntime = Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+                if (bGarantido || campo == null || httpRuntime == null || ConfigurationManager.ConnectionStrings["ConnDB"] == null)
+                {
+                    return;
+                }
+                object original = campo.GetValue(null);
+                RuntimeHelpers.RunClassConstructor(httpRuntime.TypeHandle);
+                campo.SetValue(null, original);
+                bGarantido = true;
+            }
         }
     }
 }

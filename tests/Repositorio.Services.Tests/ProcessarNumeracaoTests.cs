@@ -13,7 +13,7 @@ namespace Repositorio.Services.Tests
 
         static ProcessarNumeracaoTests()
         {
-            ConfiguracaoMono.ManterConfiguracao();
+            ConfiguracaoMono.Garantir();
         }
 
         /// <summary>Linhas do grupo (tipo de inclusão = grupo) e parâmetros do serviço com as rotinas informadas ligadas; "{g}" nos comandos é o grupo.</summary>
