@@ -85,3 +85,48 @@ EXCEPTION WHEN OTHERS THEN
     RETURN QUERY SELECT false, SQLERRM, 0::bigint;
 END;
 $$ LANGUAGE plpgsql;
+
+-- issue 10: ImportaNotaFiscalSimples
+
+-- Marcador (hodômetro) anterior do veículo: o da sua última nota fiscal simples com marcador emitida até a data,
+-- fora a nota informada (grupo, empresa, filial, unidade, diferenciador, sequência). Sem nota anterior, NULL.
+CREATE OR REPLACE FUNCTION fnc_busca_marcador_veiculo(pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadorsequencia integer, psequencia integer, pveiculo varchar, pdtemissao timestamp)
+RETURNS TABLE (marcadoranterior numeric) AS $$
+BEGIN
+    RETURN QUERY
+    SELECT (SELECT n.marcador FROM notafiscalsimples n
+            WHERE n.veiculo = pveiculo AND n.marcador IS NOT NULL AND n.dtemissao <= pdtemissao
+              AND NOT (n.grupo = pgrupo AND n.empresa = pempresa AND n.filial = pfilial AND n.unidade = punidade
+                       AND n.diferenciadorsequencia = pdiferenciadorsequencia AND n.sequencia = psequencia)
+            ORDER BY n.dtemissao DESC, n.marcador DESC
+            LIMIT 1);
+END;
+$$ LANGUAGE plpgsql;
+
+-- Consumo do abastecimento da nota: quilômetros desde o marcador anterior do veículo, média (km por unidade
+-- abastecida) e quanto ela é, em percentual, da média de consumo de fábrica do veículo.
+CREATE OR REPLACE FUNCTION fnc_calcula_notaFiscalsimplesinterna(pgrupo integer, pempresa integer, pfilial integer, punidade integer,
+    pdiferenciadorsequencia integer, psequencia integer, pveiculo varchar, pdtemissao timestamp, pquantidade numeric,
+    pmediaconsumofabrica numeric, pmarcador numeric)
+RETURNS TABLE (kmpercorrido numeric, mediaconsumo numeric, percentualmediafabrica numeric) AS $$
+DECLARE
+    vkm numeric;
+BEGIN
+    SELECT pmarcador - m.marcadoranterior INTO vkm
+    FROM fnc_busca_marcador_veiculo(pgrupo, pempresa, pfilial, punidade, pdiferenciadorsequencia, psequencia, pveiculo, pdtemissao) m;
+    RETURN QUERY
+    SELECT vkm, round(vkm / NULLIF(pquantidade, 0), 4), round(vkm / NULLIF(pquantidade, 0) / NULLIF(pmediaconsumofabrica, 0) * 100, 2);
+END;
+$$ LANGUAGE plpgsql;
+
+-- Valores da nota devidos ao fornecedor: o desconto e o valor a pagar da pré-nota, na moeda padrão (pelo valor do câmbio).
+CREATE OR REPLACE FUNCTION fnc_calcula_notafiscalsimplesexterna(pidprenota bigint, pvalormoeda numeric)
+RETURNS TABLE (valordesconto numeric, valorapagar numeric) AS $$
+BEGIN
+    RETURN QUERY
+    SELECT round(COALESCE(p.valordesconto, 0) * pvalormoeda, 2), round(p.valorapagar * pvalormoeda, 2)
+    FROM pre_notafiscalsimples p
+    WHERE p.id = pidprenota;
+END;
+$$ LANGUAGE plpgsql;

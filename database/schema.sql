@@ -281,6 +281,7 @@ CREATE TABLE empresa_configuracao (
     empresa integer NOT NULL,
     chaveacessowebservicedocumentoeletronico varchar(100),
     checarduplicidadenotafiscalentrada integer NOT NULL,
+    dtbloqueiocontabilidade date,
     PRIMARY KEY (grupo, empresa)
 );
 
@@ -451,6 +452,9 @@ CREATE TABLE manifesto (
     unidadeafretamento integer,
     diferenciadornumeroafretamento integer,
     numeroafretamento integer,
+    veiculo varchar(10),
+    motorista varchar(20),
+    dtemissao timestamp,
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 
@@ -485,6 +489,7 @@ CREATE TABLE manifestoeletronico (
 CREATE TABLE moeda_cambio (
     moeda integer NOT NULL,
     dtcambio date NOT NULL,
+    valor numeric(18,6),
     PRIMARY KEY (moeda, dtcambio)
 );
 
@@ -498,6 +503,7 @@ CREATE TABLE notafiscalentrada (
     diferenciadornumero integer NOT NULL,
     serie integer NOT NULL,
     numero integer NOT NULL,
+    dtemissao timestamp,
     PRIMARY KEY (grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero)
 );
 
@@ -539,6 +545,23 @@ CREATE TABLE notafiscalsimples (
     diferenciadorsequencia integer NOT NULL,
     sequencia integer NOT NULL,
     marcador numeric(18,6),
+    tipodocumento integer,
+    fornecedor varchar(20),
+    numero bigint,
+    dtemissao timestamp,
+    dtentrada date,
+    dtinc timestamp,
+    veiculo varchar(10),
+    cavalo varchar(10),
+    motorista varchar(20),
+    condicaopagamento integer,
+    formapagamento integer,
+    kmpercorrido numeric(18,6),
+    mediaconsumo numeric(18,6),
+    percentualmediafabrica numeric(18,6),
+    valortotal numeric(18,6),
+    valordesconto numeric(18,6),
+    valorapagar numeric(18,6),
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadorsequencia, sequencia)
 );
 
@@ -553,6 +576,18 @@ CREATE TABLE notafiscalsimples_item (
     sequenciaitem integer NOT NULL,
     reduzido integer,
     centrocusto integer,
+    dtinc timestamp,
+    produto integer,
+    grupoproduto integer,
+    subgrupoproduto integer,
+    tipocombustivel integer,
+    bombacombustivel integer,
+    basepara integer,
+    complementodescricaoproduto varchar(255),
+    quantidade numeric(18,6),
+    valorunitario numeric(18,6),
+    valortotal numeric(18,6),
+    valordesconto numeric(18,6),
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadorsequencia, sequencia, sequenciaitem)
 );
 
@@ -610,12 +645,18 @@ CREATE TABLE pre_notafiscalsimples (
     valordesconto numeric(18,6),
     valorapagar numeric(18,6),
     complementodescricaoproduto varchar(255),
+    marcador numeric(18,6),
+    sequencia integer,
     PRIMARY KEY (id)
 );
 
 -- Erro encontrado no processamento de uma pré-nota fiscal simples.
 CREATE TABLE pre_notafiscalsimples_erro (
     id bigint NOT NULL,
+    idnota bigint NOT NULL,
+    tipo integer,
+    codigo integer,
+    mensagem text,
     PRIMARY KEY (id)
 );
 
@@ -673,6 +714,7 @@ CREATE TABLE produto_clifor_fornecedor (
     empresa integer NOT NULL,
     cnpjcpfcodigo varchar(20) NOT NULL,
     produtoorigem integer NOT NULL,
+    produto integer,
     PRIMARY KEY (grupo, empresa, cnpjcpfcodigo, produtoorigem)
 );
 
@@ -791,6 +833,8 @@ CREATE TABLE veiculo (
     unidadelocado integer,
     centrocusto integer,
     mediaconsumofabrica numeric(18,6),
+    cavalo varchar(10),
+    hodometro numeric(18,6),
     PRIMARY KEY (placa)
 );
 
@@ -866,3 +910,46 @@ CREATE TABLE xmlintegracaovblog (
 
 -- Sequência das pré-notas fiscais simples (pre_notafiscalsimples.id).
 CREATE SEQUENCE pre_notafiscalsimples_seq;
+
+-- Conta a pagar gerada pela nota fiscal simples (uma por nota).
+CREATE TABLE contapagar (
+    grupo integer NOT NULL,
+    empresa integer NOT NULL,
+    filial integer NOT NULL,
+    unidade integer NOT NULL,
+    diferenciadorsequencia integer NOT NULL,
+    sequencia integer NOT NULL,
+    fornecedor varchar(20),
+    numero bigint,
+    dtemissao timestamp,
+    dtentrada date,
+    condicaopagamento integer,
+    formapagamento integer,
+    reduzido integer,
+    valor numeric(18,6),
+    PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadorsequencia, sequencia)
+);
+
+-- Pneus montados no veículo: marcador do veículo na última atualização e quilômetros rodados.
+CREATE TABLE pneu (
+    codigo varchar(20) NOT NULL,
+    veiculo varchar(10),
+    marcador numeric(18,6),
+    kmrodado numeric(18,6) NOT NULL DEFAULT 0,
+    PRIMARY KEY (codigo)
+);
+
+-- Bombas de combustível da unidade (abastecimento interno) e a marcação do seu medidor.
+CREATE TABLE bombacombustivel (
+    grupo integer NOT NULL,
+    empresa integer NOT NULL,
+    filial integer NOT NULL,
+    unidade integer NOT NULL,
+    codigo integer NOT NULL,
+    marcador numeric(18,6) NOT NULL DEFAULT 0,
+    PRIMARY KEY (grupo, empresa, filial, unidade, codigo)
+);
+
+-- Sequências dos erros das pré-notas e das linhas do log da importação EDI.
+CREATE SEQUENCE pre_notafiscalsimples_erro_seq;
+CREATE SEQUENCE ediprogramacao_log_seq;

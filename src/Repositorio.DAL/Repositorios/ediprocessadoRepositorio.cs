@@ -1,4 +1,5 @@
 using System;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -19,7 +20,7 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Se o intercâmbio com esta identificação já foi importado.</summary>
         public bool ediImportado(string pIdentificacao)
         {
-            throw new NotImplementedException("issue 10");
+            return Convert.ToBoolean(Escalar("SELECT EXISTS (SELECT 1 FROM ediprocessado WHERE identificacao = @identificacao)", new NpgsqlParameter("identificacao", pIdentificacao)));
         }
     }
 }

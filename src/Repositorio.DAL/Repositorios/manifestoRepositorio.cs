@@ -1,4 +1,5 @@
 using System;
+using Npgsql;
 using System.Collections.Generic;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
@@ -32,7 +33,9 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Motorista do último manifesto do veículo até a data informada.</summary>
         public string buscarMotorista(int pGrupo, int pEmpresa, string pVeiculo, DateTime pDtEmissao)
         {
-            throw new NotImplementedException("issue 10");
+            return Escalar("SELECT motorista FROM manifesto WHERE grupo = @grupo AND empresa = @empresa AND veiculo = @veiculo AND dtemissao <= @dtemissao AND motorista IS NOT NULL ORDER BY dtemissao DESC LIMIT 1",
+                new NpgsqlParameter("grupo", pGrupo), new NpgsqlParameter("empresa", pEmpresa), new NpgsqlParameter("veiculo", (object)pVeiculo ?? DBNull.Value),
+                new NpgsqlParameter("dtemissao", pDtEmissao)) as string;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -19,13 +20,14 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Registra um erro da pré-nota.</summary>
         public void insereErro(string pMensagem, int pIdNota, int pTipo, int pCodigo)
         {
-            throw new NotImplementedException("issue 10");
+            Adicionar(new pre_notafiscalsimples_erro { id = NextVal("pre_notafiscalsimples_erro_seq"), idnota = pIdNota, tipo = pTipo, codigo = pCodigo, mensagem = pMensagem });
+            SaveAll();
         }
 
         /// <summary>Apaga os erros registrados da pré-nota.</summary>
         public void excluiErro(long pIdNota)
         {
-            throw new NotImplementedException("issue 10");
+            oContexto.ExecutarComando("DELETE FROM pre_notafiscalsimples_erro WHERE idnota = @idnota", new NpgsqlParameter("idnota", pIdNota));
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Agrupamento contábil do produto.</summary>
         public produto_agrupamento buscaDadosProduto(int pGrupo, int pEmpresa, int? pProduto)
         {
-            throw new NotImplementedException("issue 10");
+            return Find(pGrupo, pEmpresa, pProduto);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -19,7 +20,9 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Produto da empresa ligado ao produto de origem do fornecedor.</summary>
         public int? buscaProdutoPorProdutoOrigem(int pGrupo, int pEmpresa, int? pProdutoOrigem, string pFornecedor)
         {
-            throw new NotImplementedException("issue 10");
+            return Escalar("SELECT produto FROM produto_clifor_fornecedor WHERE grupo = @grupo AND empresa = @empresa AND cnpjcpfcodigo = @fornecedor AND produtoorigem = @produtoorigem",
+                new NpgsqlParameter("grupo", pGrupo), new NpgsqlParameter("empresa", pEmpresa), new NpgsqlParameter("fornecedor", (object)pFornecedor ?? DBNull.Value),
+                new NpgsqlParameter("produtoorigem", (object)pProdutoOrigem ?? DBNull.Value)) as int?;
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -19,7 +20,8 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Motorista ligado ao veículo.</summary>
         public string buscaMotorista(Transacao pTransacao, int pGrupo, int pEmpresa, string pVeiculo)
         {
-            throw new NotImplementedException("issue 10");
+            return pTransacao.getContext().Executar("SELECT motorista FROM veiculo_motorista WHERE grupo = @grupo AND empresa = @empresa AND veiculo = @veiculo ORDER BY motorista LIMIT 1",
+                c => c.ExecuteScalar(), new NpgsqlParameter("grupo", pGrupo), new NpgsqlParameter("empresa", pEmpresa), new NpgsqlParameter("veiculo", (object)pVeiculo ?? DBNull.Value)) as string;
         }
     }
 }

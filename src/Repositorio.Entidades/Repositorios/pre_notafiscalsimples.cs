@@ -43,5 +43,10 @@ namespace Repositorio.Entidades.Repositorios
         public decimal? valordesconto { get; set; }
         public decimal? valorapagar { get; set; }
         public string complementodescricaoproduto { get; set; }
+        public decimal? marcador { get; set; }
+
+        /// <summary>Cavalo ligado ao veículo na hora do processamento (buscaCavalo); vai para a nota, não é coluna da pré-nota.</summary>
+        [NotMapped]
+        public string cavalo { get; set; }
     }
 }

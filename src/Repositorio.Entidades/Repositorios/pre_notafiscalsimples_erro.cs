@@ -8,5 +8,10 @@ namespace Repositorio.Entidades.Repositorios
     {
         [Key, Column(Order = 1)]
         public long id { get; set; }
+
+        public long idnota { get; set; }
+        public int? tipo { get; set; }
+        public int? codigo { get; set; }
+        public string mensagem { get; set; }
     }
 }
