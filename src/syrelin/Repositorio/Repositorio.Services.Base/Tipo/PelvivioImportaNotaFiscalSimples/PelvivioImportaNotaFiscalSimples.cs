@@ -59,7 +59,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             var pathArquivoBackup = Path.Combine(ediProgramacao.diretoriobackup, arq.Name);
                             File.Copy(pathArquivo, pathArquivoBackup, true);
                         }
-                        var arquivo = new StreamReader(ediProgramacao.diretorioorigemimportacao + "\\" + arq.Name);
+                        var arquivo = new StreamReader(pathArquivo);
                         if (!Directory.Exists(ediProgramacao.diretoriodestino))
                         {
                             Directory.CreateDirectory(ediProgramacao.diretoriodestino);
@@ -153,8 +153,10 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                         statusNota = 03;
                     }
 
+                    var statusArquivo = statusNota;
                     foreach (var preNota in arq.trataArquivo(arquivo).ToList())
                     {
+                        statusNota = statusArquivo;
                         if (!prenota.verificaNotaImportada((agenda.tipoimportacao == 4?agenda.cnpjcpfcodigo:preNota.fornecedor), preNota.numero,preNota.dtemissao, preNota.veiculo))
                         {
                             var sequencia = prenota.NextVal("pre_notafiscalsimples_seq").ToInt();
@@ -177,12 +179,12 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
 
                             if (chequeDuplicidade == 2)
                                 permiteImportarNotaComNumeroPadrao = notaFiscalEntradaRepositorio
-                                    .checarDuplicidadeNotaSimples(preNota.grupo, preNota.empresa,
+                                    .checarDuplicidadeNotaSimples(agenda.grupo, agenda.empresa,
                                         agenda.tipoimportacao == 4 ? agenda.cnpjcpfcodigo : preNota.fornecedor, 
                                         (int) preNota.numero, preNota.dtemissao);
                             else if (chequeDuplicidade == 3)
                                 permiteImportarNotaComNumeroPadrao = notaFiscalEntradaRepositorio
-                                    .checarDuplicidadeNotaSimples(preNota.grupo, preNota.empresa,
+                                    .checarDuplicidadeNotaSimples(agenda.grupo, agenda.empresa,
                                         agenda.tipoimportacao == 4 ? agenda.cnpjcpfcodigo : preNota.fornecedor, 
                                         (int) preNota.numero);
                             if (!permiteImportarNotaComNumeroPadrao)
@@ -240,7 +242,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                                 preErroPU.insereErro("Fornecedor não localizado no arquivo ", sequencia, 1, 99);
                                 statusNota = 03;
                             }
-                            else
+                            else if (veiculo != null)
                             {
                                tipoVeiculoCentrocusto = tipoVeiculoCentrocustoRepositorio.Get(x =>
                                         x.tipoveiculo == veiculo.tipoveiculo &&
@@ -396,8 +398,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
             {
                 try
                 {     
-                    var notaSimplesRepositorionotaSimplesRepositorio = new pre_notafiscalsimplesRepositorio(log.GravaLog);
-                    notaSimplesRepositorionotaSimplesRepositorio.fncProcessaNotaSimples(preNota, ediProgramacao);
+                    processaNotaSimples(preNota, ediProgramacao);
                         
                 }
                 catch (Exception e)
@@ -541,6 +542,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                         notaItemType = notaItemType.calculaValoresComDesconto(prenota, notaItemType, valorMoeda);
                 }
 
+                nf = nf.TransformaPreNotaEmNotaFiscalSimples(nf, prenota);
                 using (var notRepositorio = new notafiscasimplesRepositorio(transacaoNota.getContext()))
                 {
                     transacaoNota.Begin();
@@ -567,12 +569,12 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             itemPreRepositorio.Get(x => x.idnota == prenota.id).ToList())
                         {
                             //VERIFICAR CENTRO DE CUSTO X REDUZIDO 
-                            if (new planoconta_habilitado_centrocustoRepositorio(transacao.getContext()).Get(x => x.grupo == notaItemType.grupo &&
-                                    x.empresa == notaItemType.empresa &&
-                                    x.reduzido == notaItemType.reduzido &&
-                                    x.centrocusto == notaItemType.centrocusto).Count() == 0)
+                            if (new planoconta_habilitado_centrocustoRepositorio(transacao.getContext()).Get(x => x.grupo == itemPrenota.grupo &&
+                                    x.empresa == itemPrenota.empresa &&
+                                    x.reduzido == itemPrenota.reduzido &&
+                                    x.centrocusto == itemPrenota.centrocusto).Count() == 0)
                             {
-                                listaLogs.Add("Centro de Custo " + notaItemType.centrocusto +
+                                listaLogs.Add("Centro de Custo " + itemPrenota.centrocusto +
                                     " não habilitado para o Reduzido ");
                             }
 
@@ -662,8 +664,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                         unidParamRepositorio.diferenciadornumeropadrao, nf.sequencia, nf.marcador);
                     if (!string.IsNullOrEmpty(retornoBloqueioKm.mensagem) && !retornoBloqueioKm.mensagem.Equals(""))
                     {
-                        preNotaErroRepositorio.insereErro(retornoBloqueioKm.mensagem, System.Convert.ToInt32(prenota.id),
-                            1, 99);
+                        gravarLogRetorno(transacao, retornoBloqueioKm.mensagem, System.Convert.ToInt32(prenota.id));
                         transacao.Rollback();
                         transacaoNota.Rollback();
                         return;
