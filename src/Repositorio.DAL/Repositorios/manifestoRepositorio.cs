@@ -1,6 +1,6 @@
 using System;
-using System.Collections.Generic;
 using Npgsql;
+using System.Collections.Generic;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -35,7 +35,9 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Motorista do último manifesto do veículo até a data informada.</summary>
         public string buscarMotorista(int pGrupo, int pEmpresa, string pVeiculo, DateTime pDtEmissao)
         {
-            throw new NotImplementedException("issue 10");
+            return Escalar("SELECT motorista FROM manifesto WHERE grupo = @grupo AND empresa = @empresa AND veiculo = @veiculo AND dtemissao <= @dtemissao AND motorista IS NOT NULL ORDER BY dtemissao DESC LIMIT 1",
+                new NpgsqlParameter("grupo", pGrupo), new NpgsqlParameter("empresa", pEmpresa), new NpgsqlParameter("veiculo", (object)pVeiculo ?? DBNull.Value),
+                new NpgsqlParameter("dtemissao", pDtEmissao)) as string;
         }
     }
 }
