@@ -57,6 +57,12 @@ namespace Repositorio.Services.Tests
                 "VALUES (800, {0}, '{1}', {2}, {3}, '{4}', {5}, 1, 1, 1, 1, {3})", pEmpresa, pUF, pTipoDocumento, pNumeroLote, pChave, pSituacao));
         }
 
+        private static void Averbacao(int pEmpresa, long pSequencia, int pSituacao, int pNumero)
+        {
+            Banco.Executar(String.Format("INSERT INTO averbacaoseguro (grupo, empresa, sequencia, tipodocumento, evento, situacao, qtdtentativatransmissao, dtinc, filialdocumento, unidadedocumento, " +
+                "diferenciadornumerodocumento, seriedocumento, numerodocumento, filialaverbacao, unidadeaverbacao) VALUES (800, {0}, {1}, 6, 1, {2}, 0, now(), 1, 1, 1, 1, {3}, 1, 1)", pEmpresa, pSequencia, pSituacao, pNumero));
+        }
+
         private static int Inteiro(string pSql)
         {
             return Banco.Escalar<int>("SELECT " + pSql);
@@ -88,13 +94,16 @@ namespace Repositorio.Services.Tests
         {
             Lote(1, "SP", 6, 800002, 2, "800002");
             Documento(1, "SP", 6, 800002, "CTE800002A", 2);
+            Averbacao(1, 8002, 1, 800002);
 
-            Executar(() => Inteiro("situacao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800002") == 3, "processarRetornoEnvioLote");
+            Executar(() => Inteiro("situacao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800002") == 3
+                && Inteiro("situacao FROM averbacaoseguro WHERE grupo = 800 AND sequencia = 8002") == 2, "processarRetornoEnvioLote");
 
             Assert.Equal(3, Inteiro("situacao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800002"));
             Assert.Equal("100 - Autorizado o uso, protocolo 800002001", Banco.Escalar<string>("SELECT descricaostatusresposta FROM documentoeletronicolote_documento WHERE chaveacesso = 'CTE800002A'"));
             Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 1 AND rotina LIKE '%.processarRetornoEnvioLote' AND mensagem LIKE '%800002)%LOTE PROCESSADO'"));
             Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 1 AND rotina LIKE '%.processarRetornoEnvioLote' AND mensagem LIKE '%800002)%protocolo 800002001'"));
+            Assert.Equal(1, Contar("averbacaoseguro WHERE grupo = 800 AND sequencia = 8002 AND situacao = 2 AND protocolo IS NOT NULL"));
         }
 
         [Fact]
@@ -217,6 +226,30 @@ namespace Repositorio.Services.Tests
             Assert.Equal(1, Contar("gerenciamentorisco WHERE sequencia = 800001 AND cancelarautomaticamente = 2 AND dtcancelamento IS NOT NULL"));
             Assert.Equal(1, Contar("gerenciamentorisco WHERE sequencia = 800002 AND cancelarautomaticamente = 3 AND dtcancelamento IS NULL"));
             Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 3 AND rotina LIKE '%.processarCancelamentoGerenciamentoRisco' AND mensagem = 'Campo \"empresa_configuracao.chaveacessowebservicedocumentoeletronico\" não está preenchido grupo: 800, empresa: 2.'"));
+        }
+        [Fact]
+        public void Averbacao_a_emitir_e_a_reprocessar_sao_averbadas()
+        {
+            Banco.Executar("INSERT INTO averbacaoseguro_listaerro VALUES ('800', 1) ON CONFLICT DO NOTHING");
+            Averbacao(1, 8101, 1, 8101);
+            Averbacao(1, 8102, 3, 8102);
+
+            Executar(() => Contar("averbacaoseguro WHERE grupo = 800 AND situacao = 2") == 2, "processarAverbacaoCTe");
+            Banco.Executar("DELETE FROM averbacaoseguro_listaerro WHERE codigoerroadministradora = '800'");
+
+            Assert.Equal(2, Contar("averbacaoseguro WHERE grupo = 800 AND situacao = 2 AND protocolo IS NOT NULL AND qtdtentativatransmissao = 1"));
+            Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 4 AND rotina = 'ControleExecucaoThreadAverbacao' AND mensagem = 'AverbacaoCTE' AND parametros LIKE 'pComplemento=800.1.1;%'"));
+        }
+
+        [Fact]
+        public void Averbacao_recusada_pelo_EDIWS_e_registrada_e_conta_a_tentativa()
+        {
+            Averbacao(2, 8201, 1, 8201);
+
+            Executar(() => Inteiro("qtdtentativatransmissao FROM averbacaoseguro WHERE grupo = 800 AND sequencia = 8201") > 0, "processarAverbacaoCTe");
+
+            Assert.Equal(1, Contar("averbacaoseguro WHERE grupo = 800 AND sequencia = 8201 AND situacao = 1 AND qtdtentativatransmissao = 1"));
+            Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 2 AND rotina LIKE '%Averbacao.AverbarDocumento' AND mensagem LIKE '%Chave de acesso do web service inválida para o grupo 800, empresa 2.%' AND parametros LIKE '%pAdicional8=8201%'"));
         }
     }
 }

@@ -321,9 +321,48 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             }
         }
 
+        /// <summary>Averba os documentos do grupo.empresa.filial (Averbacao.AverbarDocumento); um retorno com erro é registrado e conta a tentativa da averbação.</summary>
         private void PreencherAverbacao(int pGrupo, int pEmpresa, int pFilialDocumento, List<long> pSequencias)
         {
-            throw new NotImplementedException("issue 8");
+            try
+            {
+                using (Transacao transacao = new Transacao())
+                {
+                    var logIncluir = new LogIncluir(enuCodigoServico.Pelvivio_E, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                    transacao.SetProcedureLog(logIncluir.GravaLog);
+
+                    var empresaConfiguracao = BuscarEmpresaConfiguracao(pGrupo, pEmpresa, "PreencherAverbacao", transacao, logIncluir);
+                    if (empresaConfiguracao == null)
+                    {
+                        return;
+                    }
+
+                    Averbacao.Averbacao WsAverbacao = new Averbacao.Averbacao();
+                    using (averbacaoseguroRepositorio repAverbacaoseguro = new averbacaoseguroRepositorio(transacao.getContext()))
+                    {
+                        foreach (long sequencia in pSequencias)
+                        {
+                            Averbacao.Averbacao.retornoaverbardocumento ret = WsAverbacao.AverbarDocumento(cUrlWebService + "DrateVio/EDIWS/Averbacao.asmx", empresaConfiguracao.chaveacessowebservicedocumentoeletronico, pGrupo, pEmpresa, sequencia);
+                            if (ret.gravarlog)
+                            {
+                                logIncluir.GravarLog(ret.tipolog, ret.rotina, ret.mensagem, null, null, pGrupo, pEmpresa, pFilialDocumento, null, null, null, sequencia);
+
+                                averbacaoseguro averbacao = repAverbacaoseguro.Find(pGrupo, pEmpresa, sequencia);
+                                if (averbacao != null)
+                                {
+                                    averbacao.qtdtentativatransmissao += 1;
+                                    repAverbacaoseguro.Atualizar(averbacao, "qtdtentativatransmissao");
+                                    repAverbacaoseguro.SaveAll();
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
+            }
         }
 
         /// <summary>Predicado da lista de averbação: um controle cuja thread ainda executa impede que outra seja iniciada.</summary>
