@@ -1266,8 +1266,8 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             CultureInfo oCulturaAtual = new CultureInfo("pt-BR");
 
             var nomeArquivoZip = System.DateTime.Now.ToString("yyyyMMddHHmmss", oCulturaAtual) + "_XmlCompactado.zip";
-            var diretorioEnvio = AppDomain.CurrentDomain.BaseDirectory.ToString() + @"\TEMP\";
-            var caminhoTemp = AppDomain.CurrentDomain.BaseDirectory.ToString() + @"TEMP\" + System.DateTime.Now.ToString("yyyyMMddHHmmss", oCulturaAtual);
+            var diretorioEnvio = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), "TEMP");
+            var caminhoTemp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), "TEMP", System.DateTime.Now.ToString("yyyyMMddHHmmss", oCulturaAtual));
 
             try
             {
@@ -1311,7 +1311,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 System.Net.FtpWebRequest request = (System.Net.FtpWebRequest)System.Net.FtpWebRequest.Create(new Uri(Endereco));
 
                 if (String.IsNullOrEmpty(ParametroSistema.FTP_Usuario))
-                    request.Credentials = null;
+                    request.Credentials = new System.Net.NetworkCredential("anonymous", "");
                 else
                     request.Credentials = new System.Net.NetworkCredential(ParametroSistema.FTP_Usuario, ParametroSistema.FTP_Senha);
 
