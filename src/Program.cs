@@ -45,6 +45,8 @@ namespace Repositorio.Services
                 Executar(servico);
             }
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} parado.", DateTime.Now, args[0]);
+            // como o host do serviço Windows ao parar: o processo termina, também as threads que só esperam a próxima volta
+            Environment.Exit(0);
             return 0;
         }
 
