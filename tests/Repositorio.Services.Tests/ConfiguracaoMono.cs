@@ -1,29 +1,34 @@
+using System;
 using System.Configuration;
 using System.Reflection;
-using Xunit;
-using Xunit.Abstractions;
-using Xunit.Sdk;
-
-[assembly: TestFramework("Repositorio.Services.Tests.ConfiguracaoMono", "Repositorio.Services.Tests")]
+using System.Runtime.CompilerServices;
 
 namespace Repositorio.Services.Tests
 {
     /// <summary>
-    /// Os testes rodam num AppDomain criado pelo xunit. Nele (e não no domínio padrão, onde o serviço roda), o Mono, ao ler
-    /// a seção system.web/webServices (o construtor de todo proxy SOAP a lê), inicia o HttpRuntime, que troca o sistema de
-    /// configuração pelo do ASP.NET: dali em diante ConnectionStrings["ConnDB"] some. A troca é feita aqui uma vez, antes
-    /// dos testes, e o sistema de configuração do domínio é reposto; o HttpRuntime já iniciado não troca de novo.
+    /// Sob o Mono, no AppDomain de teste do xunit, o primeiro proxy SOAP (SoapHttpClientProtocol) roda o construtor estático
+    /// de System.Web.HttpRuntime, que troca o sistema de configuração pelo da web: o App.config dos testes (ConnDB) some para
+    /// os testes e para o serviço. Garantir() faz essa troca acontecer agora e devolve o sistema de configuração original.
+    /// Fora do AppDomain de teste (o início do serviço) a troca não acontece.
     /// </summary>
-    public class ConfiguracaoMono : XunitTestFramework
+    public static class ConfiguracaoMono
     {
-        public ConfiguracaoMono(IMessageSink pMensagens) : base(pMensagens)
+        private static bool bGarantido;
+
+        public static void Garantir()
         {
-            FieldInfo campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-            object original = campo == null ? null : campo.GetValue(null);
-            ConfigurationManager.GetSection("system.web/webServices");
-            if (original != null)
+            lock (typeof(ConfiguracaoMono))
             {
+                FieldInfo campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+                Type httpRuntime = Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+                if (bGarantido || campo == null || httpRuntime == null || ConfigurationManager.ConnectionStrings["ConnDB"] == null)
+                {
+                    return;
+                }
+                object original = campo.GetValue(null);
+                RuntimeHelpers.RunClassConstructor(httpRuntime.TypeHandle);
                 campo.SetValue(null, original);
+                bGarantido = true;
             }
         }
     }
