@@ -667,6 +667,8 @@ BEGIN
         sequencia := vsequencia;
         RETURN NEXT;
     END LOOP;
+END;
+$$ LANGUAGE plpgsql;
 
 -- issue 6: XmlDistribuicao
 -- XML do documento eletrônico guardado em xmldocumentoeletronico (a tabela em que o XML importado ou baixado é gravado).
