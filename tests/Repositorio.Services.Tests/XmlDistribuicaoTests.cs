@@ -42,7 +42,7 @@ namespace Repositorio.Services.Tests
             }
             Banco.Executar("DELETE FROM logservico WHERE codigoservico = 3");
             Banco.Executar("DELETE FROM gerenciamentoservico_parametro WHERE codigoservico = 3");
-            Banco.Executar("INSERT INTO filial VALUES (600, 1, 1, '" + Emitente + "', 1)");
+            Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (600, 1, 1, '" + Emitente + "', 1)");
             Directory.CreateDirectory(cPasta);
         }
 
