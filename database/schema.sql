@@ -187,6 +187,7 @@ CREATE TABLE conhecimento (
     codigousuario integer,
     usuarioemissor integer,
     dtcancelamento timestamp,
+    chaveacessoctecontratante varchar(44),
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 
@@ -397,7 +398,21 @@ CREATE TABLE integracaoxmlemitidoterceiro_xml (
     consultardataespecifica integer NOT NULL,
     dtdataespecifica date,
     idsessao varchar(255),
+    usuario varchar(100),
+    senha varchar(100),
     PRIMARY KEY (id)
+);
+
+-- Erro da geração de documento a partir de XML emitido por terceiro (fnc_integracaoxmlemitidoterceiro_log).
+CREATE TABLE integracaoxmlemitidoterceiro_log (
+    sequencia bigserial PRIMARY KEY,
+    grupo integer NOT NULL,
+    empresa integer NOT NULL,
+    filial integer NOT NULL,
+    unidade integer,
+    chaveacesso varchar(44),
+    mensagem text,
+    dtinc timestamp NOT NULL DEFAULT now()
 );
 
 -- Documento da manifestação do destinatário (NF-e recebida).
@@ -501,6 +516,8 @@ CREATE TABLE notafiscalsaida (
     serie integer NOT NULL,
     numero integer NOT NULL,
     cnpjcpfcodigo varchar(20),
+    chaveacessonfe varchar(44),
+    dtcancelamento timestamp,
     PRIMARY KEY (grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero)
 );
 

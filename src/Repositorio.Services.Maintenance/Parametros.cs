@@ -93,6 +93,12 @@ namespace Repositorio.Services.Maintenance
         public string AmbienteIntegracaoVBLOG { get; set; }
         public string UrlProducaoWSCTeCanceladoVBLOG { get; set; }
         public string UrlHomologWSCTeCanceladoVBLOG { get; set; }
+        public string UrlProducaoWSCTeSubcontratacaoVBLOG { get; set; }
+        public string UrlHomologWSCTeSubcontratacaoVBLOG { get; set; }
+        public string UrlProducaoWSNFeVBLOG { get; set; }
+        public string UrlHomologWSNFeVBLOG { get; set; }
+        public string UrlProducaoWSUploadCTeVBLOG { get; set; }
+        public string UrlHomologWSUploadCTeVBLOG { get; set; }
         public string AutenticacaoUsuarioVBLOG { get; set; }
         public string AutenticacaoTokenVBLOG { get; set; }
         public string UltimaNSUImportadaVBLOG { get; set; }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -26,7 +28,8 @@ namespace Repositorio.DAL.Repositorios
         /// <summary>Conhecimento de subcontratação ligado à chave de acesso do CT-e do contratante.</summary>
         public conhecimento BuscarCTeSubContratacao(string pChaveAcessoCTe)
         {
-            throw new NotImplementedException("issue 7");
+            return Consultar("SELECT * FROM conhecimento WHERE chaveacessoctecontratante = @chave AND chaveacessocte IS NOT NULL AND dtcancelamento IS NULL",
+                new NpgsqlParameter("chave", pChaveAcessoCTe)).FirstOrDefault();
         }
     }
 }

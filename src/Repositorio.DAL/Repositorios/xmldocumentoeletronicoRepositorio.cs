@@ -1,4 +1,5 @@
 using System;
+using Npgsql;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Repositorios.Base;
 using Repositorio.Entidades.Repositorios;
@@ -16,10 +17,17 @@ namespace Repositorio.DAL.Repositorios
         {
         }
 
-        /// <summary>Inclui o XML importado.</summary>
+        /// <summary>
+        /// Inclui o XML importado. É emissão de terceiro (emissaoterceiro 1) quando o emissor é uma filial ativa,
+        /// isto é, o documento foi emitido em nome da empresa fora do sistema; senão 2. Ainda não há cancelamento a processar.
+        /// </summary>
         public void IncluirXmlDocumentoEletronico(xmldocumentoeletronico pXmlDocumentoEletronico)
         {
-            throw new NotImplementedException("issue 7");
+            object filial = Escalar("SELECT 1 FROM filial WHERE cnpj = @cnpj AND ativoinativo = 1 LIMIT 1", new NpgsqlParameter("cnpj", (object)pXmlDocumentoEletronico.cnpjcpfcodigoemissor ?? DBNull.Value));
+            pXmlDocumentoEletronico.emissaoterceiro = filial == null ? 2 : 1;
+            pXmlDocumentoEletronico.cancelardocumentoidee = 2;
+            Adicionar(pXmlDocumentoEletronico);
+            SaveAll();
         }
     }
 }

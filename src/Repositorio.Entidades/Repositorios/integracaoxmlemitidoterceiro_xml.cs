@@ -19,5 +19,7 @@ namespace Repositorio.Entidades.Repositorios
         public int consultardataespecifica { get; set; }
         public DateTime? dtdataespecifica { get; set; }
         public string idsessao { get; set; }
+        public string usuario { get; set; }
+        public string senha { get; set; }
     }
 }

@@ -31,5 +31,6 @@ namespace Repositorio.Entidades.Repositorios
         public int numero { get; set; }
 
         public string cnpjcpfcodigo { get; set; }
+        public string chaveacessonfe { get; set; }
     }
 }
