@@ -304,6 +304,8 @@ BEGIN
     UPDATE xmlemissaonotafiscalentrada x SET situacaoexcluir = 3, mensagem = fnc_xmlemissaonotafiscalentrada_processar_exclusao.mensagem
      WHERE x.sequencia = psequencia;
     RETURN NEXT;
+END;
+$$ LANGUAGE plpgsql;
 
 -- issue 7: IDEE
 

@@ -1,9 +1,7 @@
 using System;
 using System.Collections;
-using System.Configuration;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Xml;
 using Repositorio.DAL.Contexto;
@@ -20,17 +18,9 @@ namespace Repositorio.Services.Tests
         private static readonly string Stub = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("STUBPORT") + "/";
         private static readonly string Dados = Environment.GetEnvironmentVariable("STUB_DADOS");
 
-        static ConsultarImportarDocumentoTests()
-        {
-            // Sob o Mono, o primeiro cliente SOAP inicia System.Web.HttpRuntime, que troca o sistema de configuração do AppDomain do xunit
-            // por um que lê o .config do xunit.console (sem ConnDB). Faz-se a troca aqui, uma vez, e volta-se ao sistema de configuração do cliente.
-            RuntimeHelpers.RunClassConstructor(Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a").TypeHandle);
-            typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, Activator.CreateInstance(typeof(ConfigurationManager).Assembly.GetType("System.Configuration.ClientConfigurationSystem"), true));
-        }
-
         public ConsultarImportarDocumentoTests()
         {
+            ConfiguracaoMono.Garantir();
             foreach (string tabela in new[] { "xmldocumentoeletronico", "conhecimento", "notafiscalsaida", "averbacaoseguro", "integracaoxmlemitidoterceiro_xml",
                 "integracaoxmlemitidoterceiro_documento", "integracaoxmlemitidoterceiro_log", "filial", "empresa_configuracao", "unidade_parametro" })
             {
