@@ -170,6 +170,24 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
+        public void Falha_ao_averbar_um_documento_gerado_fica_no_log_da_integracao_e_os_demais_seguem()
+        {
+            Banco.Executar("INSERT INTO filial VALUES (705, 1, 1, '70500000000101', 1)");
+            Banco.Executar("INSERT INTO integracaoxmlemitidoterceiro_documento VALUES (7051, 6, 705, 1, 1, 1, 9)");
+            for (int numero = 51; numero <= 52; numero++)
+            {
+                string chave = Chave("70500000000101", 1, numero);
+                Banco.Executar("INSERT INTO xmldocumentoeletronico (grupo, empresa, filial, sequencia, dtinc, tipodocumento, tipoinclusao, operacao, chaveacesso, cnpjcpfcodigoemissor, conteudoxml, " +
+                    "emissaoterceiro, geradodocumentoidee, cancelardocumentoidee) VALUES (705, 1, 1, " + numero + ", now(), 6, 10, 1, '" + chave + "', '70500000000101', '" + CTe(chave, "70500000000101", 1, numero, "2024-03-15") + "', 1, 2, 2)");
+            }
+
+            Rodar(new ConsultarImportarDocumento());
+
+            Assert.Equal(2, Contar("conhecimento WHERE grupo = 705 AND numero IN (51, 52)"));
+            Assert.Equal(2, Contar("integracaoxmlemitidoterceiro_log WHERE grupo = 705 AND unidade IS NULL AND mensagem LIKE 'Ocorreu um erro ao gerar o documento CONHECIMENTO%'"));
+        }
+
+        [Fact]
         public void VBLOG_baixa_os_CTe_por_NSU_marca_o_cancelado_e_baixa_a_NFe_referenciada()
         {
             Banco.Executar("INSERT INTO filial VALUES (703, 1, 1, '70300000000101', 1)");

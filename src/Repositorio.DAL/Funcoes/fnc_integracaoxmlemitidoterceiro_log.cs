@@ -11,7 +11,7 @@ namespace Repositorio.DAL.Funcoes
         {
         }
 
-        public List<fnc_integracaoxmlemitidoterceiro_log_retorno> Executar(int pGrupo, int pEmpresa, int pFilial, int pUnidade, string pChaveAcesso, string pMensagem)
+        public List<fnc_integracaoxmlemitidoterceiro_log_retorno> Executar(int pGrupo, int pEmpresa, int pFilial, int? pUnidade, string pChaveAcesso, string pMensagem)
         {
             return Chamar("fnc_integracaoxmlemitidoterceiro_log", pGrupo, pEmpresa, pFilial, pUnidade, pChaveAcesso, pMensagem);
         }

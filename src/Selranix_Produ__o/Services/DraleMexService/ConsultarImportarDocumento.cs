@@ -156,7 +156,7 @@ namespace Repositorio.Services.DraleMexService
 
                     string _mensagem = string.Format("Ocorreu um erro ao gerar o documento {0}, Chave de Acesso: {1}, Erro: {2}.", _desctipodoc, pChaveacesso, pMensagemErro);
 
-                    _funcao.Executar(pGrupo, pEmpresa, pFilial, pUnidade.Value, pChaveacesso, _mensagem);
+                    _funcao.Executar(pGrupo, pEmpresa, pFilial, pUnidade, pChaveacesso, _mensagem);
                 }
             }
         }
