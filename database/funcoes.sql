@@ -362,8 +362,8 @@ BEGIN
 
     INSERT INTO averbacaoseguro (grupo, empresa, sequencia, tipodocumento, evento, situacao, qtdtentativatransmissao, dtinc,
         filialdocumento, unidadedocumento, diferenciadornumerodocumento, seriedocumento, numerodocumento, filialaverbacao, unidadeaverbacao)
-    SELECT pgrupo, pempresa, coalesce(max(a.sequencia), 0) + 1, 6, 1, 1, 0, now(), pfilial, punidade, vdif, vserie, vnumero, pfilial, punidade
-    FROM averbacaoseguro a WHERE a.grupo = pgrupo AND a.empresa = pempresa;
+    SELECT pgrupo, pempresa, s.sequencia, 6, 1, 1, 0, now(), pfilial, punidade, vdif, vserie, vnumero, pfilial, punidade
+    FROM fnc_sequence('averbacaoseguro', pgrupo, pempresa, 0) s;
 
     UPDATE xmldocumentoeletronico SET geradodocumentoidee = 1, dtalt = now() WHERE chaveacesso = pchaveacesso AND tipodocumento = 6;
 
@@ -460,8 +460,8 @@ BEGIN
             AND a.seriedocumento = pserie AND a.numerodocumento = pnumero AND a.evento = 1) THEN
         INSERT INTO averbacaoseguro AS n (grupo, empresa, sequencia, tipodocumento, evento, situacao, qtdtentativatransmissao, dtinc,
             filialdocumento, unidadedocumento, diferenciadornumerodocumento, seriedocumento, numerodocumento, filialaverbacao, unidadeaverbacao)
-        SELECT pgrupo, pempresa, coalesce(max(a.sequencia), 0) + 1, 6, 2, 1, 0, now(), pfilial, punidade, pdiferenciadornumero, pserie, pnumero, pfilial, punidade
-        FROM averbacaoseguro a WHERE a.grupo = pgrupo AND a.empresa = pempresa
+        SELECT pgrupo, pempresa, s.sequencia, 6, 2, 1, 0, now(), pfilial, punidade, pdiferenciadornumero, pserie, pnumero, pfilial, punidade
+        FROM fnc_sequence('averbacaoseguro', pgrupo, pempresa, 0) s
         RETURNING n.sequencia INTO vsequencia;
     END IF;
 
