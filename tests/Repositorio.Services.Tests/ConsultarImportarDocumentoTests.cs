@@ -74,7 +74,7 @@ namespace Repositorio.Services.Tests
 
         private static void Unidocs(int pId, int pGrupo, int pFilial, string pCnpj, string pSenha, string pData)
         {
-            Banco.Executar(String.Format("INSERT INTO filial VALUES ({0}, 1, {1}, '{2}', 1)", pGrupo, pFilial, pCnpj));
+            Banco.Executar(String.Format("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES ({0}, 1, {1}, '{2}', 1)", pGrupo, pFilial, pCnpj));
             Banco.Executar(String.Format("INSERT INTO integracaoxmlemitidoterceiro_xml (id, tipointegracao, ativo, ambienteemissao, grupo, empresa, filial, consultardataespecifica, dtdataespecifica, usuario, senha) " +
                 "VALUES ({0}, 2, 1, 2, {1}, 1, {2}, 1, '{3}', 'zal', '{4}')", pId, pGrupo, pFilial, pData, pSenha));
         }
@@ -150,7 +150,7 @@ namespace Repositorio.Services.Tests
 
             Assert.Equal("11111111000111|22222222000122|22222222000122|3|9", Banco.Escalar<string>("SELECT remetente || '|' || destinatario || '|' || cnpjcpfcodigopagadorfrete || '|' || tipoinclusao || '|' || usuarioemissor " +
                 "FROM conhecimento WHERE grupo = 702 AND filial = 1 AND unidade = 2 AND diferenciadornumero = 5 AND serie = 2 AND numero = 21 AND chaveacessocte = '" + chave + "'"));
-            Assert.Equal(1, Contar("averbacaoseguro WHERE grupo = 702 AND evento = 1 AND situacao = 1 AND unidadedocumento = 2 AND numerodocumento = 21"));
+            Assert.Equal(1, Contar("averbacaoseguro WHERE grupo = 702 AND evento = 1 AND situacao = 2 AND unidadedocumento = 2 AND numerodocumento = 21"));
             Assert.Equal(1, Contar("notafiscalsaida WHERE grupo = 702 AND unidade = 1 AND cnpjcpfcodigoemissor = '70200000000101' AND serie = 1 AND numero = 22 AND chaveacessonfe = '" + chaveNFe + "'"));
             Assert.Equal(2, Contar("xmldocumentoeletronico WHERE grupo = 702 AND geradodocumentoidee = 1"));
             Assert.NotNull(Log("Gerado documento com sucesso, Grupo: 702, Empresa: 1, Filial: 1, Unidade: 2, DiferenciadorNumero: 5, Serie: 2, Numero: 21"));
@@ -165,6 +165,7 @@ namespace Repositorio.Services.Tests
             Assert.Equal(new DateTime(2024, 3, 12, 15, 0, 0), Banco.Escalar<DateTime>("SELECT dtcancelamento FROM conhecimento WHERE chaveacessocte = '" + chave + "'"));
             Assert.Equal(new DateTime(2024, 3, 13, 8, 0, 0), Banco.Escalar<DateTime>("SELECT dtcancelamento FROM notafiscalsaida WHERE chaveacessonfe = '" + chaveNFe + "'"));
             Assert.Equal(1, Contar("averbacaoseguro WHERE grupo = 702 AND evento = 2 AND numerodocumento = 21"));
+            Assert.Equal(2, Contar("averbacaoseguro WHERE grupo = 702 AND situacao = 2 AND numerodocumento = 21"));
             Assert.Equal(0, Contar("xmldocumentoeletronico WHERE grupo = 702 AND cancelardocumentoidee = 1"));
             Assert.NotNull(Log("Cancelado documento com sucesso, Grupo: 702, Empresa: 1, Filial: 1, Unidade: 2, Serie: 2, Numero: 21"));
         }
@@ -172,7 +173,7 @@ namespace Repositorio.Services.Tests
         [Fact]
         public void Falha_ao_averbar_um_documento_gerado_fica_no_log_da_integracao_e_os_demais_seguem()
         {
-            Banco.Executar("INSERT INTO filial VALUES (705, 1, 1, '70500000000101', 1)");
+            Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (705, 1, 1, '70500000000101', 1)");
             Banco.Executar("INSERT INTO integracaoxmlemitidoterceiro_documento VALUES (7051, 6, 705, 1, 1, 1, 9)");
             for (int numero = 51; numero <= 52; numero++)
             {
@@ -188,9 +189,9 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
-        public void VBLOG_baixa_os_CTe_por_NSU_marca_o_cancelado_e_baixa_a_NFe_referenciada()
+        public void VBLOG_baixa_os_CTe_por_NSU_marca_o_cancelado_baixa_a_NFe_e_envia_o_CTe_de_subcontratacao()
         {
-            Banco.Executar("INSERT INTO filial VALUES (703, 1, 1, '70300000000101', 1)");
+            Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (703, 1, 1, '70300000000101', 1)");
             Banco.Parametro(4, "HabilitarIntegracaoVBLOG", "true");
             Banco.Parametro(4, "AmbienteIntegracaoVBLOG", "homologacao");
             Banco.Parametro(4, "AutenticacaoUsuarioVBLOG", "70300000000101");
@@ -212,6 +213,11 @@ namespace Repositorio.Services.Tests
             Arquivo("vblog/70300000000101/cte/7.xml", CTe(chave2, "70300000000909", 1, 32, "2024-03-14", Chave("70300000000808", 1, 34, "55")));
             Arquivo("vblog/70300000000101/cancelado/3.xml", Cancelamento(chave2, "70300000000909", "2024-03-14"));
             Arquivo("vblog/70300000000101/nfe/" + chaveNFe + ".xml", NFe(chaveNFe, "70300000000808", 33));
+            string chaveSub = Chave("70300000000101", 1, 35);
+            Banco.Executar("INSERT INTO conhecimento (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, tipoinclusao, emissaoeletronica, chaveacessocte, chaveacessoctecontratante) " +
+                "VALUES (703, 1, 1, 1, 0, 1, 35, 1, 1, '" + chaveSub + "', '" + chave1 + "')");
+            Banco.Executar("INSERT INTO xmldocumentoeletronico (grupo, empresa, filial, sequencia, dtinc, tipodocumento, tipoinclusao, operacao, chaveacesso, cnpjcpfcodigoemissor, conteudoxml, " +
+                "emissaoterceiro, geradodocumentoidee, cancelardocumentoidee) VALUES (703, 1, 1, 900, now(), 6, 1, 1, '" + chaveSub + "', '70300000000101', '" + CTe(chaveSub, "70300000000101", 1, 35, "2024-03-14") + "', 2, 2, 2)");
 
             Rodar(new ConsultarImportarDocumento());
 
@@ -220,8 +226,9 @@ namespace Repositorio.Services.Tests
             Assert.Equal("3", Banco.Escalar<string>("SELECT valorparametro FROM gerenciamentoservico_parametro WHERE codigoservico = 5 AND nomeparametro = 'UltimaNSUImportadaVBLOG_CTeCancelado'"));
             Assert.Equal(1, Contar("xmldocumentoeletronico WHERE chaveacesso = '" + chave2 + "' AND cancelardocumentoidee = 1 AND numeroprotocolocancelamento = 135240000000099 AND dtcancelamento = '2024-03-14 15:00'"));
             Assert.Equal(1, Contar("xmldocumentoeletronico WHERE grupo = 703 AND tipodocumento = 12 AND chaveacesso = '" + chaveNFe + "'"));
-            Assert.Equal("1|2", Banco.Escalar<string>("SELECT enviarctesubcontratacao || '|' || downloadxmlnfe FROM xmlintegracaovblog WHERE chaveacessocte = '" + chave1 + "'"));
-            Assert.Equal(1, Contar("xmlintegracaovblog WHERE chaveacessocte = '" + chave2 + "' AND downloadxmlnfe = 1"));
+            Assert.Equal("2|2", Banco.Escalar<string>("SELECT enviarctesubcontratacao || '|' || downloadxmlnfe FROM xmlintegracaovblog WHERE chaveacessocte = '" + chave1 + "'"));
+            Assert.Equal(1, Contar("xmlintegracaovblog WHERE chaveacessocte = '" + chave2 + "' AND downloadxmlnfe = 1 AND enviarctesubcontratacao = 1"));
+            Assert.Contains("CTe" + chaveSub, File.ReadAllText(Path.Combine(conta, "recebido", chaveSub + ".xml")));
             Assert.NotNull(Log("Código retorno webservice NFe: 003"));
         }
 
@@ -240,7 +247,7 @@ namespace Repositorio.Services.Tests
         [Fact]
         public void IncluirXmlDocumentoEletronico_reconhece_CTe_NFe_e_MDFe_e_registra_o_cancelamento_no_xml_guardado()
         {
-            Banco.Executar("INSERT INTO filial VALUES (704, 1, 1, '70400000000101', 1)");
+            Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (704, 1, 1, '70400000000101', 1)");
             string chaveCTe = Chave("70400000000101", 1, 41), chaveNFe = Chave("70400000000808", 1, 42, "55"), chaveMDFe = Chave("70400000000101", 1, 43, "58");
 
             Assert.Equal(chaveCTe, Incluir(CTe(chaveCTe, "70400000000101", 1, 41, "2024-03-15"), "cte.xml"));
