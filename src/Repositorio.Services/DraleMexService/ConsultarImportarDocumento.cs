@@ -28,7 +28,7 @@ namespace Repositorio.Services.DraleMexService
         // a integração, por isso ExecutarProcedimento não a inicia.
         private void ThreadMULTICTE(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
-            throw new NotImplementedException("issue 7: integração MULTICTE sem definição no primeiro commit");
+            RegistrarIntegracaoNaoDefinida("ThreadMULTICTE", "MULTICTE");
         }
 
         private void ThreadIntegracaoVBLOG(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
@@ -56,22 +56,22 @@ namespace Repositorio.Services.DraleMexService
         // habilitadas, registram o erro de integração não definida em vez de fingir sucesso.
         private void ThreadIntegracaoMedSegSenior(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
-            RegistrarIntegracaoNaoDefinida("ThreadIntegracaoMedSegSenior", "HabilitarIntegracaoMedicinaSegurancaSenior");
+            RegistrarIntegracaoNaoDefinida("ThreadIntegracaoMedSegSenior", "Medicina e Segurança Senior");
         }
 
         private void ThreadIntegracaoCYVELOR()
         {
-            RegistrarIntegracaoNaoDefinida("ThreadIntegracaoCYVELOR", "HabilitarIntegracaoCYVELOR");
+            RegistrarIntegracaoNaoDefinida("ThreadIntegracaoCYVELOR", "CYVELOR");
         }
 
-        private void RegistrarIntegracaoNaoDefinida(string pRotina, string pParametro)
+        private void RegistrarIntegracaoNaoDefinida(string pRotina, string pIntegracao)
         {
             try
             {
                 using (Transacao transacao = new Transacao())
                 {
                     LogIncluir plog = new LogIncluir(enuCodigoServico.IDEEService, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
-                    string sErro = string.Format("Integração habilitada pelo parâmetro {0} não está definida (issue 7): não há endereço, tabela nem formato de que ela se faça.", pParametro);
+                    string sErro = string.Format("Integração {0} não está definida (issue 7): não há endereço, tabela nem formato de que ela se faça.", pIntegracao);
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + "." + pRotina, new NotImplementedException(sErro));
                 }
             }

@@ -93,7 +93,19 @@ namespace Repositorio.Services.DraleMexService
                         }
                     }
 
-                    //MULTICTE: não iniciada, o primeiro commit não define a integração (ThreadMULTICTE)
+                    //MULTICTE
+                    if (ControleExecucaoThread.Where(x => x.processo == "MULTICTE" && x.controle == "MULTICTE").FirstOrDefault() == null)
+                    {
+                        ControleEmissao o = new ControleEmissao();
+                        o.processo = "MULTICTE";
+                        o.controle = "MULTICTE";
+                        o.dtexecucao = DateTime.Now;
+                        o.thrd = new Thread(() => ThreadMULTICTE(0,0,0,0));
+                        o.thrd.Start();
+                        ControleExecucaoThread.Add(o);
+
+                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                    } //EXECUTAR IMPORTAR MULTI-CTE
 
                     //CTe Emitido Terceiro ACT
                     if (ControleExecucaoThread.Where(x => x.processo == "IMPORTARCTEEMITIDOTERCEIRO" && x.controle == "IMPORTARCTEEMITIDOTERCEIRO").FirstOrDefault() == null)
