@@ -226,6 +226,7 @@ CREATE TABLE conhecimento (
     filialfatura integer,
     unidadefatura integer,
     sequenciafatura integer,
+    chaveacessoctecontratante varchar(44),
     PRIMARY KEY (grupo, empresa, filial, unidade, diferenciadornumero, serie, numero)
 );
 
@@ -446,7 +447,21 @@ CREATE TABLE integracaoxmlemitidoterceiro_xml (
     consultardataespecifica integer NOT NULL,
     dtdataespecifica date,
     idsessao varchar(255),
+    usuario varchar(100),
+    senha varchar(100),
     PRIMARY KEY (id)
+);
+
+-- Erro da geração de documento a partir de XML emitido por terceiro (fnc_integracaoxmlemitidoterceiro_log).
+CREATE TABLE integracaoxmlemitidoterceiro_log (
+    sequencia bigserial PRIMARY KEY,
+    grupo integer NOT NULL,
+    empresa integer NOT NULL,
+    filial integer NOT NULL,
+    unidade integer,
+    chaveacesso varchar(44),
+    mensagem text,
+    dtinc timestamp NOT NULL DEFAULT now()
 );
 
 -- Documento da manifestação do destinatário (NF-e recebida).
@@ -563,6 +578,8 @@ CREATE TABLE notafiscalsaida (
     codigousuario integer,
     tipoinclusao integer,
     dtinc timestamp NOT NULL DEFAULT now(),
+    chaveacessonfe varchar(44),
+    dtcancelamento timestamp,
     PRIMARY KEY (grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero)
 );
 

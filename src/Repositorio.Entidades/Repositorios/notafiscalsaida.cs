@@ -32,5 +32,6 @@ namespace Repositorio.Entidades.Repositorios
 
         public string cnpjcpfcodigo { get; set; }
         public int? codigousuario { get; set; }
+        public string chaveacessonfe { get; set; }
     }
 }
