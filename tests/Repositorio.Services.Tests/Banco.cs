@@ -1,5 +1,7 @@
 using System;
 using System.Configuration;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Npgsql;
 using Xunit;
 
@@ -10,6 +12,24 @@ namespace Repositorio.Services.Tests
     /// <summary>Acesso direto ao banco de teste (o mesmo ConnDB dos serviços), para montar e conferir as linhas.</summary>
     public static class Banco
     {
+        /// <summary>
+        /// Sob o Mono, no AppDomain de teste do xunit, o primeiro proxy SOAP (SoapHttpClientProtocol) roda o construtor estático
+        /// de System.Web.HttpRuntime, que troca o sistema de configuração pelo da web: o App.config dos testes (ConnDB) some para
+        /// os testes e para o serviço. Aqui essa troca acontece antes de tudo e o sistema de configuração original volta.
+        /// Fora do AppDomain de teste (o início do serviço) a troca não acontece.
+        /// </summary>
+        static Banco()
+        {
+            FieldInfo campo = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            Type httpRuntime = Type.GetType("System.Web.HttpRuntime, System.Web, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a");
+            if (campo != null && httpRuntime != null && ConfigurationManager.ConnectionStrings["ConnDB"] != null)
+            {
+                object original = campo.GetValue(null);
+                RuntimeHelpers.RunClassConstructor(httpRuntime.TypeHandle);
+                campo.SetValue(null, original);
+            }
+        }
+
         public static string Conexao
         {
             get { return ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString; }

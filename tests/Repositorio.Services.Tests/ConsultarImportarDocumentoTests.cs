@@ -20,7 +20,6 @@ namespace Repositorio.Services.Tests
 
         public ConsultarImportarDocumentoTests()
         {
-            ConfiguracaoMono.Garantir();
             foreach (string tabela in new[] { "xmldocumentoeletronico", "conhecimento", "notafiscalsaida", "averbacaoseguro", "integracaoxmlemitidoterceiro_xml",
                 "integracaoxmlemitidoterceiro_documento", "integracaoxmlemitidoterceiro_log", "filial", "empresa_configuracao", "unidade_parametro" })
             {

@@ -14,7 +14,6 @@ namespace Repositorio.Services.Tests
 
         public DocumentoEletronicoTests()
         {
-            ConfiguracaoMono.Garantir();
             foreach (string tabela in new[] { "documentoeletronicolote", "documentoeletronicolote_documento", "empresa_configuracao", "dratevioi_empresa_configuracao", "xmldownload",
                 "xmldocumentoeletronico", "gerardocumentoautomatico_valepedagio", "valepedagio", "pagamentoeletronicofrete", "manifestoeletronico", "unidade_parametro", "averbacaoseguro" })
             {

@@ -14,11 +14,6 @@ namespace Repositorio.Services.Tests
     {
         private const int Servico = 6;
 
-        static GerarDocumentoAutomaticoTests()
-        {
-            ConfiguracaoMono.Garantir();
-        }
-
         private static void Limpar()
         {
             Banco.Executar("DELETE FROM gerenciamentoservico_parametro WHERE codigoservico = 6;" +

@@ -11,11 +11,6 @@ namespace Repositorio.Services.Tests
         private static readonly string[] aTabelas = { "conhecimento", "notafiscalservico", "notafiscalsaida", "manifesto", "afretamento", "unidade_parametro", "empresa_configuracao",
             "empresa_parametro", "filial", "fatura", "averbacaoseguro", "documentoeletronicolote", "documentoeletronicolote_documento", "gerardocumentoautomatico_log" };
 
-        static ProcessarNumeracaoTests()
-        {
-            ConfiguracaoMono.Garantir();
-        }
-
         /// <summary>Linhas do grupo (tipo de inclusão = grupo) e parâmetros do serviço com as rotinas informadas ligadas; "{g}" nos comandos é o grupo.</summary>
         private static void Preparar(int pGrupo, string pRotinas, params string[] pComandos)
         {

@@ -25,11 +25,6 @@ namespace Repositorio.Services.Tests
         private readonly string cPasta = Path.Combine(Path.GetTempPath(), "xmldistribuicao-" + Guid.NewGuid().ToString("N"));
         private static readonly string cUrlWebRPT = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("STUBPORT") + "/PelvivioWebRPT.asmx";
 
-        static XmlDistribuicaoTests()
-        {
-            ConfiguracaoMono.Garantir();
-        }
-
         public XmlDistribuicaoTests()
         {
             foreach (string tabela in new[] { "filaxmldistribuicao", "sac_solicitacaodownload", "sac_solicitacaodownloaddocumento", "sac_solicitacaodownloadlog", "armazenamentosincronizacao", "aboutjetclass" })
