@@ -136,20 +136,12 @@ namespace Repositorio.Services.Maintenance
             {
                 if (oContexto != null && oContexto.TransacaoAberta == null)
                 {
-                    using (var cmd = oContexto.Comando(pSql))
-                    {
-                        cmd.Parameters.AddRange(pParametros);
-                        cmd.ExecuteNonQuery();
-                    }
+                    oContexto.Usar(pSql, c => c.ExecuteNonQuery(), pParametros);
                     return;
                 }
                 using (var contexto = new Contexto())
                 {
-                    using (var cmd = contexto.Comando(pSql))
-                    {
-                        cmd.Parameters.AddRange(pParametros);
-                        cmd.ExecuteNonQuery();
-                    }
+                    contexto.Usar(pSql, c => c.ExecuteNonQuery(), pParametros);
                 }
             }
             catch (Exception ex)

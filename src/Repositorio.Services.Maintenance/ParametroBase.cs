@@ -42,9 +42,8 @@ namespace Repositorio.Services.Maintenance
         public void CarregarParametros(Contexto pContexto)
         {
             var propriedades = GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite && p.Name != "CodigoServico").ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
-            using (var cmd = pContexto.Comando("SELECT nomeparametro, valorparametro FROM gerenciamentoservico_parametro WHERE codigoservico = @codigoservico"))
+            pContexto.Usar("SELECT nomeparametro, valorparametro FROM gerenciamentoservico_parametro WHERE codigoservico = @codigoservico", cmd =>
             {
-                cmd.Parameters.Add(new NpgsqlParameter("codigoservico", CodigoServico));
                 using (var leitor = cmd.ExecuteReader())
                 {
                     while (leitor.Read())
@@ -65,7 +64,8 @@ namespace Repositorio.Services.Maintenance
                         }
                     }
                 }
-            }
+                return 0;
+            }, new NpgsqlParameter("codigoservico", CodigoServico));
         }
     }
 }

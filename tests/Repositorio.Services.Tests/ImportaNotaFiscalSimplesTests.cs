@@ -257,5 +257,23 @@ namespace Repositorio.Services.Tests
             Assert.Equal(1L, Erros(1008, 81, "Marcador 100500 do veículo P1008 menor que o marcador anterior 200000."));
             Assert.Equal(1L, Valor<long>("SELECT count(*) FROM notafiscalsimples WHERE grupo = 1008"));
         }
+
+        [Fact]
+        public void As_voltas_do_servico_devolvem_as_conexoes_e_o_numero_de_conexoes_no_banco_nao_cresce()
+        {
+            Cenario(1009);
+            Banco.Executar(String.Format("INSERT INTO ediprogramacao SELECT g, 1, 3, 2000, g, 1, 1, 1, 'C1009', 7, '{0}', NULL, '{1}' FROM generate_series(1010, 1014) g",
+                Pasta(1009, "origem"), Pasta(1009, "destino")));
+            object servico = Program.CriarServico("ImportaNotaFiscalSimples");
+            Program.Executar(servico);
+            long conexoes = Valor<long>("SELECT count(*) FROM pg_stat_activity WHERE datname = current_database()");
+
+            for (int i = 0; i < 3; i++)
+            {
+                Program.Executar(servico);
+            }
+
+            Assert.InRange(Valor<long>("SELECT count(*) FROM pg_stat_activity WHERE datname = current_database()"), 1, conexoes);
+        }
     }
 }

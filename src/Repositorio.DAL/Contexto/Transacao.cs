@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Data;
 using Npgsql;
 
 namespace Repositorio.DAL.Contexto
@@ -7,7 +8,10 @@ namespace Repositorio.DAL.Contexto
     /// <summary>Callback de log dos comandos do banco (LogIncluir.GravaLog).</summary>
     public delegate void ProcedureLog(string pRotina, string pComando, Exception pException);
 
-    /// <summary>Contexto do banco: uma conexão Npgsql e a transação aberta nela.</summary>
+    /// <summary>
+    /// Contexto do banco: uma conexão Npgsql e a transação aberta nela. A conexão fica aberta só enquanto um comando
+    /// roda ou uma transação está aberta; fora disso volta ao pool.
+    /// </summary>
     public class Contexto : IDisposable
     {
         public NpgsqlConnection Conexao { get; private set; }
@@ -18,12 +22,35 @@ namespace Repositorio.DAL.Contexto
         {
             ProcedureLog = pProcedureLog;
             Conexao = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
-            Conexao.Open();
         }
 
-        public NpgsqlCommand Comando(string pSql)
+        internal void Abrir()
         {
-            return new NpgsqlCommand(pSql, Conexao, TransacaoAberta);
+            if (Conexao.State != ConnectionState.Open)
+            {
+                Conexao.Open();
+            }
+        }
+
+        /// <summary>Executa o comando (lido até o fim em pAcao) e devolve a conexão ao pool, a menos que haja uma transação aberta.</summary>
+        public T Usar<T>(string pSql, Func<NpgsqlCommand, T> pAcao, params NpgsqlParameter[] pParametros)
+        {
+            Abrir();
+            try
+            {
+                using (var cmd = new NpgsqlCommand(pSql, Conexao, TransacaoAberta))
+                {
+                    cmd.Parameters.AddRange(pParametros);
+                    return pAcao(cmd);
+                }
+            }
+            finally
+            {
+                if (TransacaoAberta == null)
+                {
+                    Conexao.Close();
+                }
+            }
         }
 
         /// <summary>Executa o comando; um erro é registrado no log do contexto e relançado.</summary>
@@ -31,11 +58,7 @@ namespace Repositorio.DAL.Contexto
         {
             try
             {
-                using (var cmd = Comando(pSql))
-                {
-                    cmd.Parameters.AddRange(pParametros);
-                    return pAcao(cmd);
-                }
+                return Usar(pSql, pAcao, pParametros);
             }
             catch (Exception ex)
             {
@@ -90,6 +113,7 @@ namespace Repositorio.DAL.Contexto
         {
             if (oContexto.TransacaoAberta == null)
             {
+                oContexto.Abrir();
                 oContexto.TransacaoAberta = oContexto.Conexao.BeginTransaction();
             }
         }
@@ -100,6 +124,7 @@ namespace Repositorio.DAL.Contexto
             {
                 oContexto.TransacaoAberta.Commit();
                 oContexto.TransacaoAberta = null;
+                oContexto.Conexao.Close();
             }
         }
 
@@ -109,6 +134,7 @@ namespace Repositorio.DAL.Contexto
             {
                 oContexto.TransacaoAberta.Rollback();
                 oContexto.TransacaoAberta = null;
+                oContexto.Conexao.Close();
             }
         }
 
