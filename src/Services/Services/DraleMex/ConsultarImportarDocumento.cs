@@ -292,7 +292,7 @@ namespace Repositorio.Services.DraleMexService
                     {
                         DateTime dtLimite;
                         DateTime dtHoraConsulta = DateTime.Now;
-                        DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy",culture) + " 11:59 AM", out dtLimite);
+                        DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy",culture) + " 11:59 AM", culture, DateTimeStyles.None, out dtLimite);
                         aDataConsulta.Add(dtHoraConsulta.ToString("yyyy-MM-dd", culture));
                         if (dtLimite >= dtHoraConsulta)
                         {
@@ -304,7 +304,7 @@ namespace Repositorio.Services.DraleMexService
                     {
                         DateTime dtLimite;
                         DateTime dtHoraConsulta = DateTime.Now;
-                        DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy", culture) + " 02:00 AM", out dtLimite);
+                        DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy", culture) + " 02:00 AM", culture, DateTimeStyles.None, out dtLimite);
                         if (dtLimite >= dtHoraConsulta)
                         {
                             dtHoraConsulta = dtHoraConsulta.AddDays(-1);
