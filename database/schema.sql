@@ -854,6 +854,7 @@ CREATE TABLE tipodocumento (
     descricao varchar(100),
     PRIMARY KEY (codigo)
 );
+INSERT INTO tipodocumento VALUES (6, 'CONHECIMENTO'), (12, 'NOTA FISCAL DE SAIDA');
 
 -- Centro de custo por tipo de veículo e local do veículo.
 CREATE TABLE tipoveiculo_centrocusto (

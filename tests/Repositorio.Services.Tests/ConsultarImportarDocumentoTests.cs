@@ -26,7 +26,6 @@ namespace Repositorio.Services.Tests
                 Banco.Executar("DELETE FROM " + tabela + " WHERE grupo BETWEEN 700 AND 799");
             }
             Banco.Executar("DELETE FROM xmlintegracaovblog WHERE substr(chaveacessocte, 7, 2) = '70'");
-            Banco.Executar("INSERT INTO tipodocumento VALUES (6, 'CONHECIMENTO'), (12, 'NOTA FISCAL DE SAIDA') ON CONFLICT DO NOTHING");
             Banco.Parametro(4, "UrlHomologWSUnidocsAutenticacao", Stub + "Unidocs/WsAutenticacao.asmx");
             Banco.Parametro(4, "UrlHomologWSUnidocsConsultaDownloadCTe", Stub + "Unidocs/WsConsultaDownloadCTe.asmx");
             Banco.Parametro(4, "EDIWS_RaizUrl", Stub);
