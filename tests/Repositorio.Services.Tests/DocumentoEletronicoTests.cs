@@ -73,18 +73,18 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
-        public void Lote_a_enviar_recebe_o_recibo_e_o_retorno_autoriza_os_documentos_zerando_as_tentativas()
+        public void Lote_a_enviar_recebe_o_recibo_e_o_retorno_autoriza_os_documentos_mantendo_as_tentativas()
         {
             Lote(1, "SP", 6, 800001, 1, "NULL", 2);
             Documento(1, "SP", 6, 800001, "CTE800001A", 1);
             Documento(1, "SP", 6, 800001, "CTE800001B", 1);
 
             Executar(() => Banco.Escalar<int>("SELECT situacao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001") == 3
-                && Banco.Escalar<int>("SELECT qtdtentativatransmissao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001") == 0, "processarLote");
+                && Banco.Escalar<int>("SELECT qtdtentativatransmissao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001") == 2, "processarLote");
 
             Assert.NotNull(Banco.Escalar<long?>("SELECT numeroreciboentrega FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001"));
             Assert.Equal(3, Banco.Escalar<int>("SELECT situacao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001"));
-            Assert.Equal(0, Banco.Escalar<int>("SELECT qtdtentativatransmissao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001"));
+            Assert.Equal(2, Banco.Escalar<int>("SELECT qtdtentativatransmissao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800001"));
             Assert.Equal(2, Contar("documentoeletronicolote_documento WHERE grupo = 800 AND numerolote = 800001 AND situacao = 3 AND descricaostatusresposta LIKE '100 - Autorizado o uso, protocolo %'"));
             Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 1 AND rotina LIKE '%.processarLote' AND mensagem LIKE '%EnviarLoteDocumentoEletronicoLote%800001)%Lote recebido com sucesso%'"));
         }
@@ -118,6 +118,17 @@ namespace Repositorio.Services.Tests
             Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 3 AND mensagem = 'Lote 800003 atingiu o limite de 3 tentativas e não será mais processado.'"));
             Assert.Equal(1, Contar("documentoeletronicolote WHERE grupo = 800 AND numerolote = 800013 AND situacao = 1 AND numeroreciboentrega IS NULL AND qtdtentativatransmissao = 3"));
             Assert.Equal(0, Contar("logservico WHERE codigoservico = 5 AND (mensagem LIKE '%800013%' OR parametros LIKE '%=800013;%')"));
+        }
+
+        [Fact]
+        public void Retorno_do_lote_recusado_pelo_EDIWS_conta_a_tentativa_e_no_limite_o_lote_nao_e_mais_consultado()
+        {
+            Lote(2, "SP", 6, 800007, 2, "800007");
+
+            Executar(() => Inteiro("qtdtentativatransmissao FROM documentoeletronicolote WHERE grupo = 800 AND numerolote = 800007") == 3, "processarRetornoEnvioLote");
+
+            Assert.Equal(3, Contar("logservico WHERE codigoservico = 5 AND tipolog = 3 AND rotina LIKE '%.processarRetornoEnvioLote' AND mensagem LIKE '%800007)%inválida para o grupo 800, empresa 2.'"));
+            Assert.Equal(1, Contar("logservico WHERE codigoservico = 5 AND tipolog = 3 AND mensagem = 'Lote 800007 atingiu o limite de 3 tentativas e não será mais processado.'"));
         }
 
         [Fact]

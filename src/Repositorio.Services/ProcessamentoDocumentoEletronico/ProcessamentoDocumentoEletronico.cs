@@ -402,7 +402,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
         }
 
         /// <summary>
-        /// Conta as tentativas com erro do lote ou do documento (qtdtentativatransmissao); um processamento sem erro zera a contagem.
+        /// Conta as tentativas com erro do lote ou do documento (qtdtentativatransmissao); um processamento sem erro a mantém.
         /// Ao chegar ao limite (3, como nas averbações e nos vales-pedágio) o lote ou documento não é mais processado.
         /// </summary>
         private void RegistraQtdDeTentativas(bool pErro, Transacao pTransacao, LogIncluir plog, documentoeletronicolote pDocumentoEletronicoLote, documentoeletronicolote_documento pDocumentoEletronicoLoteDocumento = null)
@@ -414,9 +414,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                     using (documentoeletronicoloteRepositorio repLote = new documentoeletronicoloteRepositorio(pTransacao.getContext()))
                     {
                         var lote = repLote.Find(pDocumentoEletronicoLote.grupo, pDocumentoEletronicoLote.empresa, pDocumentoEletronicoLote.uf, pDocumentoEletronicoLote.tipodocumento, pDocumentoEletronicoLote.numerolote);
-                        if (lote != null && (pErro || lote.qtdtentativatransmissao != 0))
+                        if (lote != null && pErro)
                         {
-                            lote.qtdtentativatransmissao = pErro ? lote.qtdtentativatransmissao + 1 : 0;
+                            lote.qtdtentativatransmissao = lote.qtdtentativatransmissao + 1;
                             repLote.Atualizar(lote, "qtdtentativatransmissao");
                             repLote.SaveAll();
                             if (lote.qtdtentativatransmissao >= QtdMaximaTentativas)
@@ -432,9 +432,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                     using (documentoeletronicolote_documentoRepositorio repDocumento = new documentoeletronicolote_documentoRepositorio(pTransacao.getContext()))
                     {
                         var documento = repDocumento.Find(pDocumentoEletronicoLoteDocumento.grupo, pDocumentoEletronicoLoteDocumento.empresa, pDocumentoEletronicoLoteDocumento.uf, pDocumentoEletronicoLoteDocumento.tipodocumento, pDocumentoEletronicoLoteDocumento.numerolote, pDocumentoEletronicoLoteDocumento.chaveacesso);
-                        if (documento != null && (pErro || documento.qtdtentativatransmissao != 0))
+                        if (documento != null && pErro)
                         {
-                            documento.qtdtentativatransmissao = pErro ? documento.qtdtentativatransmissao + 1 : 0;
+                            documento.qtdtentativatransmissao = documento.qtdtentativatransmissao + 1;
                             repDocumento.Atualizar(documento, "qtdtentativatransmissao");
                             repDocumento.SaveAll();
                             if (documento.qtdtentativatransmissao >= QtdMaximaTentativas)
