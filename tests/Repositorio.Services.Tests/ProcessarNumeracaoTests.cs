@@ -173,7 +173,7 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
-        public void O_manifesto_cujo_proprietario_o_PEF_define_diferente_do_cadastro_guarda_o_numero_provisorio()
+        public void O_manifesto_cujo_proprietario_o_PEF_define_diferente_do_cadastro_guarda_o_numero_provisorio_sem_averbar()
         {
             Preparar(508, "Manifesto", UnidadeParametro(23, 0),
                 "INSERT INTO empresa_configuracao (grupo, empresa, chaveacessowebservicedocumentoeletronico, checarduplicidadenotafiscalentrada) VALUES ({g}, 1, 'CHAVE508', 0)",
@@ -184,6 +184,7 @@ namespace Repositorio.Services.Tests
             Executar(LogDocumento(508, "Definição de TAC ou equiparado do proprietário", " AND local LIKE '%.verificaPefTacEquiparado'"));
 
             Assert.Equal(1000002, Banco.Escalar<int>("SELECT numero FROM manifesto WHERE grupo = 508"));
+            Assert.Equal(0, Banco.Escalar<int>("SELECT count(*) FROM averbacaoseguro WHERE grupo = 508"));
         }
     }
 }

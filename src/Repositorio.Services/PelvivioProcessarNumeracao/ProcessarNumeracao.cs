@@ -876,12 +876,12 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                     return;
                 }
 
-                if (!EmitirAverbacaoManifesto(pManifesto, pTransacao, plog))
+                if (!verificaPefTacEquiparado(pManifesto, pTransacao, plog))
                 {
                     return;
                 }
 
-                if (!verificaPefTacEquiparado(pManifesto, pTransacao, plog))
+                if (!EmitirAverbacaoManifesto(pManifesto, pTransacao, plog))
                 {
                     return;
                 }
