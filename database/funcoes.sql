@@ -23,7 +23,7 @@ BEGIN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 4: CleanService
+-- CleanService
 
 -- Condição extra do agendamento de limpeza: as linhas de agendamentodelecaoregistro_condicao, em ordem de item,
 -- como "campo operador 'valor'" unidas por AND; vazia quando não há nenhuma. Retorno false com a mensagem quando
@@ -86,7 +86,7 @@ EXCEPTION WHEN OTHERS THEN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 9: GerarDocumentoAutomatico
+-- GerarDocumentoAutomatico
 
 -- Gera o manifesto (tipodocumento 23) na filial/unidade do manifesto a partir da coleta informada ou, com
 -- diferenciadornumero/serie/numero 0 (pedido agrupador), das coletas ligadas ao pedido psequencia; série, diferenciador
@@ -307,7 +307,7 @@ BEGIN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 10: ImportaNotaFiscalSimples
+-- ImportaNotaFiscalSimples
 
 -- Marcador (hodômetro) anterior do veículo: o da sua última nota fiscal simples com marcador emitida até a data,
 -- fora a nota informada (grupo, empresa, filial, unidade, diferenciador, sequência). Sem nota anterior, NULL.
@@ -352,7 +352,7 @@ BEGIN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 5: ProcessarNumeracao
+-- ProcessarNumeracao
 -- Um número acima de 1000000 é provisório; a troca dá ao documento o próximo número definitivo da unidade (o maior
 -- número até 1000000 do mesmo diferenciador e série, mais um). Tabela de cada tipodocumento: 6 conhecimento,
 -- 10 notafiscalservico, 12 notafiscalsaida (chave com o CNPJ do emissor), 23 manifesto, 24 afretamento (sem série).
@@ -670,7 +670,7 @@ BEGIN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 6: XmlDistribuicao
+-- XmlDistribuicao
 -- XML do documento eletrônico guardado em xmldocumentoeletronico (a tabela em que o XML importado ou baixado é gravado).
 -- ptipo 1: o XML de autorização como foi gravado (o processado, com o protocolo: pformato 'PROC' ou nenhum dá o mesmo).
 -- ptipo 2: o XML do evento de cancelamento, montado com o cancelamento gravado no documento (dtcancelamento,
@@ -701,7 +701,7 @@ BEGIN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 7: IDEE
+-- IDEE
 
 -- Texto do primeiro nó do caminho XPath no XML importado (os caminhos usam local-name(), valem com e sem namespace).
 CREATE OR REPLACE FUNCTION fnc_importarxml_valor(pxml xml, pcaminho text)
@@ -869,7 +869,7 @@ BEGIN
 END;
 $$ LANGUAGE plpgsql;
 
--- issue 8: DocumentoEletronico
+-- DocumentoEletronico
 -- Mensagem de retorno da administradora de PEF seguida da explicação do código (pef_mensagemauxiliar), quando houver.
 CREATE OR REPLACE FUNCTION fnc_pef_mensagemauxiliar(padministradorapef integer, pcodigomensagem varchar, pmensagem text)
 RETURNS TABLE (mensagem text) AS $$

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Repositorio.Services.Tests
 {
-    /// <summary>GerarDocumentoAutomatico (issue 9): manifesto a partir da coleta, nota fiscal de entrada e a sua fila. Grupos 900..999.</summary>
+    /// <summary>GerarDocumentoAutomatico: manifesto a partir da coleta, nota fiscal de entrada e a sua fila. Grupos 900..999.</summary>
     public class GerarDocumentoAutomaticoTests
     {
         private const int Servico = 6;

@@ -24,8 +24,8 @@ namespace Repositorio.Services.DraleMexService
         private const int TipoInclusaoUnidocs = 10;
         private const int TipoInclusaoVBLOG = 13;
 
-        // MULTICTE: o primeiro commit só traz o nome da rotina; não há parâmetro, tabela, endereço nem formato de que se faça
-        // a integração, por isso ExecutarProcedimento não a inicia.
+        // MULTICTE: o código só traz o nome da rotina; não há parâmetro, tabela, endereço nem formato de que se faça
+        // a integração, por isso a thread que ExecutarProcedimento inicia a cada execução registra que ela não está definida.
         private void ThreadMULTICTE(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
             RegistrarIntegracaoNaoDefinida("ThreadMULTICTE", "MULTICTE");
@@ -52,7 +52,7 @@ namespace Repositorio.Services.DraleMexService
             }
         }
 
-        // Senior (medicina e segurança do trabalho) e CYVELOR: o primeiro commit só traz o nome e o parâmetro que as habilita;
+        // Senior (medicina e segurança do trabalho) e CYVELOR: o código só traz o nome e o parâmetro que as habilita;
         // habilitadas, registram o erro de integração não definida em vez de fingir sucesso.
         private void ThreadIntegracaoMedSegSenior(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
@@ -71,7 +71,7 @@ namespace Repositorio.Services.DraleMexService
                 using (Transacao transacao = new Transacao())
                 {
                     LogIncluir plog = new LogIncluir(enuCodigoServico.IDEEService, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
-                    string sErro = string.Format("Integração {0} não está definida (issue 7): não há endereço, tabela nem formato de que ela se faça.", pIntegracao);
+                    string sErro = string.Format("Integração {0} não está definida: não há endereço, tabela nem formato de que ela se faça.", pIntegracao);
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + "." + pRotina, new NotImplementedException(sErro));
                 }
             }

@@ -265,8 +265,8 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
         private void ProcessarNFWMS(int pGrupo, int pEmpresa, Transacao pTransacao, LogIncluir plog)
         {
-            //o primeiro commit só traz o nome, a thread por grupo/empresa e TempoPadraoProcessamentoWms: nenhuma tabela nem função diz o que processar
-            throw new NotImplementedException("issue 9");
+            //o código só traz o nome, a thread por grupo/empresa e TempoPadraoProcessamentoWms: nenhuma tabela nem função diz o que processar
+            throw new NotImplementedException("Processamento das notas fiscais WMS não está definido: nenhuma tabela nem função diz o que processar.");
         }
 
         private void GerarManifestoApartirColeta(gerardocumentoautomatico gerardocaut, Transacao pTransacao, LogIncluir plog)
