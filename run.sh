@@ -72,10 +72,10 @@ start_postgres() {
 }
 
 set_ports() {
-    # the .config files name the default ports; point them at the ones of this run
+    # the built .config files name the default port, or the one of an earlier run; point them at the one of this run
     local f
     for f in "$@"; do
-        sed -i -e "s/Port=55432;/Port=$PGPORT;/" "$f"
+        sed -i -e "s/Port=[0-9]*;/Port=$PGPORT;/" "$f"
     done
 }
 
