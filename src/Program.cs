@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Configuration;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
 
 namespace Repositorio.Services
@@ -42,7 +46,16 @@ namespace Repositorio.Services
             if (campoNonStop != null)
             {
                 campoNonStop.SetValue(servico, false);
+                List<Thread> threads = ThreadsTrabalho(servico);
                 Executar(servico);
+                // as threads retiradas (abortadas enquanto esperavam a próxima volta) terminam o seu tratamento antes do fim:
+                // sob o Mono, o Environment.Exit que suspende uma thread enquanto ela entra num lock trava o processo
+                DateTime limite = DateTime.Now.AddSeconds(5);
+                foreach (Thread thread in threads)
+                {
+                    TimeSpan resta = limite - DateTime.Now;
+                    thread.Join(resta > TimeSpan.Zero ? resta : TimeSpan.Zero);
+                }
             }
             Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss} {1} parado.", DateTime.Now, args[0]);
             // como o host do serviço Windows ao parar: o processo termina, também as threads que só esperam a próxima volta
@@ -76,6 +89,30 @@ namespace Repositorio.Services
                 return;
             }
             pServico.GetType().GetMethod("ExecutarProcedimento").Invoke(pServico, null);
+        }
+
+        /// <summary>As threads de trabalho do serviço: as das suas listas de controle (itens com a propriedade thrd).</summary>
+        private static List<Thread> ThreadsTrabalho(object pServico)
+        {
+            var threads = new List<Thread>();
+            foreach (FieldInfo campo in pServico.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                var lista = campo.GetValue(pServico) as IList;
+                PropertyInfo thrd = lista == null ? null : campo.FieldType.GetGenericArguments().Select(t => t.GetProperty("thrd")).FirstOrDefault();
+                while (thrd != null)
+                {
+                    try
+                    {
+                        threads.AddRange(lista.Cast<object>().Select(i => (Thread)thrd.GetValue(i)).ToList());
+                        break;
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // uma thread de trabalho incluiu ou retirou um item da lista durante a leitura: lê de novo
+                    }
+                }
+            }
+            return threads;
         }
 
         /// <summary>Sob o Mono, SIGTERM e SIGINT chegam por Mono.Unix.UnixSignal (Mono.Posix, carregado se existir).</summary>
