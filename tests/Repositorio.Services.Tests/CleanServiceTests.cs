@@ -86,6 +86,27 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
+        public void Janela_que_passa_da_meia_noite_exclui_tambem_antes_dela()
+        {
+            // de uma hora atrás até duas horas atrás no dia seguinte: a hora final é menor que a inicial
+            Preparar(405, 1, DateTime.Now.AddHours(-1).ToString("HH:mm:ss"), DateTime.Now.AddHours(-2).ToString("HH:mm:ss"));
+            Condicao(405, 1, "grupo", "=", "405");
+            Linhas(405, 3, 40, Chave);
+            try
+            {
+                new Agendamento().ExecutarProcedimento();
+                Assert.Equal(1, Logs(405, "parametros LIKE '%pMensagem=ADICIONADO%'"));
+                EsperarFim(405);
+
+                Assert.Equal(0, Contar(405, Chave, "<"));
+            }
+            finally
+            {
+                Banco.Executar("DELETE FROM agendamentodelecaoregistro WHERE sequencia = 405");
+            }
+        }
+
+        [Fact]
         public void Dia_nao_marcado_ou_janela_fechada_nao_inicia_nada()
         {
             Preparar(401, 0, "00:00:00", "23:59:59");

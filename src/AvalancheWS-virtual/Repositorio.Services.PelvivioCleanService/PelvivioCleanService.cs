@@ -68,6 +68,7 @@ namespace Repositorio.Services.PelvivioCleanService
                     }
                     catch (Exception ex)
                     {
+                        if (plog == null) throw;
                         plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimento_ErroCarregarParametros", ex, true, EventoWindowsLog, EventoWindowsFonte);
                     }
 
@@ -115,7 +116,7 @@ namespace Repositorio.Services.PelvivioCleanService
                                     }
 
                                 }
-                                else if ((DateTime.Now >= dtIni && DateTime.Now <= dtZero) || (DateTime.Now >= dtZero && DateTime.Now <= dtFim))
+                                else if ((DateTime.Now >= dtIni && DateTime.Now <= dtZero.AddDays(1)) || (DateTime.Now >= dtZero && DateTime.Now <= dtFim))
                                 {
                                     executar = true;
                                 }
@@ -162,7 +163,10 @@ namespace Repositorio.Services.PelvivioCleanService
             }
             catch (Exception e)
             {
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".DeletarRegistro", pException: e);
+                if (plog == null)
+                    EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, pMensagem: null, pTipoEvento: System.Diagnostics.EventLogEntryType.Error, pException: e);
+                else
+                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".DeletarRegistro", pException: e);
             }
         }
 
@@ -179,7 +183,12 @@ namespace Repositorio.Services.PelvivioCleanService
                 sMsg = string.Format("Inicio processo exclusão tabela {0}.", pAgendamento.nometabela);
                 plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarDeletarRegistro", sMsg, pCodAgendamentoDelecaoRegistro: pAgendamento.sequencia);
 
-                while ((Convert.ToDateTime(DateTime.Now.ToString("dd/MM/yyyy", nf) + ' ' + pAgendamento.hrexecucaofinal.ToString("HH:mm:ss", nf), nf) - DateTime.Now) > TimeSpan.Parse("00:00:00") && !semregistroexcluido)
+                // a janela que passa da meia-noite, iniciada antes dela, termina no dia seguinte
+                DateTime dtFim = Convert.ToDateTime(DateTime.Now.ToString("dd/MM/yyyy", nf) + ' ' + pAgendamento.hrexecucaofinal.ToString("HH:mm:ss", nf), nf);
+                if (pAgendamento.hrexecucaofinal.TimeOfDay < pAgendamento.hrexecucaoinicial.TimeOfDay && dtFim < DateTime.Now)
+                    dtFim = dtFim.AddDays(1);
+
+                while ((dtFim - DateTime.Now) > TimeSpan.Parse("00:00:00") && !semregistroexcluido)
                 {
                     fnc_agendamentodelecaoregistro_montarcondicao condicao = (new fnc_agendamentodelecaoregistro_montarcondicaoFuncao(pTransacao.getContext())).ExecuteProc("fnc_agendamentodelecaoregistro_montarcondicao", pAgendamento.sequencia.ToString()).FirstOrDefault();
 
