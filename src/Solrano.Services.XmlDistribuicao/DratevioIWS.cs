@@ -23,26 +23,28 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
 
             try
             {
-                HttpClient client = new HttpClient();
-                client.Timeout = TimeSpan.FromMilliseconds(300000);
-                HttpResponseMessage response = null;
-
-                CultureInfo pt_BR = new CultureInfo("pt-BR");
-                String urlComp = pUrlWS + "Arquivo.svc/SincronizarArmazenamento/" + pID.ToString();
-                var request = new HttpRequestMessage(HttpMethod.Get, urlComp);
-
-                response = await client.SendAsync(request);
-
-                if (response.IsSuccessStatusCode)
+                using (HttpClient client = new HttpClient())
                 {
-                    retornoWS.erro = false;
-                    retornoWS.jsonRetorno = await response.Content.ReadAsStringAsync();
-                }
-                else
-                {
-                    retornoWS.erro = true;
-                    retornoWS.mensagem = String.Format("Não foi possível consumir o Web Service SincronizarArmazenamento - status code: {0}, ReasonPhrase: {1}, RequestMessage: {2}.", response.StatusCode, response.ReasonPhrase, response.RequestMessage);
-                    log.GravarLog(enuTipoLog.Warning, ToString() + ".WebServiceDratevioIWS", retornoWS.mensagem);
+                    client.Timeout = TimeSpan.FromMilliseconds(300000);
+                    HttpResponseMessage response = null;
+
+                    CultureInfo pt_BR = new CultureInfo("pt-BR");
+                    String urlComp = pUrlWS + "Arquivo.svc/SincronizarArmazenamento/" + pID.ToString();
+                    using (var request = new HttpRequestMessage(HttpMethod.Get, urlComp))
+                    using (response = await client.SendAsync(request))
+                    {
+                        if (response.IsSuccessStatusCode)
+                        {
+                            retornoWS.erro = false;
+                            retornoWS.jsonRetorno = await response.Content.ReadAsStringAsync();
+                        }
+                        else
+                        {
+                            retornoWS.erro = true;
+                            retornoWS.mensagem = String.Format("Não foi possível consumir o Web Service SincronizarArmazenamento - status code: {0}, ReasonPhrase: {1}, RequestMessage: {2}.", response.StatusCode, response.ReasonPhrase, response.RequestMessage);
+                            log.GravarLog(enuTipoLog.Warning, ToString() + ".WebServiceDratevioIWS", retornoWS.mensagem);
+                        }
+                    }
                 }
             }
             catch (Exception ex)

@@ -219,6 +219,19 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
+        public void ArmazenamentoSincronizacao_nao_deixa_conexoes_abertas_com_o_DratevioIWS()
+        {
+            Banco.Executar("INSERT INTO aboutjetclass VALUES ('http://127.0.0.1:" + Environment.GetEnvironmentVariable("STUBPORT") + "')");
+            Banco.Executar("INSERT INTO armazenamentosincronizacao SELECT g, 1 FROM generate_series(1, 100) g");
+            int descritores = Directory.GetFileSystemEntries("/proc/self/fd").Length;
+
+            Trabalhar((s, t, l) => s.ExecutarProcedimentoArmazenamentoSincronizacao(t, l));
+
+            Assert.Equal(0, Banco.Escalar<int>("SELECT count(*) FROM armazenamentosincronizacao WHERE situacao = 1"));
+            Assert.InRange(Directory.GetFileSystemEntries("/proc/self/fd").Length - descritores, -100, 10);
+        }
+
+        [Fact]
         public void ArmazenamentoSincronizacao_sem_url_aborta_e_a_falha_de_transmissao_e_registrada_com_o_id_da_linha()
         {
             Banco.Executar("INSERT INTO armazenamentosincronizacao VALUES (641, 1)");
@@ -286,9 +299,9 @@ namespace Repositorio.Services.Tests
             cancelamento.Load(Path.Combine(pastaCTe, cte + "-canc.xml"));
             Assert.Equal("procEventoCTe|" + cte + "|110111|135190000000001|Erro & valor", cancelamento.DocumentElement.Name + "|" +
                 String.Join("|", new[] { "chCTe", "tpEvento", "nProt", "xJust" }.Select(n => cancelamento.GetElementsByTagName(n)[0].InnerText)));
-            // o item sem XML é registrado; sem FTP, o código marca todos os itens como processados
+            // o item sem XML é registrado e fica na fila; sem FTP, os outros são marcados como processados
             Assert.Equal(1, Banco.Escalar<int>("SELECT count(*) FROM logservico WHERE codigoservico = 3 AND rotina LIKE '%.Consultar' AND excecao LIKE '%NullReferenceException%'"));
-            Assert.Equal("671:2,672:2,673:2,674:2", Banco.Escalar<string>("SELECT string_agg(sequencia || ':' || situacao, ',' ORDER BY sequencia) FROM filaxmldistribuicao"));
+            Assert.Equal("671:2,672:2,673:1,674:2", Banco.Escalar<string>("SELECT string_agg(sequencia || ':' || situacao, ',' ORDER BY sequencia) FROM filaxmldistribuicao"));
         }
     }
 }

@@ -899,8 +899,9 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                 lstXmlDist = new List<RetornoXml>();
                             }
                         }
-                        else
+                        else if (xretornoXml.sucesso || !(ParametroSistema.XMLDistribuicao_Salvar || !String.IsNullOrEmpty(item.pastadestino)))
                         {
+                            //o item cujo XML não foi exportado ou salvo fica na fila
                             MarcarItemFilaGerado(xretornoXml.sequenciaFila, true, false, pTransacao, plog);
                         }
                     }
@@ -1325,9 +1326,11 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
 
                 request.ContentLength = file.Length;
 
-                System.IO.Stream arquivoenvio = request.GetRequestStream();
-                arquivoenvio.Write(file, 0, file.Length);
-                arquivoenvio.Close();
+                using (System.IO.Stream arquivoenvio = request.GetRequestStream())
+                {
+                    arquivoenvio.Write(file, 0, file.Length);
+                    arquivoenvio.Close();
+                }
 
                 System.Threading.Thread.Sleep(new TimeSpan(0, 0, ParametroSistema.TempoCompactacaoArquivo));
 
