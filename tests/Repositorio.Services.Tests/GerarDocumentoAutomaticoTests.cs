@@ -129,6 +129,26 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
+        public void Filial_sem_parametro_fica_sem_nota_e_a_filial_seguinte_gera_a_sua()
+        {
+            Limpar();
+            Banco.Executar("INSERT INTO manifestacaodestinatario_parametro VALUES (906, 1, 2, 4, 7); INSERT INTO manifestacaodestinatario (grupo, empresa, filial, sequencia, chaveacesso) " +
+                "VALUES (906, 1, 1, 1, '" + Chave(9061) + "'), (906, 1, 2, 2, '" + Chave(9062) + "')");
+            XmlNFe(906, 1, 1, Chave(9061), 4601);
+            XmlNFe(906, 2, 2, Chave(9062), 4602);
+
+            var servico = new GerarDocumentoAutomatico.GerarDocumentoAutomatico();
+            using (var t = new Transacao())
+            {
+                var plog = new LogIncluir(enuCodigoServico.Pelvivio_Doc, "Pelvivio_Doc", "Teste", t.getContext());
+                servico.ParametroSistema = new Pelvivio_Doc("Pelvivio_Doc", "Teste", t.getContext());
+                servico.ProcessarNotaFiscalEntrada(906, 1, t, plog);
+            }
+
+            Assert.Equal("2/4/4602/7", Banco.Escalar<string>("SELECT string_agg(concat_ws('/', filial, unidade, numero, codigousuario), ' ') FROM notafiscalentrada WHERE grupo = 906"));
+        }
+
+        [Fact]
         public void A_fila_emite_a_chave_e_processa_a_exclusao()
         {
             Limpar();

@@ -35,6 +35,8 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
                     using (Repositorio.DAL.Repositorios.manifestacaodestinatario_parametroRepositorio rParametro = new Repositorio.DAL.Repositorios.manifestacaodestinatario_parametroRepositorio(plog.GravaLog))
                     {
                         Repositorio.Entidades.Repositorios.manifestacaodestinatario_parametro rDoc_Parametro = rParametro.Get(x => x.grupo == gef.Grupo && x.empresa == gef.Empresa && x.filial == gef.Filial).FirstOrDefault();
+                        if (rDoc_Parametro == null)
+                            continue;
                         int iUnidade = 1;
                         if (rDoc_Parametro.unidadeimportacaonotafiscalentrada != null)
                             iUnidade = (int)rDoc_Parametro.unidadeimportacaonotafiscalentrada;
