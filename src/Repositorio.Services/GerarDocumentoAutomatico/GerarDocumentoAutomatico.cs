@@ -464,9 +464,9 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
                                                         var mensagem = string.Format("Ocorreu um erro ao buscar o valor do vale pedágio, sequencia geração automatica: {0}, código administradora: {1}, mensagem: {2}.", gerardocaut.sequencia, retornoValePedagio.CodigoMensagemAdministradora, retornoValePedagio.MensagemCompleta);
                                                         
                                                         //manifesto
-                                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
+                                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
                                                         //documento automático
-                                                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero);
+                                                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero);
                                                     }
                                                 }
                                             }
@@ -475,9 +475,9 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
                                                 var msg = string.Format("Não foi possível encontrar o afretamento do manifesto ao buscar o valor do vale pedágio.");
 
                                                 //manifesto
-                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", msg, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
+                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", msg, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
                                                 //documento automático
-                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", msg, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumeroafretamento, m.serie, (int)m.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", msg, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero);
                                             }
                                         }
                                     }
@@ -501,7 +501,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
                                 //Logistica
                                 //cte
                                 plog.GravarLog(enuTipoLog.Erro, this.ToString() + ".GerarManifestoApartirColeta", null, null, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
-                                    gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, null, ex, this.EventoWindowsLog, this.EventoWindowsFonte);
+                                    gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, gerardocaut.sequencia, ex, this.EventoWindowsLog, this.EventoWindowsFonte);
 
                                 //documento automático
                                 plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro,
