@@ -44,7 +44,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".processarRetornoEnvioLote", cAvisoProc, null, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, null, docEleLote.tipodocumento, docEleLote.numerolote, docEleLote.uf, null);
                     plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS, this.ToString() + ".processarRetornoEnvioLote", cAvisoProc, docEleLote.usuario.Value, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.tipodocumento, null, docEleLote.numerolote, docEleLote.uf, null);
 
-                    RegistraQtdDeTentativas(true, pTransacao, plog, docEleLote);
+                    lErro = true;
                 }
                 else
                 {
