@@ -142,7 +142,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                         if (ret.tipolog == enuTipoLog.Warning || ret.tipolog == enuTipoLog.Error)
                                         {
                                             plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
-                                            , ret.rotina, cMensagemLog
+                                            , ret.rotina, ret.mensagem
                                             , docEleLote.usuario.Value
                                             , docEleLoteDoc.tipodocumento
                                             , docEleLoteDoc.grupo
@@ -246,7 +246,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".SincronizarLoteDocumento", cMensagemLog
                                                 , null, 158, docEleLoteDoc.grupo
                                                 , docEleLoteDoc.empresa, docEleLoteDoc.filialdocumento, docEleLoteDoc.unidadedocumento
-                                                , docEleLoteDoc.tipodocumento, null
+                                                , null, docEleLoteDoc.tipodocumento
                                                 , docEleLoteDoc.numerolote, docEleLoteDoc.uf, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
                 lErro = true;
             }
