@@ -502,7 +502,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                       && (situacaoAverbar.Contains(x.situacao))
                                    )
                                    )
-                                   .Take(5).OrderBy(x => x.sequencia).ToList();
+                                   .OrderBy(x => x.sequencia).Take(5).ToList();
 
                                 if (lstAverbarCte.Count() > 0)
                                 {
