@@ -164,7 +164,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                         , oValePedagio.unidade
                                         , oValePedagio.diferenciadorsequencia
                                         , null
-                                        , oValePedagio.sequencia
+                                        , oValePedagio.sequenciadocumento
                                         , null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
 
                                 plog.GravarLogDocumentoAutomatico(2
@@ -220,7 +220,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                             , oValePedagio.unidade
                                             , oValePedagio.diferenciadorsequencia
                                             , null
-                                            , oValePedagio.sequencia
+                                            , oValePedagio.sequenciadocumento
                                             , null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
 
                                     plog.GravarLogDocumentoAutomatico(2
@@ -237,7 +237,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                                     , oValePedagio.unidade
                                                     , oValePedagio.diferenciadorsequencia
                                                     , null
-                                                    , oValePedagio.sequencia
+                                                    , oValePedagio.sequenciadocumento
                                                     );
                                 }
                             }
