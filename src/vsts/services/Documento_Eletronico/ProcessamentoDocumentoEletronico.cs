@@ -208,6 +208,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 
                                 plog.GravarLogDocumentoAutomatico((int)enuTipoLog.Warning, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.LoteDocumentoEletronico, this.ToString() + ".EncerrarMDFeAnteriorEmAberto", pv_mensagemlog, docEleLote.usuario.Value, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.tipodocumento, null, docEleLote.numerolote, docEleLote.uf);
                                 localEncontrado = true;
+                                pensagem = "";
                             }
 
                         }
