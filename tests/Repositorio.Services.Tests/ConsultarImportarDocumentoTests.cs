@@ -187,6 +187,22 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
+        public void Configuracao_de_filial_inexistente_e_registrada_e_as_demais_sao_importadas()
+        {
+            Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (706, 1, 1, '70600000000101', 1)");
+            Banco.Executar("INSERT INTO empresa_configuracao VALUES (706, 1, 'chave706', 0)");
+            Banco.Executar("INSERT INTO integracaoxmlemitidoterceiro_documento VALUES (7069, 6, 706, 1, 9, 1, 9), (7061, 6, 706, 1, 1, 1, 9)");
+            string chave = Chave("70600000000101", 1, 61);
+            Banco.Executar("INSERT INTO xmldocumentoeletronico (grupo, empresa, filial, sequencia, dtinc, tipodocumento, tipoinclusao, operacao, chaveacesso, cnpjcpfcodigoemissor, conteudoxml, " +
+                "emissaoterceiro, geradodocumentoidee, cancelardocumentoidee) VALUES (706, 1, 1, 61, now(), 6, 10, 1, '" + chave + "', '70600000000101', '" + CTe(chave, "70600000000101", 1, 61, "2024-03-15") + "', 1, 2, 2)");
+
+            Rodar(new ConsultarImportarDocumento());
+
+            Assert.NotNull(Log("Processo Abortado! Filial não encontrada."));
+            Assert.Equal(1, Contar("conhecimento WHERE grupo = 706 AND numero = 61 AND chaveacessocte = '" + chave + "'"));
+        }
+
+        [Fact]
         public void VBLOG_baixa_os_CTe_por_NSU_marca_o_cancelado_baixa_a_NFe_e_envia_o_CTe_de_subcontratacao()
         {
             Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (703, 1, 1, '70300000000101', 1)");

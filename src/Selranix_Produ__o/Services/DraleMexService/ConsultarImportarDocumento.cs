@@ -49,6 +49,7 @@ namespace Repositorio.Services.DraleMexService
                                 {
                                     string _erroMsg = "Processo Abortado! Filial não encontrada.";
                                     plog.GravarLog(enuTipoLog.Error, ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", _erroMsg, null, null, config_documento.Grupo, config_documento.Empresa, config_documento.Filial);
+                                    continue;
                                 }
                             }
                             #endregion
