@@ -8,6 +8,7 @@ using Repositorio.DAL.Contexto;
 using Repositorio.Services.DraleMexService;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
+using Npgsql;
 using Xunit;
 
 namespace Repositorio.Services.Tests
@@ -31,7 +32,7 @@ namespace Repositorio.Services.Tests
             Banco.Parametro(4, "EDIWS_RaizUrl", Stub);
             Banco.Parametro(4, "HabilitarIntegracaoVBLOG", "false");
             Directory.CreateDirectory(Path.Combine(Dados, "unidocs"));
-            File.WriteAllText(Path.Combine(Dados, "unidocs", "contas.txt"), "70100000000101;zal;certa\n70100000000202;zal;outra\n70200000000101;zal;certa\n");
+            File.WriteAllText(Path.Combine(Dados, "unidocs", "contas.txt"), "70100000000101;zal;certa\n70100000000202;zal;outra\n70200000000101;zal;certa\n70600000000101;zal;certa\n");
             foreach (string arquivo in Directory.GetFiles(Path.Combine(Dados, "unidocs"), "i7_*"))
             {
                 File.Delete(arquivo);
@@ -82,11 +83,40 @@ namespace Repositorio.Services.Tests
         {
             pServico.bNonStop = true;
             pServico.ExecutarProcedimento();
+            Esperar(pServico);
+        }
+
+        /// <summary>Espera as threads da lista de controle do serviço (só a da integração pControle, se dada).</summary>
+        private static void Esperar(ConsultarImportarDocumento pServico, string pControle = null)
+        {
             var lista = (IEnumerable)typeof(ConsultarImportarDocumento).GetField("ControleExecucaoThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pServico);
-            foreach (object controle in lista)
+            foreach (object controle in new ArrayList((ICollection)lista))
             {
-                ((Thread)controle.GetType().GetProperty("thrd").GetValue(controle)).Join();
+                if (pControle == null || pControle == (string)controle.GetType().GetProperty("controle").GetValue(controle))
+                {
+                    ((Thread)controle.GetType().GetProperty("thrd").GetValue(controle)).Join();
+                }
             }
+        }
+
+        /// <summary>Segura as linhas do select numa transação aberta, como quem as edita no ERP, até o Dispose.</summary>
+        private static NpgsqlConnection Travar(string pSelect)
+        {
+            var con = new NpgsqlConnection(Banco.Conexao);
+            con.Open();
+            new NpgsqlCommand("BEGIN; " + pSelect + " FOR UPDATE", con).ExecuteNonQuery();
+            return con;
+        }
+
+        /// <summary>Quantas sessões esperam uma trava, aguardando até 3 s que sejam pQuantas.</summary>
+        private static int EsperandoTrava(int pQuantas)
+        {
+            int n = 0;
+            for (int i = 0; i < 30 && (n = Contar("pg_stat_activity WHERE wait_event_type = 'Lock'")) < pQuantas; i++)
+            {
+                Thread.Sleep(100);
+            }
+            return n;
         }
 
         private static int Contar(string pSql)
@@ -200,6 +230,24 @@ namespace Repositorio.Services.Tests
 
             Assert.NotNull(Log("Processo Abortado! Filial não encontrada."));
             Assert.Equal(1, Contar("conhecimento WHERE grupo = 706 AND numero = 61 AND chaveacessocte = '" + chave + "'"));
+        }
+
+        [Fact]
+        public void Execucao_sem_bNonStop_espera_a_importacao_em_andamento_em_vez_de_iniciar_outra_igual()
+        {
+            Unidocs(706, 706, 1, "70600000000101", "certa", "2024-03-10");
+            var servico = new ConsultarImportarDocumento();
+            Thread segunda = new Thread(servico.ExecutarProcedimento);
+            using (Travar("SELECT * FROM integracaoxmlemitidoterceiro_xml WHERE id = 706"))
+            {
+                servico.ExecutarProcedimento();
+                Assert.Equal(1, EsperandoTrava(1));
+                segunda.Start();
+
+                Assert.Equal(1, EsperandoTrava(2));
+            }
+            segunda.Join();
+            Esperar(servico);
         }
 
         [Fact]

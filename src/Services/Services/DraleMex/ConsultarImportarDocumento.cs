@@ -215,6 +215,10 @@ namespace Repositorio.Services.DraleMexService
                             {
                                 o.thrd.Abort();
                             }
+                            else
+                            {
+                                o.thrd.Join();
+                            }
                             ControleExecucaoThread.Remove(o);
                         }
                     }
