@@ -32,7 +32,7 @@ namespace Repositorio.Services.Tests
             Banco.Parametro(4, "EDIWS_RaizUrl", Stub);
             Banco.Parametro(4, "HabilitarIntegracaoVBLOG", "false");
             Directory.CreateDirectory(Path.Combine(Dados, "unidocs"));
-            File.WriteAllText(Path.Combine(Dados, "unidocs", "contas.txt"), "70100000000101;zal;certa\n70100000000202;zal;outra\n70200000000101;zal;certa\n70600000000101;zal;certa\n");
+            File.WriteAllText(Path.Combine(Dados, "unidocs", "contas.txt"), "70100000000101;zal;certa\n70100000000202;zal;outra\n70200000000101;zal;certa\n70600000000101;zal;certa\n70700000000101;zal;certa\n");
             foreach (string arquivo in Directory.GetFiles(Path.Combine(Dados, "unidocs"), "i7_*"))
             {
                 File.Delete(arquivo);
@@ -248,6 +248,30 @@ namespace Repositorio.Services.Tests
             }
             segunda.Join();
             Esperar(servico);
+        }
+
+        [Fact]
+        public void Integracoes_de_ambientes_diferentes_ao_mesmo_tempo_consultam_cada_uma_o_seu_endereco()
+        {
+            Banco.Parametro(4, "UrlProducaoWSUnidocsAutenticacao", "http://127.0.0.1:1/Unidocs/WsAutenticacao.asmx");
+            Banco.Parametro(4, "UrlProducaoWSUnidocsConsultaDownloadCTe", "http://127.0.0.1:1/Unidocs/WsConsultaDownloadCTe.asmx");
+            Unidocs(707, 707, 1, "70700000000101", "certa", "2024-03-10");
+            Unidocs(708, 707, 2, "70700000000202", "certa", "2024-03-10");
+            Banco.Executar("UPDATE integracaoxmlemitidoterceiro_xml SET ativo = 2, ambienteemissao = 1 WHERE id = 708");
+            string chave = Chave("70700000000101", 1, 71);
+            Arquivo("unidocs/i7_707_1.xml", CTe(chave, "70700000000101", 1, 71, "2024-03-10"));
+            var servico = new ConsultarImportarDocumento { bNonStop = true };
+            using (Travar("SELECT * FROM integracaoxmlemitidoterceiro_xml WHERE id = 707"))
+            {
+                servico.ExecutarProcedimento();
+                Assert.Equal(1, EsperandoTrava(1));
+                Banco.Executar("UPDATE integracaoxmlemitidoterceiro_xml SET ativo = 1 WHERE id = 708");
+                servico.ExecutarProcedimento();
+                Esperar(servico, "708");
+            }
+            Esperar(servico);
+
+            Assert.Equal(1, Contar("xmldocumentoeletronico WHERE grupo = 707 AND filial = 1 AND chaveacesso = '" + chave + "'"));
         }
 
         [Fact]

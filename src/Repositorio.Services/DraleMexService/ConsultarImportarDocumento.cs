@@ -88,7 +88,7 @@ namespace Repositorio.Services.DraleMexService
                 string idSessao;
                 using (WsAutenticacao ws = new WsAutenticacao())
                 {
-                    ws.Url = this.cUrlWebServiceAutenticacao;
+                    ws.Url = cUrlWebServiceAutenticacao;
                     ws.Timeout = ParametroSistema.TimeOutClientWebService;
                     idSessao = ws.Autenticar(pFilial.cnpj, pIntegxmlemitxml.usuario, pIntegxmlemitxml.senha);
                 }
@@ -121,7 +121,7 @@ namespace Repositorio.Services.DraleMexService
             {
                 using (WsConsultaDownloadCTe ws = new WsConsultaDownloadCTe())
                 {
-                    ws.Url = this.cUrlWebServiceConsultaDownloadCTe;
+                    ws.Url = cUrlWebServiceConsultaDownloadCTe;
                     ws.Timeout = ParametroSistema.TimeOutClientWebService;
                     aDocumento = ws.ConsultarDownloadCTe(pIntegxmlemitxml.idsessao, pDataConsulta, pNumeroDocumento);
                 }

@@ -18,8 +18,8 @@ namespace Repositorio.Services.DraleMexService
 {
     public partial class ConsultarImportarDocumento
     {
-        private string cUrlWebServiceAutenticacao;
-        private string cUrlWebServiceConsultaDownloadCTe;
+        [ThreadStatic] private static string cUrlWebServiceAutenticacao;
+        [ThreadStatic] private static string cUrlWebServiceConsultaDownloadCTe;
         private DateTime dtHoraCarregamentoParametro;
         public IDEEService ParametroSistema = null;
         private System.Collections.Generic.List<ControleEmissao> ControleExecucaoThread = new System.Collections.Generic.List<ControleEmissao>();
@@ -259,18 +259,18 @@ namespace Repositorio.Services.DraleMexService
             {
                 if (pIntegxmlemitxml.ambienteemissao == 1)
                 {
-                    this.cUrlWebServiceAutenticacao = ParametroSistema.UrlProducaoWSUnidocsAutenticacao;
-                    this.cUrlWebServiceConsultaDownloadCTe = ParametroSistema.UrlProducaoWSUnidocsConsultaDownloadCTe;
+                    cUrlWebServiceAutenticacao = ParametroSistema.UrlProducaoWSUnidocsAutenticacao;
+                    cUrlWebServiceConsultaDownloadCTe = ParametroSistema.UrlProducaoWSUnidocsConsultaDownloadCTe;
                 }
                 else
                 {
-                    this.cUrlWebServiceAutenticacao = ParametroSistema.UrlHomologWSUnidocsAutenticacao;
-                    this.cUrlWebServiceConsultaDownloadCTe = ParametroSistema.UrlHomologWSUnidocsConsultaDownloadCTe;
+                    cUrlWebServiceAutenticacao = ParametroSistema.UrlHomologWSUnidocsAutenticacao;
+                    cUrlWebServiceConsultaDownloadCTe = ParametroSistema.UrlHomologWSUnidocsConsultaDownloadCTe;
                 }
                 using (var ws = new Services.WS.Unidocs.ConsultaDownloadCTe.WsConsultaDownloadCTe())
                 {
                    
-                    ws.Url = this.cUrlWebServiceConsultaDownloadCTe;
+                    ws.Url = cUrlWebServiceConsultaDownloadCTe;
                     ws.Timeout = ParametroSistema.TimeOutClientWebService;
 
                     filial filial_ObterCNPJ = null;
