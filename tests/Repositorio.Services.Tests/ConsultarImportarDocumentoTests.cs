@@ -346,9 +346,20 @@ namespace Repositorio.Services.Tests
                 "FROM xmldocumentoeletronico WHERE chaveacesso = '" + chaveCTe + "'"));
         }
 
+        [Fact]
+        public void IncluirXmlDocumentoEletronico_guarda_a_NFe_de_emissor_identificado_por_CPF()
+        {
+            string chave = Chave("00012345678909", 1, 46, "55");
+
+            Assert.Equal(chave, Incluir(NFe(chave, "12345678909", 46).Replace("<emit><CNPJ>12345678909</CNPJ>", "<emit><CPF>12345678909</CPF>"), "nfe-cpf.xml"));
+
+            Assert.Equal(1, Contar("xmldocumentoeletronico WHERE grupo = 704 AND tipodocumento = 12 AND cnpjcpfcodigoemissor = '12345678909' AND chaveacesso = '" + chave + "'"));
+        }
+
         [Theory]
         [InlineData("<cte><outro/></cte>", "Não foi possível obter a tag principal do xml contido no arquivo: recusado.xml")]
         [InlineData("<CTe xmlns=\"http://www.portalfiscal.inf.br/cte\"><infCte versao=\"3.00\" Id=\"\"><emit><CNPJ>70400000000101</CNPJ></emit></infCte></CTe>", "Não foi possível obter a chave de acesso do xml contido no arquivo: recusado.xml")]
+        [InlineData("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infNFe versao=\"4.00\" Id=\"NFe35240370400000010155001000000045\"><emit><xNome>Sem documento</xNome></emit></infNFe></NFe>", "Não foi possível obter o cnpj do emissor do xml contido no arquivo: recusado.xml")]
         [InlineData("sem protocolo", "Não foi possível obter o número do protocolo do cancelamento contido no arquivo: recusado.xml")]
         [InlineData("sem justificativa", "Não foi possível obter a justificafiva do cancelamento contido no arquivo: recusado.xml")]
         public void IncluirXmlDocumentoEletronico_recusa_xml_incompleto_com_a_sua_mensagem(string pXml, string pMensagem)

@@ -236,21 +236,21 @@ namespace Repositorio.Services.DraleMexService
                             lVersaoLayout = lInf.Attributes["versao"].Value;
                             chaveacesso = lInf.Attributes["Id"].Value;
                             chaveacesso = chaveacesso.Replace("NFe", "");
-                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ']").InnerXml.ToString();
+                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml.ToString();
                         }
                         else if (lTipoDocumento == 6)
                         {
                             lVersaoLayout = lInf.Attributes["versao"].Value;
                             chaveacesso = lInf.Attributes["Id"].Value;
                             chaveacesso = chaveacesso.Replace("CTe", "");
-                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ']").InnerXml.ToString();
+                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml.ToString();
                         }
                         else
                         {
                             lVersaoLayout = lInf.Attributes["versao"].Value;
                             chaveacesso = lInf.Attributes["Id"].Value;
                             chaveacesso = chaveacesso.Replace("MDFe", "");
-                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ']").InnerXml.ToString();
+                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml.ToString();
                         }
 
                         if (String.IsNullOrEmpty(chaveacesso))
@@ -317,7 +317,7 @@ namespace Repositorio.Services.DraleMexService
             }
             catch (Exception lEx)
             {
-                plog.GravarLog(enuTipoLog.Debug, ToString() + ".IncluirXmlDocumentoEletronico", null, null, null, pGrupo, pEmpresa, pFilial, null, null, null, null, pNSU, null, chaveacesso, null, lEx, EventoWindowsLog, EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", null, null, null, pGrupo, pEmpresa, pFilial, null, null, null, null, pNSU, null, chaveacesso, null, lEx, EventoWindowsLog, EventoWindowsFonte);
                 return null;
             }
         }
