@@ -102,6 +102,7 @@ namespace Repositorio.Services.Maintenance
         public string AutenticacaoUsuarioVBLOG { get; set; }
         public string AutenticacaoTokenVBLOG { get; set; }
         public string UltimaNSUImportadaVBLOG { get; set; }
+        public string UltimaNSUImportadaVBLOG_CTeCancelado { get; set; }
         public int DiaAnteriorToleranciaUploadCTe { get; set; } = 1;
 
         public IDEEService(string pEventoWindowsLog, string pEventoWindowsFonte, Contexto pContexto)

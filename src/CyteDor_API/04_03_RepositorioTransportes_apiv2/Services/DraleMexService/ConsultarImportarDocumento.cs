@@ -87,13 +87,13 @@ namespace Repositorio.Services.DraleMexService
                                                     {
                                                         var gerenciamentoservico_parametro = gerenciamentoservico_parametroRepositorio.Find(5, "UltimaNSUImportadaVBLOG_CTeCancelado");
                                                         long iNsuConsulta = Convert.ToInt64(xmlCanc.NSU);
-                                                        long iNsuAtual = Convert.ToInt64(gerenciamentoservico_parametro.valorparametro);
+                                                        long iNsuAtual = Convert.ToInt64(string.IsNullOrEmpty(gerenciamentoservico_parametro.valorparametro) ? "0" : gerenciamentoservico_parametro.valorparametro);
                                                         if (iNsuConsulta > iNsuAtual)
                                                         {
                                                             gerenciamentoservico_parametro.valorparametro = xmlCanc.NSU;
                                                             gerenciamentoservico_parametroRepositorio.Atualizar(gerenciamentoservico_parametro, "valorparametro");
                                                             gerenciamentoservico_parametroRepositorio.SaveAll();
-                                                            ParametroSistema.UltimaNSUImportadaVBLOG = xmlCanc.NSU.ToString();
+                                                            ParametroSistema.UltimaNSUImportadaVBLOG_CTeCancelado = xmlCanc.NSU.ToString();
                                                         }
                                                     }
                                                     catch (Exception ex)
