@@ -8,6 +8,7 @@ using Repositorio.DAL.Contexto;
 using Repositorio.Services.DraleMexService;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
+using Npgsql;
 using Xunit;
 
 namespace Repositorio.Services.Tests
@@ -31,7 +32,7 @@ namespace Repositorio.Services.Tests
             Banco.Parametro(4, "EDIWS_RaizUrl", Stub);
             Banco.Parametro(4, "HabilitarIntegracaoVBLOG", "false");
             Directory.CreateDirectory(Path.Combine(Dados, "unidocs"));
-            File.WriteAllText(Path.Combine(Dados, "unidocs", "contas.txt"), "70100000000101;zal;certa\n70100000000202;zal;outra\n70200000000101;zal;certa\n");
+            File.WriteAllText(Path.Combine(Dados, "unidocs", "contas.txt"), "70100000000101;zal;certa\n70100000000202;zal;outra\n70200000000101;zal;certa\n70600000000101;zal;certa\n70700000000101;zal;certa\n");
             foreach (string arquivo in Directory.GetFiles(Path.Combine(Dados, "unidocs"), "i7_*"))
             {
                 File.Delete(arquivo);
@@ -82,11 +83,40 @@ namespace Repositorio.Services.Tests
         {
             pServico.bNonStop = true;
             pServico.ExecutarProcedimento();
+            Esperar(pServico);
+        }
+
+        /// <summary>Espera as threads da lista de controle do serviço (só a da integração pControle, se dada).</summary>
+        private static void Esperar(ConsultarImportarDocumento pServico, string pControle = null)
+        {
             var lista = (IEnumerable)typeof(ConsultarImportarDocumento).GetField("ControleExecucaoThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pServico);
-            foreach (object controle in lista)
+            foreach (object controle in new ArrayList((ICollection)lista))
             {
-                ((Thread)controle.GetType().GetProperty("thrd").GetValue(controle)).Join();
+                if (pControle == null || pControle == (string)controle.GetType().GetProperty("controle").GetValue(controle))
+                {
+                    ((Thread)controle.GetType().GetProperty("thrd").GetValue(controle)).Join();
+                }
             }
+        }
+
+        /// <summary>Segura as linhas do select numa transação aberta, como quem as edita no ERP, até o Dispose.</summary>
+        private static NpgsqlConnection Travar(string pSelect)
+        {
+            var con = new NpgsqlConnection(Banco.Conexao);
+            con.Open();
+            new NpgsqlCommand("BEGIN; " + pSelect + " FOR UPDATE", con).ExecuteNonQuery();
+            return con;
+        }
+
+        /// <summary>Quantas sessões esperam uma trava, aguardando até 3 s que sejam pQuantas.</summary>
+        private static int EsperandoTrava(int pQuantas)
+        {
+            int n = 0;
+            for (int i = 0; i < 30 && (n = Contar("pg_stat_activity WHERE wait_event_type = 'Lock'")) < pQuantas; i++)
+            {
+                Thread.Sleep(100);
+            }
+            return n;
         }
 
         private static int Contar(string pSql)
@@ -187,6 +217,64 @@ namespace Repositorio.Services.Tests
         }
 
         [Fact]
+        public void Configuracao_de_filial_inexistente_e_registrada_e_as_demais_sao_importadas()
+        {
+            Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (706, 1, 1, '70600000000101', 1)");
+            Banco.Executar("INSERT INTO empresa_configuracao VALUES (706, 1, 'chave706', 0)");
+            Banco.Executar("INSERT INTO integracaoxmlemitidoterceiro_documento VALUES (7069, 6, 706, 1, 9, 1, 9), (7061, 6, 706, 1, 1, 1, 9)");
+            string chave = Chave("70600000000101", 1, 61);
+            Banco.Executar("INSERT INTO xmldocumentoeletronico (grupo, empresa, filial, sequencia, dtinc, tipodocumento, tipoinclusao, operacao, chaveacesso, cnpjcpfcodigoemissor, conteudoxml, " +
+                "emissaoterceiro, geradodocumentoidee, cancelardocumentoidee) VALUES (706, 1, 1, 61, now(), 6, 10, 1, '" + chave + "', '70600000000101', '" + CTe(chave, "70600000000101", 1, 61, "2024-03-15") + "', 1, 2, 2)");
+
+            Rodar(new ConsultarImportarDocumento());
+
+            Assert.NotNull(Log("Processo Abortado! Filial não encontrada."));
+            Assert.Equal(1, Contar("conhecimento WHERE grupo = 706 AND numero = 61 AND chaveacessocte = '" + chave + "'"));
+        }
+
+        [Fact]
+        public void Execucao_sem_bNonStop_espera_a_importacao_em_andamento_em_vez_de_iniciar_outra_igual()
+        {
+            Unidocs(706, 706, 1, "70600000000101", "certa", "2024-03-10");
+            var servico = new ConsultarImportarDocumento();
+            Thread segunda = new Thread(servico.ExecutarProcedimento);
+            using (Travar("SELECT * FROM integracaoxmlemitidoterceiro_xml WHERE id = 706"))
+            {
+                servico.ExecutarProcedimento();
+                Assert.Equal(1, EsperandoTrava(1));
+                segunda.Start();
+
+                Assert.Equal(1, EsperandoTrava(2));
+            }
+            segunda.Join();
+            Esperar(servico);
+        }
+
+        [Fact]
+        public void Integracoes_de_ambientes_diferentes_ao_mesmo_tempo_consultam_cada_uma_o_seu_endereco()
+        {
+            Banco.Parametro(4, "UrlProducaoWSUnidocsAutenticacao", "http://127.0.0.1:1/Unidocs/WsAutenticacao.asmx");
+            Banco.Parametro(4, "UrlProducaoWSUnidocsConsultaDownloadCTe", "http://127.0.0.1:1/Unidocs/WsConsultaDownloadCTe.asmx");
+            Unidocs(707, 707, 1, "70700000000101", "certa", "2024-03-10");
+            Unidocs(708, 707, 2, "70700000000202", "certa", "2024-03-10");
+            Banco.Executar("UPDATE integracaoxmlemitidoterceiro_xml SET ativo = 2, ambienteemissao = 1 WHERE id = 708");
+            string chave = Chave("70700000000101", 1, 71);
+            Arquivo("unidocs/i7_707_1.xml", CTe(chave, "70700000000101", 1, 71, "2024-03-10"));
+            var servico = new ConsultarImportarDocumento { bNonStop = true };
+            using (Travar("SELECT * FROM integracaoxmlemitidoterceiro_xml WHERE id = 707"))
+            {
+                servico.ExecutarProcedimento();
+                Assert.Equal(1, EsperandoTrava(1));
+                Banco.Executar("UPDATE integracaoxmlemitidoterceiro_xml SET ativo = 1 WHERE id = 708");
+                servico.ExecutarProcedimento();
+                Esperar(servico, "708");
+            }
+            Esperar(servico);
+
+            Assert.Equal(1, Contar("xmldocumentoeletronico WHERE grupo = 707 AND filial = 1 AND chaveacesso = '" + chave + "'"));
+        }
+
+        [Fact]
         public void VBLOG_baixa_os_CTe_por_NSU_marca_o_cancelado_baixa_a_NFe_e_envia_o_CTe_de_subcontratacao()
         {
             Banco.Executar("INSERT INTO filial (grupo, empresa, codigo, cnpj, ativoinativo) VALUES (703, 1, 1, '70300000000101', 1)");
@@ -258,9 +346,20 @@ namespace Repositorio.Services.Tests
                 "FROM xmldocumentoeletronico WHERE chaveacesso = '" + chaveCTe + "'"));
         }
 
+        [Fact]
+        public void IncluirXmlDocumentoEletronico_guarda_a_NFe_de_emissor_identificado_por_CPF()
+        {
+            string chave = Chave("00012345678909", 1, 46, "55");
+
+            Assert.Equal(chave, Incluir(NFe(chave, "12345678909", 46).Replace("<emit><CNPJ>12345678909</CNPJ>", "<emit><CPF>12345678909</CPF>"), "nfe-cpf.xml"));
+
+            Assert.Equal(1, Contar("xmldocumentoeletronico WHERE grupo = 704 AND tipodocumento = 12 AND cnpjcpfcodigoemissor = '12345678909' AND chaveacesso = '" + chave + "'"));
+        }
+
         [Theory]
         [InlineData("<cte><outro/></cte>", "Não foi possível obter a tag principal do xml contido no arquivo: recusado.xml")]
         [InlineData("<CTe xmlns=\"http://www.portalfiscal.inf.br/cte\"><infCte versao=\"3.00\" Id=\"\"><emit><CNPJ>70400000000101</CNPJ></emit></infCte></CTe>", "Não foi possível obter a chave de acesso do xml contido no arquivo: recusado.xml")]
+        [InlineData("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infNFe versao=\"4.00\" Id=\"NFe35240370400000010155001000000045\"><emit><xNome>Sem documento</xNome></emit></infNFe></NFe>", "Não foi possível obter o cnpj do emissor do xml contido no arquivo: recusado.xml")]
         [InlineData("sem protocolo", "Não foi possível obter o número do protocolo do cancelamento contido no arquivo: recusado.xml")]
         [InlineData("sem justificativa", "Não foi possível obter a justificafiva do cancelamento contido no arquivo: recusado.xml")]
         public void IncluirXmlDocumentoEletronico_recusa_xml_incompleto_com_a_sua_mensagem(string pXml, string pMensagem)
