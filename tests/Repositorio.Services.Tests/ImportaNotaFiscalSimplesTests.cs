@@ -275,5 +275,28 @@ namespace Repositorio.Services.Tests
 
             Assert.InRange(Valor<long>("SELECT count(*) FROM pg_stat_activity WHERE datname = current_database()"), 1, conexoes);
         }
+
+        [Fact]
+        public void Arquivo_com_linha_invalida_fica_fechado_na_origem_sem_intercambio_registrado_e_e_importado_depois_de_corrigido()
+        {
+            Cenario(1020);
+            string origem = Path.Combine(Pasta(1020, "origem"), "ctf.txt");
+            Arquivo(1020, "ctf.txt", "T10-1020", Linha(1020, 201, Dia, 100500), Linha(1020, 202, Dia, 101000).Replace(Dia.ToString("yyyyMMdd"), "20261310"));
+
+            Executar();
+
+            Assert.True(File.Exists(origem));
+            Assert.Equal(0L, Valor<long>("SELECT count(*) FROM ediprocessado WHERE identificacao = 'T10-1020'"));
+            Assert.Equal(1L, Valor<long>("SELECT count(*) FROM logservico WHERE rotina LIKE '%.executeImport' AND excecao LIKE 'System.FormatException%'"));
+            using (File.Open(origem, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+
+            Arquivo(1020, "ctf.txt", "T10-1020", Linha(1020, 201, Dia, 100500), Linha(1020, 202, Dia.AddDays(1), 101000));
+            Executar();
+
+            Assert.Equal(2L, Valor<long>("SELECT count(*) FROM pre_notafiscalsimples WHERE grupo = 1020"));
+            Assert.False(File.Exists(origem));
+        }
     }
 }

@@ -60,6 +60,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             File.Copy(pathArquivo, pathArquivoBackup, true);
                         }
                         var arquivo = new StreamReader(pathArquivo);
+                        arquivo.Close();
                         if (!Directory.Exists(ediProgramacao.diretoriodestino))
                         {
                             Directory.CreateDirectory(ediProgramacao.diretoriodestino);
@@ -91,6 +92,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
             var prenota = new pre_notafiscalsimplesRepositorio(transacaoImport.getContext());
             var jaImportado = false;
             string indentificacao = "";
+            StreamReader arquivo = null;
             try
             {
                 Edi arq = null;
@@ -98,7 +100,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     arq = new edi2000();
                 else if (agenda.codigoedi == 2010)
                     arq = new edi2010();
-                var arquivo = new StreamReader(Path.Combine(file.DirectoryName, file.Name));
+                arquivo = new StreamReader(Path.Combine(file.DirectoryName, file.Name));
                 indentificacao = arq.retornoIdentificacaoIntercambio(arquivo);
                 if (
                     indentificacao != null &&
@@ -382,8 +384,14 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
 
                 arquivo.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.GravarLog(enuTipoLog.Error, ToString() + ".executeImport", e);
+                return logEdi;
+            }
+            finally
+            {
+                arquivo?.Close();
             }
 
             OnComplete(file, agenda, logEdi);
