@@ -298,5 +298,25 @@ namespace Repositorio.Services.Tests
             Assert.Equal(2L, Valor<long>("SELECT count(*) FROM pre_notafiscalsimples WHERE grupo = 1020"));
             Assert.False(File.Exists(origem));
         }
+
+        [Fact]
+        public void Sem_fornecedor_no_arquivo_o_pedagio_fica_com_o_veiculo_e_sem_erro_e_o_abastecimento_tem_o_erro_uma_vez()
+        {
+            Cenario(1016);
+            Banco.Executar("UPDATE ediprogramacao SET tipoimportacao = 4, codigoedi = 2010 WHERE grupo = 1016; " +
+                "UPDATE cadastro_vinculo_parametrotipodocumento SET produtopadraoimportacaopedagio = 500 WHERE grupo = 1016");
+            Arquivo(1016, "pedagio.txt", "T10-1016-A", "201" + "".PadRight(20) + "0000000161" + Dia.ToString("yyyyMMddHHmmss") + "P1016".PadRight(10) + "00000012.500PRACA 1");
+
+            Executar();
+
+            Assert.Equal(0L, Erros(1016, 161, "Fornecedor não localizado"));
+            Assert.Equal("MOT1016", Valor<string>("SELECT motorista FROM pre_notafiscalsimples WHERE grupo = 1016 AND numero = 161"));
+
+            Banco.Executar("UPDATE ediprogramacao SET tipoimportacao = 3, codigoedi = 2000 WHERE grupo = 1016");
+            Arquivo(1016, "ctf.txt", "T10-1016-B", Linha(1016, 162, Dia, 100500, ""));
+            Executar();
+
+            Assert.Equal(1L, Erros(1016, 162, "Fornecedor não localizado no arquivo"));
+        }
     }
 }

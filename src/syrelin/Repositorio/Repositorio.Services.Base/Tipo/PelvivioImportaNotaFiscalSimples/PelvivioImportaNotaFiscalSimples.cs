@@ -239,7 +239,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             var veiculo = new veiculoRepositorio(transacaoImport.getContext()).Find(new object[]
                                 {preNota.veiculo});
 
-                            if (preNota.fornecedor == null)
+                            if (preNota.fornecedor == null && agenda.tipoimportacao != 3 && agenda.tipoimportacao != 4)
                             {
                                 preErroPU.insereErro("Fornecedor não localizado no arquivo ", sequencia, 1, 99);
                                 statusNota = 03;
