@@ -318,5 +318,19 @@ namespace Repositorio.Services.Tests
 
             Assert.Equal(1L, Erros(1016, 162, "Fornecedor não localizado no arquivo"));
         }
+
+        [Fact]
+        public void Sem_centro_de_custo_do_veiculo_o_item_fica_com_o_do_produto()
+        {
+            Cenario(1017);
+            Banco.Executar("UPDATE veiculo SET centrocusto = NULL WHERE placa = 'P1017'; INSERT INTO planoconta_habilitado_centrocusto VALUES (1017, 1, 3100, 41)");
+            Arquivo(1017, "ctf.txt", "T10-1017", Linha(1017, 171, Dia, 100500));
+
+            Executar();
+
+            Assert.Equal(41, Valor<int>("SELECT i.centrocusto FROM pre_notafiscalsimples_item i JOIN pre_notafiscalsimples p ON p.id = i.idnota WHERE p.grupo = 1017"));
+            Assert.Equal(2, Status(1017, 171));
+            Assert.Equal(41, Valor<int>("SELECT centrocusto FROM notafiscalsimples_item WHERE grupo = 1017"));
+        }
     }
 }

@@ -364,7 +364,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             itemPreNota.sequenciaitem = 1;
                             itemPreNota.dtinc = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                             itemPreNota.idnota = preNota.id;
-                            itemPreNota.centrocusto = centroCusto;
+                            itemPreNota.centrocusto = centroCusto ?? itemPreNota.centrocusto;
                             itemPreNota.complementodescricaoproduto = preNota.complementodescricaoproduto;
                             itemPreNota.quantidade = (preNota.quantidadetotalcombustivel > 0)?preNota.quantidadetotalcombustivel: quantidadeTemplate;
                             itemPreNota.valorunitario = preNota.valorunitario == 0 ? preNota.valortotal : preNota.valorunitario;
