@@ -332,5 +332,29 @@ namespace Repositorio.Services.Tests
             Assert.Equal(2, Status(1017, 171));
             Assert.Equal(41, Valor<int>("SELECT centrocusto FROM notafiscalsimples_item WHERE grupo = 1017"));
         }
+
+        [Fact]
+        public void Item_com_centro_de_custo_nao_habilitado_ou_que_o_banco_recusa_deixa_a_pre_nota_com_o_erro_e_sem_nota()
+        {
+            Cenario(1018);
+            Banco.Executar("DELETE FROM planoconta_habilitado_centrocusto WHERE grupo = 1018");
+            Arquivo(1018, "ctf.txt", "T10-1018", Linha(1018, 181, Dia, 100500));
+
+            Executar();
+
+            Assert.Equal(3, Status(1018, 181));
+            Assert.Equal(1L, Erros(1018, 181, "Centro de Custo 40 não habilitado para o Reduzido"));
+            Assert.Equal(0L, Valor<long>("SELECT count(*) FROM notafiscalsimples WHERE grupo = 1018"));
+
+            Cenario(1019);
+            Banco.Executar("INSERT INTO notafiscalsimples_item (grupo, empresa, filial, unidade, diferenciadorsequencia, sequencia, sequenciaitem) VALUES (1019, 1, 1, 1, 5, 1, 1)");
+            Arquivo(1019, "ctf.txt", "T10-1019", Linha(1019, 191, Dia, 100500));
+
+            Executar();
+
+            Assert.Equal(3, Status(1019, 191));
+            Assert.Equal(1L, Erros(1019, 191, "23505: duplicate key"));
+            Assert.Equal(0L, Valor<long>("SELECT count(*) FROM notafiscalsimples WHERE grupo = 1019"));
+        }
     }
 }

@@ -601,6 +601,12 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             {
                                 gravarLogRetorno(transacao, log, System.Convert.ToInt32(prenota.id));
                             }
+                            if (listaLogs.Count > 0)
+                            {
+                                transacao.Rollback();
+                                transacaoNota.Rollback();
+                                return;
+                            }
 
                             notaItemType =
                                 notaItemType.TransformaPreItemEmNotaFiscalSimplesItem(notaItemType, itemPrenota,
@@ -629,7 +635,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             }
                             catch (Exception e)
                             {
-                                gravarLogRetorno(transacao, (string.IsNullOrEmpty(e.Message)? e.Message : e.InnerException.Message), System.Convert.ToInt32(prenota.id));
+                                gravarLogRetorno(transacao, (!string.IsNullOrEmpty(e.Message)? e.Message : e.InnerException.Message), System.Convert.ToInt32(prenota.id));
                                 continue;
                             }
 
