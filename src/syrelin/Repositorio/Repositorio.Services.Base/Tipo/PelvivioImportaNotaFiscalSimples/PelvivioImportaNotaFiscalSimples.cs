@@ -485,6 +485,9 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 foreach (var log in listaLogs)
                 {
                     gravarLogRetorno(transacao, log, System.Convert.ToInt32(prenota.id));
+                }
+                if (listaLogs.Count > 0)
+                {
                     transacao.Rollback();
                     return;
                 }
@@ -536,7 +539,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                    gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                    gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                     transacao.Rollback();
                     return;
                 }
@@ -561,7 +564,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     }
                     catch (Exception e)
                     {
-                        gravarLogRetorno(transacaoNota, e.InnerException.InnerException.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
+                        gravarLogRetorno(transacaoNota, e.InnerException?.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                         transacaoNota.Rollback();
                         transacao.Rollback();
                         return;
@@ -659,7 +662,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                   gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                   gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                 }
 
                 if (!semPendencia)
@@ -686,7 +689,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                    gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                    gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                     transacaoNota.Rollback();
                     transacao.Rollback();
                     return;
@@ -706,7 +709,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                    gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                    gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                     transacao.Rollback();
                     transacaoNota.Rollback();
                     return;
