@@ -62,7 +62,7 @@ namespace Repositorio.Entidades.Repositorios
         {
             pItem.quantidade = pPreNota.quantidadetotalcombustivel;
             pItem.valortotal = Math.Round(pPreNota.valortotal.GetValueOrDefault() * pValorMoeda, 2);
-            pItem.valorunitario = Math.Round((pItem.valortotal / pItem.quantidade).GetValueOrDefault(), 6);
+            pItem.valorunitario = pItem.quantidade == 0 ? 0 : Math.Round((pItem.valortotal / pItem.quantidade).GetValueOrDefault(), 6);
             pItem.valordesconto = 0;
             return pItem;
         }
