@@ -77,12 +77,18 @@ namespace Repositorio.DAL.Contexto
 
         public void Dispose()
         {
-            if (TransacaoAberta != null)
+            try
             {
-                TransacaoAberta.Rollback();
-                TransacaoAberta = null;
+                if (TransacaoAberta != null)
+                {
+                    TransacaoAberta.Rollback();
+                    TransacaoAberta = null;
+                }
             }
-            Conexao.Dispose();
+            finally
+            {
+                Conexao.Dispose();
+            }
         }
     }
 
