@@ -275,5 +275,86 @@ namespace Repositorio.Services.Tests
 
             Assert.InRange(Valor<long>("SELECT count(*) FROM pg_stat_activity WHERE datname = current_database()"), 1, conexoes);
         }
+
+        [Fact]
+        public void Arquivo_com_linha_invalida_fica_fechado_na_origem_sem_intercambio_registrado_e_e_importado_depois_de_corrigido()
+        {
+            Cenario(1020);
+            string origem = Path.Combine(Pasta(1020, "origem"), "ctf.txt");
+            Arquivo(1020, "ctf.txt", "T10-1020", Linha(1020, 201, Dia, 100500), Linha(1020, 202, Dia, 101000).Replace(Dia.ToString("yyyyMMdd"), "20261310"));
+
+            Executar();
+
+            Assert.True(File.Exists(origem));
+            Assert.Equal(0L, Valor<long>("SELECT count(*) FROM ediprocessado WHERE identificacao = 'T10-1020'"));
+            Assert.Equal(1L, Valor<long>("SELECT count(*) FROM logservico WHERE rotina LIKE '%.executeImport' AND excecao LIKE 'System.FormatException%'"));
+            using (File.Open(origem, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+            }
+
+            Arquivo(1020, "ctf.txt", "T10-1020", Linha(1020, 201, Dia, 100500), Linha(1020, 202, Dia.AddDays(1), 101000));
+            Executar();
+
+            Assert.Equal(2L, Valor<long>("SELECT count(*) FROM pre_notafiscalsimples WHERE grupo = 1020"));
+            Assert.False(File.Exists(origem));
+        }
+
+        [Fact]
+        public void Sem_fornecedor_no_arquivo_o_pedagio_fica_com_o_veiculo_e_sem_erro_e_o_abastecimento_tem_o_erro_uma_vez()
+        {
+            Cenario(1016);
+            Banco.Executar("UPDATE ediprogramacao SET tipoimportacao = 4, codigoedi = 2010 WHERE grupo = 1016; " +
+                "UPDATE cadastro_vinculo_parametrotipodocumento SET produtopadraoimportacaopedagio = 500 WHERE grupo = 1016");
+            Arquivo(1016, "pedagio.txt", "T10-1016-A", "201" + "".PadRight(20) + "0000000161" + Dia.ToString("yyyyMMddHHmmss") + "P1016".PadRight(10) + "00000012.500PRACA 1");
+
+            Executar();
+
+            Assert.Equal(0L, Erros(1016, 161, "Fornecedor não localizado"));
+            Assert.Equal("MOT1016", Valor<string>("SELECT motorista FROM pre_notafiscalsimples WHERE grupo = 1016 AND numero = 161"));
+
+            Banco.Executar("UPDATE ediprogramacao SET tipoimportacao = 3, codigoedi = 2000 WHERE grupo = 1016");
+            Arquivo(1016, "ctf.txt", "T10-1016-B", Linha(1016, 162, Dia, 100500, ""));
+            Executar();
+
+            Assert.Equal(1L, Erros(1016, 162, "Fornecedor não localizado no arquivo"));
+        }
+
+        [Fact]
+        public void Sem_centro_de_custo_do_veiculo_o_item_fica_com_o_do_produto()
+        {
+            Cenario(1017);
+            Banco.Executar("UPDATE veiculo SET centrocusto = NULL WHERE placa = 'P1017'; INSERT INTO planoconta_habilitado_centrocusto VALUES (1017, 1, 3100, 41)");
+            Arquivo(1017, "ctf.txt", "T10-1017", Linha(1017, 171, Dia, 100500));
+
+            Executar();
+
+            Assert.Equal(41, Valor<int>("SELECT i.centrocusto FROM pre_notafiscalsimples_item i JOIN pre_notafiscalsimples p ON p.id = i.idnota WHERE p.grupo = 1017"));
+            Assert.Equal(2, Status(1017, 171));
+            Assert.Equal(41, Valor<int>("SELECT centrocusto FROM notafiscalsimples_item WHERE grupo = 1017"));
+        }
+
+        [Fact]
+        public void Item_com_centro_de_custo_nao_habilitado_ou_que_o_banco_recusa_deixa_a_pre_nota_com_o_erro_e_sem_nota()
+        {
+            Cenario(1018);
+            Banco.Executar("DELETE FROM planoconta_habilitado_centrocusto WHERE grupo = 1018");
+            Arquivo(1018, "ctf.txt", "T10-1018", Linha(1018, 181, Dia, 100500));
+
+            Executar();
+
+            Assert.Equal(3, Status(1018, 181));
+            Assert.Equal(1L, Erros(1018, 181, "Centro de Custo 40 não habilitado para o Reduzido"));
+            Assert.Equal(0L, Valor<long>("SELECT count(*) FROM notafiscalsimples WHERE grupo = 1018"));
+
+            Cenario(1019);
+            Banco.Executar("INSERT INTO notafiscalsimples_item (grupo, empresa, filial, unidade, diferenciadorsequencia, sequencia, sequenciaitem) VALUES (1019, 1, 1, 1, 5, 1, 1)");
+            Arquivo(1019, "ctf.txt", "T10-1019", Linha(1019, 191, Dia, 100500));
+
+            Executar();
+
+            Assert.Equal(3, Status(1019, 191));
+            Assert.Equal(1L, Erros(1019, 191, "23505: duplicate key"));
+            Assert.Equal(0L, Valor<long>("SELECT count(*) FROM notafiscalsimples WHERE grupo = 1019"));
+        }
     }
 }

@@ -60,6 +60,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             File.Copy(pathArquivo, pathArquivoBackup, true);
                         }
                         var arquivo = new StreamReader(pathArquivo);
+                        arquivo.Close();
                         if (!Directory.Exists(ediProgramacao.diretoriodestino))
                         {
                             Directory.CreateDirectory(ediProgramacao.diretoriodestino);
@@ -91,6 +92,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
             var prenota = new pre_notafiscalsimplesRepositorio(transacaoImport.getContext());
             var jaImportado = false;
             string indentificacao = "";
+            StreamReader arquivo = null;
             try
             {
                 Edi arq = null;
@@ -98,7 +100,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     arq = new edi2000();
                 else if (agenda.codigoedi == 2010)
                     arq = new edi2010();
-                var arquivo = new StreamReader(Path.Combine(file.DirectoryName, file.Name));
+                arquivo = new StreamReader(Path.Combine(file.DirectoryName, file.Name));
                 indentificacao = arq.retornoIdentificacaoIntercambio(arquivo);
                 if (
                     indentificacao != null &&
@@ -237,7 +239,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             var veiculo = new veiculoRepositorio(transacaoImport.getContext()).Find(new object[]
                                 {preNota.veiculo});
 
-                            if (preNota.fornecedor == null)
+                            if (preNota.fornecedor == null && agenda.tipoimportacao != 3 && agenda.tipoimportacao != 4)
                             {
                                 preErroPU.insereErro("Fornecedor não localizado no arquivo ", sequencia, 1, 99);
                                 statusNota = 03;
@@ -362,7 +364,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             itemPreNota.sequenciaitem = 1;
                             itemPreNota.dtinc = Convert.ToDateTime(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                             itemPreNota.idnota = preNota.id;
-                            itemPreNota.centrocusto = centroCusto;
+                            itemPreNota.centrocusto = centroCusto ?? itemPreNota.centrocusto;
                             itemPreNota.complementodescricaoproduto = preNota.complementodescricaoproduto;
                             itemPreNota.quantidade = (preNota.quantidadetotalcombustivel > 0)?preNota.quantidadetotalcombustivel: quantidadeTemplate;
                             itemPreNota.valorunitario = preNota.valorunitario == 0 ? preNota.valortotal : preNota.valorunitario;
@@ -382,8 +384,14 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
 
                 arquivo.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                log.GravarLog(enuTipoLog.Error, ToString() + ".executeImport", e);
+                return logEdi;
+            }
+            finally
+            {
+                arquivo?.Close();
             }
 
             OnComplete(file, agenda, logEdi);
@@ -477,6 +485,9 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 foreach (var log in listaLogs)
                 {
                     gravarLogRetorno(transacao, log, System.Convert.ToInt32(prenota.id));
+                }
+                if (listaLogs.Count > 0)
+                {
                     transacao.Rollback();
                     return;
                 }
@@ -528,7 +539,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                    gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                    gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                     transacao.Rollback();
                     return;
                 }
@@ -553,7 +564,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     }
                     catch (Exception e)
                     {
-                        gravarLogRetorno(transacaoNota, e.InnerException.InnerException.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
+                        gravarLogRetorno(transacaoNota, e.InnerException?.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                         transacaoNota.Rollback();
                         transacao.Rollback();
                         return;
@@ -593,6 +604,12 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             {
                                 gravarLogRetorno(transacao, log, System.Convert.ToInt32(prenota.id));
                             }
+                            if (listaLogs.Count > 0)
+                            {
+                                transacao.Rollback();
+                                transacaoNota.Rollback();
+                                return;
+                            }
 
                             notaItemType =
                                 notaItemType.TransformaPreItemEmNotaFiscalSimplesItem(notaItemType, itemPrenota,
@@ -621,7 +638,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             }
                             catch (Exception e)
                             {
-                                gravarLogRetorno(transacao, (string.IsNullOrEmpty(e.Message)? e.Message : e.InnerException.Message), System.Convert.ToInt32(prenota.id));
+                                gravarLogRetorno(transacao, (!string.IsNullOrEmpty(e.Message)? e.Message : e.InnerException.Message), System.Convert.ToInt32(prenota.id));
                                 continue;
                             }
 
@@ -645,7 +662,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                   gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                   gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                 }
 
                 if (!semPendencia)
@@ -672,7 +689,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                    gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                    gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                     transacaoNota.Rollback();
                     transacao.Rollback();
                     return;
@@ -692,7 +709,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 }
                 catch (Exception e)
                 {
-                    gravarLogRetorno(transacao, e.InnerException.Message, System.Convert.ToInt32(prenota.id));
+                    gravarLogRetorno(transacao, e.InnerException?.Message ?? e.Message, System.Convert.ToInt32(prenota.id));
                     transacao.Rollback();
                     transacaoNota.Rollback();
                     return;
