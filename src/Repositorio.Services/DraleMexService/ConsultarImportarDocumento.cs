@@ -1,37 +1,239 @@
-using System;
-using System.Collections.Generic;
-using System.Diagnostics;
-using System.Linq;
-using System.Net.Http;
-using System.Text;
-using System.Xml;
 using Repositorio.DAL.Contexto;
 using Repositorio.DAL.Funcoes;
 using Repositorio.DAL.Repositorios;
-using Repositorio.Entidades.DraleMexService.VBLOG;
 using Repositorio.Entidades.Repositorios;
 using Repositorio.Services.Maintenance;
 using Repositorio.Services.Maintenance.Enums;
 using Repositorio.Services.WS.Unidocs.AutenticacaoWS;
 using Repositorio.Services.WS.Unidocs.ConsultaDownloadCTe;
 using Repositorio.Util;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
 
 namespace Repositorio.Services.DraleMexService
 {
     public partial class ConsultarImportarDocumento
     {
-        /// <summary>xmldocumentoeletronico.tipoinclusao dos XMLs baixados da Unidocs (ZALVETRA) e da VBLOG.</summary>
-        private const int TipoInclusaoUnidocs = 10;
-        private const int TipoInclusaoVBLOG = 13;
+        [ThreadStatic] private static string cUrlWebServiceAutenticacao;
+        [ThreadStatic] private static string cUrlWebServiceConsultaDownloadCTe;
+        private DateTime dtHoraCarregamentoParametro;
+        public IDEEService ParametroSistema = null;
+        private System.Collections.Generic.List<ControleEmissao> ControleExecucaoThread = new System.Collections.Generic.List<ControleEmissao>();
+        public bool bNonStop = false;
+        private static string EventoWindowsLog = "Pelvivio_E";
+        private static string EventoWindowsFonte = "ServiceIDEE";
 
-        // MULTICTE: o código só traz o nome da rotina; não há parâmetro, tabela, endereço nem formato de que se faça
-        // a integração, por isso a thread que ExecutarProcedimento inicia a cada execução registra que ela não está definida.
-        private void ThreadMULTICTE(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
+        private class ControleEmissao
         {
-            RegistrarIntegracaoNaoDefinida("ThreadMULTICTE", "MULTICTE");
+            public string processo { get; set; }
+            public string controle { get; set; }
+            public DateTime dtexecucao { get; set; }
+            public Thread thrd { get; set; }
         }
 
-        private void ThreadIntegracaoVBLOG(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
+        public void ExecutarProcedimento()
+        {
+            try
+            {
+                using (Transacao transacao = new Transacao())
+                {
+                    LogIncluir plog = null;
+                    try
+                    {
+                        plog = new LogIncluir(enuCodigoServico.IDEEService, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                        transacao.SetProcedureLog(plog.GravaLog);
+
+                        CultureInfo culture = new CultureInfo("pt-BR");
+                        if (ParametroSistema == null)
+                        {
+                            ParametroSistema = new IDEEService(EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
+                   
+                            this.dtHoraCarregamentoParametro = DateTime.Now;
+
+                        }
+                        else if (DateTime.Now - this.dtHoraCarregamentoParametro >= new TimeSpan(0, ParametroSistema.TempoPadraoParametrosRecarregar, 0))
+                        {
+                            ParametroSistema.CarregarParametros(transacao.getContext());
+                            this.dtHoraCarregamentoParametro = DateTime.Now;
+                        }
+
+                        new fnc_gerenciamentoservico_atualizarultimaexecucaoFuncao(transacao.getContext()).Executar(ParametroSistema.CodigoServico);
+                    }
+                    catch (Exception ex)
+                    {
+                        plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimento_ErroCarregarParametros", ex, true, EventoWindowsLog, EventoWindowsFonte);
+                    }
+
+                    RemoveThreadLista(plog);
+
+
+                    using (integracaoxmlemitidoterceiro_xmlRepositorio xmlIntegRep = new integracaoxmlemitidoterceiro_xmlRepositorio(transacao.getContext()))
+                    {
+                        string sGEFU = "";
+                        foreach (integracaoxmlemitidoterceiro_xml integxmlemitxml in xmlIntegRep.Get(x => x.tipointegracao == 2 && x.ativo == 1).ToList())
+                        {
+                            sGEFU = string.Format("{0}", integxmlemitxml.id);
+                            if (ControleExecucaoThread.Where(x => x.processo == "ZALVETRA" && x.controle == sGEFU).FirstOrDefault() == null)
+                            {
+                                ControleEmissao o = new ControleEmissao();
+
+                                o.processo = "ZALVETRA";
+                                o.controle = sGEFU;
+                                o.dtexecucao = DateTime.Now;
+                                o.thrd = new Thread(() => this.ThreadZALVETRA(integxmlemitxml));
+                                o.thrd.Start();
+                                ControleExecucaoThread.Add(o);
+
+                                plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                            } //EXECUTAR IMPORTAR ZALVETRA
+                        }
+                    }
+
+                    //MULTICTE
+                    if (ControleExecucaoThread.Where(x => x.processo == "MULTICTE" && x.controle == "MULTICTE").FirstOrDefault() == null)
+                    {
+                        ControleEmissao o = new ControleEmissao();
+                        o.processo = "MULTICTE";
+                        o.controle = "MULTICTE";
+                        o.dtexecucao = DateTime.Now;
+                        o.thrd = new Thread(() => ThreadMULTICTE(0,0,0,0));
+                        o.thrd.Start();
+                        ControleExecucaoThread.Add(o);
+
+                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                    } //EXECUTAR IMPORTAR MULTI-CTE
+
+                    //CTe Emitido Terceiro ACT
+                    if (ControleExecucaoThread.Where(x => x.processo == "IMPORTARCTEEMITIDOTERCEIRO" && x.controle == "IMPORTARCTEEMITIDOTERCEIRO").FirstOrDefault() == null)
+                    {
+                        ControleEmissao o = new ControleEmissao();
+                        o.processo = "IMPORTARCTEEMITIDOTERCEIRO";
+                        o.controle = "IMPORTARCTEEMITIDOTERCEIRO";
+                        o.dtexecucao = DateTime.Now;
+                        o.thrd = new Thread(() => ThreadImportarDocumentoEletronicoEmitido(0, 0, 0, 0));
+                        o.thrd.Start();
+                        ControleExecucaoThread.Add(o);
+
+                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                    } //EXECUTAR IMPORTAR CTE EMITIDO TERCEIRO
+
+                //INTEGRACAO VBLOG
+                 if (ParametroSistema.HabilitarIntegracaoVBLOG)
+                {
+                        if (ControleExecucaoThread.Where(x => x.processo == "INTERGRACAOVBLOG" && x.controle == "INTERGRACAOVBLOG").FirstOrDefault() == null)
+                        {
+                            ControleEmissao o = new ControleEmissao();
+                            o.processo = "INTERGRACAOVBLOG";
+                            o.controle = "INTERGRACAOVBLOG";
+                            o.dtexecucao = DateTime.Now;
+                            o.thrd = new Thread(() => ThreadIntegracaoVBLOG(0, 0, 0, 0));
+                            o.thrd.Start();
+                            ControleExecucaoThread.Add(o);
+
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                        } //EXECUTAR INTEGRACAO VBLOG
+                    }
+                    //INTEGRACAO Senior
+                    if (ParametroSistema.HabilitarIntegracaoMedicinaSegurancaSenior)
+                    {
+                        if (ControleExecucaoThread.Where(x => x.processo == "INTERGRACAOSENIOR" && x.controle == "INTERGRACAOSENIOR").FirstOrDefault() == null)
+                        {
+                            ControleEmissao o = new ControleEmissao();
+                            o.processo = "INTERGRACAOSENIOR";
+                            o.controle = "INTERGRACAOSENIOR";
+                            o.dtexecucao = DateTime.Now;
+                            o.thrd = new Thread(() => ThreadIntegracaoMedSegSenior(0, 0, 0, 0));
+                            o.thrd.Start();
+                            ControleExecucaoThread.Add(o);
+
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                        } //EXECUTAR INTEGRACAO SENIOR
+                    }
+                    if (ParametroSistema.HabilitarIntegracaoCYVELOR)
+                    {
+                        if (ControleExecucaoThread.Where(x => x.processo == "INTERGRACAOCYVELOR" && x.controle == "INTERGRACAOCYVELOR").FirstOrDefault() == null)
+                        {
+                            ControleEmissao o = new ControleEmissao();
+                            o.processo = "INTERGRACAOCYVELOR";
+                            o.controle = "INTERGRACAOCYVELOR";
+                            o.dtexecucao = DateTime.Now;
+                            o.thrd = new Thread(() => ThreadIntegracaoCYVELOR());
+                            o.thrd.Start();
+                            ControleExecucaoThread.Add(o);
+
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "ADICIONADO");
+                        } //EXECUTAR INTEGRACAO CYVELOR
+                    }
+                }
+            }
+            catch(Exception ex)
+            {
+                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
+            }
+        }
+
+        private TimeSpan BuscaTempoPadrao(int TempoMinuto)
+        {
+            TimeSpan ts = new TimeSpan();
+            try
+            {
+                ts = new TimeSpan(0, TempoMinuto, 0);
+            }
+            catch (Exception ex)
+            {
+                string Message = ex.Message == null ? "" : ex.Message.ToString();
+                string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
+                string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                EventoWindows.GravarEvento(EventoWindowsLog, "BuscaTempoPadrao", string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace), EventLogEntryType.Error, null);
+            }
+            return ts;
+        }
+
+        public void RemoveThreadLista(LogIncluir plog)
+        {
+            try
+            {
+                foreach (ControleEmissao o in ControleExecucaoThread.ToList())
+                {
+                    if (!o.thrd.IsAlive)
+                    {
+                        if (plog != null)
+                        {
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", o.processo, o.controle, pAdicional1: "REMOVIDO");
+                        }
+                        ControleExecucaoThread.Remove(o);
+                    }
+                    else
+                    {
+                        if (!bNonStop)
+                        {
+                            if(o.thrd.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
+                            {
+                                o.thrd.Abort();
+                            }
+                            else
+                            {
+                                o.thrd.Join();
+                            }
+                            ControleExecucaoThread.Remove(o);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                if (plog != null)
+                {
+                    plog.GravarLog(enuTipoLog.Error, "ControleExecucaoThread", pAdicionalException: ex, pAdicionalEventoWindowsLog: EventoWindowsLog, pAdicionalEventoWindowsFonte: EventoWindowsFonte);
+                }
+            }
+        }
+
+        private void ThreadZALVETRA(integracaoxmlemitidoterceiro_xml pIntegxmlemitxml)
         {
             try
             {
@@ -40,10 +242,7 @@ namespace Repositorio.Services.DraleMexService
                     LogIncluir plog = new LogIncluir(enuCodigoServico.IDEEService, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                     transacao.SetProcedureLog(plog.GravaLog);
 
-                    ProcessarIntegracaoVBLOG_DownloadCTe(transacao, plog);
-                    ProcessarIntegracaoVBLOG_CTeCancelado(transacao, plog);
-                    ProcessarIntegracaoVBLOG_DownloadNFe(transacao, plog);
-                    ProcessarIntegracaoVBLOG_UploadCTe(transacao, plog);
+                    ProcessarImportacaoZALVETRA(pIntegxmlemitxml, transacao, plog);
                 }
             }
             catch (Exception ex)
@@ -52,425 +251,125 @@ namespace Repositorio.Services.DraleMexService
             }
         }
 
-        // Senior (medicina e segurança do trabalho) e CYVELOR: o código só traz o nome e o parâmetro que as habilita;
-        // habilitadas, registram o erro de integração não definida em vez de fingir sucesso.
-        private void ThreadIntegracaoMedSegSenior(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
+        private void ProcessarImportacaoZALVETRA(integracaoxmlemitidoterceiro_xml pIntegxmlemitxml, Transacao pTransacao, LogIncluir plog)
         {
-            RegistrarIntegracaoNaoDefinida("ThreadIntegracaoMedSegSenior", "Medicina e Segurança Senior");
-        }
-
-        private void ThreadIntegracaoCYVELOR()
-        {
-            RegistrarIntegracaoNaoDefinida("ThreadIntegracaoCYVELOR", "CYVELOR");
-        }
-
-        private void RegistrarIntegracaoNaoDefinida(string pRotina, string pIntegracao)
-        {
+            List<string> aDataConsulta = new List<string>();
+            string cMensagemLog = "";
             try
             {
-                using (Transacao transacao = new Transacao())
+                if (pIntegxmlemitxml.ambienteemissao == 1)
                 {
-                    LogIncluir plog = new LogIncluir(enuCodigoServico.IDEEService, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
-                    string sErro = string.Format("Integração {0} não está definida: não há endereço, tabela nem formato de que ela se faça.", pIntegracao);
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + "." + pRotina, new NotImplementedException(sErro));
+                    cUrlWebServiceAutenticacao = ParametroSistema.UrlProducaoWSUnidocsAutenticacao;
+                    cUrlWebServiceConsultaDownloadCTe = ParametroSistema.UrlProducaoWSUnidocsConsultaDownloadCTe;
                 }
-            }
-            catch (Exception ex)
-            {
-                EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, null, EventLogEntryType.Error, ex);
-            }
-        }
-
-        private string BuscarIDSessao(filial pFilial, integracaoxmlemitidoterceiro_xml pIntegxmlemitxml, Transacao pTransacao, LogIncluir plog)
-        {
-            try
-            {
-                string idSessao;
-                using (WsAutenticacao ws = new WsAutenticacao())
+                else
                 {
-                    ws.Url = cUrlWebServiceAutenticacao;
-                    ws.Timeout = ParametroSistema.TimeOutClientWebService;
-                    idSessao = ws.Autenticar(pFilial.cnpj, pIntegxmlemitxml.usuario, pIntegxmlemitxml.senha);
+                    cUrlWebServiceAutenticacao = ParametroSistema.UrlHomologWSUnidocsAutenticacao;
+                    cUrlWebServiceConsultaDownloadCTe = ParametroSistema.UrlHomologWSUnidocsConsultaDownloadCTe;
                 }
-                GravarIDSessao(pIntegxmlemitxml.id, idSessao, pTransacao);
-                return idSessao;
-            }
-            catch (Exception ex)
-            {
-                string cMensagemLog = string.Format("Falha na autenticação da Unidocs: {0}", ex.Message);
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".BuscarIDSessao", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id, pAdicionalException: ex);
-                return null;
-            }
-        }
-
-        private void GravarIDSessao(int pId, string pIdSessao, Transacao pTransacao)
-        {
-            using (integracaoxmlemitidoterceiro_xmlRepositorio rep = new integracaoxmlemitidoterceiro_xmlRepositorio(pTransacao.getContext()))
-            {
-                integracaoxmlemitidoterceiro_xml o = rep.Find(pId);
-                o.idsessao = pIdSessao;
-                rep.Atualizar(o, "idsessao");
-                rep.SaveAll();
-            }
-        }
-
-        private void ImportarDocumentoEletronicoEmitidoZALVETRA_Embarcador(string pNumeroDocumento, string pDataConsulta, integracaoxmlemitidoterceiro_xml pIntegxmlemitxml, filial pFilial, Transacao pTransacao, LogIncluir plog)
-        {
-            DocumentoCTe[] aDocumento;
-            try
-            {
-                using (WsConsultaDownloadCTe ws = new WsConsultaDownloadCTe())
+                using (var ws = new Services.WS.Unidocs.ConsultaDownloadCTe.WsConsultaDownloadCTe())
                 {
+                   
                     ws.Url = cUrlWebServiceConsultaDownloadCTe;
                     ws.Timeout = ParametroSistema.TimeOutClientWebService;
-                    aDocumento = ws.ConsultarDownloadCTe(pIntegxmlemitxml.idsessao, pDataConsulta, pNumeroDocumento);
-                }
-            }
-            catch (Exception ex)
-            {
-                // sessão recusada ou consulta com falha: a sessão é descartada e a próxima consulta autentica de novo
-                string cMensagemLog = string.Format("Falha na consulta dos CT-e de {0}: {1}", pDataConsulta, ex.Message);
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ImportarDocumentoEletronicoEmitidoZALVETRA", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id, pAdicionalException: ex);
-                pIntegxmlemitxml.idsessao = null;
-                GravarIDSessao(pIntegxmlemitxml.id, null, pTransacao);
-                return;
-            }
 
-            int iProcessado = 0;
-            foreach (DocumentoCTe documento in aDocumento ?? new DocumentoCTe[0])
-            {
-                XmlDocument xml = new XmlDocument();
-                try
-                {
-                    xml.LoadXml(documento.ConteudoXml);
-                }
-                catch (Exception ex)
-                {
-                    string cErro = string.Format("Xml inválido no arquivo: {0}, erro: {1}", documento.NomeArquivo, ex.Message);
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ImportarDocumentoEletronicoEmitidoZALVETRA", cErro, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
-                    continue;
-                }
-                if (IncluirXmlDocumentoEletronico(pTransacao, plog, pIntegxmlemitxml.grupo, pIntegxmlemitxml.empresa, pIntegxmlemitxml.filial, xml, documento.NomeArquivo, TipoInclusaoUnidocs) != null)
-                {
-                    iProcessado++;
-                }
-            }
-            string cResumo = string.Format("Consulta dos CT-e de {0}: {1} arquivo(s) recebido(s), {2} processado(s).", pDataConsulta, aDocumento == null ? 0 : aDocumento.Length, iProcessado);
-            plog.GravarLog(enuTipoLog.Info, this.ToString() + ".ImportarDocumentoEletronicoEmitidoZALVETRA", cResumo, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
-        }
-
-        /// <summary>A configuração da filial para o tipo de documento; havendo mais de uma (unidades), a da unidade cuja série padrão é a série do documento.</summary>
-        private integracaoxmlemitidoterceiro_documento BuscarConfigImportacao(int pTipoDocumento, int pGrupo, int pEmpresa, int pFilial, xmldocumentoeletronico pXmlDocumento, Transacao pTransacao, LogIncluir plog)
-        {
-            List<integracaoxmlemitidoterceiro_documento> lista;
-            using (integracaoxmlemitidoterceiro_documentoRepositorio rep = new integracaoxmlemitidoterceiro_documentoRepositorio(pTransacao.getContext()))
-            {
-                lista = rep.Get(x => x.tipodocumento == pTipoDocumento && x.grupo == pGrupo && x.empresa == pEmpresa && x.filial == pFilial).OrderBy(x => x.id).ToList();
-            }
-            if (lista.Count > 1)
-            {
-                XmlDocument xml = new XmlDocument();
-                xml.LoadXml(pXmlDocumento.conteudoxml);
-                XmlNode serie = xml.SelectSingleNode("//*[local-name()='ide']/*[local-name()='serie']");
-                using (unidade_parametroRepositorio repUnidade = new unidade_parametroRepositorio(pTransacao.getContext()))
-                {
-                    lista = lista.Where(c =>
+                    filial filial_ObterCNPJ = null;
+                    using (filialRepositorio filRep = new filialRepositorio(pTransacao.getContext()))
                     {
-                        unidade_parametro u = repUnidade.Find(c.grupo, c.empresa, c.filial, c.unidade, pTipoDocumento);
-                        return serie != null && u != null && u.seriepadrao.ToString() == serie.InnerText.Trim();
-                    }).ToList();
-                }
-            }
-            if (lista.Count != 1)
-            {
-                string sErro = string.Format("Configuração de importação não encontrada para o documento (nenhuma ou mais de uma unidade para a série), ChaveAcesso: {0}.", pXmlDocumento.chaveacesso);
-                plog.GravarLog(enuTipoLog.Warning, ToString() + ".BuscarConfigImportacao", sErro, null, pTipoDocumento, pGrupo, pEmpresa, pFilial, null, null, null, null, null, null, pXmlDocumento.chaveacesso);
-                return null;
-            }
-            return lista[0];
-        }
+                        filial_ObterCNPJ = filRep.Find(pIntegxmlemitxml.grupo, pIntegxmlemitxml.empresa, pIntegxmlemitxml.filial);
+                    }
 
-        private void GravaLogImportacaoDocumento(Transacao pTransacao, bool pErro, int pTipoDocumento, LogIncluir plog, string pMensagem, int? pGrupo, int? pEmpresa, int? pFilial, int? pUnidade, int? pDiferenciadornumero, int? pSerie, int? pNumero, string pChaveAcesso)
-        {
-            if (pErro)
-            {
-                string mensagem = string.Format("Ocorreu um erro ao gerar o documento, ChaveAcesso: {0}, Erro: {1}.", pChaveAcesso, pMensagem);
-                plog.GravarLog(enuTipoLog.Alerta, ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, pTipoDocumento, pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadornumero, pSerie, pNumero, null, null, pChaveAcesso);
-            }
-            else
-            {
-                string mensagem = string.Format("Gerado documento com sucesso, Grupo: {0}, Empresa: {1}, Filial: {2}, Unidade: {3}, DiferenciadorNumero: {4}, Serie: {5}, Numero: {6}.", pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadornumero, pSerie, pNumero);
-                plog.GravarLog(enuTipoLog.Info, ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, pTipoDocumento, pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadornumero, pSerie, pNumero, null, null, pChaveAcesso);
-            }
-        }
 
-        /// <summary>Cancela (fnc_cancelar_documento_importadoxml) os documentos gerados de XMLs que receberam evento de cancelamento.</summary>
-        private void CancelarDocumentoImportado(Transacao pTransacao, LogIncluir plog, int pTipoDocumento, DateTime pDtInclusaoFiltro)
-        {
-            List<xmldocumentoeletronico> lista;
-            using (xmldocumentoeletronicoRepositorio rep = new xmldocumentoeletronicoRepositorio(pTransacao.getContext()))
-            {
-                lista = rep.Get(x => x.tipodocumento == pTipoDocumento && x.cancelardocumentoidee == 1 && x.geradodocumentoidee == 1 && x.dtalt >= pDtInclusaoFiltro).ToList();
-            }
-            foreach (xmldocumentoeletronico xmlDoc in lista)
-            {
-                try
-                {
-                    // grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero, usuário do documento gerado
-                    object[] aDocumento = null;
-                    if (pTipoDocumento == 6)
+
+                    CultureInfo culture = new CultureInfo("pt-BR");
+                    if (pIntegxmlemitxml.consultardataespecifica == 1)
                     {
-                        using (conhecimentoRepositorio repConhec = new conhecimentoRepositorio(pTransacao.getContext()))
+                        if ((!pIntegxmlemitxml.dtdataespecifica.HasValue))
                         {
-                            conhecimento c = repConhec.Get(x => x.chaveacessocte == xmlDoc.chaveacesso && x.tipoinclusao == 3).FirstOrDefault();
-                            if (c != null)
-                                aDocumento = new object[] { c.grupo, c.empresa, c.filial, c.unidade, null, c.diferenciadornumero, c.serie, c.numero, c.usuarioemissor };
+                            cMensagemLog = string.Format("Data específica para importação não definida.");
+                            plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ImportarDocumentoEletronicoEmitidoZALVETRA", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
+                            return;
+                        }
+                        aDataConsulta.Add(pIntegxmlemitxml.dtdataespecifica.Value.ToString("yyyy-MM-dd", culture));
+                    }
+                    else if (ParametroSistema.IntegracaoWS_BuscarDocumentoDiaAnterior)
+                    {
+                        DateTime dtLimite;
+                        DateTime dtHoraConsulta = DateTime.Now;
+                        DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy",culture) + " 11:59 AM", culture, DateTimeStyles.None, out dtLimite);
+                        aDataConsulta.Add(dtHoraConsulta.ToString("yyyy-MM-dd", culture));
+                        if (dtLimite >= dtHoraConsulta)
+                        {
+                            dtHoraConsulta = dtHoraConsulta.AddDays(-1);
+                            aDataConsulta.Add(dtHoraConsulta.ToString("yyyy-MM-dd", culture));
                         }
                     }
-                    else if (pTipoDocumento == 12)
+                    else
                     {
-                        using (notafiscalsaidaRepositorio repNota = new notafiscalsaidaRepositorio(pTransacao.getContext()))
+                        DateTime dtLimite;
+                        DateTime dtHoraConsulta = DateTime.Now;
+                        DateTime.TryParse(DateTime.Now.ToString("dd/MM/yyyy", culture) + " 02:00 AM", culture, DateTimeStyles.None, out dtLimite);
+                        if (dtLimite >= dtHoraConsulta)
                         {
-                            notafiscalsaida n = repNota.Get(x => x.chaveacessonfe == xmlDoc.chaveacesso).FirstOrDefault();
-                            if (n != null)
-                                aDocumento = new object[] { n.grupo, n.empresa, n.filial, n.unidade, n.cnpjcpfcodigoemissor, n.diferenciadornumero, n.serie, n.numero, null };
+                            dtHoraConsulta = dtHoraConsulta.AddDays(-1);
                         }
-                    }
-                    if (aDocumento == null)
-                    {
-                        string sErro = string.Format("Documento gerado do xml não encontrado para cancelamento, ChaveAcesso: {0}.", xmlDoc.chaveacesso);
-                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".CancelarDocumentoImportado", sErro, null, pTipoDocumento, xmlDoc.grupo, xmlDoc.empresa, xmlDoc.filial, null, null, null, null, null, null, xmlDoc.chaveacesso);
-                        continue;
+                        aDataConsulta.Add(dtHoraConsulta.ToString("yyyy-MM-dd", culture));
                     }
 
-                    object[] aArgumento = new object[] { pTipoDocumento }.Concat(aDocumento.Take(8)).Concat(new object[] { xmlDoc.chaveacesso, aDocumento[8], xmlDoc.motivocancelamento, xmlDoc.dtcancelamento, xmlDoc.numeroprotocolocancelamento }).ToArray();
-                    Entidades.Funcoes.fnc_cancelar_documento_importadoxml retorno;
-                    using (fnc_cancelar_documento_importadoxmlFuncao fncCancelar = new fnc_cancelar_documento_importadoxmlFuncao(pTransacao.getContext()))
+                    foreach(string dtAtual in aDataConsulta)
                     {
-                        retorno = fncCancelar.ExecuteProc("fnc_cancelar_documento_importadoxml", aArgumento.Select(Mapeador.Literal).ToArray()).FirstOrDefault();
-                    }
-
-                    int iGrupo = (int)aDocumento[0], iEmpresa = (int)aDocumento[1], iFilial = (int)aDocumento[2], iUnidade = (int)aDocumento[3];
-                    if (retorno.erro)
-                    {
-                        string mensagem = string.Format("Ocorreu um erro ao cancelar o documento, ChaveAcesso: {0}, Erro: {1}.", xmlDoc.chaveacesso, retorno.mensagem);
-                        plog.GravarLog(enuTipoLog.Error, this.ToString() + ".CancelarDocumentoImportado", mensagem, null, pTipoDocumento, iGrupo, iEmpresa, iFilial, iUnidade, aDocumento[5], aDocumento[6], aDocumento[7], null, null, xmlDoc.chaveacesso);
-                        continue;
-                    }
-                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".CancelarDocumentoImportado", retorno.mensagem, null, pTipoDocumento, iGrupo, iEmpresa, iFilial, iUnidade, aDocumento[5], aDocumento[6], aDocumento[7], null, null, xmlDoc.chaveacesso);
-
-                    if (retorno.averbar)
-                    {
-                        using (empresa_configuracaoRepositorio repEmpresaConfig = new empresa_configuracaoRepositorio(pTransacao.getContext()))
+                        if (string.IsNullOrEmpty(pIntegxmlemitxml.idsessao))
                         {
-                            empresa_configuracao empresaConfig = repEmpresaConfig.Find(retorno.grupoaverbacao.Value, retorno.empresaaverbacao.Value);
-                            Averbacao.Averbacao averbacaoSeguro = new Averbacao.Averbacao();
-                            Averbacao.Averbacao.retornoaverbardocumento retornoProc = averbacaoSeguro.AverbarDocumento(ParametroSistema.EDIWS_RaizUrl + "DrateVio/EDIWS/Averbacao.asmx", empresaConfig.chaveacessowebservicedocumentoeletronico, retorno.grupoaverbacao.Value, retorno.empresaaverbacao.Value, retorno.sequenciaaverbacao.Value);
-                            if (retornoProc.gravarlog)
-                                plog.GravarLog(retornoProc.tipolog, retornoProc.rotina, retornoProc.mensagem, null, pTipoDocumento, iGrupo, iEmpresa, iFilial, iUnidade, null, null, null, null, null, xmlDoc.chaveacesso);
-                        }
-                    }
-                }
-                catch (Exception ex)
-                {
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".CancelarDocumentoImportado", null, null, null, null, null, null, null, null, null, null, null, null, xmlDoc.chaveacesso, null, ex, EventoWindowsLog, EventoWindowsFonte);
-                }
-            }
-        }
 
-        /// <summary>Download, por NSU, dos CT-e de subcontratação da VBLOG para a filial do CNPJ autenticado (GerarRequisicaoEnvDocSub sem cancelados).</summary>
-        private void ProcessarIntegracaoVBLOG_DownloadCTe(Transacao pTransacao, LogIncluir plog)
-        {
-            string sAmbienteExec = ParametroSistema.AmbienteIntegracaoVBLOG == "producao" ? ParametroSistema.UrlProducaoWSCTeSubcontratacaoVBLOG : ParametroSistema.UrlHomologWSCTeSubcontratacaoVBLOG;
-            try
-            {
-                if (string.IsNullOrEmpty(ParametroSistema.AutenticacaoTokenVBLOG) || string.IsNullOrEmpty(ParametroSistema.AutenticacaoUsuarioVBLOG))
-                {
-                    string sErro = string.Format("Para efetuar a integração com a VBLOG é necessário informar o usuário e token de autenticação.");
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadCTe", sErro);
-                    return;
-                }
-                filial filialVBLOG;
-                using (filialRepositorio filRep = new filialRepositorio(pTransacao.getContext()))
-                {
-                    filialVBLOG = filRep.Get(x => x.cnpj == ParametroSistema.AutenticacaoUsuarioVBLOG && x.ativoinativo == 1).FirstOrDefault();
-                }
-                if (filialVBLOG == null)
-                {
-                    string sErro = string.Format("Filial ativa do CNPJ {0} (AutenticacaoUsuarioVBLOG) não encontrada.", ParametroSistema.AutenticacaoUsuarioVBLOG);
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadCTe", sErro);
-                    return;
-                }
-
-                string sXMLReq = GerarRequisicaoEnvDocSub(pTransacao, plog, false);
-                RetornoWebApiVBLOG retornoDoc = ConsumirWebApiVBLOG(sAmbienteExec, sXMLReq, plog);
-                GravarRetornoVblog(pTransacao, plog, 1, sXMLReq, retornoDoc.xmlRetorno);
-                if (retornoDoc.erro)
-                {
-                    return;
-                }
-                retDocSub wsRetConsulta = retDocSub.Deserialize(retornoDoc.xmlRetorno);
-                if (wsRetConsulta.Control.Cod != "001")
-                {
-                    string sErro = string.Format("Código retorno webservice CTe Subcontratação: {0}; Mensagem: {1}", wsRetConsulta.Control.Cod, wsRetConsulta.Control.xDesc);
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadCTe", sErro);
-                    return;
-                }
-                if (wsRetConsulta.gZip == null)
-                {
-                    return;
-                }
-                foreach (grupoDoc doc in wsRetConsulta.gZip.grupoDoc)
-                {
-                    try
-                    {
-                        string chaveacesso = IncluirXmlDocumentoEletronico(pTransacao, plog, filialVBLOG.grupo, filialVBLOG.empresa, filialVBLOG.codigo, doc.xXMLCTe, "VBLOG NSU " + doc.NSU, TipoInclusaoVBLOG, pNSU: doc.NSU);
-                        if (chaveacesso != null)
-                        {
-                            using (xmlintegracaovblogRepositorio rep = new xmlintegracaovblogRepositorio(pTransacao.getContext()))
+                            //Autenticar no Web Service e obter o token de acesso "id sessao"
+                            pIntegxmlemitxml.idsessao = BuscarIDSessao(filial_ObterCNPJ, pIntegxmlemitxml, pTransacao, plog);
+                            if (string.IsNullOrEmpty(pIntegxmlemitxml.idsessao))
                             {
-                                if (rep.Find(chaveacesso) == null)
-                                {
-                                    rep.Adicionar(new xmlintegracaovblog { chaveacessocte = chaveacesso, dtinc = DateTime.Now, enviarctesubcontratacao = 1, downloadxmlnfe = 1 });
-                                    rep.SaveAll();
-                                }
+                                return;
                             }
                         }
-                        using (gerenciamentoservico_parametroRepositorio parRep = new gerenciamentoservico_parametroRepositorio(pTransacao.getContext()))
+
+                        //Importar arquivos XML do WS
+                        ImportarDocumentoEletronicoEmitidoZALVETRA_Embarcador(string.Empty, dtAtual, pIntegxmlemitxml, filial_ObterCNPJ, pTransacao, plog);
+                    }
+
+                   
+                }
+            }
+            catch (Exception ex)
+            {
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ProcessarImportacaoZALVETRA", pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id, pAdicionalException: ex, pAdicionalEventoWindowsLog: EventoWindowsLog, pAdicionalEventoWindowsFonte: EventoWindowsFonte);
+            }
+            finally
+            {
+                if (pIntegxmlemitxml.consultardataespecifica == 1)
+                {
+                    using (integracaoxmlemitidoterceiro_xmlRepositorio rep = new integracaoxmlemitidoterceiro_xmlRepositorio(pTransacao.getContext()))
+                    {
+                        integracaoxmlemitidoterceiro_xml o = rep.Find(pIntegxmlemitxml.id);
+                        if (o != null && o.dtdataespecifica.HasValue)
                         {
-                            gerenciamentoservico_parametro parametro = parRep.Find(5, "UltimaNSUImportadaVBLOG");
-                            if (Convert.ToInt64(doc.NSU) > Convert.ToInt64(string.IsNullOrEmpty(parametro.valorparametro) ? "0" : parametro.valorparametro))
+                            if (o.dtdataespecifica.HasValue && o.dtdataespecifica.Value < DateTime.Today)
                             {
-                                parametro.valorparametro = doc.NSU;
-                                parRep.Atualizar(parametro, "valorparametro");
-                                parRep.SaveAll();
-                                ParametroSistema.UltimaNSUImportadaVBLOG = doc.NSU;
+                                cMensagemLog = string.Format("Data específica incrementada: {0}.", o.dtdataespecifica.Value.AddDays(1).ToString("dd/MM/yyyy"));
+                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarImportacaoZALVETRA", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
+                                o.dtdataespecifica = o.dtdataespecifica.Value.AddDays(1);
                             }
+                            else
+                            {
+                                cMensagemLog = string.Format("Data específica desmarcada.");
+                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarImportacaoZALVETRA", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
+                                o.consultardataespecifica = 2;
+                                o.dtdataespecifica = null;
+                            }
+
+                            rep.Atualizar(o, "consultardataespecifica", "dtdataespecifica");
+                            rep.SaveAll();
                         }
                     }
-                    catch (Exception ex)
-                    {
-                        plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadCTe", null, null, null, null, null, null, null, null, null, null, doc.NSU, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
-                    }
                 }
-            }
-            catch (Exception ex)
-            {
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadCTe", null, null, null, null, null, null, null, null, null, null, null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
             }
         }
 
-        private RetornoWebApiVBLOG ConsumirWebApiVBLOG(string pUrl, string pXml, LogIncluir plog)
-        {
-            RetornoWebApiVBLOG retorno = new RetornoWebApiVBLOG();
-            try
-            {
-                using (HttpClient cliente = new HttpClient())
-                {
-                    cliente.Timeout = TimeSpan.FromMilliseconds(ParametroSistema.TimeOutClientWebService);
-                    HttpResponseMessage resposta = cliente.PostAsync(pUrl, new StringContent(pXml, Encoding.UTF8, "application/xml")).Result;
-                    retorno.xmlRetorno = resposta.Content.ReadAsStringAsync().Result;
-                    retorno.erro = !resposta.IsSuccessStatusCode;
-                }
-                if (retorno.erro)
-                {
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ConsumirWebApiVBLOG", string.Format("Url: {0}; Retorno: {1}", pUrl, retorno.xmlRetorno));
-                }
-            }
-            catch (Exception ex)
-            {
-                retorno.erro = true;
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ConsumirWebApiVBLOG", string.Format("Url: {0}; Erro: {1}", pUrl, ex.GetBaseException().Message), pAdicionalException: ex);
-            }
-            return retorno;
-        }
-
-        /// <summary>Registra no log do serviço a requisição e o retorno da VBLOG (tipo: 1 CT-e por NSU, 2 CT-e cancelado, 3 NF-e, 4 envio de CT-e).</summary>
-        private void GravarRetornoVblog(Transacao pTransacao, LogIncluir plog, int pTipo, string pXmlEnvio, string pXmlRetorno)
-        {
-            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GravarRetornoVblog", pXmlRetorno, pXmlEnvio, pTipo);
-        }
-
-        /// <summary>Baixa da VBLOG (envDocSubNFe) as NF-e referenciadas pelo CT-e de subcontratação; todas baixadas, o CT-e sai da fila (downloadxmlnfe 2).</summary>
-        private void DownloadNFeCTe(xmldocumentoeletronico pXmlDocumento, Transacao pTransacao, LogIncluir plog)
-        {
-            string sAmbienteExec = ParametroSistema.AmbienteIntegracaoVBLOG == "producao" ? ParametroSistema.UrlProducaoWSNFeVBLOG : ParametroSistema.UrlHomologWSNFeVBLOG;
-            try
-            {
-                XmlDocument xmlCTe = new XmlDocument();
-                xmlCTe.LoadXml(pXmlDocumento.conteudoxml);
-                bool bBaixadas = true;
-                foreach (XmlNode chave in xmlCTe.SelectNodes("//*[local-name()='infNFe']/*[local-name()='chave']"))
-                {
-                    string sXMLReq = GerarRequisicaoEnvDocSubNFe(chave.InnerText.Trim());
-                    RetornoWebApiVBLOG retornoDoc = ConsumirWebApiVBLOG(sAmbienteExec, sXMLReq, plog);
-                    GravarRetornoVblog(pTransacao, plog, 3, sXMLReq, retornoDoc.xmlRetorno);
-                    retDocSubNFe wsRetNFe = retornoDoc.erro ? null : retDocSubNFe.Deserialize(retornoDoc.xmlRetorno);
-                    if (wsRetNFe != null && wsRetNFe.Control.Cod != "001")
-                    {
-                        string sErro = string.Format("Código retorno webservice NFe: {0}; Mensagem: {1}", wsRetNFe.Control.Cod, wsRetNFe.Control.xDesc);
-                        plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadNFe", sErro, null, null, null, null, null, null, null, null, null, null, null, chave.InnerText);
-                    }
-                    if (wsRetNFe == null || wsRetNFe.Control.Cod != "001"
-                        || IncluirXmlDocumentoEletronico(pTransacao, plog, pXmlDocumento.grupo, pXmlDocumento.empresa, pXmlDocumento.filial, wsRetNFe.xXMLNFe, "VBLOG NFe " + chave.InnerText, TipoInclusaoVBLOG) == null)
-                    {
-                        bBaixadas = false;
-                    }
-                }
-                if (bBaixadas)
-                {
-                    using (xmlintegracaovblogRepositorio rep = new xmlintegracaovblogRepositorio(pTransacao.getContext()))
-                    {
-                        xmlintegracaovblog o = rep.Find(pXmlDocumento.chaveacesso);
-                        o.downloadxmlnfe = 2;
-                        rep.Atualizar(o, "downloadxmlnfe");
-                        rep.SaveAll();
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadNFe", null, null, null, null, null, null, null, null, null, null, null, null, pXmlDocumento.chaveacesso, null, ex, EventoWindowsLog, EventoWindowsFonte);
-            }
-        }
-
-        /// <summary>Envia à VBLOG (recepDocSub) os CT-e de subcontratação; aceitos, saem da fila (enviarctesubcontratacao 2).</summary>
-        private void UploadCTeSubcontratacao(List<LstUploadCTe> pUploadCTe, Transacao pTransacao, LogIncluir plog)
-        {
-            string sAmbienteExec = ParametroSistema.AmbienteIntegracaoVBLOG == "producao" ? ParametroSistema.UrlProducaoWSUploadCTeVBLOG : ParametroSistema.UrlHomologWSUploadCTeVBLOG;
-            try
-            {
-                string sXMLReq = GerarRequisicaoEnvDocSubUploadCTe(pUploadCTe);
-                RetornoWebApiVBLOG retornoDoc = ConsumirWebApiVBLOG(sAmbienteExec, sXMLReq, plog);
-                GravarRetornoVblog(pTransacao, plog, 4, sXMLReq, retornoDoc.xmlRetorno);
-                if (retornoDoc.erro)
-                {
-                    return;
-                }
-                retDocSub wsRetUpload = retDocSub.Deserialize(retornoDoc.xmlRetorno);
-                if (wsRetUpload.Control.Cod != "001")
-                {
-                    string sErro = string.Format("Código retorno webservice Upload CTe: {0}; Mensagem: {1}", wsRetUpload.Control.Cod, wsRetUpload.Control.xDesc);
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_UploadCTe", sErro);
-                    return;
-                }
-                using (xmlintegracaovblogRepositorio rep = new xmlintegracaovblogRepositorio(pTransacao.getContext()))
-                {
-                    foreach (LstUploadCTe cte in pUploadCTe)
-                    {
-                        xmlintegracaovblog o = rep.Find(cte.chaveacessoCTeIntegracao);
-                        o.enviarctesubcontratacao = 2;
-                        rep.Atualizar(o, "enviarctesubcontratacao");
-                        string sMensagem = string.Format("CT-e de subcontratação {0} enviado à VBLOG (CT-e contratante {1}).", cte.chaveacessoCTe, cte.chaveacessoCTeIntegracao);
-                        plog.GravarLog(enuTipoLog.Info, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_UploadCTe", sMensagem, null, null, null, null, null, null, null, null, null, null, null, cte.chaveacessoCTe);
-                    }
-                    rep.SaveAll();
-                }
-            }
-            catch (Exception ex)
-            {
-                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_UploadCTe", null, null, null, null, null, null, null, null, null, null, null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
-            }
-        }
     }
 }
