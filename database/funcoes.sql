@@ -764,7 +764,7 @@ BEGIN
     RETURN QUERY SELECT false, format('Conhecimento %s gerado do CT-e %s (configuração %s).', vnumero, pchaveacesso, pid),
         pgrupo, pempresa, pfilial, punidade, vdif, vserie, vnumero;
 EXCEPTION WHEN OTHERS THEN
-    RETURN QUERY SELECT true, SQLERRM::text, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int;
+    RETURN QUERY SELECT true, SQLERRM, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int;
 END;
 $$ LANGUAGE plpgsql;
 
@@ -805,7 +805,7 @@ BEGIN
     RETURN QUERY SELECT false, format('Nota fiscal de saída %s gerada da NF-e %s (configuração %s).', vnumero, pchaveacesso, pid),
         pgrupo, pempresa, pfilial, punidade, vdif, vserie, vnumero;
 EXCEPTION WHEN OTHERS THEN
-    RETURN QUERY SELECT true, SQLERRM::text, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int;
+    RETURN QUERY SELECT true, SQLERRM, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int, NULL::int;
 END;
 $$ LANGUAGE plpgsql;
 
