@@ -21,12 +21,12 @@ namespace Repositorio.Services.Maintenance
         private readonly string cEventoWindowsFonte;
         private readonly Contexto oContexto;
 
-        public LogIncluir(enuCodigoServico loop, string logT, string endPointOrigem, Contexto objContext)
+        public LogIncluir(enuCodigoServico pCodigoServico, string pEventoWindowsLog, string pEventoWindowsFonte, Contexto pContexto)
         {
-            eCodigoServico = loop;
-            cEventoWindowsLog = logT;
-            cEventoWindowsFonte = endPointOrigem;
-            oContexto = objContext;
+            eCodigoServico = pCodigoServico;
+            cEventoWindowsLog = pEventoWindowsLog;
+            cEventoWindowsFonte = pEventoWindowsFonte;
+            oContexto = pContexto;
         }
 
         /// <summary>Callback do contexto e dos repositórios: registra o comando que falhou.</summary>
@@ -99,12 +99,12 @@ namespace Repositorio.Services.Maintenance
             GravarDocumentoAutomatico(pTipoLog, pCodigoServico, pSequencia, pRotina, pLocal, pMensagem, pCodigoUsuario, tipodocumento, grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, pUF, pChaveAcesso);
         }
 
-        /// <summary>Mesmo log para uma exceção; pTransacao é o código do usuário, com o nome que os chamadores usam.</summary>
-        public void GravarLogDocumentoAutomatico(int pTipoLog, long pCodigoServico, long pSequencia, enuRotinaEmissaoAutomatica pRotina, string pLocal, Exception erro, int pTransacao,
+        /// <summary>Mesmo log para uma exceção.</summary>
+        public void GravarLogDocumentoAutomatico(int pTipoLog, long pCodigoServico, long pSequencia, enuRotinaEmissaoAutomatica pRotina, string pLocal, Exception erro, int pCodigoUsuario,
             int? tipodocumento = null, int? grupo = null, int? empresa = null, int? filial = null, int? unidade = null, int? diferenciadornumero = null, int? serie = null, long? numero = null,
             string pUF = null, string pChaveAcesso = null)
         {
-            GravarDocumentoAutomatico(pTipoLog, pCodigoServico, pSequencia, pRotina, pLocal, erro == null ? null : erro.ToString(), pTransacao, tipodocumento, grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, pUF, pChaveAcesso);
+            GravarDocumentoAutomatico(pTipoLog, pCodigoServico, pSequencia, pRotina, pLocal, erro == null ? null : erro.ToString(), pCodigoUsuario, tipodocumento, grupo, empresa, filial, unidade, diferenciadornumero, serie, numero, pUF, pChaveAcesso);
         }
 
         private void GravarDocumentoAutomatico(int pTipoLog, long pCodigoServico, long pSequencia, enuRotinaEmissaoAutomatica pRotina, string pLocal, string pMensagem, int pCodigoUsuario,

@@ -937,13 +937,13 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     pTransacao.Rollback();
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroManifesto", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pTransacao: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                 }
             }
             catch (Exception exc_)
             {
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroManifesto", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pTransacao: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
             }
         }
 
@@ -1106,7 +1106,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             catch (Exception exc_)
             {
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".verificaPefTacEquiparado", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", erro: exc_, pTransacao: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                 return false;
             }
 
@@ -1315,13 +1315,13 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     pTransacao.Rollback();
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pTransacao: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pCodigoUsuario: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
                 }
             }
             catch (Exception exc_)
             {
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pTransacao: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pCodigoUsuario: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
             }
         }
 

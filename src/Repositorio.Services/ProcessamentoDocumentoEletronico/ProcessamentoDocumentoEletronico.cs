@@ -464,7 +464,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 
                     using (Transacao transacao = new Transacao())
                     {
-                        var logIncluir = new LogIncluir(loop: enuCodigoServico.Pelvivio_E, logT: this.EventoWindowsLog, endPointOrigem: this.EventoWindowsFonte, objContext: transacao.getContext());
+                        var logIncluir = new LogIncluir(pCodigoServico: enuCodigoServico.Pelvivio_E, pEventoWindowsLog: this.EventoWindowsLog, pEventoWindowsFonte: this.EventoWindowsFonte, pContexto: transacao.getContext());
                         transacao.SetProcedureLog(logIncluir.GravaLog);
 
                         //verifica queries em execução
