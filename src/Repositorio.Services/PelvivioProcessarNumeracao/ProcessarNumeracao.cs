@@ -45,7 +45,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     try
                     {
-                        plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                        plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                         transacao.SetProcedureLog(plog.GravaLog);
 
                         if (ParametroSistema == null)
@@ -55,8 +55,6 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         }
                         else
                         {
-                            CultureInfo oCultura = new CultureInfo("pt-BR");
-
                             if ((DateTime.Now - this.dtHoraCarregamentoParametro) >= new TimeSpan(0, ParametroSistema.TempoPadraoParametrosRecarregar, 0))
                             {
                                 ParametroSistema.CarregarParametros(transacao.getContext());
@@ -64,7 +62,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                             }
                         }
 
-                        var fncGerenciamento_Atualizar_Ultima_Execucao = new fnc_gerenciamentoservico_atualizarultimaexecucaoFuncao(transacao.getContext()).Executar(ParametroSistema.CodigoServico, null);
+                        new fnc_gerenciamentoservico_atualizarultimaexecucaoFuncao(transacao.getContext()).Executar(ParametroSistema.CodigoServico, null);
 
                         cUrlWebService = ParametroSistema.EDIWS_RaizUrl;
                         if (cUrlWebService.Substring(cUrlWebService.Length - 1, 1) != "/")
@@ -85,16 +83,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         var OThreadCreate = ControleExecucaoThread.Where(x => x.processo == "CTE" && x.controle == "CTE").FirstOrDefault();
                         if (OThreadCreate == null)
                         {
-                            var ThreadList = new ControleEmissao()
+                            var oControleEmissao = new ControleEmissao()
                             {
                                 processo = "CTE",
                                 controle = "CTE",
                                 dtexecucao = DateTime.Now,
                                 thrd = new Thread(() => ExecutarProcedimentoConhecimento())
                             };
-                            ThreadList.thrd.Start();
-                            this.ControleExecucaoThread.Add(ThreadList);
-                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                            oControleEmissao.thrd.Start();
+                            this.ControleExecucaoThread.Add(oControleEmissao);
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                         }
                     }
 
@@ -103,16 +101,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         var OThreadCreate = ControleExecucaoThread.Where(x => x.processo == "NFS" && x.controle == "NFS").FirstOrDefault();
                         if (OThreadCreate == null)
                         {
-                            var ThreadList = new ControleEmissao()
+                            var oControleEmissao = new ControleEmissao()
                             {
                                 processo = "NFS",
                                 controle = "NFS",
                                 dtexecucao = DateTime.Now,
                                 thrd = new Thread(() => ExecutarProcedimentoNotaFiscalServico())
                             };
-                            ThreadList.thrd.Start();
-                            this.ControleExecucaoThread.Add(ThreadList);
-                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                            oControleEmissao.thrd.Start();
+                            this.ControleExecucaoThread.Add(oControleEmissao);
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                         }
                     }
 
@@ -121,16 +119,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         var OThreadCreate = ControleExecucaoThread.Where(x => x.processo == "MANIFESTO" && x.controle == "MANIFESTO").FirstOrDefault();
                         if (OThreadCreate == null)
                         {
-                            var ThreadList = new ControleEmissao()
+                            var oControleEmissao = new ControleEmissao()
                             {
                                 processo = "MANIFESTO",
                                 controle = "MANIFESTO",
                                 dtexecucao = DateTime.Now,
                                 thrd = new Thread(() => ExecutarProcedimentoManifesto())
                             };
-                            ThreadList.thrd.Start();
-                            this.ControleExecucaoThread.Add(ThreadList);
-                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                            oControleEmissao.thrd.Start();
+                            this.ControleExecucaoThread.Add(oControleEmissao);
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                         }
                     }
 
@@ -139,16 +137,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         var OThreadCreate = ControleExecucaoThread.Where(x => x.processo == "NOTAFISCALSAIDA" && x.controle == "NOTAFISCALSAIDA").FirstOrDefault();
                         if (OThreadCreate == null)
                         {
-                            var ThreadList = new ControleEmissao()
+                            var oControleEmissao = new ControleEmissao()
                             {
                                 processo = "NOTAFISCALSAIDA",
                                 controle = "NOTAFISCALSAIDA",
                                 dtexecucao = DateTime.Now,
                                 thrd = new Thread(() => ExecutarProcedimentoNotaFiscalSaida())
                             };
-                            ThreadList.thrd.Start();
-                            this.ControleExecucaoThread.Add(ThreadList);
-                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                            oControleEmissao.thrd.Start();
+                            this.ControleExecucaoThread.Add(oControleEmissao);
+                            plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                         }
                     }
                 }
@@ -184,7 +182,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 var orepo_param_unidade = orepo_param.Find(pGrupo, pEmpresa, pFilial, pUnidade, ptipodocumento);
                 if (orepo_param_unidade == null)
                 {
-                    Configuracao.Mensagem = String.Format("Tipo de Documento conhecimento não possui parâmetros da unidade.");
+                    Configuracao.Mensagem = "Tipo de Documento conhecimento não possui parâmetros da unidade.";
                     return Configuracao;
                 }
                 Configuracao.EmissaoEletronica = orepo_param_unidade.emitirdocumentoeletronico;
@@ -209,7 +207,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                     Configuracao.SerieaserUtilizada = pSerie;
                 }
 
-                var borda = fn_busca_dados.ExecuteProc("fnc_busca_dados_imprimir",
+                var oDadosImprimir = fn_busca_dados.ExecuteProc("fnc_busca_dados_imprimir",
                     ptipodocumento.ToString(), pGrupo.ToString(), pEmpresa.ToString(), pFilial.ToString(),
                     pUnidade.ToString(), pDiferenciadorNumero.ToString(), (Configuracao.SerieaserUtilizada == null ? "NULL" : Configuracao.SerieaserUtilizada.ToString()),
                     pNumero.ToString(),
@@ -218,20 +216,20 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                     "'I'","NULL",
                     pCodigoUsuario.ToString()).FirstOrDefault();
 
-                if (!String.IsNullOrEmpty(borda.mensagem))
+                if (!String.IsNullOrEmpty(oDadosImprimir.mensagem))
                 {
-                    Configuracao.Mensagem = borda.mensagem;
+                    Configuracao.Mensagem = oDadosImprimir.mensagem;
                     return Configuracao;
                 }
 
-                Configuracao.DiferenciadorNumeroaserUtilizado = borda.diferenciadornumeropadrao_unidade_parametro;
-                Configuracao.CnpjCpfCodigoaserUtilizado = borda.cnpjcpfcodigoempresafilial;
-                Configuracao.NumeroInicialASerImpresso = borda.numeroInicialaserimpresso_tela != null ? borda.numeroInicialaserimpresso_tela.Value : 0;
-                Configuracao.NumerofinalaSerImpresso = borda.numerofinalaserimpresso_tela != null ? borda.numerofinalaserimpresso_tela.Value : 0;
-                Configuracao.NumeroInicial = borda.numeroinicial_tela;
-                if (borda.numerocontroleformulario_tela != null)
+                Configuracao.DiferenciadorNumeroaserUtilizado = oDadosImprimir.diferenciadornumeropadrao_unidade_parametro;
+                Configuracao.CnpjCpfCodigoaserUtilizado = oDadosImprimir.cnpjcpfcodigoempresafilial;
+                Configuracao.NumeroInicialASerImpresso = oDadosImprimir.numeroInicialaserimpresso_tela != null ? oDadosImprimir.numeroInicialaserimpresso_tela.Value : 0;
+                Configuracao.NumerofinalaSerImpresso = oDadosImprimir.numerofinalaserimpresso_tela != null ? oDadosImprimir.numerofinalaserimpresso_tela.Value : 0;
+                Configuracao.NumeroInicial = oDadosImprimir.numeroinicial_tela;
+                if (oDadosImprimir.numerocontroleformulario_tela != null)
                 {
-                    Configuracao.NumeroControleFormulario = borda.numerocontroleformulario_tela;
+                    Configuracao.NumeroControleFormulario = oDadosImprimir.numerocontroleformulario_tela;
                 }
 
                 //alinhamento do documento
@@ -247,9 +245,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             }
             catch (Exception exc_)
             {
-                string mensagemException = exc_.Message == null ? "" : exc_.Message.ToString();
+                string mensagemException = exc_.Message == null ? "" : exc_.Message;
                 string InnerException = exc_.InnerException == null ? "" : exc_.InnerException.ToString();
-                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace.ToString();
+                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace;
                 string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                 Configuracao.Mensagem = String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2}", mensagemException, InnerException, StackTrace);
@@ -275,9 +273,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             }
             catch (Exception exc_)
             {
-                string mensagemException = exc_.Message == null ? "" : exc_.Message.ToString();
+                string mensagemException = exc_.Message == null ? "" : exc_.Message;
                 string InnerException = exc_.InnerException == null ? "" : exc_.InnerException.ToString();
-                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace.ToString();
+                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace;
                 string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
             }
@@ -373,7 +371,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     using (var transacao = new Transacao())
                     {
-                        var plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                        var plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                         transacao.SetProcedureLog(plog.GravaLog);
 
                         //Verifica Threads Executados e libera tudo que não estane em execução
@@ -392,16 +390,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                     var OThreadCreate = ControleExecucaoThreadConhecimento.Where(x => x.processo == "CTE" && x.controle == cGefu).FirstOrDefault();
                                     if (OThreadCreate == null)
                                     {
-                                        var ThreadList = new ControleEmissao()
+                                        var oControleEmissao = new ControleEmissao()
                                         {
                                             processo = "CTE",
                                             controle = cGefu,
                                             dtexecucao = DateTime.Now,
                                             thrd = new Thread(() => ThreadConhecimento(item.grupo, item.empresa, item.filial, item.unidade, item.listDoc.ToList()))
                                         };
-                                        ThreadList.thrd.Start();
-                                        this.ControleExecucaoThreadConhecimento.Add(ThreadList);
-                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadConhecimento", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                                        oControleEmissao.thrd.Start();
+                                        this.ControleExecucaoThreadConhecimento.Add(oControleEmissao);
+                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadConhecimento", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                                     }
                                 }
                             }
@@ -438,7 +436,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             {
                 using (var transacao = new Transacao())
                 {
-                    LogIncluir plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                    LogIncluir plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                     transacao.SetProcedureLog(plog.GravaLog);
 
                     this.ProcessarConhecimento(pGrupo, pEmpresa, pFilial, pUnidade, pConhecimento, transacao, plog);
@@ -476,7 +474,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         {
                             using (var fncRateando = new fnc_cte_automatico_ratearFuncao(pTransacao.getContext()))
                             {
-                                foreach (var fatura in fncRateando.Executar(6, item.grupo, item.empresa, item.filial, item.unidade, item.diferenciadornumero, item.serie, item.numero, item.usuarioemissor.Value).ToList().OrderBy(x => x.numero))
+                                foreach (var fatura in fncRateando.Executar((int)enumTipoDocumento.CTe, item.grupo, item.empresa, item.filial, item.unidade, item.diferenciadornumero, item.serie, item.numero, item.usuarioemissor.Value).ToList().OrderBy(x => x.numero))
                                 {
                                     String mensagem = "";
                                     if (fatura.erro)
@@ -491,15 +489,15 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                             pTransacao.Commit();
                                         }
                                         mensagem = fatura.mensagem;
-                                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                        plog.GravarLogDocumentoAutomatico(fatura.tipolog, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarConhecimento", mensagem, item.usuarioemissor.Value, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                        plog.GravarLogDocumentoAutomatico(fatura.tipolog, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarConhecimento", mensagem, item.usuarioemissor.Value, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                         break;
                                     }
                                     else
                                     {
                                         mensagem = fatura.mensagem;
-                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                        if (fatura.tipodocumento == 6)
+                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                        if (fatura.tipodocumento == (int)enumTipoDocumento.CTe)
                                         {
                                             var orepo = new Repositorio.DAL.Repositorios.conhecimentoRepositorio(pTransacao.getContext());
                                             var oconhecimento_trocar = orepo.Find(fatura.grupo, fatura.empresa, fatura.filial, fatura.unidade, fatura.diferenciadornumero, fatura.serie, fatura.numero);
@@ -508,8 +506,8 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                                 pTransacao.Rollback();
                                                 bRollback = true;
                                                 mensagem = "Não foi possível localizar o conhecimento.";
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarConhecimento", mensagem, item.usuarioemissor.Value, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarConhecimento", mensagem, item.usuarioemissor.Value, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 break;
                                             }
 
@@ -523,32 +521,32 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                             {
                                                 pTransacao.Rollback();
                                                 bRollback = true;
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, item.usuarioemissor.Value, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, item.usuarioemissor.Value, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 break;
                                             }
                                         }
-                                        else if (fatura.tipodocumento == 10)
+                                        else if (fatura.tipodocumento == (int)enumTipoDocumento.NFSe)
                                         {
                                             var orepo = new Repositorio.DAL.Repositorios.notafiscalservicoRepositorio(pTransacao.getContext());
-                                            var oconhecimento_trocar = orepo.Find(fatura.grupo, fatura.empresa, fatura.filial, fatura.unidade, fatura.diferenciadornumero, fatura.serie, fatura.numero);
-                                            if (oconhecimento_trocar == null)
+                                            var onotafiscalservico_trocar = orepo.Find(fatura.grupo, fatura.empresa, fatura.filial, fatura.unidade, fatura.diferenciadornumero, fatura.serie, fatura.numero);
+                                            if (onotafiscalservico_trocar == null)
                                             {
                                                 pTransacao.Rollback();
                                                 bRollback = true;
                                                 mensagem = "Não foi possível localizar a nota fiscal serviço.";
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarConhecimento", mensagem, item.usuarioemissor.Value, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarConhecimento", mensagem, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarConhecimento", mensagem, item.usuarioemissor.Value, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 break;
                                             }
 
-                                            var retornoTrocaNum = trocarNumeroNotaFiscalServico(oconhecimento_trocar, pTransacao, plog);
+                                            var retornoTrocaNum = trocarNumeroNotaFiscalServico(onotafiscalservico_trocar, pTransacao, plog);
                                             if (retornoTrocaNum.erro)
                                             {
                                                 pTransacao.Rollback();
                                                 bRollback = true;
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, item.usuarioemissor.Value, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, item.usuarioemissor.Value, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 break;
                                             }
                                         }
@@ -582,32 +580,29 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
 
             var fn_verifica_dados = new Repositorio.DAL.Funcoes.fnc_verifica_dados_imprimirFuncao(pTransacao.getContext());
             var fn_conhecimento_busca_numero = new fnc_conhecimento_busca_numeroFuncao(pTransacao.getContext());
-            var fn_busca_faturas_documentos = new fnc_busca_faturas_documentosFuncao(pTransacao.getContext());
-            var fnc_cte_documentoeletronicolote_insert = new fnc_cte_documentoeletronicolote_insertFuncao(pTransacao.getContext());
-            var fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressao = new fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressaoFuncao(pTransacao.getContext());
             try
             {
-                var empresa_config = new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pConhecimento.grupo, pConhecimento.empresa);
-                var oFilial = new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pConhecimento.grupo, pConhecimento.empresa, pConhecimento.filial);
+                new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pConhecimento.grupo, pConhecimento.empresa);
+                new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pConhecimento.grupo, pConhecimento.empresa, pConhecimento.filial);
 
-                var configImpressao = BuscarConfiguracaoImpressao(pTransacao, 6, pConhecimento.grupo, pConhecimento.empresa, pConhecimento.filial, pConhecimento.unidade, pConhecimento.diferenciadornumero, pConhecimento.serie, pConhecimento.numero, null, null, pConhecimento.codigousuario.Value);
+                var configImpressao = BuscarConfiguracaoImpressao(pTransacao, (int)enumTipoDocumento.CTe, pConhecimento.grupo, pConhecimento.empresa, pConhecimento.filial, pConhecimento.unidade, pConhecimento.diferenciadornumero, pConhecimento.serie, pConhecimento.numero, null, null, pConhecimento.codigousuario.Value);
                 if (!String.IsNullOrEmpty(configImpressao.Mensagem))
                 {
                     retorno.erro = true;
                     retorno.mensagem = configImpressao.Mensagem;
                     return retorno;
                 }
-                var periamento = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
+                var oVerificacao = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
                     , "6", pConhecimento.grupo.ToString(), pConhecimento.empresa.ToString(), pConhecimento.filial.ToString()
                     , pConhecimento.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                     , configImpressao.SerieaserUtilizada.ToString(), pConhecimento.numero.ToString()
                     , String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL", pConhecimento.codigousuario.ToString()
                     , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), "'I'"
                     , configImpressao.NumeroControleFormulario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
-                if (!String.IsNullOrEmpty(periamento.mensagem))
+                if (!String.IsNullOrEmpty(oVerificacao.mensagem))
                 {
                     retorno.erro = true;
-                    retorno.mensagem = periamento.mensagem;
+                    retorno.mensagem = oVerificacao.mensagem;
                     return retorno;
                 }
 
@@ -621,9 +616,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 }
                 catch (Exception exc2_)
                 {
-                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message.ToString();
+                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message;
                     string InnerException = exc2_.InnerException == null ? "" : exc2_.InnerException.ToString();
-                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace.ToString();
+                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace;
                     string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                     EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                     retorno.erro = true;
@@ -632,11 +627,10 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 }
 
                 //altera o formulário de impressão dos documentos
-                var bSomenteEmitir = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
-                var orepo_param_webservice = new Repositorio.Entidades.Funcoes.fnc_cte_documentoeletronicolote_insert();
+                var fn_troca_numeros = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
                 try
                 {
-                    var oretorno = bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "6", pConhecimento.grupo.ToString(), pConhecimento.empresa.ToString()
+                    var oretorno = fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "6", pConhecimento.grupo.ToString(), pConhecimento.empresa.ToString()
                         , pConhecimento.filial.ToString(), pConhecimento.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString(), configImpressao.SerieaserUtilizada.ToString(), pConhecimento.numero.ToString(), String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL"
                         , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), pConhecimento.codigousuario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
 
@@ -649,15 +643,15 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
 
                     for (int i = oretorno.numeroinicialaserretornado; i <= oretorno.numerofinalaserretornado; i++)
                     {
-                        bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_busca_faturas_documentos>("fnc_busca_faturas_documentos", pConhecimento.grupo.ToString(), pConhecimento.empresa.ToString(), pConhecimento.filial.ToString(), pConhecimento.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
+                        fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_busca_faturas_documentos>("fnc_busca_faturas_documentos", pConhecimento.grupo.ToString(), pConhecimento.empresa.ToString(), pConhecimento.filial.ToString(), pConhecimento.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                             , configImpressao.SerieaserUtilizada.ToString(), i.ToString(), "6", (String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'")), "NULL");
                     }
                 }
                 catch (Exception exc2_)
                 {
-                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message.ToString();
+                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message;
                     string InnerException = exc2_.InnerException == null ? "" : exc2_.InnerException.ToString();
-                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace.ToString();
+                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace;
                     string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                     EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                     retorno.erro = true;
@@ -667,9 +661,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             }
             catch (Exception exc_)
             {
-                string mensagemException = exc_.Message == null ? "" : exc_.Message.ToString();
+                string mensagemException = exc_.Message == null ? "" : exc_.Message;
                 string InnerException = exc_.InnerException == null ? "" : exc_.InnerException.ToString();
-                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace.ToString();
+                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace;
                 string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                 retorno.erro = true;
@@ -722,7 +716,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     using (var transacao = new Transacao())
                     {
-                        var plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                        var plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                         transacao.SetProcedureLog(plog.GravaLog);
 
                         //Verifica ThreadsManifesto Executados e libera tudo que não estane em execução
@@ -741,16 +735,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                     var OThreadCreate = ControleExecucaoThreadManifesto.Where(x => x.processo == "MANIFESTO" && x.controle == cGefu).FirstOrDefault();
                                     if (OThreadCreate == null)
                                     {
-                                        var ThreadList = new ControleEmissao()
+                                        var oControleEmissao = new ControleEmissao()
                                         {
                                             processo = "MANIFESTO",
                                             controle = cGefu,
                                             dtexecucao = DateTime.Now,
                                             thrd = new Thread(() => ThreadManifesto(item.grupo, item.empresa, item.filial, item.unidade, item.listDoc.ToList()))
                                         };
-                                        ThreadList.thrd.Start();
-                                        this.ControleExecucaoThreadManifesto.Add(ThreadList);
-                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadManifesto", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                                        oControleEmissao.thrd.Start();
+                                        this.ControleExecucaoThreadManifesto.Add(oControleEmissao);
+                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadManifesto", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                                     }
                                 }
                             }
@@ -786,7 +780,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             {
                 using (var transacao = new Transacao())
                 {
-                    LogIncluir plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                    LogIncluir plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                     transacao.SetProcedureLog(plog.GravaLog);
 
                     this.ProcessarManifesto(pGrupo, pEmpresa, pFilial, pUnidade, pManifesto, transacao, plog);
@@ -818,21 +812,17 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             string mensagem = "";
 
             var fn_verifica_dados = new Repositorio.DAL.Funcoes.fnc_verifica_dados_imprimirFuncao(pTransacao.getContext());
-            var fn_conhecimento_busca_numero = new fnc_conhecimento_busca_numeroFuncao(pTransacao.getContext());
-            var fn_busca_faturas_documentos = new fnc_busca_faturas_documentosFuncao(pTransacao.getContext());
-            var fnc_cte_documentoeletronicolote_insert = new fnc_cte_documentoeletronicolote_insertFuncao(pTransacao.getContext());
-            var fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressao = new fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressaoFuncao(pTransacao.getContext());
             try
             {
                 var empresa_config = new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pManifesto.grupo, pManifesto.empresa);
                 var orepo_param = new Repositorio.DAL.Repositorios.unidade_parametroRepositorio(pTransacao.getContext()).Find(pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, 23);
-                var oFilial = new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pManifesto.grupo, pManifesto.empresa, pManifesto.filial);
+                new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pManifesto.grupo, pManifesto.empresa, pManifesto.filial);
 
                 if (empresa_config == null)
                 {
                     mensagem = String.Format("Grupo - {0}, Empresa - {1} não possui configurações informada.", pManifesto.grupo, pManifesto.empresa);
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                     return;
                 }
 
@@ -841,7 +831,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                     mensagem = String.Format("Grupo - {0}, Empresa - {1}, Filial - {2}, Unidade - {3} não possui parâmetros informado."
                         , pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade);
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                     return;
                 }
 
@@ -849,7 +839,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     mensagem = "Esta parametrizado para não imprimir o afretamento após a impressão do manifesto.\r\nFavor imprimir o afretamento antes de imprimir o manifesto.";
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                     return;
                 }
 
@@ -858,21 +848,21 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     mensagem = configImpressao.Mensagem;
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                     return;
                 }
-                var periamento = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
+                var oVerificacao = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
                     , "23", pManifesto.grupo.ToString(), pManifesto.empresa.ToString(), pManifesto.filial.ToString()
                     , pManifesto.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                     , configImpressao.SerieaserUtilizada.ToString(), pManifesto.numero.ToString()
                     , String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL", pManifesto.codigousuario.ToString()
                     , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), "'I'"
                     , configImpressao.NumeroControleFormulario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
-                if (!String.IsNullOrEmpty(periamento.mensagem))
+                if (!String.IsNullOrEmpty(oVerificacao.mensagem))
                 {
-                    mensagem = periamento.mensagem;
+                    mensagem = oVerificacao.mensagem;
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                     return;
                 }
 
@@ -890,8 +880,8 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     pTransacao.Begin();
                     new Repositorio.DAL.Repositorios.manifestoRepositorio(pTransacao.getContext()).BloquerManifestoMaiorUmMilhao(pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade);
-                    var bSomenteEmitir = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
-                    var retorno = bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "23", pManifesto.grupo.ToString(), pManifesto.empresa.ToString()
+                    var fn_troca_numeros = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
+                    var retorno = fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "23", pManifesto.grupo.ToString(), pManifesto.empresa.ToString()
                         , pManifesto.filial.ToString(), pManifesto.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString(), configImpressao.SerieaserUtilizada.ToString(), pManifesto.numero.ToString(), String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL"
                         , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), pManifesto.codigousuario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
 
@@ -900,7 +890,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         pTransacao.Rollback();
                         mensagem = String.Format("Não foi possível imprimir o documento, (tipodocumento, Grupo, Empresa, Filial, Unidade, DiferenciadorNumero, Serie, Numero) = ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}).", 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
                         plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                        plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                         return;
                     }
                     else
@@ -915,16 +905,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                 {
                                     pTransacao.Rollback();
                                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroAfretamento", retornoTrocaNum.mensagem, tipodocumento: 24, grupo: vAfretamento.grupo, empresa: vAfretamento.empresa, filial: vAfretamento.filial, unidade: vAfretamento.unidade, diferenciadornumero: vAfretamento.diferenciadornumero, numero: vAfretamento.numero);
-                                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroAfretamento", retornoTrocaNum.mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroAfretamento", retornoTrocaNum.mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                                     return;
                                 }
                             }
                             else
                             {
                                 pTransacao.Rollback();
-                                mensagem = String.Format("Não foi possível encontrar o afretamento vinculado ao manifesto.");
+                                mensagem = "Não foi possível encontrar o afretamento vinculado ao manifesto.";
                                 plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroAfretamento", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroAfretamento", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroAfretamento", mensagem, pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                                 return;
                             }
                         }
@@ -937,13 +927,13 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     pTransacao.Rollback();
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroManifesto", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                 }
             }
             catch (Exception exc_)
             {
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroManifesto", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroManifesto", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
             }
         }
 
@@ -952,14 +942,10 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             retornoTrocaNumero retorno = new retornoTrocaNumero();
 
             var fn_verifica_dados = new Repositorio.DAL.Funcoes.fnc_verifica_dados_imprimirFuncao(pTransacao.getContext());
-            var fn_conhecimento_busca_numero = new fnc_conhecimento_busca_numeroFuncao(pTransacao.getContext());
-            var fn_busca_faturas_documentos = new fnc_busca_faturas_documentosFuncao(pTransacao.getContext());
-            var fnc_cte_documentoeletronicolote_insert = new fnc_cte_documentoeletronicolote_insertFuncao(pTransacao.getContext());
-            var fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressao = new fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressaoFuncao(pTransacao.getContext());
             try
             {
-                var empresa_config = new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pAfretamento.grupo, pAfretamento.empresa);
-                var oFilial = new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pAfretamento.grupo, pAfretamento.empresa, pAfretamento.filial);
+                new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pAfretamento.grupo, pAfretamento.empresa);
+                new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pAfretamento.grupo, pAfretamento.empresa, pAfretamento.filial);
 
                 var configImpressao = BuscarConfiguracaoImpressao(pTransacao, 24, pAfretamento.grupo, pAfretamento.empresa, pAfretamento.filial, pAfretamento.unidade, pAfretamento.diferenciadornumero, null, pAfretamento.numero, null, null, pAfretamento.codigousuario.Value);
                 if (!String.IsNullOrEmpty(configImpressao.Mensagem))
@@ -968,25 +954,25 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                     retorno.mensagem = configImpressao.Mensagem;
                     return retorno;
                 }
-                var periamento = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
+                var oVerificacao = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
                     , "24", pAfretamento.grupo.ToString(), pAfretamento.empresa.ToString(), pAfretamento.filial.ToString()
                     , pAfretamento.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                     , "NULL", pAfretamento.numero.ToString()
                     , String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL", pAfretamento.codigousuario.ToString()
                     , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), "'I'"
                     , configImpressao.NumeroControleFormulario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
-                if (!String.IsNullOrEmpty(periamento.mensagem))
+                if (!String.IsNullOrEmpty(oVerificacao.mensagem))
                 {
                     retorno.erro = true;
-                    retorno.mensagem = periamento.mensagem;
+                    retorno.mensagem = oVerificacao.mensagem;
                     return retorno;
                 }
 
                 //altera o formulário de impressão dos documentos
-                var bSomenteEmitir = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
+                var fn_troca_numeros = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
                 try
                 {
-                    var oretorno = bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "24", pAfretamento.grupo.ToString(), pAfretamento.empresa.ToString()
+                    var oretorno = fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "24", pAfretamento.grupo.ToString(), pAfretamento.empresa.ToString()
                         , pAfretamento.filial.ToString(), pAfretamento.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString(), "NULL", pAfretamento.numero.ToString(), String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL"
                         , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), pAfretamento.codigousuario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
 
@@ -999,9 +985,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 }
                 catch (Exception exc2_)
                 {
-                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message.ToString();
+                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message;
                     string InnerException = exc2_.InnerException == null ? "" : exc2_.InnerException.ToString();
-                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace.ToString();
+                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace;
                     string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                     EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                     retorno.erro = true;
@@ -1011,9 +997,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             }
             catch (Exception exc_)
             {
-                string mensagemException = exc_.Message == null ? "" : exc_.Message.ToString();
+                string mensagemException = exc_.Message == null ? "" : exc_.Message;
                 string InnerException = exc_.InnerException == null ? "" : exc_.InnerException.ToString();
-                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace.ToString();
+                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace;
                 string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                 retorno.erro = true;
@@ -1046,16 +1032,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 if (retavr.gravarlog == true)
                 {
                     plog.GravarLog(retavr.tipolog, retavr.rotina, retavr.mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, retavr.rotina, retavr.mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, retavr.rotina, retavr.mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
                 }
             }
 
             //Se a averbação não foi realizada, vai retornar o erro e não irá trocar o número.
             if (averbacaoSeguroRepositorio.averbacaoSeguroPendenteErroManifesto(pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero).FirstOrDefault() != null)
             {
-                String mensagem = String.Format("Houve erro no processo de Averbação de seguro, não foi possível realizar a impressão do manifesto.");
+                String mensagem = "Houve erro no processo de Averbação de seguro, não foi possível realizar a impressão do manifesto.";
                 plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".EmitirAverbacaoManifesto", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".EmitirAverbacaoManifesto", mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".EmitirAverbacaoManifesto", mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
                 return false;
             }
 
@@ -1088,7 +1074,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         {
                             mensagem = oRetornoWSRoterizacao.MensagemCompleta;
                             plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".verificaPefTacEquiparado", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                            plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
                             return false;
                         }
 
@@ -1096,7 +1082,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         {
                             mensagem = "Definição de TAC ou equiparado do proprietário do veículo é diferente do retornado pela administradora do PEF. Manifesto não poderá ser impresso.";
                             plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".verificaPefTacEquiparado", mensagem, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
-                            plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", mensagem, pManifesto.codigousuario.Value, 23, pManifesto.grupo, pManifesto.empresa, pManifesto.filial, pManifesto.unidade, pManifesto.diferenciadornumero, pManifesto.serie, pManifesto.numero);
                             return false;
                         }
                     }
@@ -1106,7 +1092,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             catch (Exception exc_)
             {
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".verificaPefTacEquiparado", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".verificaPefTacEquiparado", erro: exc_, pCodigoUsuario: pManifesto.codigousuario.Value, tipodocumento: 23, grupo: pManifesto.grupo, empresa: pManifesto.empresa, filial: pManifesto.filial, unidade: pManifesto.unidade, diferenciadornumero: pManifesto.diferenciadornumero, serie: pManifesto.serie, numero: pManifesto.numero);
                 return false;
             }
 
@@ -1153,7 +1139,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     using (var transacao = new Transacao())
                     {
-                        var plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                        var plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                         transacao.SetProcedureLog(plog.GravaLog);
 
                         //Verifica Threads Executados e libera tudo que não estane em execução
@@ -1172,16 +1158,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                     var OThreadCreate = ControleExecucaoThreadNotaFiscalSaida.Where(x => x.processo == "NOTAFISCALSAIDA" && x.controle == cGefu).FirstOrDefault();
                                     if (OThreadCreate == null)
                                     {
-                                        var ThreadList = new ControleEmissao()
+                                        var oControleEmissao = new ControleEmissao()
                                         {
                                             processo = "NOTAFISCALSAIDA",
                                             controle = cGefu,
                                             dtexecucao = DateTime.Now,
                                             thrd = new Thread(() => ThreadNotaFiscalSaida(item.grupo, item.empresa, item.filial, item.unidade, item.listDoc.ToList()))
                                         };
-                                        ThreadList.thrd.Start();
-                                        this.ControleExecucaoThreadNotaFiscalSaida.Add(ThreadList);
-                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadNotaFiscalSaida", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                                        oControleEmissao.thrd.Start();
+                                        this.ControleExecucaoThreadNotaFiscalSaida.Add(oControleEmissao);
+                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadNotaFiscalSaida", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                                     }
                                 }
                             }
@@ -1217,7 +1203,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             {
                 using (var transacao = new Transacao())
                 {
-                    LogIncluir plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                    LogIncluir plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                     transacao.SetProcedureLog(plog.GravaLog);
 
                     this.ProcessarNotaFiscalSaida(pGrupo, pEmpresa, pFilial, pUnidade, pNotaFiscalSaida, transacao, plog);
@@ -1274,29 +1260,29 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     mensagem = configImpressao.Mensagem;
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
                     return;
                 }
-                var periamento = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
+                var oVerificacao = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
                     , "12", pNotafiscalsaida.grupo.ToString(), pNotafiscalsaida.empresa.ToString(), pNotafiscalsaida.filial.ToString()
                     , pNotafiscalsaida.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                     , configImpressao.SerieaserUtilizada.ToString(), pNotafiscalsaida.numero.ToString()
                     , String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL", pNotafiscalsaida.codigousuario.ToString()
                     , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), "'I'"
                     , configImpressao.NumeroControleFormulario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
-                if (!String.IsNullOrEmpty(periamento.mensagem))
+                if (!String.IsNullOrEmpty(oVerificacao.mensagem))
                 {
-                    mensagem = periamento.mensagem;
+                    mensagem = oVerificacao.mensagem;
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
                     return;
                 }
 
                 try
                 {
                     pTransacao.Begin();
-                    var bSomenteEmitir = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
-                    var retorno = bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "12", pNotafiscalsaida.grupo.ToString(), pNotafiscalsaida.empresa.ToString()
+                    var fn_troca_numeros = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
+                    var retorno = fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "12", pNotafiscalsaida.grupo.ToString(), pNotafiscalsaida.empresa.ToString()
                         , pNotafiscalsaida.filial.ToString(), pNotafiscalsaida.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString(), configImpressao.SerieaserUtilizada.ToString(), pNotafiscalsaida.numero.ToString(), String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL"
                         , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), pNotafiscalsaida.codigousuario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
 
@@ -1305,7 +1291,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         pTransacao.Rollback();
                         mensagem = String.Format("Não foi possível imprimir o documento, (tipodocumento, Grupo, Empresa, Filial, Unidade, DiferenciadorNumero, Serie, Numero) = ({0}, {1}, {2}, {3}, {4}, {5}, {6}, {7}).", 12, pNotafiscalsaida.grupo, pNotafiscalsaida.empresa, pNotafiscalsaida.filial, pNotafiscalsaida.unidade, pNotafiscalsaida.diferenciadornumero, pNotafiscalsaida.serie, pNotafiscalsaida.numero);
                         plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
-                        plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", mensagem, pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
                         return;
                     }
 
@@ -1315,13 +1301,13 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     pTransacao.Rollback();
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                    plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pCodigoUsuario: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pCodigoUsuario: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
                 }
             }
             catch (Exception exc_)
             {
                 plog.GravarLog(enuTipoLog.Error, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, eventoWindowsLog: EventoWindowsLog, eventoWindowsFonte: EventoWindowsFonte);
-                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pCodigoUsuario: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalSaida", erro: exc_, pCodigoUsuario: pNotafiscalsaida.codigousuario.Value, tipodocumento: 12, grupo: pNotafiscalsaida.grupo, empresa: pNotafiscalsaida.empresa, filial: pNotafiscalsaida.filial, unidade: pNotafiscalsaida.unidade, diferenciadornumero: pNotafiscalsaida.diferenciadornumero, serie: pNotafiscalsaida.serie, numero: pNotafiscalsaida.numero);
             }
         }
 
@@ -1365,7 +1351,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                 {
                     using (var transacao = new Transacao())
                     {
-                        var plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                        var plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                         transacao.SetProcedureLog(plog.GravaLog);
 
                         //Verifica Threads Executados e libera tudo que não estane em execução
@@ -1384,16 +1370,16 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                     var OThreadCreate = ControleExecucaoThreadNotaFiscalServico.Where(x => x.processo == "NOTAFISCALSERVICO" && x.controle == cGefu).FirstOrDefault();
                                     if (OThreadCreate == null)
                                     {
-                                        var ThreadList = new ControleEmissao()
+                                        var oControleEmissao = new ControleEmissao()
                                         {
                                             processo = "NOTAFISCALSERVICO",
                                             controle = cGefu,
                                             dtexecucao = DateTime.Now,
                                             thrd = new Thread(() => ThreadNotaFiscalServico(item.grupo, item.empresa, item.filial, item.unidade, item.listDoc.ToList()))
                                         };
-                                        ThreadList.thrd.Start();
-                                        this.ControleExecucaoThreadNotaFiscalServico.Add(ThreadList);
-                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadNotaFiscalServico", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                                        oControleEmissao.thrd.Start();
+                                        this.ControleExecucaoThreadNotaFiscalServico.Add(oControleEmissao);
+                                        plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThreadNotaFiscalServico", oControleEmissao.processo, oControleEmissao.controle, tipo: "ADICIONADO");
                                     }
                                 }
                             }
@@ -1429,7 +1415,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             {
                 using (var transacao = new Transacao())
                 {
-                    LogIncluir plog = (new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext()));
+                    LogIncluir plog = new LogIncluir(enuCodigoServico.PelvivioProcessarNumeracao, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                     transacao.SetProcedureLog(plog.GravaLog);
 
                     this.ProcessarNotaFiscalServico(pGrupo, pEmpresa, pFilial, pUnidade, pNotaFiscalServico, transacao, plog);
@@ -1467,7 +1453,7 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                         {
                             using (var fncRateando = new fnc_cte_automatico_ratearFuncao(pTransacao.getContext()))
                             {
-                                foreach (var fatura in fncRateando.Executar(10, item.grupo, item.empresa, item.filial, item.unidade, item.diferenciadornumero, item.serie, item.numero, item.usuarioemissor.Value))
+                                foreach (var fatura in fncRateando.Executar((int)enumTipoDocumento.NFSe, item.grupo, item.empresa, item.filial, item.unidade, item.diferenciadornumero, item.serie, item.numero, item.usuarioemissor.Value))
                                 {
                                     String mensagem = "";
                                     if (fatura.erro)
@@ -1482,23 +1468,23 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                             pTransacao.Commit();
                                         }
                                         mensagem = fatura.mensagem;
-                                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                        plog.GravarLogDocumentoAutomatico(fatura.tipolog, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, item.codigousuario.Value, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                        plog.GravarLogDocumentoAutomatico(fatura.tipolog, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, item.codigousuario.Value, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                         break;
                                     }
                                     else
                                     {
                                         mensagem = fatura.mensagem;
-                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                        if (fatura.tipodocumento == 6)
+                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                        if (fatura.tipodocumento == (int)enumTipoDocumento.CTe)
                                         {
                                             var orepo = new Repositorio.DAL.Repositorios.conhecimentoRepositorio(pTransacao.getContext());
                                             var oconhecimento_trocar = orepo.Find(fatura.grupo, fatura.empresa, fatura.filial, fatura.unidade, fatura.diferenciadornumero, fatura.serie, fatura.numero);
                                             if (oconhecimento_trocar == null)
                                             {
                                                 mensagem = "Não foi possível localizar o conhecimento.";
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, item.codigousuario.Value, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, item.codigousuario.Value, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 pTransacao.Rollback();
                                                 bRollback = true;
                                                 break;
@@ -1509,36 +1495,36 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
                                             {
                                                 pTransacao.Rollback();
                                                 bRollback = true;
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, item.codigousuario.Value, tipodocumento: 6, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroConhecimento", retornoTrocaNum.mensagem, item.codigousuario.Value, tipodocumento: (int)enumTipoDocumento.CTe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 break;
                                             }
                                         }
-                                        else if (fatura.tipodocumento == 10)
+                                        else if (fatura.tipodocumento == (int)enumTipoDocumento.NFSe)
                                         {
                                             var orepo = new Repositorio.DAL.Repositorios.notafiscalservicoRepositorio(pTransacao.getContext());
-                                            var oconhecimento_trocar = orepo.Find(fatura.grupo, fatura.empresa, fatura.filial, fatura.unidade, fatura.diferenciadornumero, fatura.serie, fatura.numero);
-                                            if (oconhecimento_trocar == null)
+                                            var onotafiscalservico_trocar = orepo.Find(fatura.grupo, fatura.empresa, fatura.filial, fatura.unidade, fatura.diferenciadornumero, fatura.serie, fatura.numero);
+                                            if (onotafiscalservico_trocar == null)
                                             {
                                                 mensagem = "Não foi possível localizar a nota fiscal serviço.";
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroConhecimento", mensagem, item.codigousuario.Value, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarNotaFiscalServico", mensagem, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroConhecimento", mensagem, item.codigousuario.Value, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 pTransacao.Rollback();
                                                 bRollback = true;
                                                 break;
                                             }
 
-                                            var retornoTrocaNum = trocarNumeroNotaFiscalServico(oconhecimento_trocar, pTransacao, plog);
+                                            var retornoTrocaNum = trocarNumeroNotaFiscalServico(onotafiscalservico_trocar, pTransacao, plog);
                                             if (!retornoTrocaNum.erro)
                                             {
-                                                Processado.Add(new notafiscalservico { grupo = oconhecimento_trocar.grupo, empresa = oconhecimento_trocar.empresa, filial = oconhecimento_trocar.filial, unidade = oconhecimento_trocar.unidade, diferenciadornumero = oconhecimento_trocar.diferenciadornumero, serie = oconhecimento_trocar.serie, numero = oconhecimento_trocar.numero });
+                                                Processado.Add(new notafiscalservico { grupo = onotafiscalservico_trocar.grupo, empresa = onotafiscalservico_trocar.empresa, filial = onotafiscalservico_trocar.filial, unidade = onotafiscalservico_trocar.unidade, diferenciadornumero = onotafiscalservico_trocar.diferenciadornumero, serie = onotafiscalservico_trocar.serie, numero = onotafiscalservico_trocar.numero });
                                             }
                                             else
                                             {
                                                 pTransacao.Rollback();
                                                 bRollback = true;
-                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
-                                                plog.GravarLogDocumentoAutomatico(2, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, item.codigousuario.Value, tipodocumento: 10, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, this.ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.TrocarNumeroDefinitivo, this.ToString() + ".trocarNumeroNotaFiscalServico", retornoTrocaNum.mensagem, item.codigousuario.Value, tipodocumento: (int)enumTipoDocumento.NFSe, grupo: fatura.grupo, empresa: fatura.empresa, filial: fatura.filial, unidade: fatura.unidade, diferenciadornumero: fatura.diferenciadornumero, serie: fatura.serie, numero: fatura.numero);
                                                 break;
                                             }
                                         }
@@ -1571,42 +1557,37 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             retornoTrocaNumero retorno = new retornoTrocaNumero();
 
             var fn_verifica_dados = new Repositorio.DAL.Funcoes.fnc_verifica_dados_imprimirFuncao(pTransacao.getContext());
-            var fn_conhecimento_busca_numero = new fnc_conhecimento_busca_numeroFuncao(pTransacao.getContext());
-            var fn_busca_faturas_documentos = new fnc_busca_faturas_documentosFuncao(pTransacao.getContext());
-            var fnc_cte_documentoeletronicolote_insert = new fnc_cte_documentoeletronicolote_insertFuncao(pTransacao.getContext());
-            var fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressao = new fnc_busca_bancos_dasfaturas_dosdocumentos_na_impressaoFuncao(pTransacao.getContext());
             try
             {
-                var empresa_config = new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pNotafiscalservico.grupo, pNotafiscalservico.empresa);
-                var oFilial = new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pNotafiscalservico.grupo, pNotafiscalservico.empresa, pNotafiscalservico.filial);
+                new Repositorio.DAL.Repositorios.empresa_configuracaoRepositorio(pTransacao.getContext()).Find(pNotafiscalservico.grupo, pNotafiscalservico.empresa);
+                new Repositorio.DAL.Repositorios.filialRepositorio(pTransacao.getContext()).Find(pNotafiscalservico.grupo, pNotafiscalservico.empresa, pNotafiscalservico.filial);
 
-                var configImpressao = BuscarConfiguracaoImpressao(pTransacao, 10, pNotafiscalservico.grupo, pNotafiscalservico.empresa, pNotafiscalservico.filial, pNotafiscalservico.unidade, pNotafiscalservico.diferenciadornumero, pNotafiscalservico.serie, pNotafiscalservico.numero, null, null, pNotafiscalservico.codigousuario.Value);
+                var configImpressao = BuscarConfiguracaoImpressao(pTransacao, (int)enumTipoDocumento.NFSe, pNotafiscalservico.grupo, pNotafiscalservico.empresa, pNotafiscalservico.filial, pNotafiscalservico.unidade, pNotafiscalservico.diferenciadornumero, pNotafiscalservico.serie, pNotafiscalservico.numero, null, null, pNotafiscalservico.codigousuario.Value);
                 if (!String.IsNullOrEmpty(configImpressao.Mensagem))
                 {
                     retorno.erro = true;
                     retorno.mensagem = configImpressao.Mensagem;
                     return retorno;
                 }
-                var periamento = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
+                var oVerificacao = fn_verifica_dados.ExecuteProc("fnc_verifica_dados_imprimir"
                     , "10", pNotafiscalservico.grupo.ToString(), pNotafiscalservico.empresa.ToString(), pNotafiscalservico.filial.ToString()
                     , pNotafiscalservico.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                     , configImpressao.SerieaserUtilizada.ToString(), pNotafiscalservico.numero.ToString()
                     , String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL", pNotafiscalservico.codigousuario.ToString()
                     , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), "'I'"
                     , configImpressao.NumeroControleFormulario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
-                if (!String.IsNullOrEmpty(periamento.mensagem))
+                if (!String.IsNullOrEmpty(oVerificacao.mensagem))
                 {
                     retorno.erro = true;
-                    retorno.mensagem = periamento.mensagem;
+                    retorno.mensagem = oVerificacao.mensagem;
                     return retorno;
                 }
 
                 //altera o formulário de impressão dos documentos
-                var bSomenteEmitir = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
-                var orepo_param_webservice = new Repositorio.Entidades.Funcoes.fnc_cte_documentoeletronicolote_insert();
+                var fn_troca_numeros = new Repositorio.DAL.Funcoes.fnc_troca_numeros_documentos_na_impressaoFuncao(pTransacao.getContext());
                 try
                 {
-                    var oretorno = bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "10", pNotafiscalservico.grupo.ToString(), pNotafiscalservico.empresa.ToString()
+                    var oretorno = fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_troca_numeros_documentos_na_impressao>("fnc_troca_numeros_documentos_na_impressao", "10", pNotafiscalservico.grupo.ToString(), pNotafiscalservico.empresa.ToString()
                         , pNotafiscalservico.filial.ToString(), pNotafiscalservico.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString(), configImpressao.SerieaserUtilizada.ToString(), pNotafiscalservico.numero.ToString(), String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'"), "NULL"
                         , configImpressao.NumeroInicialASerImpresso.ToString(), configImpressao.NumerofinalaSerImpresso.ToString(), pNotafiscalservico.codigousuario.ToString(), configImpressao.NumeroInicial.ToString(), (configImpressao.FiltrarPorSituacao != null ? configImpressao.FiltrarPorSituacao.ToString() : "NULL")).FirstOrDefault();
 
@@ -1619,15 +1600,15 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
 
                     for (int i = oretorno.numeroinicialaserretornado; i <= oretorno.numerofinalaserretornado; i++)
                     {
-                        bSomenteEmitir.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_busca_faturas_documentos>("fnc_busca_faturas_documentos", pNotafiscalservico.grupo.ToString(), pNotafiscalservico.empresa.ToString(), pNotafiscalservico.filial.ToString(), pNotafiscalservico.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
+                        fn_troca_numeros.ExecuteProc<Repositorio.Entidades.Funcoes.fnc_busca_faturas_documentos>("fnc_busca_faturas_documentos", pNotafiscalservico.grupo.ToString(), pNotafiscalservico.empresa.ToString(), pNotafiscalservico.filial.ToString(), pNotafiscalservico.unidade.ToString(), configImpressao.DiferenciadorNumeroaserUtilizado.ToString()
                             , configImpressao.SerieaserUtilizada.ToString(), i.ToString(), "10", (String.IsNullOrEmpty(configImpressao.CnpjCpfCodigoaserUtilizado) ? "NULL" : ("'" + configImpressao.CnpjCpfCodigoaserUtilizado.Replace("'", "''") + "'")), "NULL");
                     }
                 }
                 catch (Exception exc2_)
                 {
-                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message.ToString();
+                    string mensagemException = exc2_.Message == null ? "" : exc2_.Message;
                     string InnerException = exc2_.InnerException == null ? "" : exc2_.InnerException.ToString();
-                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace.ToString();
+                    string StackTrace = exc2_.StackTrace == null ? "" : exc2_.StackTrace;
                     string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                     EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                     retorno.erro = true;
@@ -1637,9 +1618,9 @@ namespace Repositorio.Services.PelvivioProcessarNumeracao
             }
             catch (Exception exc_)
             {
-                string mensagemException = exc_.Message == null ? "" : exc_.Message.ToString();
+                string mensagemException = exc_.Message == null ? "" : exc_.Message;
                 string InnerException = exc_.InnerException == null ? "" : exc_.InnerException.ToString();
-                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace.ToString();
+                string StackTrace = exc_.StackTrace == null ? "" : exc_.StackTrace;
                 string Conexao = RemoverSenhaConexao(ConfigurationManager.ConnectionStrings["ConnDB"].ConnectionString);
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};" + "\r\n InnerException: {1};" + "\r\n StackTrace: {2};" + "\r\n Conexao: {3}", mensagemException, InnerException, StackTrace, Conexao), System.Diagnostics.EventLogEntryType.Error);
                 retorno.erro = true;
