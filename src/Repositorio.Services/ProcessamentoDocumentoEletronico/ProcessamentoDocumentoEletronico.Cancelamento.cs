@@ -61,9 +61,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             }
             catch (Exception ex)
             {
-                string message = ex.Message == null ? "" : ex.Message.ToString();
+                string message = ex.Message == null ? "" : ex.Message;
                 string innerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
                 string urlWebService = webPef.Url;
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2};\r\n Url WebService: {3}", message, innerException, stackTrace, urlWebService), EventLogEntryType.Error);
                 pensagem = String.Format("Message: {0}," + Environment.NewLine + " InnerException: {1}," + Environment.NewLine + " StackTrace: {2}" + Environment.NewLine + " Url WebService: {3}.", message, innerException, stackTrace, urlWebService);
@@ -113,7 +113,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                         }
                         else
                         {
-                            mensagem = String.Format("Gerenciamento de risco não encontrado.");
+                            mensagem = "Gerenciamento de risco não encontrado.";
                             retorno.mensagem = mensagem;
 
                             plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".processarCancelamentoGerenciamentoRisco", mensagem, null, 159, null, null, null, null, null, null, pSequenciaGR);
@@ -130,9 +130,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             }
             catch (Exception ex)
             {
-                string message = ex.Message == null ? "" : ex.Message.ToString();
+                string message = ex.Message == null ? "" : ex.Message;
                 string innerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
                 string urlWebService = webGR.Url;
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2};\r\n Url WebService: {3}", message, innerException, stackTrace, urlWebService), EventLogEntryType.Error);
                 mensagem = String.Format("Message: {0}," + Environment.NewLine + " InnerException: {1}," + Environment.NewLine + " StackTrace: {2}" + Environment.NewLine + " Url WebService: {3}.", message, innerException, stackTrace, urlWebService);
@@ -158,13 +158,13 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             {
                 using (var RepositorioUnidadeParametro = new unidade_parametroRepositorio(pTransacao.getContext()))
                 {
-                    var unidade_parametro = RepositorioUnidadeParametro.Find(docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, 142);
+                    var unidade_parametro = RepositorioUnidadeParametro.Find(docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, (int)enumTipoDocumento.MDFe);
                     if (unidade_parametro != null)
                     {
                         parametroUnidade = (unidade_parametro.encerrarsetiveranterioremaberto == 1);
                     }
                 }
-                var listamanifestoTransmitir = RepositorioManifesto.Get(x => x.grupo == docEleLote.grupo && x.empresa == docEleLote.empresa && x.filial == docEleLote.filial && x.unidade == docEleLote.unidade && x.numerolotemdfe == docEleLote.numerolote && x.tipodocumento == 142).ToList();
+                var listamanifestoTransmitir = RepositorioManifesto.Get(x => x.grupo == docEleLote.grupo && x.empresa == docEleLote.empresa && x.filial == docEleLote.filial && x.unidade == docEleLote.unidade && x.numerolotemdfe == docEleLote.numerolote && x.tipodocumento == (int)enumTipoDocumento.MDFe).ToList();
                 foreach (var mdfeTransmitir in listamanifestoTransmitir)
                 {
                     if (mdfeTransmitir.tipodocumentoorigem == 23 || mdfeTransmitir.tipodocumentoorigem == 71)
@@ -251,9 +251,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             }
             catch (Exception ex)
             {
-                string message = ex.Message == null ? "" : ex.Message.ToString();
+                string message = ex.Message == null ? "" : ex.Message;
                 string innerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
 
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", message, innerException, stackTrace), EventLogEntryType.Error);
             }
@@ -277,9 +277,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             }
             catch (Exception ex)
             {
-                string message = ex.Message == null ? "" : ex.Message.ToString();
+                string message = ex.Message == null ? "" : ex.Message;
                 string innerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                string stackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
 
                 EventoWindows.GravarEvento(EventoWindowsLog, EventoWindowsFonte, String.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", message, innerException, stackTrace), EventLogEntryType.Error);
             }

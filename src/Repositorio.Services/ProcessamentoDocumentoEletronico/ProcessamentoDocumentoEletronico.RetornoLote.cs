@@ -26,11 +26,11 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             {
                 RetornoDrateVioVirtual2 Retorno;
 
-                if (!(docEleLote.numeroreciboentrega.HasValue))
+                if (!docEleLote.numeroreciboentrega.HasValue)
                 {
                     string lErroProc = "Não é possível consultar o retorno do Lote, número do recibo não informado.";
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".processarRetornoEnvioLote", lErroProc, null, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, null, docEleLote.tipodocumento, docEleLote.numerolote, docEleLote.uf, null);
-                    plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS, this.ToString() + ".processarRetornoEnvioLote", lErroProc, docEleLote.usuario.Value, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.tipodocumento, null, docEleLote.numerolote, docEleLote.uf, null);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS, this.ToString() + ".processarRetornoEnvioLote", lErroProc, docEleLote.usuario.Value, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.tipodocumento, null, docEleLote.numerolote, docEleLote.uf, null);
                     RegistraQtdDeTentativas(true, pTransacao, plog, docEleLote);
                     return;
                 }
@@ -42,7 +42,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                     cAvisoProc = string.Format(cAvisoProc, "xxx", docEleLote.tipodocumento, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.numeroreciboentrega.Value) + Environment.NewLine + Retorno.Mensagem;
 
                     plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".processarRetornoEnvioLote", cAvisoProc, null, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, null, docEleLote.tipodocumento, docEleLote.numerolote, docEleLote.uf, null);
-                    plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS, this.ToString() + ".processarRetornoEnvioLote", cAvisoProc, docEleLote.usuario.Value, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.tipodocumento, null, docEleLote.numerolote, docEleLote.uf, null);
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS, this.ToString() + ".processarRetornoEnvioLote", cAvisoProc, docEleLote.usuario.Value, 158, docEleLote.grupo, docEleLote.empresa, docEleLote.filial, docEleLote.unidade, docEleLote.tipodocumento, null, docEleLote.numerolote, docEleLote.uf, null);
 
                     lErro = true;
                 }
@@ -79,7 +79,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                 , docEleLoteDoc.seriedocumento
                                 , (docEleLoteDoc.numerosequenciadocumento == null ? default(long?) : ((long)docEleLoteDoc.numerosequenciadocumento))
                                 , null);
-                            plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
                                 , this.ToString() + ".processarRetornoEnvioLote", cMensagemLog
                                 , docEleLote.usuario.Value
                                 , docEleLoteDoc.tipodocumento
@@ -111,11 +111,11 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                 , null);
 
                             // Verifica se é seguro
-                            if (docEleLoteDoc.tipodocumento == 6)
+                            if (docEleLoteDoc.tipodocumento == (int)enumTipoDocumento.CTe)
                             {
                                 averbacaoseguroRepositorio averbacaoseguroBusiness = new averbacaoseguroRepositorio(plog.GravaLog);
                                 averbacaoseguro tEntidadeSeguro = averbacaoseguroBusiness.Get(x => x.evento == 1
-                                                                                                && x.situacao == 1 && x.tipodocumento == 6
+                                                                                                && x.situacao == 1 && x.tipodocumento == (int)enumTipoDocumento.CTe
                                                                                                 && x.grupo == docEleLoteDoc.grupo && x.empresa == docEleLoteDoc.empresa
                                                                                                 && x.filialaverbacao == docEleLoteDoc.filialdocumento
                                                                                                 && x.unidadeaverbacao == docEleLoteDoc.unidadedocumento
@@ -141,7 +141,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 
                                         if (ret.tipolog == enuTipoLog.Warning || ret.tipolog == enuTipoLog.Error)
                                         {
-                                            plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
+                                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
                                             , ret.rotina, ret.mensagem
                                             , docEleLote.usuario.Value
                                             , docEleLoteDoc.tipodocumento
@@ -171,7 +171,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                                 , docEleLote.tipodocumento
                                                 , docEleLote.numerolote, docEleLote.uf, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
 
-                plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
                                                 , this.ToString() + ".processarRetornoEnvioLote", cMensagemLog
                                                 , docEleLote.usuario.Value
                                                 , 158
@@ -205,12 +205,12 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                 if (node != null)
                 {
                     XmlNode nodeSituacao = node.SelectSingleNode("//*[local-name()='situacao']");
-                    if (nodeSituacao != null && nodeSituacao.InnerXml.ToString().ToUpper() == "ERRO")
+                    if (nodeSituacao != null && nodeSituacao.InnerXml.ToUpper() == "ERRO")
                     {
                         XmlNode nodemsg = node.SelectSingleNode("//*[local-name()='mensagem']");
                         if (nodemsg != null)
                         {
-                            string cAviso = string.Format("Retorno do EDIWS método \"ConsultarDocumentoEletronico\" paramêtros(xxx,{0}): ", docEleLoteDoc.chaveacesso) + Environment.NewLine + nodemsg.InnerXml.ToString();
+                            string cAviso = string.Format("Retorno do EDIWS método \"ConsultarDocumentoEletronico\" paramêtros(xxx,{0}): ", docEleLoteDoc.chaveacesso) + Environment.NewLine + nodemsg.InnerXml;
 
                             plog.GravarLog(enuTipoLog.Error, this.ToString() + ".SincronizarLoteDocumento", cAviso
                                 , null
@@ -223,7 +223,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                 , docEleLoteDoc.seriedocumento
                                 , (docEleLoteDoc.numerosequenciadocumento == null ? default(long?) : ((long)docEleLoteDoc.numerosequenciadocumento))
                                 , docEleLoteDoc.cnpjcpfcodigoemissordocumento);
-                            plog.GravarLogDocumentoAutomatico(2, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, 0, enuRotinaEmissaoAutomatica.ErroJobWS
                                                                 , this.ToString() + ".SincronizarLoteDocumento", cAviso
                                                                 , 1
                                                                 , docEleLoteDoc.tipodocumento

@@ -24,7 +24,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
         #region Vale Pedagio
         public void ProcessarValePedagio(int pGrupo, int pEmpresa, int pFilial, List<Repositorio.Entidades.Repositorios.gerardocumentoautomatico_valepedagio> pValePedagio, Transacao pTransacao, LogIncluir plog)
         {
-            string xexTexException = "";
+            string cMensagem = "";
             try
             {
                 using (global::Services.WS.ValePedagio.ValePedagio oWSValePedagio = new global::Services.WS.ValePedagio.ValePedagio())
@@ -50,8 +50,8 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 
                                 if (oValePedagioCadastro == null)
                                 {
-                                    xexTexException = "Processo Abortado! Vale pedágio não encontrado.";
-                                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".ProcessarValePedagio", xexTexException, null, 76
+                                    cMensagem = "Processo Abortado! Vale pedágio não encontrado.";
+                                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".ProcessarValePedagio", cMensagem, null, 76
                                                     , oValePedagio.grupo
                                                     , oValePedagio.empresa
                                                     , oValePedagio.filial
@@ -95,9 +95,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 
                                 if (oRetornoValePedagio.SituacaoEnvio == global::Services.WS.ValePedagio.SituacaoRetornoValePedagio.Sucesso)
                                 {
-                                    xexTexException = oRetornoValePedagio.MensagemCompleta;
+                                    cMensagem = oRetornoValePedagio.MensagemCompleta;
 
-                                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".ProcessarValePedagio", xexTexException, null, 76
+                                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".ProcessarValePedagio", cMensagem, null, 76
                                             , oValePedagio.grupo
                                             , oValePedagio.empresa
                                             , oValePedagio.filial
@@ -125,9 +125,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                 }
 
                                 bErro = true;
-                                xexTexException = oRetornoValePedagio.MensagemCompleta;
+                                cMensagem = oRetornoValePedagio.MensagemCompleta;
 
-                                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ProcessarValePedagio", xexTexException, null, 76
+                                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ProcessarValePedagio", cMensagem, null, 76
                                         , oValePedagio.grupo
                                         , oValePedagio.empresa
                                         , oValePedagio.filial
@@ -136,12 +136,12 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                         , null
                                         , oValePedagio.sequenciadocumento);
 
-                                plog.GravarLogDocumentoAutomatico(2
+                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro
                                                                 , ParametroSistema.CodigoServico
                                                                 , 0
                                                                 , enuRotinaEmissaoAutomatica.Documento_eletronico
                                                                 , this.ToString() + ".ProcessarValePedagio"
-                                                                , xexTexException
+                                                                , cMensagem
                                                                 , 1
                                                                 , 76
                                                                 , oValePedagio.grupo
@@ -167,7 +167,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                         , oValePedagio.sequenciadocumento
                                         , null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
 
-                                plog.GravarLogDocumentoAutomatico(2
+                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro
                                                 , ParametroSistema.CodigoServico
                                                 , 0
                                                 , enuRotinaEmissaoAutomatica.Documento_eletronico
@@ -200,7 +200,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                                                                     , oValePedagio.diferenciadorsequencia
                                                                                     , (int)oValePedagio.sequenciadocumento);
                                             gdc.tentativatransmitir += 1;
-                                            if (gdc.tentativatransmitir >= 3)
+                                            if (gdc.tentativatransmitir >= QtdMaximaTentativas)
                                             {
                                                 gdc.situacao = 3;
                                                 oGerarDocumentoValePedagio.Atualizar(gdc, "tentativatransmitir", "situacao");
@@ -223,7 +223,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                             , oValePedagio.sequenciadocumento
                                             , null, null, null, null, ex, EventoWindowsLog, EventoWindowsFonte);
 
-                                    plog.GravarLogDocumentoAutomatico(2
+                                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro
                                                     , ParametroSistema.CodigoServico
                                                     , 0
                                                     , enuRotinaEmissaoAutomatica.Documento_eletronico
@@ -292,7 +292,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
         {
             
 
-            bool ativo = true;
+            bool lErro = true;
 
             DrateVioVirtual2 oDrateVio = new DrateVioVirtual2();
             oDrateVio.Url = cUrlWebService + "DrateVio/EDIWS/DrateVioVirtual2.asmx";
@@ -311,7 +311,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             try
             {
 
-                RetornoDrateVioVirtual2 retorno = new RetornoDrateVioVirtual2();
+                RetornoDrateVioVirtual2 retorno;
                 retorno = oDrateVio.EnviarLoteDocumentoEletronicoLote(empresaConfiguracao.chaveacessowebservicedocumentoeletronico
                                                                     , DocEle.grupo
                                                                     , DocEle.empresa
@@ -320,11 +320,11 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                                                     , DocEle.numerolote);
                 if (retorno.SituacaoProcessamento == SituacaoProcessamento.Item1 || retorno.SituacaoProcessamento == SituacaoProcessamento.Item3)
                 {
-                    ativo = false;
+                    lErro = false;
 
 
 
-                    string xexTexException = string.Format("Retorno do EDIWS método \"EnviarLoteDocumentoEletronicoLote\" paramêtros({0},{1},{2},{3},{4},{5}): ",
+                    string cMensagem = string.Format("Retorno do EDIWS método \"EnviarLoteDocumentoEletronicoLote\" paramêtros({0},{1},{2},{3},{4},{5}): ",
 "***"
 , DocEle.grupo
 , DocEle.empresa
@@ -332,7 +332,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 , DocEle.tipodocumento
 , DocEle.numerolote) + Environment.NewLine + retorno.Mensagem;
 
-                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".processarLote", xexTexException, null, 158
+                    plog.GravarLog(enuTipoLog.Info, this.ToString() + ".processarLote", cMensagem, null, 158
                             , DocEle.grupo
                             , DocEle.empresa
                             , DocEle.filial
@@ -365,7 +365,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                 }
                 else
                 {
-                    string xexTexException = string.Format("Retorno do EDIWS método \"EnviarLoteDocumentoEletronicoLote\" paramêtros({0},{1},{2},{3},{4},{5}): ",
+                    string cMensagem = string.Format("Retorno do EDIWS método \"EnviarLoteDocumentoEletronicoLote\" paramêtros({0},{1},{2},{3},{4},{5}): ",
 "***"
 , DocEle.grupo
 , DocEle.empresa
@@ -373,7 +373,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
 , DocEle.tipodocumento
 , DocEle.numerolote) + Environment.NewLine + retorno.Mensagem;
 
-                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".processarLote", xexTexException, null, 158
+                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".processarLote", cMensagem, null, 158
                             , DocEle.grupo
                             , DocEle.empresa
                             , DocEle.filial
@@ -381,12 +381,12 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                             , null, DocEle.tipodocumento, DocEle.numerolote
                             , DocEle.uf, null);
 
-                    plog.GravarLogDocumentoAutomatico(2
+                    plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro
                                                     , ParametroSistema.CodigoServico
                                                     , 0
                                                     , enuRotinaEmissaoAutomatica.Documento_eletronico
                                                     , this.ToString() + ".processarLote"
-                                                    , xexTexException
+                                                    , cMensagem
                                                     , (int)DocEle.usuario
                                                     , 158
                                                     , DocEle.grupo
@@ -399,7 +399,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                                     , DocEle.uf
                                                     );
 
-                    RegistraQtdDeTentativas(ativo, pTransacao, plog, DocEle);
+                    RegistraQtdDeTentativas(lErro, pTransacao, plog, DocEle);
 
 
                     return retorno.Mensagem;
@@ -408,9 +408,9 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
             }
             catch (Exception ex)
             {
-                string xexTexException = string.Format("Url WebService: {0},", oDrateVio.Url);
+                string cMensagem = string.Format("Url WebService: {0},", oDrateVio.Url);
 
-                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".processarLote", xexTexException, null, 158
+                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".processarLote", cMensagem, null, 158
                         , DocEle.grupo
                         , DocEle.empresa
                         , DocEle.filial
@@ -419,12 +419,12 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                         , DocEle.uf, null, null, null
                         , ex, EventoWindowsLog, EventoWindowsFonte);
 
-                plog.GravarLogDocumentoAutomatico(2
+                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro
                                                 , ParametroSistema.CodigoServico
                                                 , 0
                                                 , enuRotinaEmissaoAutomatica.Documento_eletronico
                                                 , this.ToString() + ".processarLote"
-                                                , xexTexException
+                                                , cMensagem
                                                 , (int)DocEle.usuario
                                                 , 158
                                                 , DocEle.grupo
@@ -443,7 +443,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                 doceleLoteReposity.Dispose();
             }
 
-            RegistraQtdDeTentativas(ativo, pTransacao, plog, DocEle);
+            RegistraQtdDeTentativas(lErro, pTransacao, plog, DocEle);
 
             return null;
         }

@@ -366,7 +366,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
         }
 
         /// <summary>Predicado da lista de averbação: um controle cuja thread ainda executa impede que outra seja iniciada.</summary>
-        private bool DesativaControle(ControleEmissao pControle)
+        private bool ControleEmExecucao(ControleEmissao pControle)
         {
             return pControle.thrd != null && pControle.thrd.IsAlive;
         }
@@ -498,7 +498,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                    (
                                       (x.tipodocumento == (int)enumTipoDocumento.CTe)
                                       && (x.dtinc >= dtInclusaoFiltro)
-                                      && (x.qtdtentativatransmissao < 3)
+                                      && (x.qtdtentativatransmissao < QtdMaximaTentativas)
                                       && (situacaoAverbar.Contains(x.situacao))
                                    )
                                    )
@@ -510,7 +510,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                     foreach (var item in groupedAverbarCte)
                                     {
                                         cGefu = String.Format("{0}.{1}.{2}", item.grupo, item.empresa, item.filialdocumento);
-                                        if (ControleExecucaoThreadAverbacao.Where(DesativaControle).FirstOrDefault() == null)
+                                        if (ControleExecucaoThreadAverbacao.Where(ControleEmExecucao).FirstOrDefault() == null)
                                         {
                                             var controle = new ControleEmissao();
                                             controle.processo = "AverbacaoCTE";
@@ -537,7 +537,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                            (x.tipodocumento == (int)enumTipoDocumento.NFSe)
 
                                            && (x.dtinc >= dtInclusaoFiltro)
-                                           && (x.qtdtentativatransmissao < 3)
+                                           && (x.qtdtentativatransmissao < QtdMaximaTentativas)
                                            && (situacaoAverbar.Contains(x.situacao))
 
                                     )
@@ -550,7 +550,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                     foreach (var item in groupedAverbarNFS)
                                     {
                                         cGefu = String.Format("{0}.{1}.{2}", item.grupo, item.empresa, item.filialdocumento);
-                                        if (ControleExecucaoThreadAverbacao.Where(DesativaControle).FirstOrDefault() == null)
+                                        if (ControleExecucaoThreadAverbacao.Where(ControleEmExecucao).FirstOrDefault() == null)
                                         {
                                             var controle = new ControleEmissao();
                                             controle.processo = "AverbacaoNFS";
@@ -575,7 +575,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                 List<averbacaoseguro> lstAverbarMDF = repAverbacaoseguro
                                     .Get(x => x.tipodocumento == (int)enumTipoDocumento.MDFe
                                            && (x.dtinc >= dtInclusaoFiltro)
-                                           && (x.qtdtentativatransmissao < 3) && (situacaoAverbar.Contains(x.situacao)))
+                                           && (x.qtdtentativatransmissao < QtdMaximaTentativas) && (situacaoAverbar.Contains(x.situacao)))
                                     .OrderBy(x => x.sequencia).ToList();
 
                                 if (lstAverbarMDF.Count() > 0)
@@ -585,7 +585,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                     foreach (var item in groupedAverbarMDF)
                                     {
                                         cGefu = String.Format("{0}.{1}.{2}", item.grupo, item.empresa, item.filialdocumento);
-                                        if (ControleExecucaoThreadAverbacao.Where(DesativaControle).FirstOrDefault() == null)
+                                        if (ControleExecucaoThreadAverbacao.Where(ControleEmExecucao).FirstOrDefault() == null)
                                         {
                                             var controle = new ControleEmissao();
                                             controle.processo = "AverbacaoMDFe";
@@ -613,7 +613,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                            (x.tipodocumento == (int)enumTipoDocumento.Coleta)
 
                                            && (x.dtinc >= dtInclusaoFiltro)
-                                           && (x.qtdtentativatransmissao < 3)
+                                           && (x.qtdtentativatransmissao < QtdMaximaTentativas)
                                            && (situacaoAverbar.Contains(x.situacao))
 
                                     )
@@ -626,7 +626,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                     foreach (var item in groupedAverbarCOL)
                                     {
                                         cGefu = String.Format("{0}.{1}.{2}", item.grupo, item.empresa, item.filialdocumento);
-                                        if (ControleExecucaoThreadAverbacao.Where(DesativaControle).FirstOrDefault() == null)
+                                        if (ControleExecucaoThreadAverbacao.Where(ControleEmExecucao).FirstOrDefault() == null)
                                         {
                                             var controle = new ControleEmissao();
                                             controle.processo = "AverbacaoColeta";
@@ -655,7 +655,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                         (x.tipodocumento == (int)enumTipoDocumento.Recibo)
 
                                         && (x.dtinc >= dtInclusaoFiltro)
-                                        && (x.qtdtentativatransmissao < 3)
+                                        && (x.qtdtentativatransmissao < QtdMaximaTentativas)
                                         && (situacaoAverbar.Contains(x.situacao))
                                     )
                                     )
@@ -667,7 +667,7 @@ namespace Repositorio.Services.ProcessamentoDocumentoEletronico
                                     foreach (var item in groupedAverbarRecibo)
                                     {
                                         cGefu = String.Format("{0}.{1}.{2}", item.grupo, item.empresa, item.filialdocumento);
-                                        if (ControleExecucaoThreadAverbacao.Where(DesativaControle).FirstOrDefault() == null)
+                                        if (ControleExecucaoThreadAverbacao.Where(ControleEmExecucao).FirstOrDefault() == null)
                                         {
                                             var controle = new ControleEmissao();
                                             controle.processo = "AverbacaoRecibo";
