@@ -30,14 +30,14 @@ namespace Repositorio.Services.DraleMexService
 
             try
             {
-                DateTime i = System.DateTime.Now; DateTime dtInclusaoFiltro = i.AddDays(ParametroSistema.DiaAnteriorGerarDocumento * -1);
+                DateTime dtAgora = System.DateTime.Now; DateTime dtInclusaoFiltro = dtAgora.AddDays(ParametroSistema.DiaAnteriorGerarDocumento * -1);
 
                 foreach (int tipoInclusao in tipoInclusaoArr)
                 {
                     using (xmldocumentoeletronicoRepositorio repxmldocumentoeletronico = new xmldocumentoeletronicoRepositorio(pTransacao.getContext()))
                     {
                         //Buscar documentos a serem gerados
-                        List<xmldocumentoeletronico> ListaXmlDocEletronicoGerarDoc = repxmldocumentoeletronico.Get(x => x.tipoinclusao == tipoInclusao && x.tipodocumento == 6 && x.geradodocumentoidee == 2 && x.dtinc >= dtInclusaoFiltro).ToList();
+                        List<xmldocumentoeletronico> ListaXmlDocEletronicoGerarDoc = repxmldocumentoeletronico.Get(x => x.tipoinclusao == tipoInclusao && x.tipodocumento == (int)enumTipoDocumento.CTe && x.geradodocumentoidee == 2 && x.dtinc >= dtInclusaoFiltro).ToList();
 
                         foreach (xmldocumentoeletronico xmlDoc in ListaXmlDocEletronicoGerarDoc)
                         {
@@ -51,7 +51,7 @@ namespace Repositorio.Services.DraleMexService
                                     if (filial_Xml == null) continue;
                                 }
 
-                                integracaoxmlemitidoterceiro_documento configImportacao = this.BuscarConfigImportacao(6, filial_Xml.grupo, filial_Xml.empresa, filial_Xml.codigo, xmlDoc, pTransacao, plog);
+                                integracaoxmlemitidoterceiro_documento configImportacao = this.BuscarConfigImportacao((int)enumTipoDocumento.CTe, filial_Xml.grupo, filial_Xml.empresa, filial_Xml.codigo, xmlDoc, pTransacao, plog);
                                 if (configImportacao == null) continue;
 
                                 //Chamar procedimento de importação do documento
@@ -62,11 +62,11 @@ namespace Repositorio.Services.DraleMexService
                                     if (!retorno.erro)
                                     {
                                         string mensagem = string.Format("Gerado documento com sucesso, Grupo: {0}, Empresa: {1}, Filial: {2}, Unidade: {3}, DiferenciadorNumero: {4}, Serie: {5}, Numero: {6}.", retorno.grupo, retorno.empresa, retorno.filial, retorno.unidade, retorno.diferenciadornumero, retorno.serie, retorno.numero);
-                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, 6, retorno.grupo, retorno.empresa, retorno.filial, retorno.unidade, retorno.diferenciadornumero, retorno.serie, retorno.numero, null, null, xmlDoc.chaveacesso);
+                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, (int)enumTipoDocumento.CTe, retorno.grupo, retorno.empresa, retorno.filial, retorno.unidade, retorno.diferenciadornumero, retorno.serie, retorno.numero, null, null, xmlDoc.chaveacesso);
 
                                         using (averbacaoseguroRepositorio repAverbacaoSeguro = new averbacaoseguroRepositorio(pTransacao.getContext()))
                                         {
-                                            averbacaoseguro averbacao = repAverbacaoSeguro.Get(x => x.tipodocumento == 6 && x.grupo == retorno.grupo && x.empresa == retorno.empresa && x.filialdocumento == retorno.filial && x.unidadedocumento == retorno.unidade && x.diferenciadornumerodocumento == retorno.diferenciadornumero && x.seriedocumento == retorno.serie && x.numerodocumento == retorno.numero && x.evento == 1).FirstOrDefault();
+                                            averbacaoseguro averbacao = repAverbacaoSeguro.Get(x => x.tipodocumento == (int)enumTipoDocumento.CTe && x.grupo == retorno.grupo && x.empresa == retorno.empresa && x.filialdocumento == retorno.filial && x.unidadedocumento == retorno.unidade && x.diferenciadornumerodocumento == retorno.diferenciadornumero && x.seriedocumento == retorno.serie && x.numerodocumento == retorno.numero && x.evento == 1).FirstOrDefault();
                                             if (averbacao != null)
                                             {
                                                 using (empresa_configuracaoRepositorio repEmpresaConfig = new empresa_configuracaoRepositorio(pTransacao.getContext()))
@@ -74,9 +74,9 @@ namespace Repositorio.Services.DraleMexService
                                                     empresa_configuracao empresaConfig = repEmpresaConfig.Find(averbacao.grupo, averbacao.empresa);
 
                                                     Averbacao.Averbacao averbacaoSeguro = new Averbacao.Averbacao();
-                                                    Averbacao.Averbacao.retornoaverbardocumento retornoProc = averbacaoSeguro.AverbarDocumento((this.ParametroSistema.EDIWS_RaizUrl + "DrateVio/EDIWS/Averbacao.asmx"), empresaConfig.chaveacessowebservicedocumentoeletronico, averbacao.grupo, averbacao.empresa, averbacao.sequencia);
+                                                    Averbacao.Averbacao.retornoaverbardocumento retornoProc = averbacaoSeguro.AverbarDocumento(this.ParametroSistema.EDIWS_RaizUrl + "DrateVio/EDIWS/Averbacao.asmx", empresaConfig.chaveacessowebservicedocumentoeletronico, averbacao.grupo, averbacao.empresa, averbacao.sequencia);
                                                     if (retornoProc.gravarlog)
-                                                        plog.GravarLog(retornoProc.tipolog, retornoProc.rotina, retornoProc.mensagem, null, 6, retorno.grupo, retorno.empresa, retorno.filial, retorno.unidade, retorno.diferenciadornumero, retorno.serie, retorno.numero, null, null);
+                                                        plog.GravarLog(retornoProc.tipolog, retornoProc.rotina, retornoProc.mensagem, null, (int)enumTipoDocumento.CTe, retorno.grupo, retorno.empresa, retorno.filial, retorno.unidade, retorno.diferenciadornumero, retorno.serie, retorno.numero, null, null);
                                                 }
                                             }
                                             else
@@ -106,9 +106,9 @@ namespace Repositorio.Services.DraleMexService
                     using (xmldocumentoeletronicoRepositorio repxmldocumentoeletronico = new xmldocumentoeletronicoRepositorio(pTransacao.getContext()))
                     {
                         //Buscar documentos a serem cancelados
-                        List<xmldocumentoeletronico> ListaXmlDocEletronicoGerarDoc = repxmldocumentoeletronico.Get(x => x.tipoinclusao == tipoInclusao && x.tipodocumento == 6 && x.cancelardocumentoidee == 1 && x.dtalt >= dtInclusaoFiltro).ToList();
+                        List<xmldocumentoeletronico> ListaXmlDocEletronicoCancelarDoc = repxmldocumentoeletronico.Get(x => x.tipoinclusao == tipoInclusao && x.tipodocumento == (int)enumTipoDocumento.CTe && x.cancelardocumentoidee == 1 && x.dtalt >= dtInclusaoFiltro).ToList();
 
-                        foreach (xmldocumentoeletronico xmlDoc in ListaXmlDocEletronicoGerarDoc)
+                        foreach (xmldocumentoeletronico xmlDoc in ListaXmlDocEletronicoCancelarDoc)
                         {
                             try
                             {
@@ -129,17 +129,17 @@ namespace Repositorio.Services.DraleMexService
                                         using (fnc_cancelar_documento_importadoxmlFuncao fnccancelardocumentoemitido = new fnc_cancelar_documento_importadoxmlFuncao(pTransacao.getContext()))
                                         {
                                             Entidades.Funcoes.fnc_cancelar_documento_importadoxml retorno = fnccancelardocumentoemitido.ExecuteProc("fnc_cancelar_documento_importadoxml",
-                                                new string[] { "6", conhecimento.grupo.ToString(), conhecimento.empresa.ToString(), conhecimento.filial.ToString(), conhecimento.unidade.ToString(), "NULL", conhecimento.diferenciadornumero.ToString(), conhecimento.serie.ToString(), conhecimento.numero.ToString(), "NULL", conhecimento.usuarioemissor.ToString(), "'" + xmlDoc.motivocancelamento.ToString().Replace("'", "") + "'", "'" + Convert.ToDateTime(xmlDoc.dtcancelamento).ToString("yyyy-MM-dd HH:mm:ss") + "'", xmlDoc.numeroprotocolocancelamento.ToString() }).FirstOrDefault();
+                                                new string[] { "6", conhecimento.grupo.ToString(), conhecimento.empresa.ToString(), conhecimento.filial.ToString(), conhecimento.unidade.ToString(), "NULL", conhecimento.diferenciadornumero.ToString(), conhecimento.serie.ToString(), conhecimento.numero.ToString(), "NULL", conhecimento.usuarioemissor.ToString(), "'" + xmlDoc.motivocancelamento.Replace("'", "") + "'", "'" + Convert.ToDateTime(xmlDoc.dtcancelamento).ToString("yyyy-MM-dd HH:mm:ss") + "'", xmlDoc.numeroprotocolocancelamento.ToString() }).FirstOrDefault();
 
                                             if (retorno.erro)
                                             {
                                                 string mensagem = string.Format("Ocorreu um erro ao cancelar o documento, ChaveAcesso: {0}, Erro: {1}.", xmlDoc.chaveacesso, retorno.mensagem);
-                                                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, 6, conhecimento.grupo, conhecimento.empresa, conhecimento.filial, conhecimento.unidade, conhecimento.diferenciadornumero, conhecimento.serie, conhecimento.numero, null, null, xmlDoc.chaveacesso);
+                                                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, (int)enumTipoDocumento.CTe, conhecimento.grupo, conhecimento.empresa, conhecimento.filial, conhecimento.unidade, conhecimento.diferenciadornumero, conhecimento.serie, conhecimento.numero, null, null, xmlDoc.chaveacesso);
                                             }
                                             else
                                             {
                                                 string mensagem = string.Format("Cancelado documento com sucesso, Grupo: {0}, Empresa: {1}, Filial: {2}, Unidade: {3}, DiferenciadorNumero: {4}, Serie: {5}, Numero: {6}.", conhecimento.grupo, conhecimento.empresa, conhecimento.filial, conhecimento.unidade, conhecimento.diferenciadornumero, conhecimento.serie, conhecimento.numero);
-                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, 6, conhecimento.grupo, conhecimento.empresa, conhecimento.filial, conhecimento.unidade, conhecimento.diferenciadornumero, conhecimento.serie, conhecimento.numero, null, null, xmlDoc.chaveacesso);
+                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarDocumentoXmlDocumentoEletronicoNovo", mensagem, null, (int)enumTipoDocumento.CTe, conhecimento.grupo, conhecimento.empresa, conhecimento.filial, conhecimento.unidade, conhecimento.diferenciadornumero, conhecimento.serie, conhecimento.numero, null, null, xmlDoc.chaveacesso);
 
                                                 // Averbar seguro
                                                 if (retorno.averbar)
@@ -149,7 +149,7 @@ namespace Repositorio.Services.DraleMexService
                                                         empresa_configuracao empresaConfig = repEmpresaConfig.Find(conhecimento.grupo, conhecimento.empresa);
 
                                                         Averbacao.Averbacao averbacaoSeguro = new Averbacao.Averbacao();
-                                                        Averbacao.Averbacao.retornoaverbardocumento retornoProc = averbacaoSeguro.AverbarDocumento((this.ParametroSistema.EDIWS_RaizUrl + "DrateVio/EDIWS/Averbacao.asmx"), empresaConfig.chaveacessowebservicedocumentoeletronico, retorno.grupoaverbacao.Value, retorno.empresaaverbacao.Value, retorno.sequenciaaverbacao.Value);
+                                                        Averbacao.Averbacao.retornoaverbardocumento retornoProc = averbacaoSeguro.AverbarDocumento(this.ParametroSistema.EDIWS_RaizUrl + "DrateVio/EDIWS/Averbacao.asmx", empresaConfig.chaveacessowebservicedocumentoeletronico, retorno.grupoaverbacao.Value, retorno.empresaaverbacao.Value, retorno.sequenciaaverbacao.Value);
                                                         if (retornoProc.gravarlog)
                                                             plog.GravarLog(retornoProc.tipolog, retornoProc.rotina, retornoProc.mensagem, null, null, conhecimento.grupo, conhecimento.empresa, conhecimento.filial, conhecimento.unidade, null, null, null, null, null, xmlDoc.chaveacesso);
                                                     }

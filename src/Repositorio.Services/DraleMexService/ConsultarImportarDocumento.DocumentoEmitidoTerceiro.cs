@@ -75,7 +75,7 @@ namespace Repositorio.Services.DraleMexService
                                         switch (doc.tipodocumento) // Interface tipodocumento
                                         {
                                             #region(6) Emissão Terceiro Conhecimento Frete Funcao
-                                            case 6:  // Importa Gerar CTe Emissão Terceiro
+                                            case (int)enumTipoDocumento.CTe:  // Importa Gerar CTe Emissão Terceiro
                                                 ImportaXmlConhecimento(pTransacao, plog, _configDocumento.grupo, _configDocumento.empresa, _configDocumento.filial, _configDocumento.unidade, _configDocumento.usuarioemissor, doc.chaveacesso, _configDocumento.id);
                                                 break;
                                             #endregion
@@ -97,14 +97,14 @@ namespace Repositorio.Services.DraleMexService
                                         switch (doc.tipodocumento)
                                         {
                                             #region(6) Emissão Terceiro Conhecimento Frete Funcao
-                                            case 6:  // Importa Gerar CTe Emissão Terceiro
-                                                GravarLogErroImportacaoEmissaoTerceiro(pTransacao, plog, true, 6, doc.grupo, doc.empresa, doc.filial, null, null, null, null, doc.chaveacesso, ex.Message.ToString());
+                                            case (int)enumTipoDocumento.CTe:  // Importa Gerar CTe Emissão Terceiro
+                                                GravarLogErroImportacaoEmissaoTerceiro(pTransacao, plog, true, (int)enumTipoDocumento.CTe, doc.grupo, doc.empresa, doc.filial, null, null, null, null, doc.chaveacesso, ex.Message);
                                                 break;
                                             #endregion
 
                                             #region(12) Emissão Terceiro Nota_Fiscal_Saida
                                             case 12: // Importa Gerar Nfs Emissão Terceiro
-                                                GravarLogErroImportacaoEmissaoTerceiro(pTransacao, plog, true, 12, doc.grupo, doc.empresa, doc.filial, null, null, null, null, doc.chaveacesso, ex.Message.ToString());
+                                                GravarLogErroImportacaoEmissaoTerceiro(pTransacao, plog, true, 12, doc.grupo, doc.empresa, doc.filial, null, null, null, null, doc.chaveacesso, ex.Message);
                                                 break;
                                             #endregion
 
@@ -135,12 +135,12 @@ namespace Repositorio.Services.DraleMexService
                 //Chamada Função
                 var xResult = _funcao.Executar(pGrupo, pEmpresa, pFilial, pUnidade, pUsuarioemissor, pChaveacesso, pId);
 
-                GravaLogImportacaoDocumento(pTransacao, xResult.erro, 6, plog, xResult.mensagem, xResult.grupo, xResult.empresa, xResult.filial, xResult.unidade, xResult.diferenciadornumero, xResult.serie, xResult.numero, pChaveacesso);
-                GravarLogErroImportacaoEmissaoTerceiro(pTransacao, plog, xResult.erro, 6, pGrupo, pEmpresa, pFilial, pUnidade, xResult.diferenciadornumero, xResult.serie, xResult.numero, pChaveacesso, xResult.mensagem);
+                GravaLogImportacaoDocumento(pTransacao, xResult.erro, (int)enumTipoDocumento.CTe, plog, xResult.mensagem, xResult.grupo, xResult.empresa, xResult.filial, xResult.unidade, xResult.diferenciadornumero, xResult.serie, xResult.numero, pChaveacesso);
+                GravarLogErroImportacaoEmissaoTerceiro(pTransacao, plog, xResult.erro, (int)enumTipoDocumento.CTe, pGrupo, pEmpresa, pFilial, pUnidade, xResult.diferenciadornumero, xResult.serie, xResult.numero, pChaveacesso, xResult.mensagem);
 
                 if (!xResult.erro)
                 {
-                    AverbacaoDocumento(pTransacao, plog, 6, xResult.grupo.Value, xResult.empresa.Value, xResult.filial.Value, xResult.unidade.Value, xResult.diferenciadornumero.Value, xResult.serie.Value, xResult.numero.Value, pChaveacesso);
+                    AverbacaoDocumento(pTransacao, plog, (int)enumTipoDocumento.CTe, xResult.grupo.Value, xResult.empresa.Value, xResult.filial.Value, xResult.unidade.Value, xResult.diferenciadornumero.Value, xResult.serie.Value, xResult.numero.Value, pChaveacesso);
                 }
             }
         }

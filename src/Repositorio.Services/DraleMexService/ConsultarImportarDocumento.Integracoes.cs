@@ -24,8 +24,8 @@ namespace Repositorio.Services.DraleMexService
         private const int TipoInclusaoUnidocs = 10;
         private const int TipoInclusaoVBLOG = 13;
 
-        // MULTICTE: o código só traz o nome da rotina; não há parâmetro, tabela, endereço nem formato de que se faça
-        // a integração, por isso a thread que ExecutarProcedimento inicia a cada execução registra que ela não está definida.
+        // MULTICTE: não há parâmetro, tabela, endereço nem formato de que se faça a integração, por isso a thread
+        // que ExecutarProcedimento inicia a cada execução registra que ela não está definida.
         private void ThreadMULTICTE(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
             RegistrarIntegracaoNaoDefinida("ThreadMULTICTE", "MULTICTE");
@@ -52,8 +52,8 @@ namespace Repositorio.Services.DraleMexService
             }
         }
 
-        // Senior (medicina e segurança do trabalho) e CYVELOR: o código só traz o nome e o parâmetro que as habilita;
-        // habilitadas, registram o erro de integração não definida em vez de fingir sucesso.
+        // Senior (medicina e segurança do trabalho) e CYVELOR: só o parâmetro que as habilita está definido;
+        // habilitadas, registram o erro de integração não definida.
         private void ThreadIntegracaoMedSegSenior(int pGrupo, int pEmpresa, int pFilial, int pUnidade)
         {
             RegistrarIntegracaoNaoDefinida("ThreadIntegracaoMedSegSenior", "Medicina e Segurança Senior");
@@ -218,7 +218,7 @@ namespace Repositorio.Services.DraleMexService
                 {
                     // grupo, empresa, filial, unidade, cnpjcpfcodigoemissor, diferenciadornumero, serie, numero, usuário do documento gerado
                     object[] aDocumento = null;
-                    if (pTipoDocumento == 6)
+                    if (pTipoDocumento == (int)enumTipoDocumento.CTe)
                     {
                         using (conhecimentoRepositorio repConhec = new conhecimentoRepositorio(pTransacao.getContext()))
                         {
@@ -286,7 +286,7 @@ namespace Repositorio.Services.DraleMexService
             {
                 if (string.IsNullOrEmpty(ParametroSistema.AutenticacaoTokenVBLOG) || string.IsNullOrEmpty(ParametroSistema.AutenticacaoUsuarioVBLOG))
                 {
-                    string sErro = string.Format("Para efetuar a integração com a VBLOG é necessário informar o usuário e token de autenticação.");
+                    string sErro = "Para efetuar a integração com a VBLOG é necessário informar o usuário e token de autenticação.";
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_DownloadCTe", sErro);
                     return;
                 }

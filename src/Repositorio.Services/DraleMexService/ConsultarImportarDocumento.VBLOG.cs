@@ -32,7 +32,7 @@ namespace Repositorio.Services.DraleMexService
             {
                 if (string.IsNullOrEmpty(ParametroSistema.AutenticacaoTokenVBLOG) || string.IsNullOrEmpty(ParametroSistema.AutenticacaoUsuarioVBLOG))
                 {
-                    string sErro = string.Format("Para efetuar a integração com a VBLOG é necessário informar o usuário e token de autenticação.");
+                    string sErro = "Para efetuar a integração com a VBLOG é necessário informar o usuário e token de autenticação.";
                     plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_CTeCancelado", sErro);
                     return;
                 }
@@ -69,7 +69,7 @@ namespace Repositorio.Services.DraleMexService
                                                     }
                                                     else
                                                     {
-                                                        string sErro = string.Format("Já consta dados de cancelamento para este documento.");
+                                                        string sErro = "Já consta dados de cancelamento para este documento.";
                                                         plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoIntegracaoVBLOG_CTeCancelado", sErro, null, null, null, null, null, null, null, null, null, xmlCanc.nProt_CANC, null, xmlCanc.CHV_CTE);
                                                     }
                                                 }
@@ -93,7 +93,7 @@ namespace Repositorio.Services.DraleMexService
                                                             gerenciamentoservico_parametro.valorparametro = xmlCanc.NSU;
                                                             gerenciamentoservico_parametroRepositorio.Atualizar(gerenciamentoservico_parametro, "valorparametro");
                                                             gerenciamentoservico_parametroRepositorio.SaveAll();
-                                                            ParametroSistema.UltimaNSUImportadaVBLOG_CTeCancelado = xmlCanc.NSU.ToString();
+                                                            ParametroSistema.UltimaNSUImportadaVBLOG_CTeCancelado = xmlCanc.NSU;
                                                         }
                                                     }
                                                     catch (Exception ex)
@@ -135,7 +135,7 @@ namespace Repositorio.Services.DraleMexService
                     {
                         using (var xmldocumentoeletronicoRepositorio = new xmldocumentoeletronicoRepositorio(pTransacao.getContext()))
                         {
-                            var loadxmldocumentoeletronico = xmldocumentoeletronicoRepositorio.Get(x => x.tipodocumento == 6 && x.chaveacesso == xmlIntVBLOG.chaveacessocte).FirstOrDefault();
+                            var loadxmldocumentoeletronico = xmldocumentoeletronicoRepositorio.Get(x => x.tipodocumento == (int)enumTipoDocumento.CTe && x.chaveacesso == xmlIntVBLOG.chaveacessocte).FirstOrDefault();
                             if (loadxmldocumentoeletronico != null)
                             {
                                 DownloadNFeCTe(loadxmldocumentoeletronico, pTransacao, plog);
@@ -161,7 +161,7 @@ namespace Repositorio.Services.DraleMexService
             {
                 try
                 {
-                    DateTime dDataFiltro = DateTime.Now.AddDays(-(ParametroSistema.DiaAnteriorToleranciaUploadCTe));
+                    DateTime dDataFiltro = DateTime.Now.AddDays(-ParametroSistema.DiaAnteriorToleranciaUploadCTe);
                     List<LstUploadCTe> lstUploadCTe = new List<LstUploadCTe>();
                     var xmlIntegracaoVBLOG_UploadCTe = xmlintegracaovblogRepositorio.Get(x => x.enviarctesubcontratacao == 1 && x.dtinc >= dDataFiltro).ToList();
                     foreach (xmlintegracaovblog xmlIntVBLOG in xmlIntegracaoVBLOG_UploadCTe)
@@ -173,7 +173,7 @@ namespace Repositorio.Services.DraleMexService
                             {
                                 try
                                 {
-                                    fnc_documentoeletronico_exportarxml buscarCTe = new fnc_documentoeletronico_exportarxmlFuncao(pTransacao.getContext()).Executar(6, loadconhecimento.chaveacessocte, 1, 0, "PROC").FirstOrDefault();
+                                    fnc_documentoeletronico_exportarxml buscarCTe = new fnc_documentoeletronico_exportarxmlFuncao(pTransacao.getContext()).Executar((int)enumTipoDocumento.CTe, loadconhecimento.chaveacessocte, 1, 0, "PROC").FirstOrDefault();
                                     if (buscarCTe != null)
                                     {
                                         LstUploadCTe insertCTe = new LstUploadCTe();

@@ -40,14 +40,14 @@ namespace Repositorio.Services.DraleMexService
                 lInf = pXML.GetElementsByTagName("infCte")[0];
                 if (lInf != null)
                 {
-                    lTipoDocumento = 6; //cte
+                    lTipoDocumento = (int)enumTipoDocumento.CTe; //cte
                     lEvento = false;
                 }
 
                 if (lInf == null)
                 {
                     lInf = pXML.GetElementsByTagName("procEventoCTe")[0];
-                    lTipoDocumento = 6; //cte
+                    lTipoDocumento = (int)enumTipoDocumento.CTe; //cte
                     lEvento = true;
                 }
 
@@ -68,20 +68,20 @@ namespace Repositorio.Services.DraleMexService
                 if (lInf == null)
                 {
                     lInf = pXML.GetElementsByTagName("infMDFe")[0];
-                    lTipoDocumento = 142; //mdfe
+                    lTipoDocumento = (int)enumTipoDocumento.MDFe; //mdfe
                     lEvento = false;
                 }
 
                 if (lInf == null)
                 {
                     lInf = pXML.GetElementsByTagName("procEventoMDFe")[0];
-                    lTipoDocumento = 142; //mdfe
+                    lTipoDocumento = (int)enumTipoDocumento.MDFe; //mdfe
                     lEvento = true;
                 }
 
                 if (lInf == null)
                 {
-                    string lResumeTextoLog = String.Format("Não foi possível obter a tag principal do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                    string lResumeTextoLog = String.Format("Não foi possível obter a tag principal do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                     plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                     return null;
                 }
@@ -92,7 +92,7 @@ namespace Repositorio.Services.DraleMexService
                         lInf = pXML.GetElementsByTagName("infEvento")[0];
                         if (lInf == null)
                         {
-                            string lResumeTextoLog = String.Format("Não foi possível obter a tag principal do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                            string lResumeTextoLog = String.Format("Não foi possível obter a tag principal do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                             plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                             return null;
                         }
@@ -105,7 +105,7 @@ namespace Repositorio.Services.DraleMexService
                             string lTpEventoAux = "";
                             if (lTpEvento != null)
                             {
-                                lTpEventoAux = lTpEvento.InnerXml.ToString();
+                                lTpEventoAux = lTpEvento.InnerXml;
                             }
 
                             //evento de cancelamento
@@ -113,7 +113,7 @@ namespace Repositorio.Services.DraleMexService
                             {
                                 string lTextConsultaChaveAcesso = null;
 
-                                if (lTipoDocumento == 6)
+                                if (lTipoDocumento == (int)enumTipoDocumento.CTe)
                                     lTextConsultaChaveAcesso = "//*[local-name()='chCTe']";
                                 else if (lTipoDocumento == 12)
                                     lTextConsultaChaveAcesso = "//*[local-name()='chNFe']";
@@ -122,11 +122,11 @@ namespace Repositorio.Services.DraleMexService
 
                                 XmlNode lChCTe = lInf.SelectSingleNode(lTextConsultaChaveAcesso);
 
-                                chaveacesso = lChCTe.InnerXml.ToString();
+                                chaveacesso = lChCTe.InnerXml;
 
                                 if (String.IsNullOrEmpty(chaveacesso))
                                 {
-                                    string lResumeTextoLog = String.Format("Não foi possível obter a chave de acesso do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                                    string lResumeTextoLog = String.Format("Não foi possível obter a chave de acesso do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                                     plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                                     return null;
                                 }
@@ -138,7 +138,7 @@ namespace Repositorio.Services.DraleMexService
                                 if (lDhEvento != null)
                                 {
                                     Regex reg = new Regex(@"(\d{4}-\d{2}-\d{2}T\d{2}:\d{2}:\d{2})", RegexOptions.Compiled);
-                                    Match match = reg.Match(lDhEvento.InnerText.ToString());
+                                    Match match = reg.Match(lDhEvento.InnerText);
                                     if (match.Success)
                                     {
                                         try
@@ -152,14 +152,14 @@ namespace Repositorio.Services.DraleMexService
 
                                 if (lDtCancelamento == null)
                                 {
-                                    string lResumeTextoLog = String.Format("Não foi possível obter a data do evento de cancelamento contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                                    string lResumeTextoLog = String.Format("Não foi possível obter a data do evento de cancelamento contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                                     plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                                     return null;
                                 }
 
                                 string lTextConsultaJustificativa = null;
 
-                                if (lTipoDocumento == 6)
+                                if (lTipoDocumento == (int)enumTipoDocumento.CTe)
                                     lTextConsultaJustificativa = "//*[local-name()='detEvento']/*[local-name()='evCancCTe']/*[local-name()='xJust']";
                                 else if (lTipoDocumento == 12)
                                     lTextConsultaJustificativa = "//*[local-name()='detEvento']/*[local-name()='xJust']";
@@ -171,19 +171,19 @@ namespace Repositorio.Services.DraleMexService
                                 string lJustificativa = "";
                                 if (lxJust != null)
                                 {
-                                    lJustificativa = lxJust.InnerXml.ToString();
+                                    lJustificativa = lxJust.InnerXml;
                                 }
 
                                 if (String.IsNullOrEmpty(lJustificativa))
                                 {
-                                    string lResumeTextoLog = String.Format("Não foi possível obter a justificafiva do cancelamento contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                                    string lResumeTextoLog = String.Format("Não foi possível obter a justificafiva do cancelamento contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                                     plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                                     return null;
                                 }
 
                                 string lTextConsultaProtocolo = null;
 
-                                if (lTipoDocumento == 6)
+                                if (lTipoDocumento == (int)enumTipoDocumento.CTe)
                                     lTextConsultaProtocolo = "//*[local-name()='detEvento']/*[local-name()='evCancCTe']/*[local-name()='nProt']";
                                 else if (lTipoDocumento == 12)
                                     lTextConsultaProtocolo = "//*[local-name()='detEvento']/*[local-name()='nProt']";
@@ -195,12 +195,12 @@ namespace Repositorio.Services.DraleMexService
                                 long lProtocolo = 0;
                                 if (lnProt != null)
                                 {
-                                    long.TryParse(lnProt.InnerXml.ToString(), out lProtocolo);
+                                    long.TryParse(lnProt.InnerXml, out lProtocolo);
                                 }
 
                                 if (lProtocolo == 0)
                                 {
-                                    string lResumeTextoLog = String.Format("Não foi possível obter o número do protocolo do cancelamento contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                                    string lResumeTextoLog = String.Format("Não foi possível obter o número do protocolo do cancelamento contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                                     plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                                     return null;
                                 }
@@ -236,40 +236,40 @@ namespace Repositorio.Services.DraleMexService
                             lVersaoLayout = lInf.Attributes["versao"].Value;
                             chaveacesso = lInf.Attributes["Id"].Value;
                             chaveacesso = chaveacesso.Replace("NFe", "");
-                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml.ToString();
+                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml;
                         }
-                        else if (lTipoDocumento == 6)
+                        else if (lTipoDocumento == (int)enumTipoDocumento.CTe)
                         {
                             lVersaoLayout = lInf.Attributes["versao"].Value;
                             chaveacesso = lInf.Attributes["Id"].Value;
                             chaveacesso = chaveacesso.Replace("CTe", "");
-                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml.ToString();
+                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml;
                         }
                         else
                         {
                             lVersaoLayout = lInf.Attributes["versao"].Value;
                             chaveacesso = lInf.Attributes["Id"].Value;
                             chaveacesso = chaveacesso.Replace("MDFe", "");
-                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml.ToString();
+                            lCnpz = lInf.SelectSingleNode("//*[local-name()='emit']/*[local-name()='CNPJ' or local-name()='CPF']")?.InnerXml;
                         }
 
                         if (String.IsNullOrEmpty(chaveacesso))
                         {
-                            string lResumeTextoLog = String.Format("Não foi possível obter a chave de acesso do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml.ToString());
+                            string lResumeTextoLog = String.Format("Não foi possível obter a chave de acesso do xml contido no arquivo: {0}, conteúdo: {1}.", pNomeArquivo, pXML.InnerXml);
                             plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                             return null;
                         }
 
                         if (String.IsNullOrEmpty(lVersaoLayout))
                         {
-                            string lResumeTextoLog = String.Format("Não foi possível obter a versão do layout do xml contido no arquivo: {0}, conteúdo: {1}, chaveacesso: {2}.", pNomeArquivo, pXML.InnerXml.ToString(), chaveacesso);
+                            string lResumeTextoLog = String.Format("Não foi possível obter a versão do layout do xml contido no arquivo: {0}, conteúdo: {1}, chaveacesso: {2}.", pNomeArquivo, pXML.InnerXml, chaveacesso);
                             plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                             return null;
                         }
 
                         if (String.IsNullOrEmpty(lCnpz))
                         {
-                            string lResumeTextoLog = String.Format("Não foi possível obter o cnpj do emissor do xml contido no arquivo: {0}, conteúdo: {1}, chaveacesso: {2}.", pNomeArquivo, pXML.InnerXml.ToString(), chaveacesso);
+                            string lResumeTextoLog = String.Format("Não foi possível obter o cnpj do emissor do xml contido no arquivo: {0}, conteúdo: {1}, chaveacesso: {2}.", pNomeArquivo, pXML.InnerXml, chaveacesso);
                             plog.GravarLog(enuTipoLog.Error, ToString() + ".IncluirXmlDocumentoEletronico", lResumeTextoLog, null, null, pGrupo, pEmpresa, pFilial);
                             return null;
                         }
@@ -278,9 +278,9 @@ namespace Repositorio.Services.DraleMexService
 
                         using (xmldocumentoeletronicoRepositorio lRepositorioImportado = new xmldocumentoeletronicoRepositorio(pTransacao.getContext()))
                         {
-                            var listxmlImportado = lRepositorioImportado.Get(x => x.chaveacesso == chaveacesso).FirstOrDefault();
+                            var lxmlImportado = lRepositorioImportado.Get(x => x.chaveacesso == chaveacesso).FirstOrDefault();
 
-                            if (listxmlImportado == null)
+                            if (lxmlImportado == null)
                             {
                                 xmldocumentoeletronico lxmlInclusao = new xmldocumentoeletronico();
                                 lxmlInclusao.grupo = pGrupo;
@@ -292,7 +292,7 @@ namespace Repositorio.Services.DraleMexService
                                 lxmlInclusao.cnpjcpfcodigoemissor = lCnpz;
                                 lxmlInclusao.versaolayout = lVersaoLayout;
                                 lxmlInclusao.chaveacesso = chaveacesso;
-                                lxmlInclusao.conteudoxml = pXML.InnerXml.ToString();
+                                lxmlInclusao.conteudoxml = pXML.InnerXml;
                                 lxmlInclusao.tipoinclusao = pTipoInclusaoXmlDocumentoEletronico;
                                 lxmlInclusao.operacao = (short)enuIDEEProcessar.IncluirDocumentoEletronico;
                                 lxmlInclusao.geradodocumentoidee = 2;

@@ -47,7 +47,6 @@ namespace Repositorio.Services.DraleMexService
                         plog = new LogIncluir(enuCodigoServico.IDEEService, EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
                         transacao.SetProcedureLog(plog.GravaLog);
 
-                        CultureInfo culture = new CultureInfo("pt-BR");
                         if (ParametroSistema == null)
                         {
                             ParametroSistema = new IDEEService(EventoWindowsLog, EventoWindowsFonte, transacao.getContext());
@@ -185,9 +184,9 @@ namespace Repositorio.Services.DraleMexService
             }
             catch (Exception ex)
             {
-                string Message = ex.Message == null ? "" : ex.Message.ToString();
+                string Message = ex.Message == null ? "" : ex.Message;
                 string InnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                string StackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
                 EventoWindows.GravarEvento(EventoWindowsLog, "BuscaTempoPadrao", string.Format("Message: {0};\r\n InnerException: {1};\r\n StackTrace: {2}", Message, InnerException, StackTrace), EventLogEntryType.Error, null);
             }
             return ts;
@@ -284,9 +283,9 @@ namespace Repositorio.Services.DraleMexService
                     CultureInfo culture = new CultureInfo("pt-BR");
                     if (pIntegxmlemitxml.consultardataespecifica == 1)
                     {
-                        if ((!pIntegxmlemitxml.dtdataespecifica.HasValue))
+                        if (!pIntegxmlemitxml.dtdataespecifica.HasValue)
                         {
-                            cMensagemLog = string.Format("Data específica para importação não definida.");
+                            cMensagemLog = "Data específica para importação não definida.";
                             plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ImportarDocumentoEletronicoEmitidoZALVETRA", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
                             return;
                         }
@@ -357,7 +356,7 @@ namespace Repositorio.Services.DraleMexService
                             }
                             else
                             {
-                                cMensagemLog = string.Format("Data específica desmarcada.");
+                                cMensagemLog = "Data específica desmarcada.";
                                 plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".ProcessarImportacaoZALVETRA", cMensagemLog, pAdicional2: pIntegxmlemitxml.grupo, pAdicional3: pIntegxmlemitxml.empresa, pAdicional4: pIntegxmlemitxml.filial, pAdicional9: pIntegxmlemitxml.id);
                                 o.consultardataespecifica = 2;
                                 o.dtdataespecifica = null;
