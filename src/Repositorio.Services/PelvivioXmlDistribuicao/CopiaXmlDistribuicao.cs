@@ -91,7 +91,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 if (String.IsNullOrEmpty(UrlWS))
                 {
                     var mensagem = "Processo Abortado! Não foi possível determinar a url do DratevioIWS";
-                    plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao", mensagem);
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao", mensagem);
                     return;
                 }
                 else
@@ -108,18 +108,18 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                         {
                             var pRetorno = TransmitirDratevioIWS(xarmazenamentosincronizacao.id, UrlWS);
                             if (pRetorno.erro)
-                                plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao.TransmitirWS", pRetorno.mensagem, Bkey: xarmazenamentosincronizacao.id.ToString());
+                                plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao.TransmitirWS", pRetorno.mensagem, Bkey: xarmazenamentosincronizacao.id.ToString());
                         }
                         catch (Exception ex)
                         {
-                            plog.GravarLog((enuTipoLog.Error), this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao.TransmitirWS", e: ex, Bkey: xarmazenamentosincronizacao.id.ToString(), EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                            plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao.TransmitirWS", e: ex, Bkey: xarmazenamentosincronizacao.id.ToString(), EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoArmazenamentoSincronizacao", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
         }
 
@@ -174,7 +174,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             }
             catch (Exception ex)
             {
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".ExecutarProcedimentoPDF", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoPDF", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
         }
 
@@ -188,28 +188,28 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 pPelvivioProcFilaEmail.tipodocumento = (int)pFilaXmlDistribuicao.tipodocumento;
                 pPelvivioProcFilaEmail.Grupo = (int)pFilaXmlDistribuicao.grupo;
                 pPelvivioProcFilaEmail.Empresa = (int)pFilaXmlDistribuicao.empresa;
-                pPelvivioProcFilaEmail.Filial = (int?)pFilaXmlDistribuicao.filial;
-                pPelvivioProcFilaEmail.Unidade = (int?)pFilaXmlDistribuicao.unidade;
-                pPelvivioProcFilaEmail.DiferenciadorNumero = (int?)pFilaXmlDistribuicao.diferenciadornumero;
-                pPelvivioProcFilaEmail.Serie = (int?)pFilaXmlDistribuicao.serie;
+                pPelvivioProcFilaEmail.Filial = pFilaXmlDistribuicao.filial;
+                pPelvivioProcFilaEmail.Unidade = pFilaXmlDistribuicao.unidade;
+                pPelvivioProcFilaEmail.DiferenciadorNumero = pFilaXmlDistribuicao.diferenciadornumero;
+                pPelvivioProcFilaEmail.Serie = pFilaXmlDistribuicao.serie;
                 pPelvivioProcFilaEmail.NumeroSequencia = (int?)pFilaXmlDistribuicao.numero;
                 pPelvivioProcFilaEmail.ChaveAcesso = pFilaXmlDistribuicao.chaveacesso;
                 pPelvivioProcFilaEmail.EmissaoEletronica = 1;
 
                 List<int> docHomologado = new List<int>();
-                docHomologado.Add(6);
-                docHomologado.Add(142);
+                docHomologado.Add((int)enumTipoDocumento.CTe);
+                docHomologado.Add((int)enumTipoDocumento.MDFe);
                 if (!docHomologado.Contains((int)pFilaXmlDistribuicao.tipodocumento))
                 {
                     var mensagem = String.Format("Processo Abortado! Tipo de Documento: {0} não homologado para geração de PDF.", pPelvivioProcFilaEmail.tipodocumento);
-                    plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                     return;
                 }
 
                 if (pFilaXmlDistribuicao.tipo != 1)
                 {
                     var mensagem = String.Format("Processo Abortado! Tipo: {0} não homologado para geração de PDF.", pFilaXmlDistribuicao.tipo);
-                    plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                     return;
                 }
 
@@ -221,21 +221,21 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 if (pUnidadeParametro == null)
                 {
                     var mensagem = String.Format("Processo Abortado! Tipo de Documento: {0}, Grupo: {1}, Empresa: {2}, Filial: {3}, Unidade {4} não possui parametros da unidade definidos.", pPelvivioProcFilaEmail.tipodocumento, pPelvivioProcFilaEmail.Grupo, pPelvivioProcFilaEmail.Empresa, pPelvivioProcFilaEmail.Filial, pPelvivioProcFilaEmail.Unidade);
-                    plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                     return;
                 }
 
                 if (String.IsNullOrEmpty(ParametroSistema.PDF_Caminho))
                 {
                     var mensagem = "Processo Abortado! Local para salvar o PDF não definido.";
-                    plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                     return;
                 }
 
                 if (String.IsNullOrEmpty(ParametroSistema.DrateVioCaminhoSistema))
                 {
                     var mensagem = "Processo Abortado! Caminho do sistema não definido.";
-                    plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                    plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                     return;
                 }
 
@@ -250,14 +250,14 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                     remetenteCNPJ = pfilial.cnpj;
                 }
 
-                if (pPelvivioProcFilaEmail.tipodocumento == 6)
+                if (pPelvivioProcFilaEmail.tipodocumento == (int)enumTipoDocumento.CTe)
                 {
                     //tomador
                     var pconhecimento = new conhecimentoRepositorio(pTransacao.getContext()).Find(pPelvivioProcFilaEmail.Grupo, pPelvivioProcFilaEmail.Empresa, (int)pPelvivioProcFilaEmail.Filial, (int)pPelvivioProcFilaEmail.Unidade, (int)pPelvivioProcFilaEmail.DiferenciadorNumero, (int)pPelvivioProcFilaEmail.Serie, (int)pPelvivioProcFilaEmail.NumeroSequencia);
                     if (pconhecimento == null)
                     {
-                        var mensagem = String.Format("Processo Abortado! Documento não localizado.");
-                        plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                        var mensagem = "Processo Abortado! Documento não localizado.";
+                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                         return;
                     }
 
@@ -276,14 +276,14 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                     var pnotafiscalsaida = new notafiscalsaidaRepositorio(pTransacao.getContext()).Find(pPelvivioProcFilaEmail.Grupo, pPelvivioProcFilaEmail.Empresa, (int)pPelvivioProcFilaEmail.Filial, (int)pPelvivioProcFilaEmail.Unidade, pPelvivioProcFilaEmail.CnpjCpfCodigoEmissor, (int)pPelvivioProcFilaEmail.DiferenciadorNumero, (int)pPelvivioProcFilaEmail.Serie, (int)pPelvivioProcFilaEmail.NumeroSequencia);
                     if (pnotafiscalsaida == null)
                     {
-                        var mensagem = String.Format("Processo Abortado! Documento não localizado.");
-                        plog.GravarLog((enuTipoLog.Warning), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                        var mensagem = "Processo Abortado! Documento não localizado.";
+                        plog.GravarLog(enuTipoLog.Warning, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                         return;
                     }
 
                     clienteEmail = pnotafiscalsaida.cnpjcpfcodigo;
                 }
-                else if (pPelvivioProcFilaEmail.tipodocumento == 142)
+                else if (pPelvivioProcFilaEmail.tipodocumento == (int)enumTipoDocumento.MDFe)
                 {
                     //tomador
                     if (pfilial != null && !ParametroSistema.PDF_PastaPorEmitente)
@@ -298,7 +298,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 {
                     //(PDF)
                     var mensagem = "Processo Abortado! Ocorreu um erro ao gerar o PDF.";
-                    plog.GravarLog((enuTipoLog.Error), this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
+                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ProcessarCopiaPDF", mensagem, Iint_tipodocumento: pPelvivioProcFilaEmail.tipodocumento, Iint_grupo: pPelvivioProcFilaEmail.Grupo, Iint_empresa: pPelvivioProcFilaEmail.Empresa, Iint_filial: pPelvivioProcFilaEmail.Filial, Iint_unidade: pPelvivioProcFilaEmail.Unidade, Iint_diferenciadornumero: pPelvivioProcFilaEmail.DiferenciadorNumero, Iint_serie: pPelvivioProcFilaEmail.Serie, Ilng_numero: pPelvivioProcFilaEmail.NumeroSequencia, Bkey: pPelvivioProcFilaEmail.ChaveAcesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia);
                     //Marca para reprocessar
                     using (filaxmldistribuicaoRepositorio filaxmldistribuicaoRepositorio = new filaxmldistribuicaoRepositorio(pTransacao.getContext()))
                     {
@@ -331,7 +331,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             }
             catch (Exception ex)
             {
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".ProcessarCopiaPDF", Iint_tipodocumento: pFilaXmlDistribuicao.tipodocumento, Iint_grupo: pFilaXmlDistribuicao.grupo, Iint_empresa: pFilaXmlDistribuicao.empresa, Iint_filial: pFilaXmlDistribuicao.filial, Iint_unidade: pFilaXmlDistribuicao.unidade, Iint_diferenciadornumero: pFilaXmlDistribuicao.diferenciadornumero, Iint_serie: pFilaXmlDistribuicao.serie, Ilng_numero: pFilaXmlDistribuicao.numero, Bkey: pFilaXmlDistribuicao.chaveacesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia, e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ProcessarCopiaPDF", Iint_tipodocumento: pFilaXmlDistribuicao.tipodocumento, Iint_grupo: pFilaXmlDistribuicao.grupo, Iint_empresa: pFilaXmlDistribuicao.empresa, Iint_filial: pFilaXmlDistribuicao.filial, Iint_unidade: pFilaXmlDistribuicao.unidade, Iint_diferenciadornumero: pFilaXmlDistribuicao.diferenciadornumero, Iint_serie: pFilaXmlDistribuicao.serie, Ilng_numero: pFilaXmlDistribuicao.numero, Bkey: pFilaXmlDistribuicao.chaveacesso, Ilng_sequencia: pFilaXmlDistribuicao.sequencia, e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
         }
         #endregion
@@ -459,7 +459,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                 {
                                     xSACSolicitacaoDow.situacaoxml = 3;
                                     xSACSolicitacaoDow.nomearquivoxml = retornoEXMl.nomeArquivoXml;
-                                    xSACSolicitacaoDow.conteudoarquivoxml = retornoEXMl.xmldistribuicao.InnerXml.ToString();
+                                    xSACSolicitacaoDow.conteudoarquivoxml = retornoEXMl.xmldistribuicao.InnerXml;
 
                                     psac_solicitacaodownloaddocumentoRepositorio.Atualizar(xSACSolicitacaoDow, "situacaoxml", "nomearquivoxml", "conteudoarquivoxml");
                                 }
@@ -476,7 +476,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                             {
 
                                 //Gerar XML Cancelamento
-                                if (item.tipodocumento == 6)
+                                if (item.tipodocumento == (int)enumTipoDocumento.CTe)
                                 {
                                     using (conhecimentoRepositorio pconhecimentoRepositorio = new conhecimentoRepositorio(pTransacao.getContext()))
                                     {
@@ -497,7 +497,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                 {
                                     xSACSolicitacaoDow.situacaoxmlcancelamento = 3;
                                     xSACSolicitacaoDow.nomearquivoxmlcancelamento = retornoCanc.nomeArquivoXml;
-                                    xSACSolicitacaoDow.conteudoarquivoxmlcancelamento = retornoCanc.xmldistribuicao.InnerXml.ToString();
+                                    xSACSolicitacaoDow.conteudoarquivoxmlcancelamento = retornoCanc.xmldistribuicao.InnerXml;
                                     psac_solicitacaodownloaddocumentoRepositorio.Atualizar(xSACSolicitacaoDow, "situacaoxmlcancelamento", "nomearquivoxmlcancelamento", "conteudoarquivoxmlcancelamento");
                                 }
                                 else
@@ -541,9 +541,9 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                 xfnc_avaproc_filaemail.DiferenciadorNumero = item.diferenciadornumero;
                                 xfnc_avaproc_filaemail.Serie = item.serie;
                                 xfnc_avaproc_filaemail.NumeroSequencia = (int)item.numero;
-                                xfnc_avaproc_filaemail.CodigoUsuario = (int)1;
+                                xfnc_avaproc_filaemail.CodigoUsuario = 1;
 
-                                if (xfnc_avaproc_filaemail.tipodocumento == 6)
+                                if (xfnc_avaproc_filaemail.tipodocumento == (int)enumTipoDocumento.CTe)
                                 {
                                     //tomador
                                     using (conhecimentoRepositorio pconhecimentoRepositorio = new conhecimentoRepositorio(pTransacao.getContext()))
@@ -555,7 +555,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                         xfnc_avaproc_filaemail.CodigoUsuario = pconhecimento.codigousuario;
                                     }
                                 }
-                                else if (xfnc_avaproc_filaemail.tipodocumento == 10)
+                                else if (xfnc_avaproc_filaemail.tipodocumento == (int)enumTipoDocumento.NFSe)
                                 {
                                     //tomador
                                     using (notafiscalservicoRepositorio pnotafiscalservicoRepositorio = new notafiscalservicoRepositorio(pTransacao.getContext()))
@@ -606,7 +606,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                         xfnc_avaproc_filaemail.tipodocumentoCCe = pagamentoeletronicofrete.administradorapef;
                                     }
                                 }
-                                else if (xfnc_avaproc_filaemail.tipodocumento == 142)
+                                else if (xfnc_avaproc_filaemail.tipodocumento == (int)enumTipoDocumento.MDFe)
                                 {
                                     //tomador
                                     using (manifestoeletronicoRepositorio pmanifestoeletronicoRepositorio = new manifestoeletronicoRepositorio(pTransacao.getContext()))
@@ -644,7 +644,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                             }
                             if (xsac.situacaofatura == 1)
                             {
-                                if (item.tipodocumento == 6)
+                                if (item.tipodocumento == (int)enumTipoDocumento.CTe)
                                 {
                                     using (conhecimentoRepositorio pconhecimentoRepositorio = new conhecimentoRepositorio(pTransacao.getContext()))
                                     {
@@ -787,7 +787,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 using (sac_solicitacaodownloadlogRepositorio psac_solicitacaodownloadlogRepositorio = new sac_solicitacaodownloadlogRepositorio(pTransacao.getContext()))
                 {
                     var xlog = new sac_solicitacaodownloadlog();
-                    xlog.id = (long)psac_solicitacaodownloadlogRepositorio.Sequence("sac_solicitacaodownloadlog", "manutencao");
+                    xlog.id = psac_solicitacaodownloadlogRepositorio.Sequence("sac_solicitacaodownloadlog", "manutencao");
                     xlog.idsolicitacaodownload = pIdSolicitacaoDownload;
                     xlog.idsolicitacaodownloaddoc = pIdSolicitacaoDownloadDoc;
                     xlog.tipolog = (int)pTipoLog;
@@ -915,7 +915,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             }
             catch (Exception ex)
             {
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".ExecutarProcedimentoXMLDistribuicao", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".ExecutarProcedimentoXMLDistribuicao", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
         }
 
@@ -932,10 +932,10 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             try
             {
                 String nomeArquivoXml;
-                if (pTipoDocumento == 142)
+                if (pTipoDocumento == (int)enumTipoDocumento.MDFe)
                     nomeArquivoXml = pChaveAcesso + "-mdfe.xml";
                 else
-                    nomeArquivoXml = pChaveAcesso + "-" + ((pTipoDocumento == 6) ? "cte" : "nfe") + ".xml";
+                    nomeArquivoXml = pChaveAcesso + "-" + ((pTipoDocumento == (int)enumTipoDocumento.CTe) ? "cte" : "nfe") + ".xml";
 
                 XmlDocument xmldistribuicao = new XmlDocument();
 
@@ -949,7 +949,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
 
                 if (bSalvarArquivo || !String.IsNullOrEmpty(pPastaDestino))
                 {
-                    if (pTipoDocumento == 6 || pTipoDocumento == 12 || pTipoDocumento == 142)
+                    if (pTipoDocumento == (int)enumTipoDocumento.CTe || pTipoDocumento == 12 || pTipoDocumento == (int)enumTipoDocumento.MDFe)
                     {
                         //salvar na pasta copia do XML
                         if (!String.IsNullOrEmpty(pPastaDestino))
@@ -961,7 +961,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                 var pdocumentoeletronicolote = new documentoeletronicoloteRepositorio(pTransacao.getContext()).Find(pGrupo, pEmpresa, pUF, pTipoDocumento, pNumeroLote);
                                 String cnpjemitertexto = new filialRepositorio(pTransacao.getContext()).Find(pdocumentoeletronicolote.grupo, pdocumentoeletronicolote.empresa, pdocumentoeletronicolote.filial).cnpj;
 
-                                if (pTipoDocumento == 6)
+                                if (pTipoDocumento == (int)enumTipoDocumento.CTe)
                                 {
                                     XmlNode infCte = xmldistribuicao.GetElementsByTagName("infCte")[0];
                                     if (infCte != null)
@@ -980,7 +980,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                                 cnpjtomadortexto = infCte.SelectSingleNode(@"//*[local-name()='dest']/*[local-name()='CPF']");
                                         }
 
-                                        cnpjTomador = cnpjtomadortexto.InnerXml.ToString();
+                                        cnpjTomador = cnpjtomadortexto.InnerXml;
                                     }
                                 }
                                 else if (pTipoDocumento == 12)
@@ -994,10 +994,10 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                         if (cnpjtomadortexto == null)
                                             cnpjtomadortexto = infNFe.SelectSingleNode(@"//*[local-name()='dest']/*[local-name()='CPF']");
 
-                                        cnpjTomador = cnpjtomadortexto.InnerXml.ToString();
+                                        cnpjTomador = cnpjtomadortexto.InnerXml;
                                     }
                                 }
-                                else if (pTipoDocumento == 142)
+                                else if (pTipoDocumento == (int)enumTipoDocumento.MDFe)
                                 {
                                     XmlNode infMDFe = xmldistribuicao.GetElementsByTagName("infMDFe")[0];
                                     if (infMDFe != null)
@@ -1008,7 +1008,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                         if (cnpjtomadortexto == null)
                                             cnpjtomadortexto = infMDFe.SelectSingleNode(@"//*[local-name()='emit']/*[local-name()='CPF']");
 
-                                        cnpjTomador = cnpjtomadortexto.InnerXml.ToString();
+                                        cnpjTomador = cnpjtomadortexto.InnerXml;
                                     }
                                 }
 
@@ -1030,14 +1030,14 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             }
             catch (Exception ex)
             {
-                String sMessage = ex.Message == null ? "" : ex.Message.ToString();
+                String sMessage = ex.Message == null ? "" : ex.Message;
                 String sInnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                String sStackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                String sStackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
 
                 retornoXml.sucesso = false;
                 retornoXml.mensagem = String.Format("Message: {0}," + Environment.NewLine + " InnerException: {1}," + Environment.NewLine + " StackTrace: {2}", sMessage, sInnerException, sStackTrace);
 
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".Consultar", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".Consultar", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
 
             return retornoXml;
@@ -1068,7 +1068,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
 
                 if (bSalvarArquivo || !String.IsNullOrEmpty(pPastaDestino))
                 {
-                    if (pTipoDocumento == 6 || pTipoDocumento == 12 || pTipoDocumento == 142)
+                    if (pTipoDocumento == (int)enumTipoDocumento.CTe || pTipoDocumento == 12 || pTipoDocumento == (int)enumTipoDocumento.MDFe)
                     {
                         //salvar na pasta copia do XML
                         if (!String.IsNullOrEmpty(pPastaDestino))
@@ -1076,7 +1076,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                             String cnpjTomador = "";
                             var cnpjemitertexto = new filialRepositorio(pTransacao.getContext()).Find(pGrupo, pEmpresa, pFilial).cnpj;
 
-                            if (pTipoDocumento == 6)
+                            if (pTipoDocumento == (int)enumTipoDocumento.CTe)
                             {
                                 var pconhecimento = new conhecimentoRepositorio(pTransacao.getContext()).Find(pGrupo, pEmpresa, pFilial, pUnidade, pDiferenciadorNumero, pSerie, pNumero);
                                 if (pconhecimento != null)
@@ -1095,7 +1095,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                                 if (pnotafiscalsaida != null)
                                     cnpjTomador = pnotafiscalsaida.cnpjcpfcodigo;
                             }
-                            else if (pTipoDocumento == 142)
+                            else if (pTipoDocumento == (int)enumTipoDocumento.MDFe)
                             {
                                 if (!ParametroSistema.XMLDistribuicao_PastaPorEmitente)
                                     cnpjTomador = cnpjemitertexto;
@@ -1118,14 +1118,14 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             }
             catch (Exception ex)
             {
-                String sMessage = ex.Message == null ? "" : ex.Message.ToString();
+                String sMessage = ex.Message == null ? "" : ex.Message;
                 String sInnerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                String sStackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                String sStackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
 
                 retornoXml.sucesso = false;
                 retornoXml.mensagem = String.Format("Message: {0}," + Environment.NewLine + " InnerException: {1}," + Environment.NewLine + " StackTrace: {2}", sMessage, sInnerException, sStackTrace);
 
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".Consultar", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".Consultar", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
 
             return retornoXml;
@@ -1250,10 +1250,10 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 pCaminhoArquivo = Path.Combine(pCaminhoArquivo, pCNPJCPFEmissor);
 
             if (pPastaPorDocumento)
-                if (pTipoDocumento == 142)
+                if (pTipoDocumento == (int)enumTipoDocumento.MDFe)
                     pCaminhoArquivo = Path.Combine(pCaminhoArquivo, "MDFe");
                 else
-                    pCaminhoArquivo = Path.Combine(pCaminhoArquivo, (pTipoDocumento == 6) ? "CTe" : "NFe");
+                    pCaminhoArquivo = Path.Combine(pCaminhoArquivo, (pTipoDocumento == (int)enumTipoDocumento.CTe) ? "CTe" : "NFe");
 
             if (pPastaPorCliente)
                 pCaminhoArquivo = Path.Combine(pCaminhoArquivo, pCNPJCPFCodigo);
@@ -1267,8 +1267,8 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             CultureInfo oCulturaAtual = new CultureInfo("pt-BR");
 
             var nomeArquivoZip = System.DateTime.Now.ToString("yyyyMMddHHmmss", oCulturaAtual) + "_XmlCompactado.zip";
-            var diretorioEnvio = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), "TEMP");
-            var caminhoTemp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.ToString(), "TEMP", System.DateTime.Now.ToString("yyyyMMddHHmmss", oCulturaAtual));
+            var diretorioEnvio = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TEMP");
+            var caminhoTemp = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TEMP", System.DateTime.Now.ToString("yyyyMMddHHmmss", oCulturaAtual));
 
             try
             {
@@ -1296,7 +1296,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                     //Verifica se o arquivo já existe na pasta, se existir ele exclui o arquivo que já existe nesta pasta.
                     Arquivo.ExcluirArquivo(Path.Combine(caminhoTemp, item.nomeArquivoXml));
 
-                    Arquivo.GravarArquivo(caminhoTemp, item.nomeArquivoXml, item.xmldistribuicao.InnerXml.ToString());
+                    Arquivo.GravarArquivo(caminhoTemp, item.nomeArquivoXml, item.xmldistribuicao.InnerXml);
                 }
 
                 Arquivo.CompactarZip(Path.Combine(diretorioEnvio, nomeArquivoZip), caminhoTemp);
@@ -1341,7 +1341,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             }
             catch (Exception ex)
             {
-                plog.GravarLog((enuTipoLog.Error), this.ToString() + ".EnviarFTP", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                plog.GravarLog(enuTipoLog.Error, this.ToString() + ".EnviarFTP", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
             }
             finally
             {
@@ -1361,7 +1361,7 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                 }
                 catch (Exception ex)
                 {
-                    plog.GravarLog((enuTipoLog.Error), this.ToString() + ".EnviarFTP", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
+                    plog.GravarLog(enuTipoLog.Error, this.ToString() + ".EnviarFTP", e: ex, EventoWindowsLog: EventoWindowsLog, EventoWindowsFonte: EventoWindowsFonte);
                 }
             }
         }

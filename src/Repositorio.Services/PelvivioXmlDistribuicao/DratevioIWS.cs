@@ -28,7 +28,6 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
                     client.Timeout = TimeSpan.FromMilliseconds(300000);
                     HttpResponseMessage response = null;
 
-                    CultureInfo pt_BR = new CultureInfo("pt-BR");
                     String urlComp = pUrlWS + "Arquivo.svc/SincronizarArmazenamento/" + pID.ToString();
                     using (var request = new HttpRequestMessage(HttpMethod.Get, urlComp))
                     using (response = await client.SendAsync(request))
@@ -50,9 +49,9 @@ namespace Repositorio.Services.PelvivioXmlDistribuicao
             catch (Exception ex)
             {
 
-                var message = ex.Message == null ? "" : ex.Message.ToString();
+                var message = ex.Message == null ? "" : ex.Message;
                 var innerException = ex.InnerException == null ? "" : ex.InnerException.ToString();
-                var stackTrace = ex.StackTrace == null ? "" : ex.StackTrace.ToString();
+                var stackTrace = ex.StackTrace == null ? "" : ex.StackTrace;
 
                 retornoWS.erro = true;
                 retornoWS.mensagem = 
