@@ -124,16 +124,16 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
         {
             if (ControleExecucaoThread.Where(x => x.processo == pProcesso && x.controle == pControle).FirstOrDefault() == null)
             {
-                var ThreadList = new ControleEmissao()
+                var controleEmissao = new ControleEmissao()
                 {
                     processo = pProcesso,
                     controle = pControle,
                     dtexecucao = DateTime.Now,
                     thrd = new System.Threading.Thread(pRotina)
                 };
-                ThreadList.thrd.Start();
-                this.ControleExecucaoThread.Add(ThreadList);
-                plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", ThreadList.processo, ThreadList.controle, tipo: "ADICIONADO");
+                controleEmissao.thrd.Start();
+                this.ControleExecucaoThread.Add(controleEmissao);
+                plog.GravarLog(enuTipoLog.Debug, "ControleExecucaoThread", controleEmissao.processo, controleEmissao.controle, tipo: "ADICIONADO");
             }
         }
 
@@ -265,7 +265,6 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
         private void ProcessarNFWMS(int pGrupo, int pEmpresa, Transacao pTransacao, LogIncluir plog)
         {
-            //o código só traz o nome, a thread por grupo/empresa e TempoPadraoProcessamentoWms: nenhuma tabela nem função diz o que processar
             throw new NotImplementedException("Processamento das notas fiscais WMS não está definido: nenhuma tabela nem função diz o que processar.");
         }
 
@@ -294,7 +293,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                     if (retornoU.erro)
                     {
-                        string ex = string.Format("Retorno método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                        string mensagem = string.Format("Retorno método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
                             gerardocaut.grupo,
                             gerardocaut.empresa,
                             gerardocaut.filial,
@@ -310,11 +309,11 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
                         
                         //Logistica
                         //cte
-                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, retornoU.exceptioncontext, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
+                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, retornoU.exceptioncontext, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial, gerardocaut.unidade,
                             gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null, null, gerardocaut.sequencia);
                         
                         //documento automático
-                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial,
+                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, gerardocaut.tipodocumento, gerardocaut.grupo, gerardocaut.empresa, gerardocaut.filial,
                             gerardocaut.unidade, gerardocaut.diferenciadornumero, gerardocaut.serie, gerardocaut.numero, null, null);
                     }
                     else
@@ -323,7 +322,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                         if (!string.IsNullOrEmpty(retornoU.mensagemadvertencia))
                         {
-                            string ex = string.Format("Retorno mensagem de advertência manifesto método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                            string mensagem = string.Format("Retorno mensagem de advertência manifesto método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
                                 gerardocaut.grupo,
                                 gerardocaut.empresa,
                                 gerardocaut.filial,
@@ -339,10 +338,10 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                             //Logistica
                             //manifesto
-                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
                         
                             //documento automático
-                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Advertencia, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Advertencia, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
                         }
 
                         #endregion
@@ -351,7 +350,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                         if (!string.IsNullOrEmpty(retornoU.mensagemerro))
                         {
-                            string ex = string.Format("Retorno mensagem de erro manifesto método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                            string mensagem = string.Format("Retorno mensagem de erro manifesto método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
                                 gerardocaut.grupo,
                                 gerardocaut.empresa,
                                 gerardocaut.filial,
@@ -367,10 +366,10 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                             //Logistica
                             //manifesto
-                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
                         
                             //documento automático
-                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
                         }
 
                         #endregion
@@ -379,7 +378,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                         if (!string.IsNullOrEmpty(retornoU.mensagemadvertenciaafretamento))
                         {
-                            string ex = string.Format("Retorno mensagem de advertência afretamento método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                            string mensagem = string.Format("Retorno mensagem de advertência afretamento método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
                                 gerardocaut.grupo,
                                 gerardocaut.empresa,
                                 gerardocaut.filial,
@@ -395,10 +394,10 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                             //Logistica
                             //manifesto
-                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
                         
                             //documento automático
-                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Advertencia, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Advertencia, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
                         }
 
                         #endregion
@@ -407,7 +406,7 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                         if (!string.IsNullOrEmpty(retornoU.mensagemerroafretamento))
                         {
-                            string ex = string.Format("Retorno mensagem de erro afretamento método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
+                            string mensagem = string.Format("Retorno mensagem de erro afretamento método \"fnc_gerar_manifesto_apartir_coleta\" paramêtros({0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10}): ",
                                 gerardocaut.grupo,
                                 gerardocaut.empresa,
                                 gerardocaut.filial,
@@ -423,10 +422,10 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
 
                             //Logistica
                             //manifesto
-                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", ex, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
+                            plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero, null, null, null, gerardocaut.sequencia);
                         
                             //documento automático
-                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", ex, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
+                            plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, retornoU.grupo, retornoU.empresa, retornoU.filial, retornoU.unidade, retornoU.diferenciadornumero, retornoU.serie, retornoU.numero);
                         }
 
                         #endregion
@@ -464,20 +463,20 @@ namespace Repositorio.Services.GerarDocumentoAutomatico
                                                         var mensagem = string.Format("Ocorreu um erro ao buscar o valor do vale pedágio, sequencia geração automatica: {0}, código administradora: {1}, mensagem: {2}.", gerardocaut.sequencia, retornoValePedagio.CodigoMensagemAdministradora, retornoValePedagio.MensagemCompleta);
                                                         
                                                         //manifesto
-                                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
+                                                        plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", mensagem, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, m.numero, null, null, null, gerardocaut.sequencia);
                                                         //documento automático
-                                                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero);
+                                                        plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", mensagem, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, m.numero);
                                                     }
                                                 }
                                             }
                                             else
                                             {
-                                                var msg = string.Format("Não foi possível encontrar o afretamento do manifesto ao buscar o valor do vale pedágio.");
+                                                var msg = "Não foi possível encontrar o afretamento do manifesto ao buscar o valor do vale pedágio.";
 
                                                 //manifesto
-                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", msg, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero, null, null, null, gerardocaut.sequencia);
+                                                plog.GravarLog(enuTipoLog.Debug, this.ToString() + ".GerarManifestoApartirColeta", msg, null, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, m.numero, null, null, null, gerardocaut.sequencia);
                                                 //documento automático
-                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", msg, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, (int)m.numero);
+                                                plog.GravarLogDocumentoAutomatico((int)enuLogDocumentoAutomatico.Erro, ParametroSistema.CodigoServico, gerardocaut.sequencia, enuRotinaEmissaoAutomatica.GerarManifesto, this.ToString() + ".GerarManifestoApartirColeta", msg, gerardocaut.usuariocodigoemissor, 23, m.grupo, m.empresa, m.filial, m.unidade, m.diferenciadornumero, m.serie, m.numero);
                                             }
                                         }
                                     }

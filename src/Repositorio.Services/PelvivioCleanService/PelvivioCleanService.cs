@@ -54,7 +54,6 @@ namespace Repositorio.Services.PelvivioCleanService
                         }
                         else
                         {
-                            CultureInfo nf = new CultureInfo("pt-BR");
                             if ((DateTime.Now - dtHoraCarregamentoParametro) >= new TimeSpan(0, ParametroSistema.TempoPadraoParametrosRecarregar, 0))
                             {
                                 ParametroSistema.CarregarParametros(pTransacao.getContext());

@@ -37,8 +37,6 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
         public void ImportaCTF()
         {
             var transacao = new Transacao(log.GravaLog);
-            var ediPrgIncluir = new ediprogramacao_logRepositorio(transacao.getContext());
-            var processado = new ediprocessadoRepositorio(transacao.getContext());
             var programacao = new ediprogramacaoRepositorio(transacao.getContext());
             var agendas = programacao.Get(x => x.ativoinativo == 1 && (new[] { 3, 4 }).Contains(x.tipoimportacao));
             foreach (var ediProgramacao in agendas.ToList())
@@ -65,8 +63,6 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                         {
                             Directory.CreateDirectory(ediProgramacao.diretoriodestino);
                         }
-                        var pathDestino = Path.Combine(ediProgramacao.diretoriodestino, arq.Name);
-                        var aux = File.Exists(pathDestino);
                     }
                 }
                 catch (Exception ex)
@@ -88,8 +84,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
             Transacao transacaoImport = new Transacao(log.GravaLog);
             var preErroPU = new pre_notafiscalsimples_erroRepositorio(transacaoImport.getContext());
             var logEdi = new List<EdiProgramacao_Log>();
-            var processados = new ediprocessadoRepositorio(transacaoImport.getContext());
-            var prenota = new pre_notafiscalsimplesRepositorio(transacaoImport.getContext());
+            var prenotaRepositorio = new pre_notafiscalsimplesRepositorio(transacaoImport.getContext());
             var jaImportado = false;
             string indentificacao = "";
             StreamReader arquivo = null;
@@ -105,10 +100,10 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 if (
                     indentificacao != null &&
                     new ediprocessadoRepositorio(transacaoImport.getContext())
-                        .ediImportado(indentificacao.ToString()))
+                        .ediImportado(indentificacao))
                 {
                     logEdi.Add(new EdiProgramacao_Log(agenda.sequencia,
-                        "Arquivo: " + file.Name.ToString() + " já importado"));
+                        "Arquivo: " + file.Name + " já importado"));
                     jaImportado = true;
                 }
 
@@ -125,7 +120,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                         preErroPU.insereErro(
                             "Parametros da unidade não definido para a GEFU: " + agenda.grupo + "/" + agenda.empresa +
                             "/" +
-                            agenda.filial + "/" + agenda.unidade, prenota.NextVal("pre_notafiscalsimples_seq").ToInt(),
+                            agenda.filial + "/" + agenda.unidade, prenotaRepositorio.NextVal("pre_notafiscalsimples_seq").ToInt(),
                             1, 99);
                         statusNota = 03;
                     }
@@ -136,7 +131,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     {
                         preErroPU.insereErro(
                             "Parametros da empresa não informados para o GE: " + agenda.grupo + "/" + agenda.empresa,
-                            prenota.NextVal("pre_notafiscalsimples_seq").ToInt(), 1, 99);
+                            prenotaRepositorio.NextVal("pre_notafiscalsimples_seq").ToInt(), 1, 99);
                         statusNota = 03;
                     }
 
@@ -150,7 +145,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     {
                         preErroPU.insereErro(
                             "Parametros por tipo de documento não definidos para o CNPJ: " +
-                            agenda.cnpjcpfcodigo, prenota.NextVal("pre_notafiscalsimples_seq").ToInt(),
+                            agenda.cnpjcpfcodigo, prenotaRepositorio.NextVal("pre_notafiscalsimples_seq").ToInt(),
                             1, 99);
                         statusNota = 03;
                     }
@@ -159,9 +154,9 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     foreach (var preNota in arq.trataArquivo(arquivo).ToList())
                     {
                         statusNota = statusArquivo;
-                        if (!prenota.verificaNotaImportada((agenda.tipoimportacao == 4?agenda.cnpjcpfcodigo:preNota.fornecedor), preNota.numero,preNota.dtemissao, preNota.veiculo))
+                        if (!prenotaRepositorio.verificaNotaImportada((agenda.tipoimportacao == 4?agenda.cnpjcpfcodigo:preNota.fornecedor), preNota.numero,preNota.dtemissao, preNota.veiculo))
                         {
-                            var sequencia = prenota.NextVal("pre_notafiscalsimples_seq").ToInt();
+                            var sequencia = prenotaRepositorio.NextVal("pre_notafiscalsimples_seq").ToInt();
                             var preNotaItem = new pre_notafiscalsimples_itemRepositorio(transacaoImport.getContext());
                             var itemPreNota = new pre_notafiscalsimples_item();
                             var tipoVeiculoCentrocustoRepositorio =
@@ -204,8 +199,8 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                                     preErroPU.insereErro("Fornecedor não localizado no arquivo ", sequencia, 1, 99);
                                     statusNota = 03;
                                 }
-                                else if ((new cadastroRepositorio(transacaoImport.getContext())
-                                             .Find(new object[] {preNota.fornecedor.Trim()}) == null))
+                                else if (new cadastroRepositorio(transacaoImport.getContext())
+                                             .Find(new object[] {preNota.fornecedor.Trim()}) == null)
                                 {
                                     preErroPU.insereErro(
                                         "Fornecedor: " + preNota.fornecedor + " não cadastrado ", sequencia,
@@ -353,8 +348,8 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                             preNota.valordesconto = 0;
                             preNota.status = statusNota;
                             preNota.quantidadetotalcombustivel = (preNota.quantidadetotalcombustivel > 0)?preNota.quantidadetotalcombustivel: quantidadeTemplate;
-                            prenota.Adicionar(preNota);
-                            prenota.SaveAll();
+                            prenotaRepositorio.Adicionar(preNota);
+                            prenotaRepositorio.SaveAll();
                             itemPreNota.grupo = preNota.grupo;
                             itemPreNota.empresa = preNota.empresa;
                             itemPreNota.filial = preNota.filial;
@@ -437,20 +432,20 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     listaLogs.Add("Veículo não cadastrado. ");
                 }
 
-                var empresaParametroRepositorio = new empresa_parametroRepositorio(transacao.getContext()).Find(new object[]
+                var empresaParametro = new empresa_parametroRepositorio(transacao.getContext()).Find(new object[]
                     {prenota.grupo, prenota.empresa, prenota.tipodocumento});
 
-                if (empresaParametroRepositorio == null)
+                if (empresaParametro == null)
                 {
                     listaLogs.Add("Parâmetros da empresa não definidos. ");
                 }
 
-                var unidParamRepositorio = new unidade_parametroRepositorio(transacao.getContext()).Find(new object[]
+                var unidadeParametro = new unidade_parametroRepositorio(transacao.getContext()).Find(new object[]
                 {
                     prenota.grupo, prenota.empresa,
                     prenota.filial, prenota.unidade, prenota.tipodocumento
                 });
-                if (unidParamRepositorio == null)
+                if (unidadeParametro == null)
                 {
                     listaLogs.Add("Parâmetros da unidade não definidos. ");
                 }
@@ -496,7 +491,6 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 notafiscalsimples nf = null;
                 notafiscalsimples_item notaItemType = null;
                 var notaRepositorio = new notafiscasimplesRepositorio(transacao.getContext());
-                var notaItemRepositorio = new notafiscalsimples_itemRepositorio(transacao.getContext());
                 if (prenota.tipodocumento == 31){
                     
                     nf = new AbastecimentoInterno();
@@ -533,7 +527,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     }
 
                     prenotaRepositorio.buscaCavalo(transacao, prenota);
-                    valorMarcador = prenotaRepositorio.buscaMarcadorVeiculo(transacao, prenota, unidParamRepositorio.diferenciadornumeropadrao,
+                    valorMarcador = prenotaRepositorio.buscaMarcadorVeiculo(transacao, prenota, unidadeParametro.diferenciadornumeropadrao,
                         nf.sequencia);
                     prenotaRepositorio.calculaDiferenca(transacao, prenota, valorMarcador);
                 }
@@ -547,9 +541,9 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                 var valorMoeda = new moeda_cambioRepositorio(transacao.getContext()).buscaValorAtualMoedaPadrao();
                 if (prenota.valorunitario.HasValue)
                 {
-                    if (empresaParametroRepositorio.valorutilizaredictf == 1)
+                    if (empresaParametro.valorutilizaredictf == 1)
                         notaItemType = notaItemType.calculaValoresSemDesconto(prenota, notaItemType, nf, valorMoeda);
-                    else if (empresaParametroRepositorio.valorutilizaredictf == 2)
+                    else if (empresaParametro.valorutilizaredictf == 2)
                         notaItemType = notaItemType.calculaValoresComDesconto(prenota, notaItemType, valorMoeda);
                 }
 
@@ -627,13 +621,13 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
 
                                 prenotaRepositorio.verificaMarcacaoBomba(transacao, prenota, itemPrenota.bombacombustivel);
                                 prenotaRepositorio.atualizaMovimentoPneu(transacao, prenota, veiculo,
-                                    unidParamRepositorio.diferenciadornumeropadrao,
+                                    unidadeParametro.diferenciadornumeropadrao,
                                     nf.sequencia, itemPrenota);
                                 valoresCalculadosNotaInterna = prenotaRepositorio.calculaNotaSimplesInterna(transacao, prenota,
-                                    unidParamRepositorio.diferenciadornumeropadrao,
+                                    unidadeParametro.diferenciadornumeropadrao,
                                     nf.sequencia, veiculo.mediaconsumofabrica, nf.marcador);
                                 valoresCalculadosNotaExterna = prenotaRepositorio.calculaNotaSimplesExterna(transacao,
-                                    prenota, unidParamRepositorio.diferenciadornumeropadrao,
+                                    prenota, unidadeParametro.diferenciadornumeropadrao,
                                     nf.sequencia, veiculo.mediaconsumofabrica, nf.marcador);
                             }
                             catch (Exception e)
@@ -672,13 +666,13 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
                     return;
                 }
 
-                prenotaRepositorio.geraContaAPagar(transacao, prenota, unidParamRepositorio.diferenciadornumeropadrao,
-                    nf.sequencia, empresaParametroRepositorio.reduzido1, parametroCadVinc, paramLoteNota, empresaParametroRepositorio);
+                prenotaRepositorio.geraContaAPagar(transacao, prenota, unidadeParametro.diferenciadornumeropadrao,
+                    nf.sequencia, empresaParametro.reduzido1, parametroCadVinc, paramLoteNota, empresaParametro);
 
                 try
                 {
                     var retornoBloqueioKm = prenotaRepositorio.bloqueiaKmMaior(transacao, prenota,
-                        unidParamRepositorio.diferenciadornumeropadrao, nf.sequencia, nf.marcador);
+                        unidadeParametro.diferenciadornumeropadrao, nf.sequencia, nf.marcador);
                     if (!string.IsNullOrEmpty(retornoBloqueioKm.mensagem) && !retornoBloqueioKm.mensagem.Equals(""))
                     {
                         gravarLogRetorno(transacao, retornoBloqueioKm.mensagem, System.Convert.ToInt32(prenota.id));
@@ -698,11 +692,11 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
 
                 try
                 {
-                    prenotaRepositorio.recalculaHodometro(transacao, prenota, unidParamRepositorio.diferenciadornumeropadrao,
+                    prenotaRepositorio.recalculaHodometro(transacao, prenota, unidadeParametro.diferenciadornumeropadrao,
                         nf.sequencia);
                     prenotaRepositorio.trocaSemaforo(transacao, prenota,
-                        unidParamRepositorio.diferenciadornumeropadrao, nf.sequencia);
-                    prenotaRepositorio.fncProcessaNota(transacao, prenota, unidParamRepositorio.diferenciadornumeropadrao,
+                        unidadeParametro.diferenciadornumeropadrao, nf.sequencia);
+                    prenotaRepositorio.fncProcessaNota(transacao, prenota, unidadeParametro.diferenciadornumeropadrao,
                         nf.sequencia);
 
 
@@ -738,7 +732,7 @@ namespace Repositorio.Services.PelvivioImportaNotaFiscalSimples
 
             try
             {
-                new pre_notafiscalsimples_erroRepositorio(log.GravaLog).insereErro(mensagem.ToString().Replace("ERROR: P0001:", ""), System.Convert.ToInt32(id), 1, 99);
+                new pre_notafiscalsimples_erroRepositorio(log.GravaLog).insereErro(mensagem.Replace("ERROR: P0001:", ""), System.Convert.ToInt32(id), 1, 99);
                 new pre_notafiscalsimplesRepositorio(log.GravaLog).atualizaProcessada(System.Convert.ToInt32(id), 3);
             }
 
